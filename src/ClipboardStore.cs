@@ -3,8 +3,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 
 namespace BelvoFen {
-    enum CaptureSkip { Protected, ShortNumber, Sensitive, UnknownSource, Excluded, Unsupported, Rejected, Busy, Unreadable }
-    enum DeliveryResult { Sent, TargetChanged, TargetChangedAfterCopy, ClipboardBusyAfterCopy, ClipboardReplaced, InputBlocked }
+    enum DeliveryResult { Sent, TargetChanged, TargetChangedAfterCopy, ClipboardBusyAfterCopy, ClipboardReplaced, InputBlocked, Pasted, PasteFailed }
     /// <summary>
     /// Values are powers of two so options can be combined, e.g. MatchCase|WholeWord is 3.
     /// </summary>

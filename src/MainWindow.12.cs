@@ -87,7 +87,7 @@ namespace BelvoFen
                 var owner = Native.GetClipboardOwner(); var ownerPid = Native.Pid(owner); var name = Native.ProcessName(owner);
                 if (previewMode == "validation" && name != "SyberioTestPad") return;
                 if (name == "BelvoFen") return;
-                if (Privacy.Excluded(name, preferences.ExcludedApps)) { RecordCaptureSkip(string.IsNullOrWhiteSpace(name) ? CaptureSkip.Shielded : CaptureSkip.Excluded); return; }
+                if (Privacy.Excluded(name, preferences.ExcludedApps)) { RecordCaptureSkip(string.IsNullOrWhiteSpace(name) ? CaptureSkip.UnknownSource : CaptureSkip.Excluded); return; }
                 string reason;
                 var item = ClipboardCodec.Read(System.Windows.Clipboard.GetDataObject(), name, out reason, preferences);
                 // The clipboard changed while being read, so the item may mix two copies; discard

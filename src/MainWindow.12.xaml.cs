@@ -16,8 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Windows.Media.Ocr;
-using Windows.Storage.Streams;
 using Forms = System.Windows.Forms;
 
 namespace BelvoFen;

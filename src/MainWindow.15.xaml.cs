@@ -20,7 +20,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Windows.ApplicationModel.DataTransfer;
 using WinForms = System.Windows.Forms;
 namespace BelvoFen;
 public partial class MainWindow : Window

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using BelvoFen.Properties;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -20,9 +19,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using WData = Windows.ApplicationModel.DataTransfer;
-using WStorage = Windows.Storage;
-using WStreams = Windows.Storage.Streams;
 
 namespace BelvoFen {
     public partial class MainWindow : Window {

@@ -29,7 +29,6 @@ using ZXing.Common;
 using ZXing.QrCode;
 using WinForms = System.Windows.Forms;
 using Drawing = System.Drawing;
-using Windows.AI.MachineLearning;
 
 namespace BelvoFen;
 

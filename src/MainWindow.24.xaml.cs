@@ -173,15 +173,6 @@ namespace BelvoFen
             }
         }
 
-        internal sealed class FavoriteDropTarget
-        {
-            internal string Group;
-            internal string Anchor;
-            internal bool After;
-            internal bool Header;
-            internal UIElement Element;
-        }
-
         internal sealed class FavoriteGroupOption
         {
             public string Name { get; set; }

@@ -14,8 +14,6 @@ using System.Linq;
 using System.Collections.Specialized;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
-using Windows.Data.Pdf;
-using Windows.Storage.Streams;
 using Markdig;
 
 namespace BelvoFen

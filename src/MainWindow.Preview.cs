@@ -1,5 +1,3 @@
-using BelvoFen.Installers;
-using BelvoFen.Services;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -14,8 +14,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Windows.Media.Ocr;
-using Windows.Storage.Streams;
 using ZXing;
 using ZXing.Common;
 

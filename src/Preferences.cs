@@ -58,4 +58,11 @@ namespace BelvoFen {
   /// This revision number is stored alongside the other settings.
   /// </summary>
   [DataMember] public int CompactUiRevision=1;
+ }
+ /// <summary>
+ /// A named chain of text steps; the preset picker shows it by name.
+ /// </summary>
+ [DataContract] public sealed class TextActionPreset {
+  [DataMember] public string Name;[DataMember] public string[] Steps;
+  public override string ToString(){return Name;}
  }}

@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using Markdig;
 using Markdig.Syntax;
 using Microsoft.Win32;
-using Windows.Graphics.Capture;
 using WinColor = System.Windows.Media.Color;
 using WinButton = System.Windows.Controls.Button;
 using WinImage = System.Windows.Controls.Image;

@@ -9,9 +9,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Windows.Graphics.Imaging;
-using Windows.Storage.Streams;
-using Windows.UI.Notifications;
 using ZXing;
 using ZXing.Rendering;
 
