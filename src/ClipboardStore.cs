@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 
 namespace BelvoFen {
     enum DeliveryResult { Sent, TargetChanged, TargetChangedAfterCopy, ClipboardBusyAfterCopy, ClipboardReplaced, InputBlocked, Pasted, PasteFailed }
+    enum ExitSaveChoice { Return, Retry, ExitWithoutSaving }
     /// <summary>
     /// Values are powers of two so options can be combined, e.g. MatchCase|WholeWord is 3.
     /// </summary>

@@ -7,6 +7,18 @@ using System.Windows.Threading;
 
 namespace BelvoFen
 {
+    /// <summary>
+    /// Where a popup opens from, in device pixels: the input and caret of the target window, the
+    /// window itself and the pointer. Empty rects mean unknown; External is false when the target
+    /// is no other program's window.
+    /// </summary>
+    internal sealed class PopupAnchor
+    {
+        internal Rect Input, Caret, Owner;
+        internal Point Pointer;
+        internal bool External;
+    }
+
     /// <summary>Pure placement calculations so collision behavior remains verifiable.</summary>
     internal static class PopupPosition
     {
