@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -62,5 +64,53 @@ namespace BelvoFen { internal static class ContentTools { internal static string
    else output.Append(ch);
   }
   return output.ToString();
+ }
+}
+/// <summary>What a record opens: one web address or one fully qualified local path.</summary>
+internal sealed class ContentTarget { internal ContentTarget(bool web,string value){Web=web;Value=value;} internal bool Web{get;} internal string Value{get;} }
+internal static class ContentOpen {
+ // Kept as object and built on first use so Read works where WPF is absent; one frozen instance lets
+ // rows compare their arrow with it.
+ private static object icon;
+ internal static System.Windows.Media.Geometry Icon{get{if(icon==null){var shape=System.Windows.Media.Geometry.Parse("M14,4 H20 V10 M20,4 L11,13 M18,14 V20 H4 V6 H10");shape.Freeze();icon=shape;}return (System.Windows.Media.Geometry)icon;}}
+ private static readonly string[] risky={".exe",".com",".bat",".cmd",".ps1",".psm1",".vbs",".vbe",".js",".jse",".wsf",".wsh",".msi",".msp",".scr",".pif",".cpl",".hta",".jar",".lnk",".url",".reg",".py",".pyw",".msc",".inf",".scf",".appref-ms",".application"};
+ /// <summary>
+ /// Purely lexical, because list rows call it on every render: it never touches the disk or a
+ /// network share and never changes the clip.
+ /// </summary>
+ internal static ContentTarget Read(Clip item){
+  // Images (a URL caption included), code snippets and multi-file records are never launch targets.
+  if(item==null||item.Png!=null||item.IsCodeSnippet)return null;
+  if(item.Files!=null)return item.Files.Length==1?Local(item.Files[0]):null;
+  var text=(item.Text??"").Trim();
+  if(text.Length>1&&text[0]=='"'&&text[text.Length-1]=='"')text=text.Substring(1,text.Length-2);
+  if(text.Length==0||text.Any(char.IsControl))return null;
+  Uri url;
+  if(Uri.TryCreate(text,UriKind.Absolute,out url)&&(url.Scheme==Uri.UriSchemeHttp||url.Scheme==Uri.UriSchemeHttps))return text.Any(char.IsWhiteSpace)?null:new ContentTarget(true,text);
+  // "file:///C:/x" is local and "file://server/share/x" is UNC. One unescape pass, so "%2520" stays "%20".
+  if(text.StartsWith("file://",StringComparison.OrdinalIgnoreCase)){var rest=text.Substring(7);text=Uri.UnescapeDataString(rest.StartsWith("/")?rest.Substring(1):"//"+rest).Replace('/',Path.DirectorySeparatorChar);}
+  return Local(text);
+ }
+ // Only a drive root or a UNC share (or "/" where that is the platform root) qualifies; device
+ // namespaces, stream names, wildcards and characters Windows forbids are refused.
+ private static ContentTarget Local(string path){
+  path=path??"";var unix=Path.DirectorySeparatorChar=='/'&&path.StartsWith("/");
+  if(!unix)path=path.Replace('/','\\');
+  if(!unix&&!Regex.IsMatch(path,@"^(?:[A-Za-z]:\\|\\\\[^\\?.][^\\]*\\[^\\]+)")||path.IndexOfAny("<>\"|?*".ToCharArray())>=0||path.LastIndexOf(':')>1||path.Any(char.IsControl))return null;
+  return new ContentTarget(false,path);
+ }
+ internal static ProcessStartInfo Prepare(ContentTarget target,bool locate,out string error){
+  error=null;
+  if(target==null){error="所选内容不是可打开的链接或路径。";return null;}
+  if(target.Web){if(!locate)return new ProcessStartInfo(target.Value){UseShellExecute=true,Arguments=""};error="网址没有可在文件夹中定位的本地位置。";return null;}
+  // Existence is checked only here, on an explicit request, so rendering never probes a share.
+  if(!File.Exists(target.Value)&&!Directory.Exists(target.Value)){error="无法打开：文件或文件夹不存在，可能已被移动或删除。";return null;}
+  // Read refuses quotes in paths, so the quoted /select argument stays one literal path.
+  return locate?new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"explorer.exe"),"/select,\""+target.Value+"\""){UseShellExecute=true}
+   :new ProcessStartInfo(target.Value){UseShellExecute=true,Arguments=""};
+ }
+ internal static bool NeedsConfirmation(ContentTarget target){
+  // Windows drops trailing dots and spaces, so "a.exe." still runs as a program.
+  return target!=null&&!target.Web&&risky.Contains(Path.GetExtension(target.Value.TrimEnd('.',' ')),StringComparer.OrdinalIgnoreCase);
  }
 }}

@@ -197,6 +197,51 @@ namespace BelvoFen
     }
 
     /// <summary>
+    /// Named text steps for local action presets; each name maps to an existing cleanup or
+    /// developer operation. Saved presets store these names, so they must stay stable.
+    /// </summary>
+    internal static class PresetTools
+    {
+        private static readonly string[][] map={new[]{"去空行","empty"},new[]{"清理首尾空白","trim"},new[]{"逐行去重","unique"},
+            new[]{"JSON 格式化","json"},new[]{"JSON 压缩","jsoncompact"},new[]{"URL 参数编码","urlencode"},new[]{"URL 解码（UTF-8）","urldecode"},
+            new[]{"路径转正斜杠","forward"},new[]{"路径转反斜杠","backward"},new[]{"Base64 编码","base64encode"},new[]{"Base64 解码（UTF-8）","base64decode"}};
+        internal static readonly string[] Steps=map.Select(x=>x[0]).ToArray();
+        /// <summary>
+        /// Runs the steps in order; a failing step throws PresetStepException with its index, so the
+        /// caller keeps the original text and can point at that step.
+        /// </summary>
+        internal static string Apply(string text,TextActionPreset preset)
+        {
+            var steps=preset?.Steps??new string[0];
+            for(int i=0;i<steps.Length;i++)
+            {
+                string operation=map.FirstOrDefault(x=>x[0]==steps[i])?[1];
+                string failure=operation==null?"不是可用的处理步骤":null;
+                try{if(operation!=null)text=DeveloperTools.Handles(operation)?DeveloperTools.Apply(text,operation):TextTools.Clean(text,operation);}
+                catch(ArgumentException){failure="不适用于当前内容或格式无效";}
+                catch(InvalidOperationException){failure="内容格式无效或嵌套过深";}
+                if(failure!=null) throw new PresetStepException(i,"第"+(i+1)+"步“"+steps[i]+"”"+failure+"，原文未改变。");
+            }
+            return text??"";
+        }
+    }
+
+    internal sealed class PresetStepException:Exception
+    {
+        internal readonly int StepIndex;
+        internal PresetStepException(int stepIndex,string message):base(message){StepIndex=stepIndex;}
+    }
+
+    /// <summary>
+    /// One entry of the action search list; Header is a property because the list binds to it.
+    /// </summary>
+    internal sealed class SearchAction
+    {
+        public string Header{get;set;}
+        public Action Run{get;set;}
+    }
+
+    /// <summary>
     /// Temporary PNG files for dragging images out; they are kept for ten minutes, then removed.
     /// </summary>
     internal sealed class DragTempFiles

@@ -18,7 +18,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Windows.Interop;
 using WinForms = System.Windows.Forms;
-using static BelvoFen.DesignIcons;
 
 namespace BelvoFen
 {
