@@ -221,6 +221,38 @@ namespace BelvoFen
         public void MouseWheelLeft() { }
         public void MouseWheelRight() { }
     }
+    /// <summary>
+    /// Floating reference image: a borderless, topmost window owned by the main window that shows
+    /// one decoded image at up to 520 units on its longer side. It is dragged by the image and
+    /// closed by double-click or Escape; the record itself is never touched.
+    /// </summary>
+    internal sealed class ReferenceImageWindow : Window
+    {
+        internal ReferenceImageWindow(Window owner, BitmapSource source)
+        {
+            Owner = owner;
+            Title = "悬浮参考图";
+            // Transparency needs the borderless style; the theme pass keeps this background clear.
+            WindowStyle = WindowStyle.None;
+            AllowsTransparency = true;
+            Background = Brushes.Transparent;
+            Topmost = true;
+            ShowInTaskbar = false;
+            ResizeMode = ResizeMode.CanResizeWithGrip;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            UseLayoutRounding = true;
+            // Scaled down, never up, so the longer side fits 520 units and the ratio is kept.
+            double scale = Math.Min(1, 520 / Math.Max(1, Math.Max(source.Width, source.Height)));
+            Width = Math.Max(80, source.Width * scale) + 2;
+            Height = Math.Max(80, source.Height * scale) + 2;
+            var image = new Image { Source = source, Stretch = Stretch.Uniform };
+            RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
+            Content = new Border { Child = image, BorderThickness = new Thickness(1), BorderBrush = owner.TryFindResource("ListDivider") as Brush ?? Brushes.Gray, ToolTip = "拖动移动 · 双击或 Esc 关闭" };
+            System.Windows.Automation.AutomationProperties.SetName(this, Title);
+            MouseLeftButtonDown += (s, e) => { if (e.ClickCount == 2) Close(); else if (e.ButtonState == System.Windows.Input.MouseButtonState.Pressed) DragMove(); };
+            KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.Escape) Close(); };
+        }
+    }
     internal static class ImageWorkflowChecks
     {
         internal static byte[] QrFixture()

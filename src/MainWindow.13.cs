@@ -308,7 +308,7 @@ public partial class MainWindow
         // GetWindow with command 3 walks to the previous window in z-order, so this loop climbs
         // from the panel toward the top of the stack. Meeting the target on the way up means the
         // target sits above the panel.
-        for (nint current = GetWindow(panel, 3); current != System.IntPtr.Zero; current = GetWindow(current, 3))
+        for (nint current = Native.GetWindow(panel, 3); current != System.IntPtr.Zero; current = Native.GetWindow(current, 3))
             if (current == target) return false;
         // Reached only when the target was not found above the panel. Zero handles and a destroyed
         // panel count as not above, so a vanished window never reads as a pass.

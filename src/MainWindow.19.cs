@@ -253,7 +253,7 @@ var dialog=Dialog("二维码识别 · 离线",620,430,panel,420,320);
 // The closed flag lets the background recognition stop updating controls once the dialog has gone
 // away.
 bool closed=false;close.Click+=(_,__)=>dialog.Close();dialog.Closed+=(_,__)=>closed=true;
-copy.Click+=(_,__)=>App.Set(text.Text,"qr");
+copy.Click+=(_,__)=>CopyOutput(item,text.Text);
 // Queues the original image, not the decoded text.
 add.Click+=(_,__)=>{queue.Add(new Clip{Png=item.Png,At=DateTimeOffset.Now});UpdateQueue();};
 dialog.Loaded+=async(_,__)=>{

@@ -20,7 +20,7 @@ namespace BelvoFen
 {
     public partial class MainWindow
     {
-        private void InitializeVisibleDocumentGuard(DocumentSurface surface)
+        private void InitializeVisibleDocumentGuard(TextEditorSurface surface)
         {
             surface.Window.Closing += async (sender, args) =>
             {

@@ -65,7 +65,7 @@ public partial class MainWindow
                 text += key >= Key.D0 && key <= Key.D9 ? ((int)key - (int)Key.D0).ToString() : key.ToString();
                 // The text is kept only if it parses as a shortcut, so a bare modifier press or an
                 // unsupported key leaves the previous value in place.
-                if (ShortcutSpec.TryParse(text, out _, out _)) box.Text = text;
+                if (ShortcutSpec.TryParse(text, out uint _, out uint _)) box.Text = text;
             };
             panel.Children.Add(box);
             return box;

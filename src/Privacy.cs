@@ -31,4 +31,16 @@ namespace BelvoFen {
   /// A clip is kept only if no text field, tag or file name matches; null fields are skipped.
   /// </summary>
   public static bool Safe(Clip item){ return (item.Tags==null || !item.Tags.Any(Sensitive)) && !Sensitive(item.Note) && !Sensitive(item.Text) && !Sensitive(item.Html) && !Sensitive(item.Rtf) && (item.Files==null || !item.Files.Any(Sensitive)); }
+}
+ /// <summary>
+ /// The excluded source applications as saved in Preferences.ExcludedApps; matching is left to
+ /// Privacy.Excluded so the settings dialog and capture judge a source the same way.
+ /// </summary>
+ public sealed class ExclusionRule {
+  readonly string apps;
+  ExclusionRule(string value){apps=value;}
+  // One trimmed entry per application, blanks and case-insensitive repeats dropped, joined by ';'.
+  public static string Normalize(string value){return string.Join(";",(value??"").Split(new[]{';',',','\r','\n'},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).Distinct(StringComparer.OrdinalIgnoreCase));}
+  public static ExclusionRule Parse(string value){return new ExclusionRule(Normalize(value));}
+  public bool IsExcluded(string app){return Privacy.Excluded(app,apps);}
 }}
