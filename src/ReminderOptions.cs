@@ -84,4 +84,6 @@ namespace BelvoFen
             return new System.Drawing.Point(Math.Max(area.Left,Math.Min(x,area.Right-width)),Math.Max(area.Top,Math.Min(y,area.Bottom-height)));
         }
     }
+    /// <summary>Native RECT of a reminder window in device pixels (C# structs are sequential, as GetWindowRect expects).</summary>
+    internal struct ReminderRect{public int Left,Top,Right,Bottom;}
 }
