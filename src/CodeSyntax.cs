@@ -91,4 +91,107 @@ namespace BelvoFen
             ("public private protected internal static readonly class struct interface enum namespace using void string int bool double decimal var new return if else for foreach while do switch case break continue try catch finally throw async await Task null true false this base const let function export default import from as typeof instanceof extends implements package def lambda pass elif None True False with yield except raise self print select from where join left right inner outer on group order by having insert into values update set delete create table drop alter limit and or not is in distinct union all null")
                 .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
     }
+
+    /// <summary>
+    /// Rules and queries for saved code snippets: a snippet is a Clip flagged IsCodeSnippet, with
+    /// its title in Alias and its project in FavoriteGroup. No WPF types, so it runs in unit tests.
+    /// </summary>
+    internal static class SnippetCatalog
+    {
+        /// <summary>
+        /// Explicit tags share the names CodeSyntax.Language guesses, so tagged and detected
+        /// snippets meet in one language filter.
+        /// </summary>
+        internal static readonly string[] Languages = { "自动识别", "纯文本", "Markdown", "C#", "C / C++", "CSS", "HTML / XML", "Java", "JavaScript", "JSON", "PowerShell", "Python", "Shell", "SQL", "TypeScript" };
+
+        /// <summary>A missing or unknown tag means automatic detection.</summary>
+        internal static string Language(string tag) => Array.IndexOf(Languages, tag) >= 0 ? tag : "自动识别";
+
+        internal static string DisplayLanguage(Clip item)
+        {
+            string tag = Language(item.SnippetLanguage);
+            return tag == "自动识别" ? CodeSyntax.Language(item.Text) : tag;
+        }
+
+        /// <summary>The reason trimmed fields are refused, or null when they are acceptable.</summary>
+        private static string Problem(string title, string project, string text)
+        {
+            if (title.Length == 0 || title.Length > 80 || title.Any(char.IsControl)) return "名称需为 1–80 个字符，不能包含换行。";
+            // Same limit as MainWindow.NormalizeFavoriteGroup, repeated so no window type is needed.
+            if (project.Length > 32 || project.Any(char.IsControl)) return "项目名称最多32个字符，不能包含换行或控制字符。";
+            if (string.IsNullOrWhiteSpace(text) || text.Length > 1024 * 1024) return "代码不能为空，且不能超过 1 MiB。";
+            return null;
+        }
+
+        /// <summary>
+        /// Builds the record to store and never changes original or source. With an original the
+        /// result is a revision with the same id and timestamps; otherwise a new favorite that takes
+        /// only the source's application, not its rich formats. Code is kept exactly.
+        /// </summary>
+        internal static Clip Draft(Clip original, Clip source, string title, string project, string language, string text, bool temporary)
+        {
+            title = (title ?? "").Trim(); project = (project ?? "").Trim();
+            string problem = Problem(title, project, text);
+            if (problem != null) throw new ArgumentException(problem);
+            // TextNoteRevision copies the record and drops its cached fingerprint.
+            var snippet = original?.TextNoteRevision(title, text) ?? new Clip { Text = text, Alias = title, Favorite = true };
+            if (original == null && source != null) { snippet.Source = source.Source; snippet.SourceIconPng = source.SourceIconPng; }
+            snippet.IsCodeSnippet = true; snippet.FavoriteGroup = project; snippet.SnippetLanguage = Language(language);
+            snippet.Temporary = temporary || (original ?? source)?.Temporary == true;
+            return snippet;
+        }
+
+        /// <summary>Ordinary records are valid; a loaded snippet must still meet the draft rules.</summary>
+        internal static bool Valid(Clip item) => !item.IsCodeSnippet || Problem((item.Alias ?? "").Trim(), (item.FavoriteGroup ?? "").Trim(), item.Text) == null
+            && (item.SnippetLanguage == null || Languages.Contains(item.SnippetLanguage));
+
+        /// <summary>
+        /// Ordinary records can be reclaimed, so only important ones and keep (the record a snippet
+        /// is saved from) must leave room. The record the candidate replaces, same id, is not counted.
+        /// </summary>
+        internal static bool Fits(Clip candidate, IEnumerable<Clip> items, Preferences preferences, Clip keep = null)
+        {
+            var kept = items.Where(x => x.Id != candidate.Id && (x == keep || OperationOptions.Important(x))).ToArray();
+            return kept.Length < preferences.MaxItems && kept.Sum(x => x.Bytes) + candidate.Bytes <= preferences.MaxMegabytes * 1048576L;
+        }
+
+        /// <summary>
+        /// Snippets of a project ("" ungrouped, null all) and displayed language (null all) that
+        /// hold every search term, matched like the main history search.
+        /// </summary>
+        internal static IEnumerable<Clip> Search(IEnumerable<Clip> items, string project, string language, string query)
+        {
+            var terms = SearchTools.Terms(query);
+            return items.Where(x => x.IsCodeSnippet && (project == null || (x.FavoriteGroup ?? "") == project)
+                && (language == null || DisplayLanguage(x) == language) && SearchTools.MatchesTerms(x, terms));
+        }
+    }
+
+    /// <summary>One row of the snippet manager list; Title and SnippetMeta feed its item template.</summary>
+    internal sealed class CodeSnippetEntry
+    {
+        internal Clip Item;
+        internal string ProjectName, Language, LocalPath;
+        public string Title => Item.Title;
+        public string SnippetMeta => Item.SnippetMeta;
+    }
+
+    /// <summary>A project in the manager; equal by name so a rebuilt list keeps the selection.</summary>
+    internal sealed class CodeSnippetProject
+    {
+        public string Name { get; set; }
+        public override bool Equals(object obj) => obj is CodeSnippetProject other && other.Name == Name;
+        public override int GetHashCode() => (Name ?? "").GetHashCode();
+    }
+
+    /// <summary>Groups rows by project, then orders by title; the id keeps distinct snippets apart.</summary>
+    internal sealed class CodeSnippetEntryComparer : IComparer<CodeSnippetEntry>
+    {
+        public int Compare(CodeSnippetEntry x, CodeSnippetEntry y)
+        {
+            int result = StringComparer.CurrentCultureIgnoreCase.Compare(x.ProjectName, y.ProjectName);
+            if (result == 0) result = StringComparer.CurrentCultureIgnoreCase.Compare(x.Item.Alias, y.Item.Alias);
+            return result != 0 ? result : string.CompareOrdinal(x.Item.Id, y.Item.Id);
+        }
+    }
 }

@@ -340,7 +340,7 @@ namespace BelvoFen {
         private System.Windows.Controls.Primitives.TextBoxBase CurrentPreviewBody() {
             if (ReadingMarkdownHost.IsVisible) return readingMarkdownPreview;
             if (CodeDetailHost.IsVisible && CodeDetailHost.Child is CodePreviewView code)
-                return code.Body ?? code.LargeBody;
+                return (System.Windows.Controls.Primitives.TextBoxBase)code.Body ?? code.LargeBody;
             return DetailText;
         }
         /// <summary>
