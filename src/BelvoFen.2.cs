@@ -307,6 +307,17 @@ namespace BelvoFen {
         /// ocr and reference, and keeps open only for links.
         /// </summary>
         internal static string[] Allowed(string kind) { return ActionIds.Where(x=>kind=="图片" ? x!="plain" && x!="open" && x!="snippet" : kind=="文件" ? x!="ocr" && x!="reference" && x!="snippet" : x!="ocr" && x!="reference" && (kind=="链接" || x!="open")).ToArray(); }
+        internal const int Max=4;
+        /// <summary>
+        /// Scene defaults for rows nobody customised. Links keep their own fixed toolbar; files keep
+        /// the copy-first one in every scene. Without a scene the everyday defaults apply.
+        /// </summary>
+        internal static List<string> Defaults(string kind,string scene=null) { scene=SceneTools.Normalize(scene); return new List<string>(kind=="链接" ? new[]{"open","copy","queue","favorite"} : kind=="文件" ? new[]{"copy","open","queue","delete"} : kind=="图片" ? (scene=="设计师" ? new[]{"copy","preview","reference","favorite"} : new[]{"copy","preview","ocr","favorite"}) : scene=="程序员" ? new[]{"copy","snippet","queue","favorite"} : new[]{"copy","plain","queue","favorite"}); }
+        /// <summary>
+        /// A stored list, even an empty one, wins over the scene defaults; links ignore the text list.
+        /// Unknown, disallowed and repeated ids are dropped and at most Max remain, in stored order.
+        /// </summary>
+        internal static string[] RowActions(Preferences p,string scene,string kind) { var stored=kind=="链接" ? null : kind=="图片" ? p.ImageRowActions : kind=="文件" ? p.FileRowActions : p.TextRowActions; return (stored??Defaults(kind,scene)).Where(Allowed(kind).Contains).Distinct().Take(Max).ToArray(); }
         internal static void SetActions(Preferences p,string kind,List<string> actions) { if(kind=="图片")p.ImageRowActions=actions; else if(kind=="文件")p.FileRowActions=actions; else p.TextRowActions=actions; }
         internal static bool Important(Clip item) { return item.Favorite || item.Pinned || item.IsCodeSnippet; }
         internal static bool DeletionBlocked(Preferences p,IEnumerable<Clip> items,bool queue) { return !queue && p.ImportantDeletion=="先取消收藏和置顶" && items.Any(x=>x.Favorite || x.Pinned); }

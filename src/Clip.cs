@@ -119,6 +119,10 @@ namespace BelvoFen
             return OriginIds.All(ids.Contains);
         }
         public string ViewKey => QueueKey ?? Id;
+        /// <summary>
+        /// The longest text a record holds; capture refuses longer clipboard text.
+        /// </summary>
+        internal const int MaximumTextCharacters = 1000000;
         internal static Clip TextOutput(Clip source, string text)
             => TextOutput(new[] { source }, text);
         /// <summary>

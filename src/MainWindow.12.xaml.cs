@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             {
                 // The queue is cleared first, so it holds exactly the two entries added next.
                 var t = history.Items.First(); queue.Clear();
-                queue.Add(Clip.TextOutput(t, "合成处理结果 · 仅在内存队列中保留"));
+                queue.Add(BelvoFen.Clip.TextOutput(t, "合成处理结果 · 仅在内存队列中保留"));
                 queue.Add(t); filter = "队列"; Refresh(); HistoryList.SelectedIndex = 0;
             }
             if (previewMode.Contains("returnprobe") && !string.IsNullOrWhiteSpace(previewPath)) await RunSearchReturnProbe();

@@ -218,15 +218,15 @@ public partial class MainWindow
                 preferences.Days = value;
                 preferences.ExcludedApps = nextApps;
                 exclusionRule = nextRule;
-                var previousQueue = queue.Ordered().ToArray();
-                int previousCurrent = queue.Index;
+                var previousQueue = queue.Items.ToArray();
+                int previousCurrent = queue.Position;
                 // The ids are gathered from both history and the queue before any removal, and
                 // Distinct keeps a clip held in both places from being deleted twice in the vault.
                 var removed = history.Items.Where(item => nextRule.IsExcluded(item.Source))
                     .Select(item => item.Id).Concat(previousQueue.Where(item => nextRule.IsExcluded(item.Source)).Select(item => item.Id)).Distinct().ToArray();
                 foreach (Clip item in history.Items.Where(item => nextRule.IsExcluded(item.Source)).ToArray())
                     history.Remove(item);
-                foreach (Clip item in queue.Ordered().Where(item => nextRule.IsExcluded(item.Source)).ToArray()) queue.Remove(item.Id);
+                foreach (Clip item in queue.Items.Where(item => nextRule.IsExcluded(item.Source)).ToArray()) queue.Remove(item.Id);
                 Refresh();
                 // In preview mode nothing is written to preferences, but the records are still
                 // removed through the vault transaction.

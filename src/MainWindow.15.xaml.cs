@@ -248,7 +248,7 @@ async Task<bool> RunOrdinaryRefreshChecks()
             if(sources.Length==0)throw new ArgumentException("请先保存新片段，再输出。草稿保留。");
             // The output is refused if any of its source records has since been removed from
             // history. The editor text stays in the draft.
-            var value=Clip.TextOutput(sources,surface.Editor.Text);if(!value.HasSources(history.Items))throw new ArgumentException("来源记录已清理，本次结果未输出。草稿保留。");return value;
+            var value=BelvoFen.Clip.TextOutput(sources,surface.Editor.Text);if(!value.HasSources(history.Items))throw new ArgumentException("来源记录已清理，本次结果未输出。草稿保留。");return value;
         }catch(ArgumentException e){surface.Status=e.Message;surface.Error=true;UpdateFavoriteContentTools();return null;}
     }
     internal async Task<bool> PasteOutputContent(TextEditorSurface surface)

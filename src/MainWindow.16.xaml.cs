@@ -336,7 +336,7 @@ namespace BelvoFen {
                 if (ReadingTextEligible && !InlineTextEditing) { FavoriteContentPaste.ToolTip = "粘贴原记录 · Enter · Ctrl+Enter 纯文本"; NameControl(FavoriteContentPaste, "粘贴原记录"); }
             }
         }
-        private Clip PreviewSelectionOutput() => HasPreviewTextSelection ? Clip.TextOutput(new[] { selected }, previewSelectionText) : null;
+        private Clip PreviewSelectionOutput() => HasPreviewTextSelection ? BelvoFen.Clip.TextOutput(new[] { selected }, previewSelectionText) : null;
         private System.Windows.Controls.Primitives.TextBoxBase CurrentPreviewBody() {
             if (ReadingMarkdownHost.IsVisible) return readingMarkdownPreview;
             if (CodeDetailHost.IsVisible && CodeDetailHost.Child is CodePreviewView code)

@@ -255,7 +255,7 @@ var dialog=Dialog("二维码识别 · 离线",620,430,panel,420,320);
 bool closed=false;close.Click+=(_,__)=>dialog.Close();dialog.Closed+=(_,__)=>closed=true;
 copy.Click+=(_,__)=>CopyOutput(item,text.Text);
 // Queues the original image, not the decoded text.
-add.Click+=(_,__)=>{queue.Add(new Clip{Png=item.Png,At=DateTimeOffset.Now});UpdateQueue();};
+add.Click+=(_,__)=>{queue.Add(new Clip{Png=item.Png,Created=DateTime.UtcNow});UpdateQueue();};
 dialog.Loaded+=async(_,__)=>{
 // The gate allows one recognition at a time across dialogs. It is released in finally on every
 // path, including the early returns.
@@ -287,7 +287,7 @@ if(string.IsNullOrWhiteSpace(value)){
  text.Text="未识别到二维码。";status.Text="没有识别到二维码，图片和记录未被修改。";return;
 }
 // Results longer than twice the clip text limit are rejected instead of being shown or queued.
-if(value.Length>Clip.MaximumTextCharacters*2){
+if(value.Length>BelvoFen.Clip.MaximumTextCharacters*2){
  text.Text="识别结果超过编辑限制，已拒绝显示或加入队列。";
  status.Text="识别结果过大，已拒绝；图片和记录未被修改。";return;
 }

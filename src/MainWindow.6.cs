@@ -513,7 +513,7 @@ namespace BelvoFen
                 surface.Status = "正文为空，未粘贴；草稿保留。";
                 surface.Error = true; UpdateFavoriteContentTools(); return null;
             }
-            return Clip.TextOutput(item, surface.Editor.Text);
+            return BelvoFen.Clip.TextOutput(item, surface.Editor.Text);
         }
 
         internal async Task<bool> PasteFavoriteContent(TextEditorSurface surface, bool plain = false)

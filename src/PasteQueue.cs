@@ -30,6 +30,11 @@ public sealed class PasteQueue {
  public void Disarm(){Target=IntPtr.Zero;TargetProcess=0;}
  public void Clear(){Items.Clear();Position=0;Disarm();PauseReason=null;}
  public void Restart(){Position=0;Disarm();PauseReason=null;}
+ /// <summary>
+ /// Puts back a snapshot of Items and Position taken earlier. The entries are already queue copies,
+ /// so they go back as they are and keep their QueueKeys.
+ /// </summary>
+ public void Restore(IEnumerable<Clip> items,int position){Items.Clear();Items.AddRange(items);Position=Math.Max(0,Math.Min(position,Items.Count));if(Current==null)Disarm();}
  public void Move(int index,int direction){MoveTo(index,index+direction);}
  public bool MoveTo(int index,int target){
   // Items cannot be reordered while armed. A successful move resets Position to 0, so sending

@@ -58,6 +58,11 @@ namespace BelvoFen {
   /// This revision number is stored alongside the other settings.
   /// </summary>
   [DataMember] public int CompactUiRevision=1;
+  /// <summary>
+  /// Plain digits only, surrounding spaces ignored; signs, separators and overflow fail, so the
+  /// caller's range message covers them.
+  /// </summary>
+  internal static bool TryInteger(string text,out int value){return int.TryParse((text??"").Trim(),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out value);}
  }
  /// <summary>
  /// A named chain of text steps; the preset picker shows it by name.

@@ -35,7 +35,7 @@ namespace BelvoFen {
         var duplicate = new Clip { Text = item.Text, Html = item.Html, Rtf = item.Rtf, Created = beforeDuplicate, Source = "SyntheticB" };
         // Records whether Created raised PropertyChanged, which is what lets the list re-sort and
         // redraw the reused entry.
-        var moved = false; item.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Clip.Created)) moved = true; };
+        var moved = false; item.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(BelvoFen.Clip.Created)) moved = true; };
         check(await history.AddResult(duplicate) && history.Items.Count == 1 && history.Items[0] == item, "相同完整内容复用同一条记录");
         check(item.Created == beforeDuplicate && item.Source == "SyntheticB" && moved, "重复复制更新时间、来源和列表显示");
         check(item.Alias == "保留名称" && item.Note == "保留备注" && item.Tags.SequenceEqual(new[] { "保留标签" }) && item.Favorite && item.FavoriteSlot == 2 && item.FavoriteGroup == "验收", "重复复制保留收藏、名称、分组、标签、备注与快捷键");

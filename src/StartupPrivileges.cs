@@ -125,5 +125,57 @@ namespace BelvoFen
             // becomes "C:\dir\\".
             return result.Append('\\', backslashes * 2).Append('"').ToString();
         }
+
+        /// <summary>
+        /// Starts a program through the desktop window's own shell view, so the process is created
+        /// by Explorer with its token rather than with this elevated one.
+        /// </summary>
+        private static class ExplorerLaunch
+        {
+            [ComImport, Guid("85CB6900-4D95-11CF-960C-0080C7F4EE85"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+            private interface IShellWindows
+            {
+                // Count, Item, _NewEnum, Register, RegisterPending, Revoke, OnNavigate, OnActivated
+                // come first; only their vtable slots matter.
+                void _0(); void _1(); void _2(); void _3(); void _4(); void _5(); void _6(); void _7();
+                [return: MarshalAs(UnmanagedType.IDispatch)] object FindWindowSW(ref object location, ref object root, int kind, out int window, int options);
+            }
+            [ComImport, Guid("6D5140C1-7436-11CE-8034-00AA006009FA"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+            private interface IServiceProvider { [return: MarshalAs(UnmanagedType.IUnknown)] object QueryService(ref Guid service, ref Guid interfaceId); }
+            [ComImport, Guid("000214E2-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+            private interface IShellBrowser
+            {
+                // IOleWindow's two methods and the ten browser methods before QueryActiveShellView.
+                void _0(); void _1(); void _2(); void _3(); void _4(); void _5(); void _6(); void _7(); void _8(); void _9(); void _10(); void _11();
+                IShellView QueryActiveShellView();
+            }
+            [ComImport, Guid("000214E3-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+            private interface IShellView
+            {
+                // IOleWindow's two methods and the ten view methods before GetItemObject.
+                void _0(); void _1(); void _2(); void _3(); void _4(); void _5(); void _6(); void _7(); void _8(); void _9(); void _10(); void _11();
+                [return: MarshalAs(UnmanagedType.IDispatch)] object GetItemObject(uint item, ref Guid interfaceId);
+            }
+
+            internal static void Start(string path, string arguments)
+            {
+                var windows = (IShellWindows)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39")));
+                // Location 0 is CSIDL_DESKTOP, kind 8 is SWC_DESKTOP and option 1 asks for the
+                // IDispatch of the window found.
+                object location = 0, root = null;
+                int window;
+                object desktop = windows.FindWindowSW(ref location, ref root, 8, out window, 1);
+                if (desktop == null)
+                {
+                    throw new InvalidOperationException("未找到资源管理器桌面，请先打开资源管理器再重试。");
+                }
+                Guid browserService = new Guid("4C96BE40-915C-11CF-99D3-00AA004AE837"), browserId = typeof(IShellBrowser).GUID, dispatchId = new Guid("00020400-0000-0000-C000-000000000046");
+                var browser = (IShellBrowser)((IServiceProvider)desktop).QueryService(ref browserService, ref browserId);
+                // Item 0 is SVGIO_BACKGROUND: the folder view object, whose Application is the
+                // Shell object living inside Explorer.
+                dynamic view = browser.QueryActiveShellView().GetItemObject(0, ref dispatchId);
+                view.Application.ShellExecute(path, arguments, System.IO.Path.GetDirectoryName(path), "", 1);
+            }
+        }
     }
 }

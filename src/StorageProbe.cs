@@ -91,4 +91,47 @@ namespace BelvoFen
             }
         }
     }
+
+    /// <summary>
+    /// The --self-test entry: runs every built-in check class, each in its own folder under a fresh
+    /// temp root, and writes one PASS or FAIL line per check to the report. A class that throws gets
+    /// a FAIL line and the others still run. Returns 0 only when every check passed.
+    /// </summary>
+    internal static class SelfTest
+    {
+        internal static int Run(string report)
+        {
+            var suites = new (string Name, Action<Action<bool, string>, string> Run)[]
+            {
+                ("AutoCategoryChecks", AutoCategoryChecks.Run), ("ClipboardWriterChecks", (c, r) => ClipboardWriterChecks.Run(c)),
+                ("ContentOpeningChecks", ContentOpeningChecks.Run), ("DeveloperModeChecks", (c, r) => DeveloperModeChecks.Run(c)),
+                ("DuplicateSaveChecks", (c, r) => DuplicateSaveChecks.Run(c)), ("EcoUpgradeChecks", EcoUpgradeChecks.Run),
+                ("FavoriteWidthChecks", FavoriteWidthChecks.Run), ("ImageWorkflowChecks", (c, r) => ImageWorkflowChecks.Run(c)),
+                ("ListPresentationChecks", (c, r) => ListPresentationChecks.Run(c)), ("OperationChecks", OperationChecks.Run),
+                ("PopupPositionChecks", (c, r) => PopupPositionChecks.Run(c)), ("QuickWorkflowChecks", QuickWorkflowChecks.Run),
+                ("SearchMatchCacheChecks", (c, r) => SearchMatchCacheChecks.Run(c)), ("SnippetChecks", SnippetChecks.Run),
+                ("SourceIconChecks", SourceIconChecks.Run), ("ThemeCatalogChecks", (c, r) => ThemeCatalogChecks.Run(c)),
+            };
+            string root = Path.Combine(Path.GetTempPath(), "SyberioSelfTest-" + Guid.NewGuid().ToString("N"));
+            List<string> lines = new List<string>();
+            bool passed = true;
+            try
+            {
+                foreach (var suite in suites)
+                {
+                    string folder = Path.Combine(root, suite.Name);
+                    Directory.CreateDirectory(folder);
+                    try { suite.Run((ok, name) => { lines.Add((ok ? "PASS " : "FAIL ") + suite.Name + ": " + name); passed &= ok; }, folder); }
+                    catch (Exception error) { lines.Add("FAIL " + suite.Name + ": " + error.GetType().Name + " " + error.Message); passed = false; }
+                }
+            }
+            finally
+            {
+                File.WriteAllLines(report, lines);
+                // Leftovers of the synthetic fixtures stay only in this run's own temp root.
+                try { Directory.Delete(root, true); } catch { }
+            }
+            return passed ? 0 : 1;
+        }
+    }
 }

@@ -59,7 +59,7 @@ public sealed class Vault {
   if(item.Temporary)return Task.FromResult(true);
   // The clip is encoded on the caller's thread, so later edits to the clip do not change what this
   // save writes.
-  var bytes=Codec.Encode(item),id=item.Id,path=ItemPath(id);
+  var bytes=Codec.Encode(item);var id=item.Id;var path=ItemPath(id);
   return Enqueue(delegate{
    // An id stays in the unpersisted set until a later save or delete of that id succeeds.
    try{Atomic(path,Protect(bytes));lock(unpersistedRecords)unpersistedRecords.Remove(id);}
@@ -265,6 +265,10 @@ public sealed class History {
   if(added)Prune();
   return Items.Contains(item);
  }
+ /// <summary>
+ /// Reads the stored records again under the current settings; Items is left as it is.
+ /// </summary>
+ public List<Clip> Load(){int skipped;return vault.Load(Settings,out skipped);}
  public void Remove(Clip item){Items.Remove(item);appliedDuplicateVersions.Remove(item);PreviewCache.Remove(item.Id);if(!item.Temporary)vault.Delete(item.Id);}
  public void Update(Clip item){vault.Save(item);}
  public Task<bool> UpdateResult(Clip item){return vault.SaveResult(item);}
