@@ -13,6 +13,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 public partial class MainWindow : Window,System.Windows.Markup.IComponentConnector,System.Windows.Markup.IStyleConnector {
 private sealed partial class HistoryScrollScope{
+public MainWindow ddo;
 internal async Task SettleLayoutAsync(){ddo.UpdateLayout();await Task.Delay(450);ddo.UpdateLayout();}
 /// <summary>
 /// Single throws unless exactly one viewport target exists.

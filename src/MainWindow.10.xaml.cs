@@ -18,6 +18,10 @@ namespace BelvoFen
 {
     public partial class MainWindow : Window
     {
+// Where a drag started and the scroll offset at that moment; the flags track a live pan, a running
+// view update and the 100% state.
+Point imagePanStart, imagePanOffset;
+bool imagePreviewPanning, updatingImagePreview, originalImage;
 bool ImagePreviewReady
 { get { return !locked && !exiting && DetailPanel.IsVisible && DetailImage.Source is BitmapSource; } }
 

@@ -54,6 +54,28 @@ namespace BelvoFen {
   readonly Dictionary<string,TextEditorSurface> newSnippetContentDrafts=new();
   readonly Dictionary<string,TextNoteSurface> textNotes=new();
   readonly Dictionary<string,ThemeColor> themeColors=new();
+  // preview is set through reflection by the probes, so it stays a plain non-public field.
+  bool preview;
+  string previewPath,previewMode;
+  double previewDpi;
+  readonly Vault vault;
+  readonly Preferences preferences;
+  ExclusionRule exclusionRule;
+  bool ready,paused,temporary,locked,exiting,quitting,sending,isDarkTheme,wrapCode;
+  bool groupWritePending,snippetWriting,viewportPending;
+  bool previewOpen,previewPinned,largePreview;
+  string favoriteGroupFilter,sourceFilter,timeFilter;
+  TextEditorSurface activeFavoriteContent;
+  // Window handle, the clipboard listener and the tray; set in SourceInitialized and OnLoaded.
+  IntPtr handle,lastTarget,startupForeground;
+  uint lastTargetPid,expectedSequence,ignoredSequence;
+  bool listener,backgroundStartup,captureSaving;
+  int captureRetries,ticks;
+  DateTime? statusMessageExpiresAt;
+  DateTime suppressMenuClickUntil;
+  System.Windows.Forms.NotifyIcon tray;
+  System.Drawing.Icon trayBrandIcon;
+  string shortcutRegistrationWarning,globalNumberWarning;
   public MainWindow(string root,bool isPreview,string path,string mode="",double renderDpi=96) {
    // This mode only accepts a root under the temp path, checked by a case-insensitive prefix match
    // on the full path.
@@ -63,7 +85,7 @@ namespace BelvoFen {
    EmbeddedLibraries.Initialize();
    // A DPI outside 96..384, including NaN, falls back to 96.
    preview=isPreview;previewPath=path;previewMode=mode;previewDpi=renderDpi>=96&&renderDpi<=384?renderDpi:96;
-   vault=new Vault(root);preferences=vault.LoadPreferences();history=new History(vault,preferences);
+   vault=new Vault(root);preferences=vault.LoadPreferences();history=new History(vault,preferences);exclusionRule=ExclusionRule.Parse(preferences.ExcludedApps);
    InitializeComponent();InitializeSearchRefresh();Icon=BrandAssets.WindowIcon;InitializeFilterPanel();InitializeDeveloperSearch();InitializeSidebar();
    dragTempFiles=new DragTempFiles(Path.Combine(root,"drag-output"));
    QueryContinueDrag+=(s,e)=>{ if(locked||exiting)e.Action=DragAction.Cancel; };

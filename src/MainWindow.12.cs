@@ -15,6 +15,8 @@ namespace BelvoFen
 {
     public partial class MainWindow : Window
     {
+        private HwndSource source;
+
         private void Window_SourceInitialized(object sender, EventArgs e)
         {
             handle = new WindowInteropHelper(this).Handle;
@@ -247,6 +249,9 @@ namespace BelvoFen
             if (tray != null) tray.Text = "灵感剪贴板 · " + (paused ? "已暂停记录" : temporary ? "临时记录" : "本地加密记录中");
         }
 
+        // A failed output is reported as a lasting status, so it is not replaced by the mode line.
+        internal void Feedback(string message) => SetStatus(message, false);
+
         internal void PauseAfterError()
         {
             paused = true; ignoreOnce.Clear(); IgnoreBanner.Visibility = Visibility.Collapsed; captureTimer.Stop(); queue.Clear(); PauseButton.Content = "恢复记录";
@@ -316,6 +321,16 @@ namespace BelvoFen
         }
 
         /// <summary>
+        /// Presses on the header that no header control took move the panel; the hook keeps it on
+        /// screen when the move ends.
+        /// </summary>
+        private void Header_Drag(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (e.ButtonState != System.Windows.Input.MouseButtonState.Pressed || WindowState != WindowState.Normal || locked || exiting) return;
+            DragMove();
+        }
+
+        /// <summary>
         /// Centers on the owner and then clamps, so a dialog for an owner near the screen edge
         /// stays fully visible.
         /// </summary>
@@ -336,6 +351,47 @@ namespace BelvoFen
                 new Rect(owner.Left, owner.Top, owner.Right - owner.Left, owner.Bottom - owner.Top),
                 new Rect(work.Left, work.Top, work.Width, work.Height));
             Native.SetWindowPos(dialogHandle, IntPtr.Zero, (int)bounds.Left, (int)bounds.Top, (int)bounds.Width, (int)bounds.Height, 0x0014);
+        }
+
+        /// <summary>
+        /// The work area, in DIPs, of the monitor holding the window. Before the window has a handle
+        /// its owner, or this panel, decides the monitor; with no handle at all the primary work
+        /// area is used.
+        /// </summary>
+        private Rect MonitorWork(Window window)
+        {
+            var basis = new WindowInteropHelper(window).Handle != IntPtr.Zero ? window : window.Owner ?? this;
+            var basisHandle = new WindowInteropHelper(basis).Handle;
+            var basisSource = PresentationSource.FromVisual(basis);
+            if (basisHandle == IntPtr.Zero || basisSource?.CompositionTarget == null) return SystemParameters.WorkArea;
+            var work = Screen.FromHandle(basisHandle).WorkingArea;
+            var device = basisSource.CompositionTarget.TransformFromDevice;
+            return new Rect(device.Transform(new Point(work.Left, work.Top)), device.Transform(new Point(work.Right, work.Bottom)));
+        }
+
+        /// <summary>
+        /// Keeps a dialog inside its monitor's work area, with its minimum size capped to that area.
+        /// A dialog not yet on screen is centred on the point; a shown one is only pulled back
+        /// inside, so a move by the user is kept.
+        /// </summary>
+        private void PlaceDialog(Window dialog, Point center, double minWidth, double minHeight)
+        {
+            if (dialog.WindowState != WindowState.Normal) return;
+            var work = MonitorWork(dialog);
+            dialog.MinWidth = Math.Min(minWidth, work.Width);
+            dialog.MinHeight = Math.Min(minHeight, work.Height);
+            double width = dialog.ActualWidth > 0 ? dialog.ActualWidth : dialog.Width, height = dialog.ActualHeight > 0 ? dialog.ActualHeight : dialog.Height;
+            if (double.IsNaN(width) || double.IsNaN(height)) return;
+            var bounds = dialog.IsVisible && !double.IsNaN(dialog.Left) && !double.IsNaN(dialog.Top)
+                ? new Rect(dialog.Left, dialog.Top, width, height)
+                : new Rect(center.X - width / 2, center.Y - height / 2, width, height);
+            var fitted = FitWindowBounds(bounds, work);
+            // Only real changes are written, because each write raises the move or resize that
+            // calls this again.
+            if (fitted.Width < width - 0.5) dialog.Width = fitted.Width;
+            if (fitted.Height < height - 0.5) dialog.Height = fitted.Height;
+            if (double.IsNaN(dialog.Left) || Math.Abs(dialog.Left - fitted.Left) > 0.5) dialog.Left = fitted.Left;
+            if (double.IsNaN(dialog.Top) || Math.Abs(dialog.Top - fitted.Top) > 0.5) dialog.Top = fitted.Top;
         }
     }
 }

@@ -15,6 +15,15 @@ namespace BelvoFen
 {
     public partial class MainWindow : Window
     {
+        // Position saved on the first keystroke of a search and restored when the query is cleared.
+        string[] searchReturnSelection, searchReturnScope, searchReturnNeighbors;
+        string searchReturnAnchor;
+        double searchReturnTop, searchReturnOffset;
+        bool searchActive, approximateResults, loadingView;
+        string developerSearchError;
+        // Probes time each stage of Refresh through this hook; null in normal use.
+        Action<string> refreshTrace;
+        const string ProcessedOrganizationHint = "处理结果或队列快照不是历史原记录，请先另存为收藏再收藏或置顶";
         void Refresh()
         {
             refreshTrace?.Invoke("start");
@@ -254,6 +263,16 @@ namespace BelvoFen
                 if (child != null) return child;
             }
             return null;
+        }
+        void Selection_Changed(object sender, SelectionChangedEventArgs e)
+        {
+            // Refresh reselects rows itself and updates the detail once afterwards.
+            if (loadingView) return;
+            selectionOrder.Sync(HistoryList.SelectedItems.Cast<Clip>());
+            UpdateQuickHints();
+            UpdateDetail();
+            UpdateQueue();
+            ApplyPreviewLayout();
         }
         void UpdateDetail(bool refreshScene = true)
         {

@@ -106,6 +106,8 @@ namespace BelvoFen {
         /// </summary>
         internal static double NormalizeFavoritePreviewWidth(double requested) =>
             double.IsNaN(requested) || double.IsInfinity(requested) ? 1000 : Math.Max(700, requested);
+        // Whether the last pinned layout was the favorites view; null outside pinned mode.
+        private bool? lastPinnedFavorite;
         /// <summary>
         /// Remembers separate window widths for the favorites and normal pinned views. When the
         /// filter switches between them, the window is resized to the other view's stored width.
@@ -126,6 +128,11 @@ namespace BelvoFen {
             if (favorite) preferences.FavoritePreviewWidth = Width;
             else normalPreviewWidth = Width;
         }
+        // The clip whose row holds the inline preview, and the scene, wrap setting and text it was
+        // built for.
+        private Clip expandedClip;
+        private string inlineScene, inlineText;
+        private bool inlineWrap;
         /// <summary>
         /// Rebuilds the whole preview arrangement from previewOpen, previewPinned, largePreview and
         /// the selection. There are three modes: inline under the row, pinned beside the list in
@@ -267,6 +274,10 @@ namespace BelvoFen {
             double ratio = Math.Min(availableWidth / width, availableHeight / height);
             return new Size(width * ratio, height * ratio);
         }
+        // The reading body holding the selection, and the entry key and text it was taken from.
+        private TextBoxBase previewSelectionControl;
+        private string previewSelectionText, previewSelectionKey, previewSelectionOriginal;
+        private bool clearingPreviewSelection;
         private void InitializePreviewSelection() {
             DetailPanel.AddHandler(TextBoxBase.SelectionChangedEvent, new RoutedEventHandler(PreviewSelectionChanged), true);
             SearchBox.GotKeyboardFocus += (s, e) => ClearPreviewTextSelection();

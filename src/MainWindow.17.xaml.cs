@@ -206,6 +206,8 @@ namespace BelvoFen {
         finally { save.IsEnabled=true; } };
       RenderFeatureDialog(dialog,null,null); dialog.ShowDialog();
     }
+    // One metadata save at a time (OCR search text, favourite name and slot); other writers wait.
+    bool workflowSaving;
     async Task SaveOcrSearch(Clip item,string text,TextBlock status) {
       // History is checked again after the await below, because the item may be removed while the
       // save is in progress.

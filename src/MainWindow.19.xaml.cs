@@ -60,6 +60,8 @@ public partial class MainWindow:Window {
    if(preview||await history.UpdateResult(current))continue;return;
   }
  }
+ // Set while RestoreSourceIcons runs, so a second restore (unlock, startup) does not overlap it.
+ bool sourceIconRestorePending;
  async Task RestoreSourceIcons(){
   if(preview||locked||exiting||sourceIconRestorePending)return;
   // The pending flag blocks overlapping restores and is always cleared in the finally block, even
@@ -122,7 +124,7 @@ public partial class MainWindow:Window {
    await expire();
    check(StatusText.Text.Contains("使用统计未更新")&&StatusBar.IsVisible,"带有异常说明的发送结果继续保留");
    // 验证置顶粘贴的成功、清空与恢复行为。
-   Topmost=true;RememberSubmittedPaste(item,false);UpdatePinnedPasteChrome();SetStatus("已发送粘贴 · 请在目标应用确认结果",true);
+   Topmost=true;RememberSubmittedPaste(item,false,null);UpdatePinnedPasteChrome();SetStatus("已发送粘贴 · 请在目标应用确认结果",true);
    await expire();
    check(StatusText.Text!="已发送粘贴 · 请在目标应用确认结果"&&StatusText.Visibility==Visibility.Collapsed&&StatusBar.IsVisible&&PasteTargetHint.IsVisible&&RepeatPasteButton.IsVisible&&CanRepeatPaste,
     "置顶时成功文字结束，目标提示和手动重贴仍可用且不显示普通记录文字");
@@ -131,7 +133,7 @@ public partial class MainWindow:Window {
    // 验证其他提示状态与暂停状态结合后不会误清。
    Topmost=false;paused=true;SetStatus("已暂停记录",false);check(StatusBar.IsVisible&&StatusText.Text=="已暂停记录","暂停记录状态继续显示");
    paused=false;temporary=true;SetStatus("临时模式 · 仅存内存",false);check(StatusBar.IsVisible&&StatusText.Text.Contains("临时模式"),"临时模式状态继续显示");
-   temporary=false;ignoreOnce.Arm();SetStatus("等待忽略下一次复制",false);check(StatusBar.IsVisible&&ignoreOnce.Armed,"一次性忽略的等待状态继续显示");
+   temporary=false;ignoreOnce.Arm(Native.GetClipboardSequenceNumber());SetStatus("等待忽略下一次复制",false);check(StatusBar.IsVisible&&ignoreOnce.Armed,"一次性忽略的等待状态继续显示");
    ignoreOnce.Clear();check(Codec.Encode(item).SequenceEqual(original)&&queue.Items.Count==0,"提示清除不改写原记录或队列");
    SetStatus("记录中 · 本地加密保存",false);
    maintenance.Stop();
@@ -145,6 +147,8 @@ public partial class MainWindow:Window {
   if(view is not DockPanel panel)return;
   foreach(var grid in panel.Children.OfType<DataGrid>()){grid.ItemsSource=null;grid.Columns.Clear();}
  }
+ // The table built for the pinned detail and the text it was built from.
+ FrameworkElement tableDetail;string tableDetailText;
  void UpdateTableDetail(Clip item){
   bool show=previewOpen&&(previewPinned||largePreview)&&item!=null&&item.Png==null&&item.Files==null;
   // The old table is detached from its parent before its grid is released. It is rebuilt only when
@@ -194,6 +198,7 @@ public partial class MainWindow:Window {
  /// Tags are merged case-insensitively, and clips with null Tags add nothing.
  /// </summary>
  string[] SavedTags()=>history.Items.SelectMany(x=>x.Tags??Array.Empty<string>()).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x=>x).ToArray();
+ string tagFilter;
  void UpdateTagFilter(){
   // The chip is hidden when no tag filter is set.
   TagFilterChip.Content="标签："+tagFilter+" ×";TagFilterChip.Visibility=tagFilter==null?Visibility.Collapsed:Visibility.Visible;

@@ -20,6 +20,8 @@ using WinForms = System.Windows.Forms;
 
 namespace BelvoFen {
     public partial class MainWindow : Window {
+        // Set when the list should open on the newest items; it then outranks SortByUse.
+        bool preferLatestOrder;
 
         void RefreshCapturedHistory(bool userInitiated = true) {
             CancelCapturedRefresh();
@@ -61,6 +63,11 @@ namespace BelvoFen {
             }));
         }
 
+        // The tab armed for a hover switch, its category, and the last pointer position in screen
+        // pixels, so a pointer that has not moved never re-arms a switch.
+        Button categoryHoverTarget;
+        string categoryHoverValue;
+        Point categoryHoverScreenPosition;
         void CancelCategoryHover() { categoryHoverTimer.Stop(); categoryHoverTarget = null; categoryHoverValue = null; }
         void ResetCategoryHover() {
             CancelCategoryHover();
@@ -91,6 +98,10 @@ namespace BelvoFen {
         /// </summary>
         bool CanHoverCategory(ModifierKeys modifiers, bool buttonsDown) => ready && IsVisible && IsEnabled && !locked && !exiting && !sending && !globalNumberBusy && directNumberItem == null && !listTextComposing && !groupWritePending && !snippetWriting &&
             !buttonsDown && modifiers == ModifierKeys.None && !dragInProgress && HistoryList.SelectedItems.Count <= 1 && ActiveModal == null && HistoryList.ContextMenu?.IsOpen != true && !InlineFilterOpen && !ScenePicker.IsDropDownOpen && !(CurrentTextEditor is TextEditorSurface editor && (editor.Dirty || editor.Saving)) && !HasPreviewTextSelection && !InlineTextEditing;
+        void Filter_Click(object sender, RoutedEventArgs e) {
+            var button = (Button)sender;
+            SelectAutoCategory((string)(button.Tag ?? button.Content));
+        }
         void CategoryHover_Move(object sender, MouseEventArgs e) {
             if (e.Handled) return;
             DependencyObject source = e.OriginalSource as DependencyObject;
@@ -246,6 +257,8 @@ namespace BelvoFen {
             }
         }
 
+        // Whether hotkey ids 1 (open panel) and 2 (queue next) were registered by this process.
+        bool showShortcutRegistered, queueShortcutRegistered;
         void RegisterConfiguredShortcuts() {
             activeShowShortcut = ShortcutSpec.Effective(preferences.ShowShortcut, "Ctrl+Alt+V");
             activeQueueShortcut = ShortcutSpec.Effective(preferences.QueueShortcut, "Ctrl+Alt+N");

@@ -97,6 +97,9 @@ namespace BelvoFen
         /// idle timer fires, when the mouse leaves, when the window deactivates, or when the window
         /// is hidden.
         /// </summary>
+        private System.Windows.Controls.Primitives.ScrollBar historyScrollBar;
+        private ScrollViewer historyScrollViewer;
+        private bool historyScrollDragging;
         private void InitializeAutoScrollBar()
         {
             Loaded += (s, e) =>
@@ -238,6 +241,8 @@ namespace BelvoFen
                 Quit();
             }
         }
+        // backupBusy covers any backup export, read or merge; importApplying only the merge write.
+        private bool backupBusy, importApplying;
         private void BackupSettings()
         {
             if (locked || exiting) return;
@@ -530,6 +535,8 @@ namespace BelvoFen
             dialog.ShowDialog();
         }
 
+        private IInputElement brandModeReturnFocus;
+
         private void BrandMode_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (!ScenePicker.IsDropDownOpen && !ScenePicker.IsKeyboardFocusWithin)
@@ -634,6 +641,8 @@ namespace BelvoFen
             dialog.ShowDialog();
         }
 
+        private DispatcherOperation pendingCaptureRefresh;
+        private int capturedRefreshRuns;
         private void ScheduleCapturedRefresh()
         {
             // Coalesces refreshes: while one is queued, further captures add no more. The queued

@@ -36,6 +36,35 @@ private void ToggleIgnoreOnce() {
   captureTimer.Stop(); SetStatus("等待忽略下一次复制 · 不读取内容，生效后自动恢复记录。", false);
 }
 private void IgnoreOnce_Click(object sender, RoutedEventArgs e) => ToggleIgnoreOnce();
+// Set while resuming retries the records whose last save failed.
+private bool retryingHistory;
+private async void Pause_Click(object sender, RoutedEventArgs e) {
+  if (locked || exiting || retryingHistory) return;
+  if (!paused) {
+    // An armed one-time ignore only applies while recording, so pausing drops it.
+    paused = true; ignoreOnce.Clear(); IgnoreBanner.Visibility = Visibility.Collapsed; captureTimer.Stop(); PauseButton.Content = "恢复记录";
+    SetStatus("已暂停记录", false);
+    return;
+  }
+  // Capture resumes only after records left unsaved by an earlier failure are written.
+  if (vault.UnpersistedRecordIds.Length != 0) {
+    retryingHistory = true; SetStatus("正在重试保存未写入的记录…", false);
+    bool saved;
+    try { saved = await RetryPendingHistory(); } finally { retryingHistory = false; }
+    if (locked || exiting) return;
+    if (!saved) { SetStatus("仍有记录未能保存，记录保持暂停；请检查磁盘和目录权限后重试。", false); return; }
+  }
+  paused = false; PauseButton.Content = "暂停记录";
+  SetStatus(temporary ? "临时模式 · 仅存内存" : "记录中 · 本地加密保存", false);
+}
+/// <summary>临时模式只影响之后的新记录，已有历史保持不变。</summary>
+private void Temporary_Click(object sender, RoutedEventArgs e) {
+  if (locked || exiting) return;
+  temporary = !temporary;
+  SetStatus(paused ? "已暂停记录" : temporary ? "临时模式 · 仅存内存" : "记录中 · 本地加密保存", false);
+}
+// Width of the expanded tool rail; category tabs are also capped at it.
+private const double ExpandedSidebarWidth = 64;
 
 private void ApplyQuickPanel() {
   if (WindowPinButton == null) return;
@@ -108,6 +137,11 @@ private void HistoryList_SearchTextInput(object sender, TextCompositionEventArgs
   // the list does not also act on it.
   SearchBox.Select(SearchBox.Text.Length, 0); SearchBox.SelectedText = composed; SearchBox.CaretIndex = SearchBox.Text.Length; e.Handled = true;
 }
+// The key that armed a direct number paste and its slot; the paste runs on that key's release.
+private Key directNumberKey;
+private int directNumberIndex;
+// The row locked by a bare number key press, pasted on release only if it still holds that number.
+private Clip directNumberItem;
 private void CancelDirectNumberPaste() { directNumberItem = null; directNumberKey = Key.None; directNumberIndex = 0; }
 /// <summary>可编辑字段交还普通数字。</summary>
 private static bool NumericPasteEditor(IInputElement focus) {
@@ -116,6 +150,13 @@ private static bool NumericPasteEditor(IInputElement focus) {
   for (DependencyObject walk = focus as DependencyObject; walk != null;
    walk = walk is Visual ? VisualTreeHelper.GetParent(walk) : LogicalTreeHelper.GetParent(walk))
    if (walk is TextBoxBase || walk is PasswordBox) return true;
+  return false;
+}
+/// <summary>只读正文（预览、代码高亮）中的按键属于文字选区，不触发删除、粘贴或编号。</summary>
+private static bool IsPreviewTextFocus(IInputElement focus) {
+  for (DependencyObject walk = focus as DependencyObject; walk != null;
+   walk = walk is Visual ? VisualTreeHelper.GetParent(walk) : LogicalTreeHelper.GetParent(walk))
+   if (walk is TextBoxBase box) return box.IsReadOnly;
   return false;
 }
 private Task<bool> QuickKey(KeyEventArgs e) { return HandleNumericPasteCore(e, Keyboard.Modifiers, PickerBrowsing && SearchBox.IsKeyboardFocusWithin); }
@@ -169,6 +210,61 @@ private async Task<bool> HandleNumericPasteCore(KeyEventArgs e, ModifierKeys mod
 private async Task PasteNumberTarget(Clip item) {
   if (preview) { SetStatus("演示快捷选取 · " + item.Title + " · 未访问系统剪贴板", false); return; }
   await Send(item, DefaultPlain(item, false), lastTarget, lastTargetPid, true, null, null);
+}
+/// <summary>
+/// Window-level keys. This runs on PreviewKeyDown, before the focused control, so each step claims
+/// only its own keys and leaves the rest to editors, menus and text boxes.
+/// </summary>
+private async void Window_KeyDown(object sender, KeyEventArgs e) {
+  if (e.Handled || locked || exiting) return;
+  Key key = NumericPasteKey(e); ModifierKeys mods = Keyboard.Modifiers; IInputElement focus = Keyboard.FocusedElement;
+  // An open mode dropdown keeps its keys; Escape only closes it and never hides the panel.
+  if (ScenePicker.IsDropDownOpen) { if (key == Key.Escape) { ScenePicker.IsDropDownOpen = false; e.Handled = true; } return; }
+  if (HandleImageZoomInputKey(e) || HandleFavoriteHeaderKey(e) || await HandleFavoriteContentKey(e)) return;
+  HandleInlineFilterKey(e); if (e.Handled) return;
+  TextEditorSurface editor = CurrentTextEditor;
+  bool editing = editor != null && editor.IsKeyboardFocusWithin;
+  // Like a detached editor window, Escape inside the inline editor is left to the editor, and
+  // Ctrl+F opens the editor's own find.
+  if (editing && key == Key.Escape) return;
+  if (key == Key.F && mods == ModifierKeys.Control) {
+    e.Handled = true;
+    if (editing && !editor.Editor.IsReadOnly && !editor.Saving) { editor.Editor.Focus(); editor.OpenEditorFind(); } else FocusSearchInput();
+    return;
+  }
+  PreparePickerKey(e);
+  if (await QuickKey(e)) return;
+  if (TryBrowseCopy(key, mods) || TryOpenContentShortcut(key, mods) || TryOpenItemMenu(key, mods)) { e.Handled = true; return; }
+  if (key == Key.Escape && mods == ModifierKeys.None) {
+    // Esc closes the large preview, then clears the search, and otherwise hides to the tray while
+    // recording goes on.
+    e.Handled = true;
+    if (previewOpen && largePreview) ClosePreview_Click(null, null);
+    else if (SearchBox.Text.Length > 0) SearchClear_Click(null, null);
+    else Hide();
+    return;
+  }
+  // Row keys need focus on the list itself, not in a text box or preview text inside a row.
+  bool listFocus = HistoryList.IsKeyboardFocusWithin && !NumericPasteEditor(focus) && !IsPreviewTextFocus(focus);
+  bool searchFocus = SearchBox.IsKeyboardFocusWithin, vertical = key == Key.Up || key == Key.Down;
+  if (mods == ModifierKeys.None && imageCardsActive && (listFocus && (vertical || key == Key.Left || key == Key.Right || key == Key.Home || key == Key.End) || searchFocus && vertical)) {
+    e.Handled = true; MoveImageCard(key); return;
+  }
+  // The search box also hosts browsing, so arrows there move the list; collapsed groups are skipped.
+  if (mods == ModifierKeys.None && searchFocus && vertical) { e.Handled = true; MoveHistorySelection(key == Key.Down ? 1 : -1); return; }
+  if (!BrowsePasteFocus() || HistoryList.IsKeyboardFocusWithin && !listFocus) return;
+  if (key == Key.Return && (mods == ModifierKeys.None || mods == ModifierKeys.Control)) { e.Handled = true; await PasteCurrentSelection(mods == ModifierKeys.Control); return; }
+  if (key == Key.C && mods == (ModifierKeys.Control | ModifierKeys.Shift)) { e.Handled = true; Copy_Click(null, null); return; }
+  if (key == Key.Q && mods == ModifierKeys.Control && filter != "队列") { e.Handled = true; QueueAdd_Click(null, null); return; }
+  if (mods != ModifierKeys.None) return;
+  if (key == Key.Delete && listFocus) { e.Handled = true; Delete_Click(null, null); return; }
+  // Space previews the single selection: images open large, other rows expand or collapse.
+  if (key == Key.Space && (listFocus || largePreview && DetailPanel.IsKeyboardFocusWithin) && selected != null && HistoryList.SelectedItems.Count == 1) {
+    e.Handled = true;
+    if (previewOpen && largePreview) ClosePreview_Click(null, null);
+    else if (selected.Png != null) LargePreview_Click(null, null);
+    else Preview_Click(null, null);
+  }
 }
 private async void Window_KeyUp(object sender, KeyEventArgs e) {
   await ReleaseNumericPasteCore(e, Keyboard.Modifiers, PickerBrowsing && SearchBox.IsKeyboardFocusWithin);

@@ -110,6 +110,12 @@ namespace BelvoFen {
     private bool InlineTextEditing => CurrentTextEditor?.Editing == true && CurrentTextEditor.DetachedWindow == null;
 
     /// <summary>
+    /// The editor the preview pane shows: a docked new snippet or output draft first, since showing
+    /// either clears activeFavoriteContent, otherwise the selected favorite's surface.
+    /// </summary>
+    private TextEditorSurface CurrentTextEditor => InlineNewSnippetContent ?? InlineOutputContent ?? activeFavoriteContent;
+
+    /// <summary>
     /// Reading mode needs exactly one selected plain-text entry (no image, no files, not a colour
     /// value) in a pinned or large preview while the window is ready, unlocked and not exiting.
     /// </summary>
@@ -144,6 +150,12 @@ namespace BelvoFen {
       while (enumerator.MoveNext()) count++;
       return count;
     }
+
+    // The Markdown pane, the entry it belongs to, the entry whose Markdown tab is chosen, and the
+    // feedback line that replaces the key hint until the entry changes.
+    private MarkdownPreviewPane readingMarkdownPreview;
+    private string readingItemKey, readingMarkdownKey, readingFeedback;
+    private bool readingFeedbackError, updatingReadingTabs;
 
     private void ClearReadingPreview() {
       ClearPreviewTextSelection();

@@ -482,6 +482,10 @@ namespace BelvoFen
             finally { locked = false; File.WriteAllLines(Path.ChangeExtension(previewPath, "checks.txt"), log); }
         }
 
+        // The text DetailText was last given, and the deferred refresh for long text.
+        private string displayedReadingText;
+        private DispatcherOperation pendingReadingText;
+
         private void ClearReadingText()
         {
             // Aborts the queued refresh so it cannot put text back after the clear.

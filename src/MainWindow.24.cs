@@ -182,6 +182,10 @@ public partial class MainWindow : Window
         UpdateDetail(true);
     }
 
+    // The entry the image preview was last reset for, and the colour the colour card shows.
+    private string? previewItemKey;
+    private Color currentColor;
+
     private void UpdateSceneDetail()
     {
         if (SceneToolsPanel == null) return;
@@ -350,7 +354,7 @@ public partial class MainWindow : Window
             Ocr_Click(sender, e);
             return;
         }
-        EditSelection();
+        EditSelection(false);
     }
 
     private void ColorFormat_Click(object sender, RoutedEventArgs e)
@@ -362,9 +366,26 @@ public partial class MainWindow : Window
     private void CopyColor_Click(object sender, RoutedEventArgs e)
         => CopyOutput(selected, SceneTools.ColorValue(currentColor, colorFormat));
 
+    /// <summary>
+    /// Text copied natively out of the panel or its dialogs is marked private like every other
+    /// output, and refused while the session is locked or the app is exiting.
+    /// </summary>
+    private void ProtectTextCopy(object sender, DataObjectCopyingEventArgs e) => ClipboardCodec.ProtectCopy(e, locked || exiting);
+
     private void Copy_Click(object sender, RoutedEventArgs e)
     {
         if (RequireSingleOutput()) CopyOutput(selected);
+    }
+
+    /// <summary>
+    /// Copy and paste act on exactly one clip; a multi-selection is told to merge or queue first.
+    /// </summary>
+    private bool RequireSingleOutput()
+    {
+        var count = HistoryList.SelectedItems.Count;
+        if (count == 1 && selected != null) return true;
+        if (count > 1) SetStatus("已选 " + count + " 项，请先合并文字或加入队列", false);
+        return false;
     }
 
     private bool CopyOutput(Clip? item, string? edited = null, bool? plainOverride = null)
@@ -478,6 +499,17 @@ public partial class MainWindow : Window
         var menu = new ContextMenu();
         PopulateItemMenu(menu);
         menu.PlacementTarget = button;
+        menu.IsOpen = true;
+    }
+
+    /// <summary>
+    /// Opens the editor's item menu, the one its own window shows under "更多", at the given button.
+    /// </summary>
+    private void ShowEditorItemMenu(TextEditorSurface? surface, FrameworkElement target)
+    {
+        if (surface == null || surface.Disposed) return;
+        ContextMenu menu = EditorSecondaryMenu(surface, surface.DetachedWindow ?? (FrameworkElement)surface.Editor);
+        menu.PlacementTarget = target;
         menu.IsOpen = true;
     }
 }

@@ -15,6 +15,14 @@ using WinForms = System.Windows.Forms;
 using Drawing = System.Drawing;
 namespace BelvoFen {
     public partial class MainWindow : Window {
+        bool searchHelpRequested;
+        // SetStatus blocks hover help for a while so it cannot cover a fresh message.
+        DateTime searchHelpBlockedUntil;
+        // IME composition state, and the batched refresh that collapses a burst of keystrokes.
+        bool searchComposing, searchRefreshNeeded, searchOnlyRefresh;
+        string compositionSearchText;
+        DispatcherOperation pendingSearchRefresh;
+        int searchRefreshRuns;
         void SearchHelp_Enter(object sender, MouseEventArgs e) { searchHelpRequested = true; UpdateStatusVisibility(); }
         void SearchHelp_Leave(object sender, MouseEventArgs e) { searchHelpRequested = false; UpdateStatusVisibility(); }
         /// <summary>
@@ -55,6 +63,17 @@ namespace BelvoFen {
                 }
             };
             Closed += (s, e) => CancelSearchRefresh();
+        }
+        void Search_Changed(object sender, TextChangedEventArgs e) {
+            // Typing hides the hover help. An emptied box applies at once, so clearing never
+            // leaves stale results or a queued refresh behind.
+            searchHelpRequested = false; UpdateStatusVisibility();
+            if (SearchBox.Text.Length == 0) { searchRefreshNeeded = true; FlushSearchRefresh(); }
+            else ScheduleSearchRefresh();
+        }
+        void SearchClear_Click(object sender, RoutedEventArgs e) {
+            SearchBox.Clear();
+            FocusPanelInput();
         }
         void CancelSearchRefresh() {
             // Aborting an operation that has already run or been aborted has no effect, so this is
@@ -320,6 +339,15 @@ namespace BelvoFen {
                 .Where(x=>x!="pause").ToArray();
         }
         /// <summary>
+        /// The list keeps one context menu, filled from the selection as it opens; it stays shut
+        /// while locked or exiting.
+        /// </summary>
+        void BuildItemMenu() {
+            var menu=new ContextMenu();
+            HistoryList.ContextMenu=menu;
+            HistoryList.ContextMenuOpening+=(s,e)=>{ if(locked||exiting) e.Handled=true; else PopulateItemMenu(menu); };
+        }
+        /// <summary>
         /// Rebuilds the menu from scratch on every open. The selection decides the layout: none
         /// gives a placeholder plus group management; one item gives per-item actions; several give
         /// batch actions.
@@ -479,5 +507,6 @@ namespace BelvoFen {
             }; delete.SetResourceReference(Control.ForegroundProperty, "DangerText");
             delete.Click += Delete_Click; menu.Items.Add(delete);
         }
+        void Delete_Click(object sender, RoutedEventArgs e) => RemoveItems(HistoryList.SelectedItems.Cast<Clip>().ToArray());
     }
 }

@@ -237,6 +237,10 @@ public partial class MainWindow
         }));
     }
 
+    // The text, wrap setting and language the code editor in CodeDetailHost was built for.
+    private string detailCodeText, detailCodeLanguage;
+    private bool detailCodeWrap;
+
     /// <summary>Uses the lazily created editor only in its editor state, preserving its editing document.</summary>
     private void UpdateCodeDetail()
     {

@@ -210,6 +210,8 @@ namespace BelvoFen
         /// Stored flags only take effect in the programmer scene. Other scenes always search with
         /// None.
         /// </summary>
+        DeveloperSearchFlags developerSearchFlags;
+        TextBlock developerSearchDescription;
         DeveloperSearchFlags ActiveDeveloperSearchFlags => scene=="程序员" ? developerSearchFlags : DeveloperSearchFlags.None;
 
         void InitializeDeveloperSearch()

@@ -211,6 +211,10 @@ namespace BelvoFen
             dialog.Closed += delegate { surface.Clear(); undo.Clear(); redo.Clear(); original = null; label.Clear(); };
             RenderFeatureDialog(dialog); dialog.ShowDialog();
         }
+        // The open preset menu, and the typed zoom editor with the text it opened with.
+        System.Windows.Controls.ContextMenu imageZoomPresetMenu;
+        bool editingImageZoom;
+        string originalZoomInput;
         void CloseImageZoomPresets()
         {
             if (imageZoomPresetMenu != null) imageZoomPresetMenu.IsOpen = false;

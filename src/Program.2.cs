@@ -278,6 +278,12 @@ namespace BelvoFen {
         }
         bool SessionPicker { get { return (!preview || previewMode.Contains("numberpaste")) && preferences.DirectNumberPaste; } }
         bool PickerBrowsing { get { return SessionPicker && pickerInputMode == PickerInputMode.Browsing; } }
+        // Idle outside a panel session; Browsing lets bare 1-9 paste, Search and Editing give the
+        // keys back to text input.
+        enum PickerInputMode { Idle, Browsing, Search, Editing }
+        PickerInputMode pickerInputMode;
+        // Set while an input method composes in the search box or list, so composed digits are text.
+        bool listTextComposing;
         void InitializePickerInput() {
             IsVisibleChanged += (s, e) => { if (!(bool)e.NewValue) EndPickerSession(); };
             Closed += (s, e) => EndPickerSession();
@@ -339,6 +345,14 @@ namespace BelvoFen {
             EndPickerSession(); pickerInputMode = PickerInputMode.Editing;
         }
         void RestorePickerAfterEditor() { if (SessionPicker && IsVisible && !locked && !exiting && ActiveModal == null) FocusPanelInput(); }
+        /// <summary>
+        /// Runs when a dialog closes; the restore waits for the dispatcher so the closing window is
+        /// no longer the active modal.
+        /// </summary>
+        void ExitPickerEditing() {
+            if (pickerInputMode == PickerInputMode.Editing) pickerInputMode = PickerInputMode.Idle;
+            Dispatcher.BeginInvoke(new Action(RestorePickerAfterEditor));
+        }
         void FocusSearchInput() { if (SessionPicker) SetPickerSearch(); SearchBox.Focus(); SearchBox.SelectAll(); }
         void PreparePickerKey(KeyEventArgs e) {
             // Only while browsing with focus in the search box and no composition in progress; in
@@ -413,6 +427,24 @@ namespace BelvoFen {
                 // begins.
                 e.Handled = true; Paste_Click(s, null);
             };
+        }
+        void Item_DoubleClick(object sender, MouseButtonEventArgs e) {
+            // With single-click paste the first click has already sent the row, so a double click
+            // would paste it twice.
+            if (e.Handled || e.ChangedButton != MouseButton.Left || preferences.SingleClickPaste || locked || exiting || sending || ActiveModal != null) return;
+            DependencyObject origin = e.OriginalSource as DependencyObject;
+            System.Windows.Controls.ListBoxItem item = null;
+            while (origin != null && origin != HistoryList) {
+                // Buttons, text, scroll bars and thumbs inside a row keep their own double clicks.
+                if (origin is System.Windows.Controls.Primitives.ButtonBase || origin is System.Windows.Controls.Primitives.TextBoxBase
+                    || origin is System.Windows.Controls.Primitives.ScrollBar || origin is System.Windows.Controls.Primitives.Thumb) return;
+                item = origin as System.Windows.Controls.ListBoxItem;
+                if (item != null) break;
+                origin = origin is Visual ? VisualTreeHelper.GetParent(origin) : LogicalTreeHelper.GetParent(origin);
+            }
+            Clip clip = item?.DataContext as Clip;
+            if (clip == null || clip != selected || HistoryList.SelectedItems.Count != 1 || expandedClip == clip) return;
+            e.Handled = true; Paste_Click(sender, null);
         }
     }
 }

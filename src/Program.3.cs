@@ -359,6 +359,8 @@ public partial class MainWindow : WinWindow {
             Top = location.Y;
         }
     }
+    // View key of the clip whose PNG DetailImage shows, so reselecting it keeps zoom and pan.
+    string detailImageKey;
     void UpdateDetailImage() {
         var clip = selected;
         // The image is shown only when the preview is open, either pinned or large, and the clip
@@ -389,6 +391,10 @@ public partial class MainWindow : WinWindow {
             minimum = Math.Min(minimum, Screen.FromHandle(handle).WorkingArea.Width * source.CompositionTarget.TransformFromDevice.M11);
         MinWidth = minimum;
     }
+    // Guards UpdatePreviewMinimum while ResizePreviewWindow moves the window; the compact pixel
+    // bounds are kept when the preview widens, so collapsing returns to them.
+    bool previewWidthChanging;
+    System.Windows.Rect? compactPreviewBounds;
     System.Windows.Rect? PreviewWindowBounds() {
         if (!Native.GetWindowRect(handle, out var bounds)) return null;
         return new System.Windows.Rect(bounds.Left, bounds.Top, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top);
