@@ -213,6 +213,25 @@ namespace BelvoFen
             if (pending.Length == 0) return true;
             return (await Task.WhenAll(pending.Select(history.UpdateResult))).All(x => x);
         }
+        // Unhooked in Window_Closing; null in preview runs or when the hook could not be set.
+        IDisposable foregroundWatch;
+        // The output of the last successful send and whether it went out as plain text; the repeat
+        // button pastes exactly this again.
+        Clip lastSubmittedPaste;
+        bool lastSubmittedPlain;
+        // The window and process a running send is frozen to; a pinned send watches the foreground
+        // and marks any other window seen meanwhile.
+        IntPtr deliveryTarget;
+        uint deliveryTargetPid;
+        bool pinnedDelivery, pinnedTargetChanged;
+        void WindowPin_Click(object sender, RoutedEventArgs e)
+        {
+            // A pinned panel stays in front after each paste and keeps tracking the last external
+            // window; focus returns to the panel input rather than staying on the pin button.
+            Topmost = !Topmost;
+            UpdatePinnedPasteChrome();
+            if (IsVisible && !locked && !exiting) FocusPanelInput();
+        }
         void InitializePinnedPaste()
         {
             SourceInitialized += (s, e) => { if (!preview) foregroundWatch = Native.WatchForeground(TrackExternalTarget); };
@@ -342,6 +361,60 @@ namespace BelvoFen
             return await Send(snapshot, plain, lastTarget, lastTargetPid, true, null, null);
         }
         async void RepeatPaste_Click(object sender, RoutedEventArgs e) { await RepeatSubmittedPaste(); }
+        async void Paste_Click(object sender, RoutedEventArgs e) { await PasteCurrentSelection(); }
+        /// <summary>
+        /// Pastes the single selected record into the remembered target. A text selection in the
+        /// reading view goes out instead, always as exact plain text.
+        /// </summary>
+        async Task<bool> PasteCurrentSelection(bool plain = false)
+        {
+            if (locked || exiting || sending || !RequireSingleOutput()) return false;
+            var item = selected; var part = PreviewSelectionOutput();
+            return await Send(part ?? item, part != null || plain || DefaultPlain(item), lastTarget, lastTargetPid, true);
+        }
+        /// <summary>
+        /// Sends one entry into an external window: brings the window forward, writes the clipboard,
+        /// waits for it to settle and injects Ctrl+V, stopping as soon as the window, its process or
+        /// the clipboard changes. restore shows the panel again after a failure, and failed also
+        /// receives the failure text. Preview runs never touch the clipboard or other windows.
+        /// </summary>
+        async Task<bool> Send(Clip item, bool plain, IntPtr target, uint pid, bool restore = false, string edited = null, Action<string> failed = null)
+        {
+            if (item == null || locked || exiting || sending) return false;
+            if (preview) { SetStatus("演示模式不发送粘贴 · 未访问系统剪贴板", false); return false; }
+            var attempt = new PasteAttempt { window = this, onFailure = failed, restore = restore, item = item, target = target, targetPid = pid };
+            if (!item.HasSources(history.Items)) return attempt.Fail("来源记录已清理，本次内容未输出");
+            if (!ValidExternal(target) || Native.Pid(target) != pid) return attempt.Fail("先点击目标输入框，再返回面板粘贴");
+            var focus = new PasteFocus { attempt = attempt, inputHeld = Native.ModifiersDown };
+            var result = DeliveryResult.PasteFailed; Exception error = null;
+            sending = true; deliveryTarget = target; deliveryTargetPid = pid; pinnedDelivery = Topmost; pinnedTargetChanged = false;
+            SuspendPickerForPaste(); UpdateQueue();
+            try
+            {
+                focus.data = ClipboardCodec.Output(item, plain || edited != null, edited);
+                result = await PasteDelivery.Execute(attempt.TargetStillValid, focus.inputHeld, () => Task.Delay(30), focus.WriteClipboard, Native.SendPaste,
+                    attempt.ClipboardAvailable, focus.ClipboardUnchanged, () => Task.Delay(10), focus.FocusTarget);
+            }
+            catch (Exception ex) { error = ex; }
+            finally { sending = pinnedDelivery = false; }
+            if (!exiting) UpdateQueue();
+            if (error != null) return attempt.Fail(ClipboardFailure.Current(error));
+            if (result != DeliveryResult.Pasted) return attempt.Fail(result switch
+            {
+                DeliveryResult.TargetChanged when Native.ModifiersDown() => "组合键尚未松开，本次未发送，请松开后重试。",
+                DeliveryResult.TargetChanged => "目标窗口已变化，已停止发送",
+                DeliveryResult.TargetChangedAfterCopy => "目标窗口已变化，未发送粘贴；内容已在剪贴板，可手动粘贴",
+                DeliveryResult.ClipboardBusyAfterCopy => "剪贴板持续被占用，未发送粘贴；内容已在剪贴板，可稍后手动粘贴",
+                DeliveryResult.ClipboardReplaced => "剪贴板已被其他程序改写，已停止发送，未粘贴",
+                _ => "粘贴输入被系统阻止，队列未前进；请检查目标窗口权限"
+            });
+            RememberSubmittedPaste(item, plain, edited);
+            RecordReuse(item, false);
+            ShowOutputReminder(false, focus.data);
+            SetStatus("已发送粘贴 · 请在目标应用确认结果", true);
+            UpdatePinnedPasteChrome();
+            return true;
+        }
         async Task<bool> RunPinnedPasteChecks()
         {
             var checks = new List<string>();

@@ -86,6 +86,78 @@ namespace BelvoFen {
       int index=queue.Items.FindIndex(x=>x.QueueKey==row.Key); if(!queue.MoveTo(index,index+direction))return;
       if(filter=="队列")Refresh(); else UpdateQueue(); SetStatus("队列顺序已调整，进度重置为第一条；尚未发送",false);
     }
+    void QueueUp_Click(object sender,RoutedEventArgs e) { MoveQueueSelection(-1); }
+    void QueueDown_Click(object sender,RoutedEventArgs e) { MoveQueueSelection(1); }
+    void MoveQueueSelection(int direction) {
+      if(!CanMoveQueueSelection(direction))return;
+      var item=selected; int index=queue.Items.IndexOf(item); if(!queue.MoveTo(index,index+direction))return;
+      if(filter=="队列")Refresh(); else UpdateQueue();
+      HistoryList.SelectedItem=item; HistoryList.ScrollIntoView(item);
+      SetStatus("队列顺序已调整，进度重置为第一条；尚未发送",false);
+    }
+    void QueueAdd_Click(object sender,RoutedEventArgs e) {
+      if(locked||exiting||sending)return;
+      if(filter=="队列") { SetStatus("当前已是队列，历史与现有顺序保持不变。",false); return; }
+      // The queue takes the selection in the order the setting names (click or list order);
+      // adding stops at the 1,000-item limit.
+      var items=OrderedSelection();
+      if(items.Length==0) { SetStatus("请先选择要加入队列的内容。",false); return; }
+      int added=items.TakeWhile(queue.Add).Count(); UpdateQueue();
+      SetStatus(added==items.Length?"已加入队列 "+added+" 项 · 现有顺序保留":"队列已达 1,000 项，已加入 "+added+" / "+items.Length+" 项。",false);
+    }
+    /// <summary>
+    /// One button for the whole round: bind the window the panel was called up from, then send
+    /// the next entry, and start over once the round has ended. Binding never sends.
+    /// </summary>
+    async void QueueStart_Click(object sender,RoutedEventArgs e) {
+      if(locked||exiting||sending||queue.Items.Count==0)return;
+      if(queue.Current==null) { queue.Restart(); UpdateQueue(); SetStatus("队列已回到第一条，尚未发送；绑定目标后继续。",false); return; }
+      if(queue.Armed) { await QueueSend(true); return; }
+      if(!ValidExternal(lastTarget)||Native.Pid(lastTarget)!=lastTargetPid||!queue.Bind(lastTarget,lastTargetPid)) { SetStatus("先在目标输入框按 "+activeShowShortcut+" 唤出面板，再绑定队列。",false); return; }
+      UpdateQueue(); SetStatus("队列已绑定 "+QueueTargetLabel(Native.ProcessName(lastTarget),Native.WindowTitle(lastTarget,lastTargetPid))+" · 在目标中按 "+activeQueueShortcut+" 发送下一条",false);
+    }
+    void QueueStop_Click(object sender,RoutedEventArgs e) {
+      if(sending||!queue.Armed)return;
+      queue.Disarm(); UpdateQueue(); SetStatus("队列已停止，进度保留；重新绑定目标后可继续。",false);
+    }
+    void QueueBack_Click(object sender,RoutedEventArgs e) {
+      if(sending||queue.Position==0)return;
+      queue.Back(); UpdateQueue(); SetStatus("已回到上一条，仍需手动发送",false);
+    }
+    void QueueSkip_Click(object sender,RoutedEventArgs e) {
+      if(sending||queue.Current==null)return;
+      queue.Advance(); UpdateQueue(); SetStatus(queue.Current==null?"已略过，本轮已结束":"已略过当前条目，未发送粘贴",false);
+    }
+    /// <summary>
+    /// Sends the current entry to the bound window and advances only after it was pasted. From the
+    /// queue hotkey that window must already be in front; from the panel it is brought forward. A
+    /// failed send pauses the queue with its reason and keeps the position.
+    /// </summary>
+    async Task QueueSend(bool fromPanel) {
+      if(locked||exiting||sending)return;
+      if(queue.Current==null) { SetStatus(queue.Items.Count==0?"队列为空 · 选中内容后按 Ctrl+Q 加入队列":"本轮队列已结束，请在面板中重新开始。",false); return; }
+      if(!queue.Armed) { SetStatus("队列尚未绑定目标：在目标输入框按 "+activeShowShortcut+" 唤出面板，点“开始队列”绑定。",false); return; }
+      var foreground=Native.GetForegroundWindow();
+      if(!fromPanel&&!queue.CanSend(foreground,Native.Pid(foreground))) { SetStatus("当前窗口不是队列绑定的目标，未发送；请回到原输入框或重新绑定。",false); return; }
+      var item=queue.Current;
+      if(!await Send(item,DefaultPlain(item),queue.Target,queue.TargetProcess,fromPanel,null,reason=>queue.Pause(reason))) { UpdateQueue(); return; }
+      queue.Advance(); UpdateQueue();
+      if(queue.Current==null)SetStatus("队列本轮已全部发送 · 请在目标应用确认结果",true);
+    }
+    /// <summary>
+    /// Drops queued entries whose source records have left the history; the queue view is redrawn
+    /// only when something went.
+    /// </summary>
+    void RemoveStaleQueue() {
+      int before=queue.Items.Count; queue.PruneMissingSources(history.Items);
+      if(queue.Items.Count!=before)UpdateQueue();
+    }
+    // Data format of a queue row being dragged to a new position; only drags that started here carry it.
+    const string QueueDragFormat="BelvoFen.QueueEntry";
+    string draggingQueueKey;
+    Point dragOrigin;
+    // Set by a manual resize of the queue list; the automatic height returns once the queue empties.
+    bool queueHeightCustomized;
     void QueueGrip_Down(object sender,MouseButtonEventArgs e) {
       if(queue.Armed||sending)return;
       var row=((FrameworkElement)sender).DataContext as QueueEntryView;

@@ -283,4 +283,26 @@ public partial class MainWindow
             return false;
         }
     }
+
+    /// <summary>
+    /// The visible card at a number-key position shows that same number, for example the third
+    /// visible card reads "Ctrl+3" (or a bare "3" while direct number paste is shown).
+    /// </summary>
+    bool ShortcutMatchesCard(Clip clip, int index)
+    {
+        string hint = clip.QuickHint ?? "";
+        return HistoryRow(clip) is { IsVisible: true } && hint.Substring(hint.LastIndexOf('+') + 1) == (index + 1).ToString();
+    }
+
+    /// <summary>
+    /// A slot overlaps the realised band when any part of it lies between start and end.
+    /// </summary>
+    static bool SlotInBuffer(Rect slot, double start, double end) => slot.Bottom > start && slot.Top < end;
+
+    /// <summary>
+    /// The card at this index has a live container, arranged at the size of its cached slot.
+    /// </summary>
+    bool IsSlotRealized(Rect slot, int index) =>
+        HistoryList.ItemContainerGenerator.ContainerFromIndex(index) is ListBoxItem row
+        && System.Windows.Controls.Primitives.LayoutInformation.GetLayoutSlot(row).Size == slot.Size;
 }

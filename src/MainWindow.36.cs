@@ -138,5 +138,8 @@ namespace BelvoFen {
       } catch(Exception ex) { FinishChecks(true,ex); quitting=true; try{Close();}catch{} try{Application.Current?.Shutdown(1);}catch{} return false; }
       finally { SetPreviewLocked(previewWasLocked); }
     }
+    // The preview flag keeps writes off disk; like the probe's read above it is reached by
+    // reflection, since the field is fixed at construction.
+    void SetPreviewLocked(bool value) { typeof(MainWindow).GetField("preview", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.SetValue(this, value); }
   }
 }

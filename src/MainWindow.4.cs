@@ -351,7 +351,7 @@ namespace BelvoFen
             // After the note search, selection and the numeric quick-key target must both resolve
             // to the sample, and no viewport update may still be pending.
             check(HistoryList.Items.Count == 1 && ReferenceEquals(selected, sample) &&
-                  !viewportPending && ReferenceEquals(ViewportTargets(1).Single(), sample),
+                  !viewportPending && ReferenceEquals(ViewportTargets(1, false).Single(), sample),
                 "Note search settles to the same visible numeric target");
             container = (FrameworkElement)HistoryList.ItemContainerGenerator.ContainerFromItem(sample);
             check(VisualElements(container).Single(x => x.Name == "NoteInline").Visibility == Visibility.Visible,

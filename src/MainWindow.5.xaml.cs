@@ -240,6 +240,16 @@ namespace BelvoFen
             return value is Visual ? VisualTreeHelper.GetParent(value) : LogicalTreeHelper.GetParent(value);
         }
 
+        // The row pressed and where, until the pointer has moved far enough to start a drag.
+        private Clip dragCandidate;
+        private Point historyDragOrigin;
+        // A press on a row already in a favourites multiselection waits for release, so the
+        // selection survives a drag of the whole block.
+        private bool favoriteDeferredClick;
+        // True while DoDragDrop runs, so hover, paste and a second drag keep out of its modal loop.
+        private bool dragInProgress;
+        private readonly DragTempFiles dragTempFiles;
+
         /// <summary>
         /// Records a drag candidate only for a plain left press on a list row, never on a button,
         /// text box, scroll bar or thumb inside it, so those controls keep their own mouse

@@ -394,6 +394,20 @@ namespace BelvoFen
             RestorePickerAfterEditor();
         }
 
+        /// <summary>
+        /// The draft prompt's "保留草稿": editing ends and its window closes, but the surface, its
+        /// undo history and its guard stay, so exit protection still covers the draft and editing
+        /// again resumes it.
+        /// </summary>
+        void KeepEditorDraft(TextEditorSurface surface)
+        {
+            if (surface == null || surface.Disposed) return;
+            CloseFavoriteContentWindow(surface);
+            surface.Editing = false;
+            UpdateSceneDetail();
+            RestorePickerAfterEditor();
+        }
+
         internal async Task<bool> SaveFavoriteContent(TextEditorSurface surface)
         {
             if (surface?.IsOutput == true) return await SaveOutputContent(surface);

@@ -20,6 +20,12 @@ namespace BelvoFen {
     internal sealed class FavoriteDropTarget {
       public string Group; public string Anchor; public bool After; public bool Header; public FrameworkElement Element;
     }
+    // Private formats; each drag also carries a fresh token, so a drop accepts only this window's own drag.
+    const string FavoriteDragFormat="BelvoFen.FavoriteItems", FavoriteGroupDragFormat="BelvoFen.FavoriteGroup";
+    string favoriteDragToken, favoriteGroupDragToken, favoriteDraggingGroup; string[] favoriteDraggingIds;
+    // The header pressed and where, until the pointer either leaves the drag distance or is released.
+    ToggleButton favoriteHeaderCandidate; Point favoriteHeaderOrigin;
+    DateTime favoriteLastScroll; bool updatingFavoriteGroups;
     FavoriteDropTarget FavoriteTarget(DependencyObject origin,Func<UIElement,Point> position) {
       // Walks up from the hit element and stops at the list itself; a header toggle is checked
       // before its row or section so header hits win.
@@ -93,6 +99,45 @@ namespace BelvoFen {
         SetStatus(ex is ArgumentException || ex is InvalidOperationException ? ex.Message : "移动未完成，已有内容保留，请检查磁盘后重试。");
       }
     }
+    /// <summary>
+    /// Puts the records with these ids into a group as favourites. With reorder they also take their
+    /// place in the manual order, before or after the anchor or at the group's end, and that order is
+    /// saved. Each record is saved on its own: a failed one keeps its old group and its old place.
+    /// </summary>
+    internal async Task<FavoriteMoveResult> MoveFavoriteItems(string[] ids,string group,string anchor,bool after,bool reorder) {
+      if(locked || exiting || groupWritePending || snippetWriting) throw new InvalidOperationException("正在保存，请稍后重试。");
+      group=NormalizeFavoriteGroup(group);
+      Clip[] items=ids.Distinct().Select(id=>history.Items.FirstOrDefault(x=>x.Id==id)).ToArray();
+      if(items.Any(x=>x==null)) throw new ArgumentException("所选内容已变化，请重新选择。");
+      // The order is worked out once before any write, so a stale anchor is refused with nothing changed.
+      Clip[] source=reorder ? AllOrderedFavorites() : null;
+      if(reorder) FavoriteOrdering.Move(source,ids,group,anchor,after);
+      FavoriteMoveResult result=new FavoriteMoveResult{Total=items.Length};
+      List<string> moved=new List<string>();
+      groupWritePending=true;
+      try {
+        foreach(Clip item in items) {
+          if(locked || exiting) break;
+          if(item.Favorite && (item.FavoriteGroup ?? "")==group) { result.Saved++; moved.Add(item.Id); continue; }
+          Clip updated=HistoryBackup.Snapshot(item); updated.Temporary=item.Temporary; updated.Favorite=true; updated.FavoriteGroup=group;
+          // Memory changes only after the record is saved and while it is still in history.
+          if(!(preview || await vault.SaveResult(updated)) || !history.Items.Contains(item)) continue;
+          item.Favorite=true; item.AssignSavedGroup(group); queue.SyncMetadata(item); result.Saved++; moved.Add(item.Id);
+        }
+        if(reorder && !locked && !exiting) {
+          string[] next=FavoriteOrdering.Move(source,moved.ToArray(),group,anchor,after);
+          // Temporary favourites keep their place in memory only. An order file that could not be
+          // read is not overwritten, and a failed write keeps the order shown before.
+          string[] kept=next.Where(id=>history.Items.Any(x=>x.Id==id && !x.Temporary)).ToArray();
+          if(!favoriteOrderReadFailed && (preview || await vault.SaveFavoriteOrder(kept))) favoriteItemOrder=next;
+          else result.OrderSaved=false;
+        }
+      } finally {
+        groupWritePending=false;
+      }
+      if(!locked && !exiting) Refresh();
+      return result;
+    }
     void HistoryDrag_Up(object sender,MouseButtonEventArgs e) {
       if(FinishFavoriteHeaderClick(e)) return;
       if(favoriteDeferredClick && dragCandidate!=null && !dragInProgress) {
@@ -134,10 +179,12 @@ namespace BelvoFen {
     }
     internal async Task MoveFavoriteGroup(string source,string target,bool after) {
       LoadGroupMetadata();
-      // Both names must already be in the saved order; unknown or identical groups make the move a
-      // silent no-op rather than an error.
-      if(String.IsNullOrEmpty(source) || source==target || !favoriteGroupOrder.Contains(source) || !favoriteGroupOrder.Contains(target)) return;
-      string[] next=favoriteGroupOrder.Where(x=>x!=source).ToArray();
+      // A group missing from the saved order (a new user has none) moves within the order shown, so
+      // the drop still lands; a name no header shows is refused. Ungrouped and identical moves are no-ops.
+      string[] current=favoriteGroupOrder!=null && favoriteGroupOrder.Contains(source) && favoriteGroupOrder.Contains(target) ? favoriteGroupOrder : OrderedFavoriteGroups(SavedGroupNames().Concat(new[]{""}));
+      if(source=="" || source==target) return;
+      if(source==null || !current.Contains(source) || !current.Contains(target)) throw new ArgumentException("分组已变化，请重新拖动。");
+      string[] next=current.Where(x=>x!=source).ToArray();
       // The index is taken after the source is removed, so for order A,B,C moving A after C gives
       // B,C then index 2, producing B,C,A.
       int index=Array.IndexOf(next,target)+(after ? 1 : 0);
@@ -233,13 +280,157 @@ namespace BelvoFen {
       var before=await PreviewHeaderPosition("before");
       var after=await PreviewHeaderPosition("after");
       var drop=await PreviewHeaderPosition("drop-first");
+      // A filter tab still switches after the drag, so its release swallowed no later click.
+      bool Menu(string value) { Button tab=FilterPanel.Children.OfType<Button>().FirstOrDefault(x=>x.IsVisible && Equals(x.Tag,value)); tab?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); return tab!=null && filter==value; }
       return favoriteGroupOrder.SequenceEqual(new[]{"后","先","续"}) && Menu("历史") && Menu("收藏")
         && suppressMenuClickUntil==default(DateTime) && before!=null && after!=null && drop!=null && before.Collapsed==after.Collapsed && after.Collapsed!=drop.Collapsed;
+    }
+    /// <summary>
+    /// Real pointer input for the header-drag probe. Routed events made in code carry neither a
+    /// position nor a held button, and a group drag starts only from a held left button crossing the
+    /// drag distance, so the cursor is moved and the button pressed through the system input queue.
+    /// Each stage waits until WPF has taken the input in, and times out under the stage's name.
+    /// </summary>
+    internal static class PreviewEvent {
+      [DllImport("user32.dll")] static extern bool SetCursorPos(int x,int y);
+      [DllImport("user32.dll")] static extern void mouse_event(uint flags,int dx,int dy,uint data,UIntPtr extra);
+      const uint Moved=1, LeftDown=2, LeftUp=4;
+      static int stamp;
+      // Injected events carry a fresh stamp as their extra information, which tells them from real input.
+      internal static int NextStamp() { return System.Threading.Interlocked.Increment(ref stamp); }
+      static void Send(Point screen,uint flags,int extra) { SetCursorPos((int)Math.Round(screen.X),(int)Math.Round(screen.Y)); mouse_event(flags,0,0,0,(UIntPtr)(uint)extra); }
+      static async Task Until(Func<bool> done,string stage) {
+        for(int i=0;i<100;i++) { await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Input); if(done()) return; await Task.Delay(20); }
+        throw new TimeoutException(stage);
+      }
+      internal static async Task MoveAndWait(UIElement element,Point screen,string stage,Func<string,int> stamp) {
+        Send(screen,Moved,stamp(stage));
+        await Until(()=>element==null ? Mouse.DirectlyOver!=null : element.IsMouseOver,stage);
+      }
+      // Press at one point, move there in steps as a hand would, release at the other; equal points make a click.
+      internal static async Task DraggedClick(Point from,Point to,string stage,Func<string,int> stamp) {
+        Send(from,LeftDown,stamp(stage));
+        await Until(()=>Mouse.LeftButton==MouseButtonState.Pressed,stage);
+        for(int step=1;step<=4;step++) { Send(new Point(from.X+(to.X-from.X)*step/4,from.Y+(to.Y-from.Y)*step/4),Moved,stamp(stage)); await Task.Delay(40); }
+        Send(to,LeftUp,stamp(stage));
+        await Until(()=>Mouse.LeftButton==MouseButtonState.Released,stage);
+      }
+    }
+    internal sealed class PreviewHeaderState { internal string Group; internal bool Collapsed; internal Point Point; }
+    // The dragged header as the group-order probe found it before its drag.
+    PreviewHeaderState previewHeaderBefore;
+    /// <summary>
+    /// A favourites header on screen for the probe: "drag" is the second header, taken at its middle;
+    /// "after" is the group found by "drag", wherever it is now; any other role is the first header,
+    /// taken in its upper part, where a group dropped goes in front of it.
+    /// </summary>
+    PreviewHeaderState PreviewHeaderAt(string role) {
+      ToggleButton[] headers=VisualElements(HistoryList).OfType<ToggleButton>().Where(x=>x.Tag is FavoriteListGroup && x.IsVisible).OrderBy(x=>x.TranslatePoint(new Point(),HistoryList).Y).ToArray();
+      ToggleButton header=role=="after" ? headers.FirstOrDefault(x=>((FavoriteListGroup)x.Tag).Key==previewHeaderBefore?.Group) : headers.Skip(role=="drag" ? 1 : 0).FirstOrDefault();
+      if(header==null) return null;
+      FavoriteListGroup group=(FavoriteListGroup)header.Tag;
+      return new PreviewHeaderState{Group=group.Key,Collapsed=!group.IsExpanded,Point=header.PointToScreen(new Point(header.ActualWidth/2,header.ActualHeight*(role=="drag" ? .5 : .25)))};
+    }
+    async Task<Point> PreviewHeaderCoordinate(string role) {
+      // Every group in the probe's order gets a temporary favourite when it has none, so its header shows.
+      foreach(string key in favoriteGroupOrder.Where(key=>!history.Items.Any(x=>x.Favorite && x.FavoriteGroup==key)).ToArray())
+        history.Items.Add(new Clip{Text="分组排序验收 · "+key,Favorite=true,FavoriteGroup=key,Source="合成分组验收",Temporary=true});
+      filter="收藏"; favoriteGroupFilter=null; Refresh(); FindScroll(HistoryList)?.ScrollToTop(); await Settle();
+      PreviewHeaderState header=PreviewHeaderAt(role);
+      if(header==null) throw new InvalidOperationException("分组标题未显示："+role);
+      if(role=="drag") previewHeaderBefore=header;
+      return header.Point;
+    }
+    /// <summary>
+    /// Fold state for the probe: "before" is the dragged header before its drag, "after" the same
+    /// group now; any other role is clicked for real first, so the result shows what a click did.
+    /// </summary>
+    async Task<PreviewHeaderState> PreviewHeaderPosition(string role) {
+      if(role=="before") return previewHeaderBefore;
+      PreviewHeaderState header=PreviewHeaderAt(role);
+      if(header==null || role=="after") return header;
+      await PreviewEvent.DraggedClick(header.Point,header.Point,"favorite-group-click-ready",callback=>PreviewEvent.NextStamp());
+      await Settle();
+      return PreviewHeaderAt(role);
     }
     bool CanOrganizeSelection() {
       Clip[] items=HistoryList.SelectedItems.Cast<Clip>().ToArray();
       HashSet<string> retained=new HashSet<string>(history.Items.Select(item=>item.Id));
       return items.Length!=0 && items.All(item=>retained.Contains(item.Id));
+    }
+    async void Favorite_Click(object sender,RoutedEventArgs e) { await ToggleSelectedOrganization(false); }
+    async void Pin_Click(object sender,RoutedEventArgs e) { await ToggleSelectedOrganization(true); }
+    /// <summary>
+    /// Toggles the favourite or pin flag of the one selected record, the one the preview buttons and
+    /// single-item menu entries name; several selected rows go through ToggleSelectedFavorites.
+    /// </summary>
+    async Task ToggleSelectedOrganization(bool pin) {
+      if(HistoryList.SelectedItems.Count!=1 || locked || exiting || groupWritePending || !CanOrganizeSelection()) return;
+      // Queue rows are copies; the record itself is the history item with the same id.
+      Clip item=history.Items.First(x=>x.Id==selected.Id);
+      bool saved=false;
+      groupWritePending=true;
+      try { saved=await history.ToggleOrganizationResult(item,pin); if(saved) queue.SyncMetadata(item); }
+      catch { saved=false; }
+      finally { groupWritePending=false; }
+      if(locked || exiting) return;
+      Refresh();
+      SetStatus(!saved ? "保存失败，原状态保留，请检查磁盘后重试。" : pin ? (item.Pinned ? "已置顶条目" : "已取消条目置顶") : item.Favorite ? "已收藏" : "已取消收藏",false);
+    }
+    /// <summary>
+    /// Groups the selection. One text record is grouped in its own draft's properties, beside its
+    /// name and shortcut, so an open draft is reused; other selections get the group dialog, whose
+    /// save also makes them favourites.
+    /// </summary>
+    void FavoriteGroup_Click(object sender,RoutedEventArgs e) {
+      if(locked || exiting || groupWritePending || snippetWriting || !CanOrganizeSelection()) return;
+      if(HistoryList.SelectedItems.Count==1 && filter!="队列" && DeveloperTools.IsText(selected)) { OpenEditorProperties()?.Group?.Focus(); return; }
+      FavoriteGroupDialog state=new FavoriteGroupDialog{owner=this,ids=OrderedSelection().Select(x=>x.Id).Distinct().ToArray()};
+      state.unknownId=state.IsMissing; state.selected=state.IsTarget;
+      if(state.ids.Any(state.unknownId)) return;
+      string[] current=history.Items.Where(state.selected).Select(x=>x.FavoriteGroup ?? "").Distinct().ToArray();
+      state.choices=new ComboBox{ItemsSource=SavedGroupNames(),Margin=new Thickness(0,0,0,10)}; NameControl(state.choices,"已有收藏分组");
+      state.input=new TextBox{MaxLength=32,Text=current.Length==1 ? current[0] : ""}; NameControl(state.input,"收藏分组名称");
+      state.status=ManagementLabel("选择已有分组或输入新名称，留空为未分组。保存后 "+state.ids.Length+" 项内容加入收藏，原文与快捷键保持不变。");
+      state.status.Margin=new Thickness(0,10,0,0);
+      StackPanel form=new StackPanel();
+      form.Children.Add(ManagementLabel("已有分组")); form.Children.Add(state.choices);
+      form.Children.Add(ManagementLabel("分组名称")); form.Children.Add(state.input); form.Children.Add(state.status);
+      state.save=new Button{Content="保存分组",IsDefault=true}; state.cancel=new Button{Content="取消",IsCancel=true};
+      WrapPanel actions=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,12,0,0)};
+      actions.Children.Add(state.save); actions.Children.Add(state.cancel);
+      // The buttons are docked and the form scrolls, so a long status never pushes them out of view.
+      state.root=new DockPanel{Margin=new Thickness(20)}; DockPanel.SetDock(actions,Dock.Bottom); state.root.Children.Add(actions);
+      state.root.Children.Add(new ScrollViewer{Content=form,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
+      state.dialog=ManagementDialog("收藏分组",460,330,state.root,420,280);
+      state.choices.SelectionChanged+=state.Choices_SelectionChanged; state.status.SizeChanged+=state.Status_SizeChanged;
+      state.save.Click+=state.Save_Click; state.cancel.Click+=state.Cancel_Click;
+      state.dialog.Closed+=state.Dialog_Closed; state.dialog.Loaded+=state.Dialog_Loaded;
+      if(!string.IsNullOrWhiteSpace(previewPath) && previewMode.Contains("groupsave"))
+        state.dialog.Loaded+=new FavoriteGroupProbe{dialogState=state,probe=state.RunSaveProbe}.StartProbe;
+      else if(!string.IsNullOrWhiteSpace(previewPath) && previewMode.Contains("groupdialog")) state.dialog.Loaded+=state.RunLayoutProbe;
+      state.dialog.ShowDialog();
+    }
+    // The favourites organising menu: group the selection, or open the group manager.
+    void FavoriteOrganize_Click(object sender,RoutedEventArgs e) {
+      ContextMenu menu=new ContextMenu{PlacementTarget=FavoriteManageGroupsButton,Placement=PlacementMode.Bottom,Style=(Style)FindResource(typeof(ContextMenu))};
+      MenuItem group=new MenuItem{Header="归入收藏分组…",IsEnabled=CanOrganizeSelection() && !groupWritePending};
+      group.Click+=FavoriteGroup_Click; menu.Items.Add(group);
+      MenuItem manage=new MenuItem{Header="管理分组…",IsEnabled=!locked && !exiting};
+      manage.Click+=ManageSavedGroups; menu.Items.Add(manage);
+      FavoriteManageGroupsButton.ContextMenu=menu; menu.IsOpen=true;
+    }
+    /// <summary>
+    /// Lists the open group manager again in the current group order, keeping its selection, as
+    /// its own render does after a change.
+    /// </summary>
+    void BuildFavoriteGroupManager() {
+      ListBox list=groupManager==null ? null : VisualElements(groupManager).OfType<ListBox>().FirstOrDefault(x=>System.Windows.Automation.AutomationProperties.GetName(x)=="收藏分组列表");
+      if(list==null) return;
+      string chosen=(list.SelectedItem as FavoriteGroupOption)?.Value;
+      list.ItemsSource=SavedGroupNames().Select(x=>new FavoriteGroupOption{Value=x,
+        Name=x+"  ·  "+history.Items.Count(y=>y.FavoriteGroup==x && (y.Favorite || y.IsCodeSnippet))+" 项"}).ToArray();
+      list.SelectedItem=list.Items.Cast<FavoriteGroupOption>().FirstOrDefault(x=>x.Value==chosen);
     }
     void UpdateFavoriteGroups() {
       updatingFavoriteGroups=true;

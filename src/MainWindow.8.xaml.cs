@@ -568,6 +568,8 @@ public partial class MainWindow : Window
             ? "拖动条目调整顺序，拖到分组标题移入组末；Ctrl / Shift 多选后可批量拖动或调整分组。向其他软件复制请使用“拖出内容”。"
             : null;
     }
+    // The one insertion line or header outline shown while a favourite or group drag is over the list.
+    FavoriteDropCue favoriteDropCue;
     void ClearFavoriteDropCue()
     {
         if (favoriteDropCue == null)

@@ -30,6 +30,109 @@ namespace BelvoFen
 {
     public partial class MainWindow : Window
     {
+        // Ctrl/Alt(+Shift)+1-9 registered system-wide while the panel is shown: hotkey id -> number,
+        // and the group those ids belong to.
+        string globalNumberGroup;
+        // Registration needs a window handle and, in preview runs, an explicit go-ahead from the probe.
+        bool globalNumberAllowed;
+        // The group whose registration last failed; it is retried only on request or when the
+        // panel opens again, not on every hint update.
+        string globalNumberAttempt;
+        // Raised whenever the registered keys change, so a paste still waiting for key release stands down.
+        int globalNumberGeneration;
+        // A global number paste is waiting for release; the window it started in, and whether the
+        // foreground left it meanwhile.
+        bool globalNumberBusy, globalNumberTargetChanged;
+        IntPtr globalNumberTarget;
+        uint globalNumberTargetPid;
+        void InitializeGlobalNumberPaste()
+        {
+            SourceInitialized += (s, e) => { globalNumberAllowed = !preview; SyncGlobalNumberKeys(false); };
+            // Showing the panel tries the group afresh; hiding it frees the digits for other programs.
+            IsVisibleChanged += (s, e) => SyncGlobalNumberKeys(IsVisible);
+        }
+        internal string GlobalNumberRegistrationText
+        {
+            get
+            {
+                if (!GlobalNumberKeys.Enabled(preferences)) return "全局数字粘贴已关闭";
+                if (globalNumberIds.Count == 9) return "已注册 " + globalNumberGroup + "+1–9 · 面板显示时在目标输入框内可用";
+                return globalNumberWarning ?? "面板显示时注册 " + GlobalNumberKeys.Group(preferences) + "+1–9";
+            }
+        }
+        /// <summary>
+        /// Brings the registered keys in line with the settings and the panel: the whole group of
+        /// nine while shown, nothing otherwise. retry attempts a group that failed before.
+        /// </summary>
+        internal void SyncGlobalNumberKeys(bool retry)
+        {
+            var group = GlobalNumberKeys.Group(preferences);
+            if (!GlobalNumberKeys.Enabled(preferences) || !globalNumberAllowed || !IsVisible || handle == IntPtr.Zero)
+            {
+                if (!GlobalNumberKeys.Enabled(preferences)) globalNumberWarning = null;
+                ReleaseGlobalNumberKeys(); return;
+            }
+            if (globalNumberIds.Count == 9 && globalNumberGroup == group) return;
+            if (!retry && globalNumberAttempt == group) return;
+            ReleaseGlobalNumberKeys();
+            Dictionary<int, int> ids; string error;
+            if (ReserveGlobalNumberKeys(group, out ids, out error)) { globalNumberIds = ids; globalNumberGroup = group; globalNumberAttempt = globalNumberWarning = null; }
+            else { globalNumberAttempt = group; globalNumberWarning = error; }
+        }
+        /// <summary>
+        /// Registers all nine keys of a group or none: a key another program holds rolls back the
+        /// ones already taken and names itself in the error.
+        /// </summary>
+        bool ReserveGlobalNumberKeys(string group, out Dictionary<int, int> ids, out string error)
+        {
+            ids = new Dictionary<int, int>(); error = null;
+            // Two id blocks alternate, so a staged group never reuses an id the current group holds.
+            int first = globalNumberIds.ContainsKey(0x101) ? 0x111 : 0x101;
+            for (int number = 1; number <= 9; number++)
+            {
+                uint modifiers, key;
+                ShortcutSpec.TryParse(group + "+" + number, out modifiers, out key);
+                if (Native.RegisterHotKey(handle, first + number - 1, modifiers | Native.MOD_NOREPEAT, key)) { ids[first + number - 1] = number; continue; }
+                foreach (var id in ids.Keys) Native.UnregisterHotKey(handle, id);
+                ids.Clear(); error = group + "+" + number + " 已被其他软件占用，全局数字粘贴未启用该组；请换一组组合键。";
+                return false;
+            }
+            return true;
+        }
+        internal void ReleaseGlobalNumberKeys()
+        {
+            foreach (var id in globalNumberIds.Keys) Native.UnregisterHotKey(handle, id);
+            globalNumberIds = new Dictionary<int, int>(); globalNumberGroup = null; globalNumberGeneration++;
+        }
+        /// <summary>
+        /// Reserves the keys a settings draft asks for before it is saved, keeping the current group.
+        /// commit swaps to the reserved group once the save succeeded; rollback frees it otherwise,
+        /// and does nothing after a commit.
+        /// </summary>
+        internal bool StageGlobalNumberKeys(Preferences draft, out Action commit, out Action rollback, out string error)
+        {
+            commit = rollback = () => { }; error = null;
+            var group = GlobalNumberKeys.Group(draft);
+            // Nothing to reserve when the keys would not be held now; the next sync applies the saved choice.
+            if (!GlobalNumberKeys.Enabled(draft) || !globalNumberAllowed || !IsVisible || handle == IntPtr.Zero)
+            { commit = () => { globalNumberAttempt = null; SyncGlobalNumberKeys(true); }; return true; }
+            if (globalNumberIds.Count == 9 && globalNumberGroup == group) return true;
+            Dictionary<int, int> staged;
+            if (!ReserveGlobalNumberKeys(group, out staged, out error)) return false;
+            bool settled = false;
+            commit = () => { if (settled) return; settled = true; ReleaseGlobalNumberKeys(); globalNumberIds = staged; globalNumberGroup = group; globalNumberAttempt = globalNumberWarning = null; };
+            rollback = () => { if (settled) return; settled = true; foreach (var id in staged.Keys) Native.UnregisterHotKey(handle, id); };
+            return true;
+        }
+        /// <summary>
+        /// Any foreground change away from the window a global number paste started in, even one
+        /// that comes back, cancels that paste.
+        /// </summary>
+        void ObserveGlobalNumberTarget(IntPtr window)
+        {
+            if (globalNumberBusy && globalNumberTarget != IntPtr.Zero && (window != globalNumberTarget || Native.Pid(window) != globalNumberTargetPid))
+                globalNumberTargetChanged = true;
+        }
         bool GlobalNumberContext() { return ready && IsVisible && !locked && !exiting && !sending && ActiveModal == null && !ScenePicker.IsDropDownOpen && !InlineTextEditing; }
         /// <summary>
         /// Files are compared by sequence, and a null list only matches another null list. An empty
@@ -41,7 +144,7 @@ namespace BelvoFen
         /// the recorded viewport, and no viewport update may be pending. Otherwise the number no
         /// longer points at what the user saw.
         /// </summary>
-        bool GlobalNumberSnapshot(Clip item, int number) { return !viewportPending && VisibleQuickItems().SequenceEqual(viewportKeys) && ViewportTargets(number).Any(x => ReferenceEquals(x, item)) && item.HasSources(history.Items); }
+        bool GlobalNumberSnapshot(Clip item, int number) { return !viewportPending && VisibleQuickItems().SequenceEqual(viewportKeys) && ViewportTargets(number, false).Any(x => ReferenceEquals(x, item)) && item.HasSources(history.Items); }
         async void GlobalNumberHotkey(int id)
         {
             int number;
@@ -69,7 +172,7 @@ namespace BelvoFen
             if (!ValidExternal(target) || Native.Pid(target) != pid) { SetStatus("先点击目标输入框，再按全局数字组合键。"); return; }
             // SingleOrDefault yields null when the number maps to no item or to more than one, and
             // both cases are refused.
-            var item = ViewportTargets(number).SingleOrDefault();
+            var item = ViewportTargets(number, false).SingleOrDefault();
             if (item == null || !GlobalNumberSnapshot(item, number)) { SetStatus("此编号没有完整可见条目，或列表正在变化，请按当前编号重试。"); return; }
             // The output is captured before the wait so that SameNumberOutput can compare it later
             // with the live item. An edit made during the wait then cancels the paste.
@@ -107,6 +210,8 @@ namespace BelvoFen
             catch (Exception ex) { Feedback(ClipboardFailure.Current(ex)); }
             finally { globalNumberBusy = false; globalNumberTarget = IntPtr.Zero; UpdateQuickHints(); }
         }
+        // Saved group names and their display order; both stay null until the catalog has been read.
+        string[] savedGroupCatalog, favoriteGroupOrder;
         void LoadGroupMetadata()
         {
             // The catalog loads only once. If loading fails, both fields stay null and every later
@@ -138,6 +243,16 @@ namespace BelvoFen
             // write entirely.
             if (!preview && !await vault.SaveSavedGroups(names, order.Where(x => x == "" || names.Contains(x)).ToArray())) throw new InvalidOperationException("分组目录保存失败，原目录与顺序保留，请检查磁盘后重试。");
             savedGroupCatalog = names; favoriteGroupOrder = order;
+        }
+        /// <summary>
+        /// Writes the catalog with the current group order. Groups of saved items join the names, so
+        /// their place in the order survives a restart; temporary items never reach the file.
+        /// </summary>
+        Task SaveGroupMetadataAsync()
+        {
+            LoadGroupMetadata();
+            return SaveGroupCatalog((savedGroupCatalog ?? new string[0]).Concat(history.Items.Where(x => !x.Temporary && (x.Favorite || x.IsCodeSnippet)).Select(x => x.FavoriteGroup))
+                .Where(x => !string.IsNullOrEmpty(x)).Distinct().ToArray(), favoriteGroupOrder);
         }
         internal async Task<string> ChangeSavedGroup(string oldName, string newName, bool remove = false)
         {
@@ -217,6 +332,8 @@ namespace BelvoFen
                 "分组“" + newName + "”已存在。将“" + oldName + "”中的内容合并到该分组？内容及快捷键均保留。",
                 "合并收藏分组", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel) == MessageBoxResult.OK;
         }
+        // The open group manager window, so a second request brings it forward instead of opening another.
+        Window groupManager;
         void ManageSavedGroups(object sender, RoutedEventArgs e)
         {
             if (locked || exiting) return;
@@ -319,6 +436,26 @@ namespace BelvoFen
             window.Closed += (_, __) => groupManager = null;
             render(null); window.Show();
         }
+        // Screen position of the last pointer move over the list; only movement away from it follows.
+        Point historyHoverScreenPosition;
+        /// <summary>
+        /// Moves the single selection to the row under a moving pointer, under the same idle
+        /// conditions as category hover; keyboard focus stays where it is.
+        /// </summary>
+        bool TryFollowHistoryPointer(DependencyObject origin, Point screenPoint, ModifierKeys modifiers, bool buttonsDown)
+        {
+            bool moved = screenPoint != historyHoverScreenPosition;
+            historyHoverScreenPosition = screenPoint;
+            if (!moved || !CanHoverCategory(modifiers, buttonsDown)) return false;
+            while (origin != null && origin != HistoryList && !(origin is ListBoxItem)) origin = origin is Visual ? VisualTreeHelper.GetParent(origin) : LogicalTreeHelper.GetParent(origin);
+            var row = origin as ListBoxItem;
+            // A recycled container is judged by its current DataContext, never by an older item.
+            var clip = row?.DataContext as Clip;
+            if (clip == null || !HistoryList.IsAncestorOf(row) || !HistoryList.Items.Contains(clip)) return false;
+            if (!ReferenceEquals(selected, clip)) HistoryList.SelectedItem = clip;
+            return true;
+        }
+        static Border FindBorder(ListBoxItem item) { return item?.Template?.FindName("Row", item) as Border; }
         void ResetHistoryHoverPosition()
         {
             var point = Forms.Cursor.Position;

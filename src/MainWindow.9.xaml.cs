@@ -75,6 +75,60 @@ namespace BelvoFen
             if (!preview && !await vault.SavePreferences(preferences))
                 SetStatus("图片布局已切换，但保存失败，下次打开可能恢复原布局。", false);
         }
+        // Whether the list shows image cards; the markup's list panel and row template are kept so
+        // that leaving cards restores exactly them.
+        bool imageCardsActive;
+        ItemsPanelTemplate listItemsPanel, imageCardsPanel;
+        DataTemplate listItemTemplate;
+
+        /// <summary>
+        /// Cards are offered only in the 图片 category and shown when the current scene prefers them;
+        /// every other category keeps the ordinary list and hides the layout button.
+        /// </summary>
+        void ApplyImageView()
+        {
+            imageCardsActive = filter == "图片" && ImageView.Cards(preferences, scene);
+            ImageViewButton.Visibility = filter == "图片" ? Visibility.Visible : Visibility.Collapsed;
+            if (listItemTemplate == null) { listItemsPanel = HistoryList.ItemsPanel; listItemTemplate = HistoryList.ItemTemplate; }
+            HistoryList.ItemsPanel = imageCardsActive ? imageCardsPanel ??= new ItemsPanelTemplate(new FrameworkElementFactory(typeof(ImageMasonryPanel))) : listItemsPanel;
+            HistoryList.ItemTemplate = imageCardsActive ? (DataTemplate)FindResource("ImageCardTemplate") : listItemTemplate;
+        }
+
+        /// <summary>
+        /// Arrow keys follow the card geometry, not the item order: left and right go to the nearest
+        /// card of the neighbouring column, up and down to the next card of the same column, Home
+        /// and End to the first and last card.
+        /// </summary>
+        void MoveImageCard(System.Windows.Input.Key key)
+        {
+            var panel = imageCardsActive ? VisualElements(HistoryList).OfType<ImageMasonryPanel>().FirstOrDefault() : null;
+            bool vertical = key == System.Windows.Input.Key.Up || key == System.Windows.Input.Key.Down;
+            bool forward = key == System.Windows.Input.Key.Down || key == System.Windows.Input.Key.Right;
+            if (panel == null || panel.Slots.Length == 0) return;
+            Rect[] slots = panel.Slots;
+            int current = HistoryList.SelectedIndex;
+            int next = key == System.Windows.Input.Key.Home ? 0 : key == System.Windows.Input.Key.End ? slots.Length - 1 : current < 0 || current >= slots.Length ? 0 : -1;
+            if (next < 0)
+            {
+                Rect from = slots[current];
+                double middle = from.Top + from.Height / 2;
+                // Columns share one Left value, so half a pixel separates "same column" from the
+                // neighbouring ones.
+                next = vertical
+                    ? Enumerable.Range(0, slots.Length).Where(i => Math.Abs(slots[i].Left - from.Left) < .5 && (forward ? slots[i].Top > from.Top : slots[i].Top < from.Top))
+                        .OrderBy(i => Math.Abs(slots[i].Top - from.Top)).DefaultIfEmpty(current).First()
+                    : Enumerable.Range(0, slots.Length).Where(i => forward ? slots[i].Left > from.Left + .5 : slots[i].Left < from.Left - .5)
+                        .OrderBy(i => Math.Abs(slots[i].Left - from.Left)).ThenBy(i => Math.Abs(slots[i].Top + slots[i].Height / 2 - middle)).DefaultIfEmpty(current).First();
+            }
+            bool focused = HistoryList.IsKeyboardFocusWithin;
+            HistoryList.SelectedIndex = next;
+            var item = (Clip)HistoryList.Items[next];
+            ScrollHistoryIntoView(item);
+            // Focus follows only when it was already in the list, so browsing from the search box
+            // keeps typing there.
+            if (focused) HistoryRow(item)?.Focus();
+        }
+
         static byte[] MasonryFixture(int w, int h, System.Windows.Media.Color color)
         {
             var draw = new DrawingVisual();

@@ -173,6 +173,41 @@ namespace BelvoFen
                 case "context": HistoryList.SelectedItem = item; if (item.Files != null) ShowFormatDetails(); else if (item.Png != null) Ocr_Click(null, null); else Edit_Click(null, null); break;
             }
         }
+        /// <summary>
+        /// Flips the pin (or favorite) flag of one record. The flag changes in memory only once the
+        /// vault has saved it, and queued copies take over the new state.
+        /// </summary>
+        async Task ToggleOrganization(bool pin, Clip item)
+        {
+            if (locked || exiting || groupWritePending || item == null || !history.Items.Contains(item)) return;
+            // Held across the save so a removal or second toggle cannot race the same record.
+            groupWritePending = true; bool saved = false;
+            try { saved = await history.ToggleOrganizationResult(item, pin); if (saved) queue.SyncMetadata(item); }
+            catch { saved = false; }
+            finally { groupWritePending = false; }
+            if (locked || exiting) return;
+            Refresh();
+            SetStatus(!saved ? "保存失败，" + (pin ? "置顶" : "收藏") + "状态保持不变，请检查磁盘后重试。" : pin ? (item.Pinned ? "已置顶此条" : "已取消置顶") : (item.Favorite ? "已收藏此条" : "已取消收藏"), false);
+        }
+        /// <summary>
+        /// Shift+F10 or the menu key opens the row menu for the current selection while the list has
+        /// focus; editors and the search box keep their own menus. The keyboard anchor is cleared on
+        /// close so later mouse menus open at the pointer.
+        /// </summary>
+        bool TryOpenItemMenu(Key key, ModifierKeys modifiers)
+        {
+            if (!(key == Key.F10 && modifiers == ModifierKeys.Shift || key == Key.Apps && modifiers == ModifierKeys.None)) return false;
+            ContextMenu menu = HistoryList.ContextMenu;
+            if (menu == null || menu.IsOpen || locked || exiting || !HistoryList.IsKeyboardFocusWithin || NumericPasteEditor(Keyboard.FocusedElement)) return false;
+            PopulateItemMenu(menu);
+            menu.PlacementTarget = (UIElement)(selected == null ? null : HistoryRow(selected)) ?? HistoryList;
+            menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+            RoutedEventHandler closed = null;
+            closed = (s, e) => { menu.Closed -= closed; menu.ClearValue(ContextMenu.PlacementTargetProperty); menu.ClearValue(ContextMenu.PlacementProperty); };
+            menu.Closed += closed;
+            menu.IsOpen = true;
+            return true;
+        }
         internal static bool NeedsRemovalConfirmation(Clip[] items, bool queueView)
         {
             // More than one item always needs confirmation. A single item needs it only outside

@@ -199,6 +199,8 @@ public partial class MainWindow : Window{
       return true;
     }catch(Exception ex){if(!string.IsNullOrWhiteSpace(previewPath))File.WriteAllLines(Path.ChangeExtension(previewPath,"checks.txt"),checks.Concat(new[]{"FAIL "+ex,"Scope: synthetic WPF favorite ordering probe."}));quitting=true;Close();Application.Current.Shutdown(1);return false;}finally{setPreview(wasPreview);}
   }
+  // The manual favourite order by record id; null until first read from the vault.
+  string[] favoriteItemOrder;bool favoriteOrderReadFailed;
   internal string[] FavoriteItemOrder(){
     // A read failure is cached in favoriteOrderReadFailed, so the vault is not read again and the
     // status message is not repeated on every call. Until that flag is reset, callers get an empty
