@@ -295,9 +295,9 @@ namespace BelvoFen {
       [DllImport("user32.dll")] static extern bool SetCursorPos(int x,int y);
       [DllImport("user32.dll")] static extern void mouse_event(uint flags,int dx,int dy,uint data,UIntPtr extra);
       const uint Moved=1, LeftDown=2, LeftUp=4;
-      static int stamp;
+      static int lastStamp;
       // Injected events carry a fresh stamp as their extra information, which tells them from real input.
-      internal static int NextStamp() { return System.Threading.Interlocked.Increment(ref stamp); }
+      internal static int NextStamp() { return System.Threading.Interlocked.Increment(ref lastStamp); }
       static void Send(Point screen,uint flags,int extra) { SetCursorPos((int)Math.Round(screen.X),(int)Math.Round(screen.Y)); mouse_event(flags,0,0,0,(UIntPtr)(uint)extra); }
       static async Task Until(Func<bool> done,string stage) {
         for(int i=0;i<100;i++) { await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Input); if(done()) return; await Task.Delay(20); }
