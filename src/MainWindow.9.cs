@@ -30,8 +30,8 @@ namespace BelvoFen
 {
     public partial class MainWindow : Window
     {
-        // Ctrl/Alt(+Shift)+1-9 registered system-wide while the panel is shown: hotkey id -> number,
-        // and the group those ids belong to.
+        // Modifier group of the nine keys registered system-wide while the panel is shown
+        // (globalNumberIds maps their hotkey ids to 1-9); null while none are held.
         string globalNumberGroup;
         // Registration needs a window handle and, in preview runs, an explicit go-ahead from the probe.
         bool globalNumberAllowed;
@@ -101,6 +101,7 @@ namespace BelvoFen
         }
         internal void ReleaseGlobalNumberKeys()
         {
+            if (globalNumberIds.Count == 0) return;
             foreach (var id in globalNumberIds.Keys) Native.UnregisterHotKey(handle, id);
             globalNumberIds = new Dictionary<int, int>(); globalNumberGroup = null; globalNumberGeneration++;
         }
