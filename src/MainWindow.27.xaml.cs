@@ -11,25 +11,25 @@ namespace BelvoFen
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class md
+        private sealed partial class SnippetLibrarySession
         {
             /// <summary>
             /// Both references are cleared so the next request creates a fresh manager.
             /// </summary>
-            internal void OnManagerClosed(object s, EventArgs a) { eae.snippetManager = null; eae.renderSnippetManager = null; }
-            internal void ClearQuery(object s, RoutedEventArgs a) { render(null); query.Focus(); }
+            internal void OnManagerClosed(object s, EventArgs a) { owner.snippetManager = null; owner.renderSnippetManager = null; }
+            internal void ClearQuery(object s, RoutedEventArgs a) { query.Clear(); render(null); query.Focus(); }
 
             internal async void DeleteSelectedSnippet(object s,RoutedEventArgs a)
             {
                 var c=snippets.SelectedItem as Clip;
                 // Nothing is deleted without a selected snippet and the user's confirmation.
-                if(c==null||!eae.ConfirmSnippetRemoval(window,c))return;
+                if(c==null||!owner.ConfirmSnippetRemoval(window,c))return;
                 // The command row is disabled while the delete is awaited so it cannot be
                 // triggered twice. The finally block re-enables it even if the delete throws.
                 commandRow.IsEnabled=false;
                 // On a failed delete the snippet stays in place and only the status text reports
                 // it.
-                try { if(!await eae.DeleteCodeSnippet(c))status.Text="删除失败，片段保留，请检查磁盘后重试。"; }
+                try { if(!await owner.DeleteCodeSnippet(c))status.Text="删除失败，片段保留，请检查磁盘后重试。"; }
                 finally { commandRow.IsEnabled=true; }
             }
         }
@@ -39,7 +39,7 @@ namespace BelvoFen
             public string preferred,id;
             public Clip[] all;
             public object selectedSnippet;
-            public md snippetScope;
+            public SnippetLibrarySession snippetScope;
             internal bool IsPreferred(Clip x) => x.Id == preferred;
             /// <summary>
             /// An empty group value is shown under the ungrouped label. The count treats a null

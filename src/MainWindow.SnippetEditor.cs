@@ -149,6 +149,10 @@ public partial class MainWindow
             File.WriteAllLines(Path.ChangeExtension(previewPath, "txt"), checks);
     }
 
+    // The new snippet draft last docked into the preview; InlineNewSnippetContent decides whether
+    // it still counts.
+    TextEditorSurface inlineNewSnippetContent;
+
     TextEditorSurface InlineNewSnippetContent
     {
         get
@@ -173,6 +177,52 @@ public partial class MainWindow
         surface.IsSnippet ? "保存更新当前片段 · Ctrl+S 保存 · Ctrl+Enter 粘贴源码" :
         "保存后更新这条收藏 · Ctrl+S 保存 · Ctrl+Enter 粘贴源码";
 
+    /// <summary>
+    /// Builds the surface every favorite, output and snippet draft edits in: the title row, the
+    /// Markdown body around the text box, the shared metadata and the quick tools. The item only
+    /// supplies starting values, and the baselines start from them, so a new surface is clean.
+    /// </summary>
+    TextEditorSurface CreateTextEditor(Clip item)
+    {
+        var surface = new TextEditorSurface();
+        // The surface is built before it has a parent, so it looks its styles up in the main
+        // window's resources.
+        surface.Resources.MergedDictionaries.Add(Resources);
+        foreach (var height in new[] { GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star) })
+            surface.RowDefinitions.Add(new RowDefinition { Height = height });
+        surface.Title = new TextBox
+        {
+            Text = item.Alias ?? "", FontSize = 20, FontWeight = FontWeights.SemiBold, BorderThickness = new Thickness(0),
+            Background = System.Windows.Media.Brushes.Transparent, Padding = new Thickness(0), Margin = new Thickness(12, 10, 12, 4)
+        };
+        surface.Title.SetResourceReference(Control.ForegroundProperty, "Tone3");
+        surface.Title.SetResourceReference(TextBoxBase.CaretBrushProperty, "Tone3");
+        NameControl(surface.Title, "编辑名称");
+        surface.Children.Add(surface.Title);
+        surface.Editor = new TextBox
+        {
+            Text = item.Text ?? "", AcceptsReturn = true, AcceptsTab = true, FontSize = 15, FontWeight = FontWeights.Normal,
+            TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, BorderThickness = new Thickness(0)
+        };
+        System.Windows.Controls.TextBlock.SetLineHeight(surface.Editor, 24);
+        surface.Editor.SetResourceReference(Control.ForegroundProperty, "Tone3");
+        surface.Editor.SetResourceReference(TextBoxBase.CaretBrushProperty, "Tone3");
+        NameControl(surface.Editor, "编辑正文");
+        // The body row holds the text box until the Markdown surface takes its place.
+        Grid.SetRow(surface.Editor, 2);
+        surface.Children.Add(surface.Editor);
+        surface.Markdown = InstallMarkdownEditor(this, surface.Editor);
+        InitializeEditorMetadata(surface, item);
+        ConfigureEditorQuickTools(surface);
+        surface.BaselineText = surface.Editor.Text;
+        surface.BaselineAlias = item.Alias;
+        surface.BaselineTitle = surface.Title.Text;
+        surface.Title.TextChanged += (_, _) => FavoriteContentChanged(surface);
+        surface.Editor.TextChanged += (_, _) => FavoriteContentChanged(surface);
+        return surface;
+    }
+
     void ConfigureSnippetContent(TextEditorSurface surface, Clip original, Clip source)
     {
         surface.Loading = true;
@@ -185,7 +235,7 @@ public partial class MainWindow
             NameControl(((Panel)surface.Group.Parent).Children.OfType<ComboBox>().Single(), "选择已有片段项目");
             var panel = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
             surface.SnippetFields = panel;
-            surface.MetadataExtraSection.Children.Add(panel);
+            ((Panel)surface.MetadataExtraSection).Children.Add(panel);
             panel.Children.Add(SnippetLabel("语言标记", 12));
             surface.SnippetLanguage = new ComboBox
             {
@@ -225,6 +275,32 @@ public partial class MainWindow
         surface.BaselineLanguage = SnippetCatalog.Language(item.SnippetLanguage);
         surface.Group.Text = surface.BaselineGroup;
         surface.SnippetLanguage.SelectedItem = surface.BaselineLanguage;
+    }
+
+    /// <summary>
+    /// Reloads every field from the stored item and moves all baselines to it, so the surface is
+    /// clean afterwards; used when nothing is pending but the record changed elsewhere.
+    /// </summary>
+    void LoadFavoriteContent(TextEditorSurface surface, Clip item)
+    {
+        surface.Loading = true;
+        try
+        {
+            surface.BaselineAlias = item.Alias;
+            surface.BaselineTitle = surface.Title.Text = item.Alias ?? FavoriteContentTitle(item);
+            // An unchanged body is left alone so its caret and undo history survive.
+            if (surface.Editor.Text != item.Text) surface.Editor.Text = item.Text;
+            surface.BaselineText = item.Text;
+            surface.BaselineGroup = surface.Group.Text = item.FavoriteGroup ?? "";
+            surface.BaselineNote = surface.Note.Text = item.Note ?? "";
+            // Clamped to the picker's 0..9 like the first load, and the baseline follows the index.
+            surface.FavoriteSlot.SelectedIndex = Math.Max(0, Math.Min(9, item.FavoriteSlot));
+            surface.BaselineSlot = surface.FavoriteSlot.SelectedIndex;
+            surface.Tags = surface.BaselineTags = (item.Tags ?? new string[0]).ToArray();
+            RefreshEditorTags(surface);
+            if (surface.IsSnippet) LoadSnippetMetadata(surface, item);
+        }
+        finally { surface.Loading = false; }
     }
 
     void RefreshSnippetMetadata(TextEditorSurface surface, Clip item)

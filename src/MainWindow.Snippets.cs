@@ -54,6 +54,9 @@ namespace BelvoFen
             block.SetResourceReference(TextBlock.ForegroundProperty,"ListSecondary");
             return block;
         }
+#if SNIPPET_MANAGER_ENTRY_LIST
+        // Out of the build: an earlier manager over separate favorites and CodeSnippetEntry rows.
+        // The library the entry points and RunSnippetProbe use is built in MainWindow.35.cs.
         private void OpenSnippetManager(object sender=null,RoutedEventArgs e=null)
         {
             // Only one manager exists at a time; a second open request brings the existing window
@@ -261,6 +264,7 @@ namespace BelvoFen
             window.Loaded+=(_,ignored)=>{query.Focus();Render(captured!=null?ClipKeys.For(captured):null);};
             window.Show();
         }
+#endif
 
         private bool ConfirmSnippetRemoval(System.Windows.Window owner,Clip item)
         {
