@@ -92,6 +92,68 @@ namespace BelvoFen
         }
 
         /// <summary>
+        /// Drives the category tabs, the More menu and each automatic category over synthetic
+        /// records of every kind, in all three scenes. One PASS/FAIL line per check goes beside
+        /// previewPath; the first failure shuts the application down with exit code 1.
+        /// </summary>
+        private async Task RunAutoCategoryProbe()
+        {
+            var checks = new List<string>();
+            string oldScene = scene;
+            try
+            {
+                ClearFavoriteContentDrafts();
+                history.Items.Clear(); queue.Clear(); SearchBox.Clear();
+                favoriteGroupFilter = sourceFilter = timeFilter = null;
+                Clip[] all =
+                {
+                    new Clip { Text = "普通说明文字", Favorite = true },
+                    new Clip { Text = "function alpha() {\n  return 1;\n}" },
+                    new Clip { Text = "加粗文字", Html = "<b>加粗文字</b>", Rtf = "{\\rtf1 text}" },
+                    new Clip { Text = "#176229" },
+                    new Clip { Text = "https://example.test/alpha" },
+                    new Clip { Text = "C:\\分类验收\\missing.txt" },
+                    new Clip { Kind = "图片", Png = ImageWorkflowChecks.QrFixture(), Text = "240 × 240" }
+                };
+                foreach (var clip in all) clip.Source = "合成分类验收";
+                history.Items.AddRange(all);
+                var before = all.Select(Codec.Encode).ToArray();
+                foreach (string s in new[] { "设计师", "程序员", "日常办公" })
+                {
+                    scene = s; ScenePicker.SelectedItem = s; ApplyScene(); SelectAutoCategory("全部");
+                    await Settle();
+                    // The scene's own category joins the fixed tabs; the 日常办公 one (文字) is already there.
+                    Check(checks, FilterPanel.Children.OfType<Button>().Where(x => x.Visibility == Visibility.Visible).Select(x => x.Tag as string)
+                        .SequenceEqual(new[] { "全部", "文字", "图片", "文件", "链接", AutoCategories.SceneFilter(s), "历史", "收藏" }.Distinct()), s + "固定分类标签并提升场景常用分类");
+                    var menu = new ContextMenu();
+                    PopulateCategoryMenu(menu);
+                    Check(checks, menu.Items.OfType<MenuItem>().Select(x => x.Header as string).SequenceEqual(AutoCategories.MenuFilters(s).Concat(new[] { "时间范围", "查看全部", "查看粘贴队列" }))
+                        && !menu.Items.OfType<MenuItem>().Last().IsEnabled, s + "更多菜单只列出未提升的细分分类，空队列入口不可用");
+                }
+                foreach (string category in new[] { "文字", "图片", "文件", "链接", "富文本", "代码", "颜色" })
+                {
+                    SelectAutoCategory(category);
+                    await Settle();
+                    Check(checks, filter == category && HistoryList.Items.OfType<Clip>().OrderBy(x => x.Id)
+                        .SequenceEqual(all.Where(x => AutoCategories.Matches(x, category)).OrderBy(x => x.Id)), category + "分类列表与自动识别一致");
+                }
+                locked = true; SelectAutoCategory("图片"); locked = false;
+                Check(checks, filter == "颜色", "锁定时不切换分类");
+                Check(checks, all.Select((x, i) => Codec.Encode(x).SequenceEqual(before[i])).All(x => x), "自动分类不改写原记录与格式");
+            }
+            catch (Exception ex)
+            {
+                checks.Add("FAIL " + ex);
+                quitting = true; Close(); Application.Current.Shutdown(1);
+            }
+            finally
+            {
+                locked = false; scene = oldScene; ScenePicker.SelectedItem = oldScene; ApplyScene(); SelectAutoCategory("全部");
+                File.WriteAllLines(Path.ChangeExtension(previewPath, "checks.txt"), checks);
+            }
+        }
+
+        /// <summary>
         /// The history list's scroll bar is an overlay. It appears while the list scrolls, while it
         /// is dragged, or when the mouse is within 10 px of the right edge. It fades out when the
         /// idle timer fires, when the mouse leaves, when the window deactivates, or when the window

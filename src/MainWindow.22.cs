@@ -482,6 +482,50 @@ namespace BelvoFen
             finally { locked = false; File.WriteAllLines(Path.ChangeExtension(previewPath, "checks.txt"), log); }
         }
 
+        /// <summary>
+        /// Dense reading: a long text with no line break goes into a fresh reading box, which must
+        /// keep the reading look, wrap without a horizontal scroll and stay selectable to its end.
+        /// One PASS/FAIL line per check goes beside previewPath; the first failure returns false.
+        /// </summary>
+        private async Task<bool> RunDenseReadingChecks()
+        {
+            var checks = new List<string>();
+            try
+            {
+                ClearFavoriteContentDrafts();
+                history.Items.Clear(); queue.Clear(); filter = "全部"; SearchBox.Clear();
+                // Forty sentence groups joined without a separator, far past the 4096 characters
+                // that send single-line text to a fresh box.
+                Clip dense = new Clip { Text = LongPreviewSample(0, 0), Source = "合成密集阅读", Temporary = true };
+                Clip brief = new Clip { Text = "短文内容", Source = "合成密集阅读", Temporary = true, Created = dense.Created.AddSeconds(-1) };
+                history.Items.AddRange(new[] { dense, brief });
+                byte[] original = Codec.Encode(dense);
+                Refresh(); HistoryList.SelectedItem = brief; previewOpen = previewPinned = true; ApplyPreviewLayout();
+                await Settle();
+                TextBox shortBox = DetailText;
+                HistoryList.SelectedItem = dense;
+                await Settle();
+                Check(checks, DetailText.Text == dense.Text && ReferenceEquals(FindName("DetailText"), DetailText), "无换行长文完整显示，正文框名称保持可用");
+                Check(checks, DetailText.Padding == shortBox.Padding && TextBlock.GetLineHeight(DetailText).Equals(TextBlock.GetLineHeight(shortBox))
+                    && DetailText.FontSize == shortBox.FontSize, "密集正文沿用阅读排版");
+                Check(checks, DetailText.TextWrapping == TextWrapping.Wrap && DetailText.HorizontalScrollBarVisibility == ScrollBarVisibility.Disabled
+                    && DetailText.ExtentWidth <= DetailText.ViewportWidth + 1, "密集正文自动折行，没有横向滚动");
+                Check(checks, DetailMetadata.Text.Contains(ReadingCharacterCount(dense.Text).ToString("N0") + " 字符"), "字符数按文字计数");
+                DetailText.ScrollToEnd();
+                await Settle();
+                Check(checks, DetailText.VerticalOffset > 0, "密集正文末尾可以滚动到达");
+                SelectPreviewPhrase(DetailText, "第 0 条 / 第 39 段：");
+                Check(checks, PreviewSelectionOutput()?.Text == "第 0 条 / 第 39 段：", "密集正文选区精确输出");
+                HistoryList.SelectedItem = brief;
+                await Settle();
+                Check(checks, DetailText.Text == brief.Text && !HasPreviewTextSelection, "切到短文不残留密集正文或选区");
+                Check(checks, Codec.Encode(dense).SequenceEqual(original), "阅读不改写原记录");
+                return true;
+            }
+            catch (Exception ex) { checks.Add("FAIL " + ex); return false; }
+            finally { File.WriteAllLines(Path.ChangeExtension(previewPath, "checks.txt"), checks); }
+        }
+
         // The text DetailText was last given, and the deferred refresh for long text.
         private string displayedReadingText;
         private DispatcherOperation pendingReadingText;

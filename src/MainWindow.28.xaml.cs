@@ -112,5 +112,15 @@ namespace BelvoFen {
             }
             finally { globalNumberBusy = false; ReleaseGlobalNumberKeys(); globalNumberAllowed = false; if (hook != null) hook.Dispose(); }
         }
+
+        /// <summary>
+        /// The "globalnumbers" check mode. The self-check above records a failed check and carries
+        /// on, so a FAIL line in its report also ends the run with exit code 1.
+        /// </summary>
+        async System.Threading.Tasks.Task<bool> RunGlobalNumberChecks() {
+            if (!await ProbeGlobalNumberResourceQualityAsync()) return false;
+            if (!File.ReadLines(Path.ChangeExtension(previewPath, "checks.txt")).Any(x => x.StartsWith("FAIL "))) return true;
+            quitting = true; Close(); Application.Current.Shutdown(1); return false;
+        }
     }
 }

@@ -305,4 +305,31 @@ public partial class MainWindow
     bool IsSlotRealized(Rect slot, int index) =>
         HistoryList.ItemContainerGenerator.ContainerFromIndex(index) is ListBoxItem row
         && System.Windows.Controls.Primitives.LayoutInformation.GetLayoutSlot(row).Size == slot.Size;
+
+    /// <summary>
+    /// The "imagemasonry" check mode: the gallery self-check above on 1000 generated image clips.
+    /// </summary>
+    Task<bool> RunImageMasonryChecks() => VerifyImageCards();
+
+    /// <summary>
+    /// Records one PASS/FAIL line; a failure is thrown with its name, so the first failed check ends
+    /// the probe and its catch block writes the report.
+    /// </summary>
+    static void Check(List<string> checks, bool ok, string name)
+    {
+        checks.Add((ok ? "PASS " : "FAIL ") + name);
+        if (!ok) throw new InvalidOperationException(name);
+    }
+
+    /// <summary>
+    /// Lets pending layout, the 180 ms viewport timer and background image decoding finish before
+    /// a probe reads the window.
+    /// </summary>
+    async Task Settle()
+    {
+        UpdateLayout();
+        await Task.Delay(250);
+        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        UpdateLayout();
+    }
 }

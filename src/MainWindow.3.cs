@@ -219,4 +219,30 @@ public partial class MainWindow
             status.Text="备注已保存 · 复制和粘贴仍输出原文。";return true;
         }finally{groupWritePending=false;}
     }
+    /// <summary>
+    /// The note of one record. A text record keeps its note in its draft's properties, so the
+    /// open draft is reused; an image or file record gets the note dialog.
+    /// </summary>
+    private void Note_Click(object sender,RoutedEventArgs e)
+    {
+        var item=selected;
+        if(item==null||locked||exiting||filter=="队列")return;
+        if(DeveloperTools.IsText(item)){if(OpenOutputContent(new[]{item},false) is TextEditorSurface editor)ShowEditorNote(editor);return;}
+        var box=new TextBox{Text=item.Note??"",MaxLength=512,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=96,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
+        NameControl(box,"备注内容");
+        var status=ManagementLabel("记录使用方法、限制或背景，最多 512 字；备注可搜索，复制和粘贴仍输出原内容。");
+        status.Margin=new Thickness(0,10,0,0);
+        var save=new Button{Content="保存备注",IsDefault=true};var cancel=new Button{Content="取消",IsCancel=true};
+        var actions=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,12,0,0)};
+        actions.Children.Add(save);actions.Children.Add(cancel);
+        var root=new DockPanel{Margin=new Thickness(20)};DockPanel.SetDock(actions,Dock.Bottom);root.Children.Add(actions);
+        DockPanel.SetDock(status,Dock.Bottom);root.Children.Add(status);root.Children.Add(box);
+        var dialog=ManagementDialog("备注",460,320,root,420,280);
+        cancel.Click+=(_,_)=>dialog.Close();
+        // A refused save keeps the dialog and its text open, with the reason in the status line.
+        save.Click+=async(_,_)=>{save.IsEnabled=false;try{if(await SaveNote(item,box.Text,status)){dialog.Close();SetStatus(status.Text,false);}}finally{save.IsEnabled=true;}};
+        dialog.Loaded+=(_,_)=>{box.Focus();box.CaretIndex=box.Text.Length;};
+        RenderFeatureDialog(dialog);
+        dialog.ShowDialog();
+    }
 }

@@ -15,6 +15,10 @@ namespace BelvoFen {
     /// </summary>
     async Task<bool> RunGroupOrderAcceptanceChecks() {
       var report = new List<string>();
+      // A failed check is recorded and thrown, so the first failure ends the run in the catch below.
+      void Check(bool ok,string name) { report.Add((ok?"PASS ":"FAIL ")+name); if(!ok) throw new InvalidOperationException(name); }
+      // Writes the report beside previewPath; a failure adds the exception after the lines that ran.
+      void FinishChecks(bool failed,Exception error) { if(failed) report.Add("FAIL "+error); File.WriteAllLines(Path.ChangeExtension(previewPath,"checks.txt"),report); }
       var previewField = typeof(MainWindow).GetField("preview", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
       // Reads the private preview lock by reflection so that the finally block can restore
       // whatever state held before the test.

@@ -31,6 +31,11 @@ namespace BelvoFen
 {
 public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
     /// <summary>
+    /// The "hoverfollow" check mode: the pointer-follow self-check below.
+    /// </summary>
+    private System.Threading.Tasks.Task<bool> RunHoverSelectionChecks() => RunPointerFollowSelfCheck();
+
+    /// <summary>
     /// Runs the pointer-follow checks in order on the live window, each one building on the
     /// selection, filter and queue state left by the one before. It returns true after writing
     /// every PASS line. On the first failed check it writes the report with a FAIL line, shuts the

@@ -279,6 +279,89 @@ namespace BelvoFen
             }
         }
 
+        /// <summary>
+        /// The content workspace: a favourite opens for reading in the dual view, turns into the
+        /// inline editor in the same place, switches between edit, preview and split there, and
+        /// keeps one draft across selection changes. One PASS/FAIL line per check goes beside
+        /// previewPath; the first failure returns false.
+        /// </summary>
+        private async Task<bool> RunContentWorkspaceChecks() {
+            var checks = new List<string>();
+            try {
+                ClearFavoriteContentDrafts();
+                history.Items.Clear(); queue.Clear(); filter = "收藏"; favoriteGroupFilter = null; SearchBox.Clear();
+                var item = new Clip { Alias = "工作区验收", Text = "# 工作区\n\n阅读、编辑与预览共用同一内容区域。", Favorite = true, FavoriteGroup = "工作区", Source = "合成工作区验收" };
+                var other = new Clip { Text = "另一条收藏", Favorite = true, FavoriteGroup = "工作区", Source = "合成工作区验收", Created = item.Created.AddSeconds(-1) };
+                history.Items.AddRange(new[] { item, other });
+                byte[] original = Codec.Encode(item);
+                Width = 1080; Height = 800; Refresh(); HistoryList.SelectedItem = item;
+                if (!previewPinned) PinPreview_Click(null, null);
+                UpdateDetail(true); await Settle();
+                Check(checks, DualPreviewActive && ReadingTextEligible && FavoriteReadingBody.IsVisible && favoriteContentDrafts.Count == 0, "双栏先以阅读方式显示收藏，不创建草稿");
+                BeginFavoriteContentEdit(null, null); await Settle();
+                TextEditorSurface surface = activeFavoriteContent;
+                Check(checks, surface != null && InlineTextEditing && ReferenceEquals(FavoriteContentHost.Child, surface) && surface.Editor.Text == item.Text, "编辑在同一内容区域原位展开");
+                // The mode tags stay 源码/预览/双栏; the workspace only relabels them.
+                Check(checks, new[] { "源码", "预览", "双栏" }.Select(tag => VisualElements(surface.Markdown).OfType<RadioButton>().Single(x => Equals(x.Tag, tag)).Content as string)
+                    .SequenceEqual(new[] { "编辑", "预览", "分屏" }), "工作区模式显示编辑、预览、分屏");
+                surface.Markdown.SelectMode("预览"); await Settle();
+                Check(checks, !surface.Editor.IsVisible && surface.Markdown.Preview.IsVisible, "预览在同一区域显示渲染结果");
+                surface.Markdown.SelectMode("源码"); await Settle();
+                surface.Editor.AppendText("\n工作区草稿");
+                Check(checks, surface.Editor.IsVisible && surface.Dirty && FavoriteContentCount.Text.Contains(surface.Editor.Text.Length.ToString("N0"))
+                    && Codec.Encode(item).SequenceEqual(original), "编辑只改变草稿并即时更新字符数");
+                HistoryList.SelectedItem = other; await Settle();
+                HistoryList.SelectedItem = item; await Settle();
+                Check(checks, ReferenceEquals(favoriteContentDrafts[item.Id], surface) && surface.Editor.Text == item.Text + "\n工作区草稿"
+                    && editorDrafts.Contains(surface.Guard) && Codec.Encode(item).SequenceEqual(original), "切换条目后回到同一草稿并保留退出保护");
+                CaptureUnifiedEditorWindow(this, Path.ChangeExtension(previewPath, "workspace.png"));
+                ClearFavoriteContentDrafts();
+                return true;
+            } catch (Exception error) { checks.Add("FAIL " + error); return false; }
+            finally { File.WriteAllLines(Path.ChangeExtension(previewPath, "checks.txt"), checks); }
+        }
+
+        /// <summary>
+        /// Editor space in the dual view: tools and properties start folded so the text gets the
+        /// room, each gives it back when it closes, and split view falls back to source when the
+        /// body is too short. One PASS/FAIL line per check goes beside previewPath; the first
+        /// failure returns false.
+        /// </summary>
+        private async Task<bool> RunEditorSpaceChecks() {
+            var checks = new List<string>();
+            try {
+                ClearFavoriteContentDrafts();
+                history.Items.Clear(); queue.Clear(); filter = "收藏"; favoriteGroupFilter = null; queueCollapsed = true; UpdateQueue();
+                var item = new Clip { Alias = "编辑空间验收", Text = string.Join("\n\n", Enumerable.Range(1, 30).Select(i => "第 " + i + " 段：正文需要尽量多的编辑空间。")), Favorite = true, Source = "合成编辑空间验收" };
+                history.Items.Add(item);
+                byte[] original = Codec.Encode(item);
+                Refresh(); HistoryList.SelectedItem = item; OpenFavoriteContentEditor(item);
+                TextEditorSurface surface = favoriteContentDrafts[item.Id];
+                EmbedFavoriteContent(surface); Width = 1080; Height = 800; await Settle();
+                double full = surface.Editor.ActualHeight;
+                Check(checks, !surface.Markdown.ToolsHost.IsVisible && !surface.Markdown.PropertiesHost.IsVisible && full >= FavoriteContentHost.ActualHeight / 2, "默认收起工具与属性，正文占据主要空间");
+                ShowEditorProperties(surface, true); await Settle();
+                Check(checks, surface.Markdown.PropertiesHost.IsVisible && surface.Editor.ActualHeight < full, "展开属性时让出正文空间");
+                ShowEditorProperties(surface, false); await Settle();
+                Check(checks, Math.Abs(surface.Editor.ActualHeight - full) < 1, "收起属性后正文恢复原有高度");
+                ShowEditorTools(surface); await Settle();
+                bool shared = surface.Markdown.ToolsHost.IsVisible && surface.Editor.ActualHeight < full;
+                SetEditorToolsVisible(surface, false); await Settle();
+                Check(checks, shared && Math.Abs(surface.Editor.ActualHeight - full) < 1, "文字工具展开时让出空间，收起后复原");
+                surface.Markdown.SelectMode("双栏"); await Settle();
+                Check(checks, surface.Markdown.Mode == "双栏" && surface.Editor.IsVisible && surface.Markdown.Preview.IsVisible, "空间充足时可以分屏");
+                Width = 860; Height = 520; await Settle();
+                Check(checks, surface.Markdown.Mode == "双栏" || surface.Markdown.Mode == "源码" && surface.Editor.ActualHeight < 280, "空间不足时分屏明确回到源码");
+                Width = 1080; Height = 800; await Settle(); surface.Markdown.SelectMode("双栏"); await Settle();
+                Check(checks, surface.Markdown.Mode == "双栏", "扩大编辑空间后分屏恢复可用");
+                Check(checks, Codec.Encode(item).SequenceEqual(original) && !surface.Dirty && editorDrafts.Contains(surface.Guard), "调整空间不改写原记录与草稿");
+                surface.Markdown.SelectMode("源码");
+                ClearFavoriteContentDrafts();
+                return true;
+            } catch (Exception error) { checks.Add("FAIL " + error); return false; }
+            finally { File.WriteAllLines(Path.ChangeExtension(previewPath, "checks.txt"), checks); }
+        }
+
         private ComboBox EditorShortcutPicker(TextEditorSurface surface, string name) {
             // Index 0 means no shortcut; indices 1 to 9 map to the modifier group plus that digit,
             // e.g. "Ctrl+Shift+3" with the default modifiers.

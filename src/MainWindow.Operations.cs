@@ -73,4 +73,38 @@ public partial class MainWindow {
   else if(preference=="加入队列")EnqueueRow(clip);
   else await Send(clip,preference=="纯文本粘贴"||DefaultPlain(clip),lastTarget,lastTargetPid,true);
  }
+
+ /// <summary>
+ /// The operation flow on the real list with synthetic records: row toolbars follow the saved
+ /// actions, copy wording and deletion policy, the latest-first opening resets the view, and reuse
+ /// counts copies and pastes apart. One PASS/FAIL line per check goes beside previewPath; the first
+ /// failure shuts the application down with exit code 1.
+ /// </summary>
+ private async System.Threading.Tasks.Task RunOperationProbe(){var checks=new System.Collections.Generic.List<string>();
+  var textActions=preferences.TextRowActions;string copyFormat=preferences.CopyTextFormat,deletion=preferences.ImportantDeletion,opening=preferences.PanelOpening;
+  try{ClearFavoriteContentDrafts();history.Items.Clear();queue.Clear();filter="全部";SearchBox.Clear();
+   Clip text=new Clip{Text="操作流程验收正文",Html="<b>操作流程验收正文</b>",Source="合成操作验收"};
+   Clip link=new Clip{Text="https://example.test/flow?q=1#top",Source="合成操作验收",Created=text.Created.AddSeconds(-1)};
+   Clip favorite=new Clip{Text="收藏的操作正文",Favorite=true,Source="合成操作验收",Created=text.Created.AddSeconds(-2)};
+   history.Items.AddRange(new[]{text,link,favorite});Refresh();HistoryList.SelectedItem=text;await Settle();
+   Func<Clip,Button[]> tools=clip=>VisualElements(HistoryRow(clip)).OfType<StackPanel>().Single(x=>x.Name=="HoverTools").Children.OfType<Button>().ToArray();
+   Func<Clip,string[]> shown=clip=>tools(clip).Where(x=>x.Visibility==Visibility.Visible).Select(x=>(string)x.Tag).ToArray();
+   preferences.TextRowActions=new System.Collections.Generic.List<string>{"queue","copy"};ApplyVisibleRowTools();
+   Check(checks,shown(text).OrderBy(x=>x).SequenceEqual(new[]{"copy","queue"})&&shown(link).SequenceEqual(new[]{"open","copy","queue","favorite"}),"文字行按设置显示操作，链接保留专用工具栏");
+   preferences.TextRowActions=new System.Collections.Generic.List<string>();ApplyVisibleRowTools();
+   Check(checks,shown(text).Length==0&&shown(link).Length==4,"清空的文字行操作保持为空");
+   preferences.TextRowActions=new System.Collections.Generic.List<string>{"copy","delete"};preferences.ImportantDeletion="先取消收藏和置顶";ApplyVisibleRowTools();
+   Check(checks,shown(text).Contains("delete")&&!shown(favorite).Contains("delete"),"严格删除策略隐藏收藏条目的删除按钮");
+   preferences.CopyTextFormat="纯文本";ApplyVisibleRowTools();string plainTip=tools(text).Single(x=>(string)x.Tag=="copy").ToolTip as string;
+   preferences.CopyTextFormat="保留原格式";ApplyVisibleRowTools();
+   Check(checks,plainTip=="复制纯文本"&&tools(text).Single(x=>(string)x.Tag=="copy").ToolTip as string=="复制此条","复制按钮说明跟随复制格式");
+   int copies=text.CopyCount,uses=text.UseCount;RecordReuse(text,true);RecordReuse(text,false);await Settle();
+   Check(checks,text.CopyCount==copies+1&&text.UseCount==uses+1&&link.CopyCount==0&&link.UseCount==0,"复制与粘贴分别计入来源记录");
+   preferences.PanelOpening=null;filter="收藏";Refresh();PreparePanelOpen();
+   Check(checks,filter=="收藏","其他打开方式保留当前筛选");
+   preferences.PanelOpening="查看最新";SearchBox.Text="收藏";Refresh();HistoryList.SelectedItem=favorite;PreparePanelOpen();await Settle();
+   Check(checks,filter=="全部"&&SearchBox.Text.Length==0&&HistoryList.Items.Count==3&&HistoryList.SelectedIndex==0,"查看最新清除筛选与搜索并选中第一条");
+  }catch(Exception ex){checks.Add("FAIL "+ex);quitting=true;Close();Application.Current.Shutdown(1);}
+  finally{preferences.TextRowActions=textActions;preferences.CopyTextFormat=copyFormat;preferences.ImportantDeletion=deletion;preferences.PanelOpening=opening;
+   System.IO.File.WriteAllLines(System.IO.Path.ChangeExtension(previewPath,"checks.txt"),checks);}}
 }

@@ -256,6 +256,138 @@ namespace BelvoFen {
                 File.WriteAllLines(Path.ChangeExtension(previewPath, "checks.txt"), checks);
             }
         }
+        // The output reminder: one borderless pop-up, created on first use and reused until closed.
+        Window outputReminder;
+        Border outputReminderCard, outputReminderBadge;
+        TextBlock outputReminderText, outputReminderSize, outputReminderSummary;
+        System.Windows.Shapes.Path outputReminderCheck;
+        System.Windows.Controls.Image outputReminderImage;
+        DispatcherTimer outputReminderTimer;
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowLongW")] static extern int ReminderGetWindowLong(IntPtr window, int index);
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowLongW")] static extern int ReminderSetWindowLong(IntPtr window, int index, int value);
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowRect")] static extern bool ReminderGetWindowRect(IntPtr window, out ReminderRect rect);
+        /// <summary>Reports a copy (copy true) or a sent paste when its own switch is on; data is what was written, for summary, size and thumbnail.</summary>
+        void ShowOutputReminder(bool copy, DataObject data = null) {
+            if (locked || exiting || !(copy ? preferences.CopySuccessReminder : preferences.PasteSentReminder)) return;
+            ShowReminder(copy ? "复制成功" : "已发送粘贴", ReminderOptions.Summary(data), ReminderOptions.TextSize(data),
+                preferences.ReminderThumbnail && data != null && data.ContainsImage() ? ReminderThumbnail(data.GetImage()) : null, Native.GetForegroundWindow());
+        }
+        /// <summary>Reports a copy made in another application; only a record that was really saved (added) counts.</summary>
+        void ShowCapturedReminder(bool added, Clip item, IntPtr window) {
+            if (!added || item == null || locked || exiting || !preferences.CaptureSuccessReminder) return;
+            BitmapSource thumbnail = null;
+            // The thumbnail is decoded from this capture's own PNG snapshot at the reduced size.
+            if (preferences.ReminderThumbnail && item.Png != null) try { thumbnail = PreviewCache.Decode(item.Png, 288, 160); } catch (Exception) { }
+            ShowReminder("已收录到剪贴板", ReminderOptions.CapturedSummary(item), ReminderOptions.TextSize(null, item), thumbnail, window);
+        }
+        /// <summary>The settings preview: synthetic content, no clipboard access, and neither success switch needed.</summary>
+        internal void PreviewOutputReminder() {
+            if (locked || exiting) return;
+            var sample = new DataObject();
+            if (preferences.ReminderThumbnail) sample.SetImage(ReminderSampleImage()); else sample.SetText("示例内容：复制或粘贴后，这里显示本次输出的摘要。");
+            ShowReminder("复制成功", ReminderOptions.Summary(sample), ReminderOptions.TextSize(sample),
+                preferences.ReminderThumbnail ? ReminderThumbnail(sample.GetImage()) : null, Native.GetForegroundWindow());
+        }
+        void ShowReminder(string title, string summary, string size, BitmapSource thumbnail, IntPtr window) {
+            if (outputReminder == null) CreateOutputReminder();
+            outputReminderText.Text = title;
+            // The summary is the output itself, so it needs its switch; with a thumbnail it only
+            // names the image and its pixel size.
+            bool showSummary = (preferences.ReminderSummary || thumbnail != null) && summary.Length > 0;
+            outputReminderSummary.Text = showSummary ? summary : "";
+            outputReminderSummary.Visibility = showSummary ? Visibility.Visible : Visibility.Collapsed;
+            outputReminderSize.Text = size;
+            outputReminderSize.Visibility = size.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            outputReminderImage.Source = thumbnail;
+            outputReminderImage.Visibility = thumbnail != null ? Visibility.Visible : Visibility.Collapsed;
+            // Every show restarts the countdown, so a run of operations keeps the pop-up until the last one has had its time.
+            outputReminderTimer.Stop();
+            outputReminderTimer.Interval = TimeSpan.FromSeconds(ReminderOptions.Seconds(preferences));
+            outputReminder.Show();
+            outputReminder.UpdateLayout();
+            var handle = new WindowInteropHelper(outputReminder).Handle;
+            OutputReminderStyle(handle);
+            ReminderRect bounds;
+            ReminderGetWindowRect(handle, out bounds);
+            string choice = ReminderOptions.Screen(preferences);
+            var screen = choice == "主屏幕" ? Screen.PrimaryScreen : choice == "鼠标所在屏幕" ? Screen.FromPoint(System.Windows.Forms.Cursor.Position) : Screen.FromHandle(window);
+            var place = ReminderOptions.Place(screen.WorkingArea, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top, ReminderOptions.Position(preferences));
+            // HWND_TOPMOST with SWP_NOSIZE | SWP_NOACTIVATE: moved in device pixels, never activated.
+            Native.SetWindowPos(handle, new IntPtr(-1), place.X, place.Y, 0, 0, 0x0001 | 0x0010);
+            outputReminderTimer.Start();
+        }
+        /// <summary>Transparent to the mouse, a tool window (no taskbar or Alt+Tab entry) and never activated, so the paste target keeps focus.</summary>
+        static void OutputReminderStyle(IntPtr handle) { ReminderSetWindowLong(handle, -20, ReminderGetWindowLong(handle, -20) | 0x20 | 0x80 | 0x08000000); }
+        void CreateOutputReminder() {
+            outputReminderCheck = new System.Windows.Shapes.Path { Data = Geometry.Parse("M6,11.5 L9.5,15 L16,8"), StrokeThickness = 2,
+                StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round };
+            outputReminderBadge = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11), VerticalAlignment = VerticalAlignment.Top,
+                Margin = new Thickness(0, 0, 10, 0), Child = outputReminderCheck };
+            outputReminderText = new TextBlock { FontSize = 14, FontWeight = FontWeights.SemiBold };
+            outputReminderSize = new TextBlock { FontSize = 12, Margin = new Thickness(0, 2, 0, 0) };
+            // At most two lines of 17 units.
+            outputReminderSummary = new TextBlock { FontSize = 12, LineHeight = 17, LineStackingStrategy = LineStackingStrategy.BlockLineHeight, MaxHeight = 34,
+                TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 4, 0, 0) };
+            outputReminderImage = new System.Windows.Controls.Image { Stretch = System.Windows.Media.Stretch.Uniform, MaxWidth = 288, MaxHeight = 160,
+                HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
+            var lines = new StackPanel();
+            foreach (UIElement line in new UIElement[] { outputReminderText, outputReminderSize, outputReminderSummary, outputReminderImage }) lines.Children.Add(line);
+            var row = new DockPanel();
+            DockPanel.SetDock(outputReminderBadge, Dock.Left);
+            row.Children.Add(outputReminderBadge); row.Children.Add(lines);
+            outputReminderCard = new Border { Width = 360, CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), Padding = new Thickness(14, 12, 16, 12),
+                Margin = new Thickness(12), Child = row, Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 2, Opacity = 0.25 } };
+            outputReminder = new Window { Title = "输出提醒", Content = outputReminderCard, WindowStyle = WindowStyle.None, AllowsTransparency = true,
+                Background = System.Windows.Media.Brushes.Transparent, ShowActivated = false, ShowInTaskbar = false, Topmost = true, Focusable = false,
+                IsHitTestVisible = false, ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.WidthAndHeight, FontFamily = FontFamily };
+            OutputReminderStyle(new WindowInteropHelper(outputReminder).EnsureHandle());
+            if (outputReminderTimer == null) { outputReminderTimer = new DispatcherTimer(); outputReminderTimer.Tick += OutputReminderTimer_Tick; }
+            ApplyOutputReminderPalette();
+        }
+        void OutputReminderTimer_Tick(object sender, EventArgs e) {
+            // Hidden rather than closed so the next output reuses the window; the thumbnail is
+            // released so no image stays referenced.
+            outputReminderTimer.Stop();
+            if (outputReminder == null) return;
+            outputReminder.Hide();
+            outputReminderImage.Source = null; outputReminderImage.Visibility = Visibility.Collapsed;
+        }
+        /// <summary>Closes the pop-up at once, as on lock, exit or a change of its settings; the next output builds it anew.</summary>
+        internal void CloseOutputReminder() {
+            outputReminderTimer?.Stop();
+            if (outputReminder == null) return;
+            outputReminderImage.Source = null;
+            outputReminder.Close();
+            outputReminder = null;
+        }
+        /// <summary>The pop-up is a separate window outside this window's resources, so each theme pass hands it the current brushes.</summary>
+        void ApplyOutputReminderPalette() {
+            if (outputReminder == null) return;
+            outputReminderCard.Background = (System.Windows.Media.Brush)FindResource("SettingsPopover");
+            outputReminderCard.BorderBrush = (System.Windows.Media.Brush)FindResource("SettingsDivider");
+            outputReminderText.Foreground = (System.Windows.Media.Brush)FindResource("SettingsText");
+            outputReminderSummary.Foreground = outputReminderSize.Foreground = (System.Windows.Media.Brush)FindResource("SettingsSecondary");
+            outputReminderBadge.Background = (System.Windows.Media.Brush)FindResource("SettingsPrimaryFill");
+            outputReminderCheck.Stroke = (System.Windows.Media.Brush)FindResource("SettingsPrimaryInk");
+        }
+        /// <summary>Scaled down, never up, to fit 288 × 160 with its ratio kept.</summary>
+        static BitmapSource ReminderThumbnail(BitmapSource image) {
+            double scale = Math.Min(1, Math.Min(288.0 / image.PixelWidth, 160.0 / image.PixelHeight));
+            return scale >= 1 ? image : new TransformedBitmap(image, new ScaleTransform(scale, scale));
+        }
+        /// <summary>A synthetic 480 × 270 (16:9) picture for the preview and the checks.</summary>
+        static BitmapSource ReminderSampleImage() {
+            var visual = new DrawingVisual();
+            using (var context = visual.RenderOpen()) {
+                context.DrawRectangle(new LinearGradientBrush(System.Windows.Media.Color.FromRgb(0x3A, 0x7F, 0xB2), System.Windows.Media.Color.FromRgb(0x9E, 0xD0, 0xC8), 30), null, new Rect(0, 0, 480, 270));
+                context.DrawEllipse(System.Windows.Media.Brushes.White, null, new Point(360, 80), 36, 36);
+                context.DrawRectangle(System.Windows.Media.Brushes.WhiteSmoke, null, new Rect(48, 176, 240, 18));
+                context.DrawRectangle(System.Windows.Media.Brushes.WhiteSmoke, null, new Rect(48, 206, 160, 18));
+            }
+            var bitmap = new RenderTargetBitmap(480, 270, 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(visual); bitmap.Freeze();
+            return bitmap;
+        }
         void Panel_Deactivated(object sender, EventArgs e) {
             // Deferred at Background priority so activation has settled before HideInactivePanel
             // reads IsActive and the foreground window; checking inside the event itself would see

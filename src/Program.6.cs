@@ -82,5 +82,11 @@ namespace BelvoFen {
         return false;
       }
     }
+
+    /// <summary>
+    /// The "capturelatest" check mode. The duplicate-capture checks above keep going past a failed
+    /// check, so any FAIL line in their report makes this result false too.
+    /// </summary>
+    async Task<bool> RunCaptureLatestChecks() => await RunDuplicateCaptureChecks() && !File.ReadLines(Path.ChangeExtension(previewPath, "checks.txt")).Any(x => x.StartsWith("FAIL "));
   }
 }
