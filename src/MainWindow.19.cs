@@ -236,6 +236,8 @@ var bitmap=new RenderTargetBitmap((int)Math.Ceiling(element.ActualWidth),(int)Ma
 bitmap.Render(element);var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));
 using(var f=File.Create(path))encoder.Save(f);
 }
+// Lets one QR recognition run at a time across dialogs.
+readonly System.Threading.SemaphoreSlim recognitionGate=new System.Threading.SemaphoreSlim(1,1);
 void QrImage_Click(object sender,RoutedEventArgs e){
 // Does nothing unless the selected item has an image and the app is neither locked nor exiting.
 var item=selected;if(item?.Png==null||locked||exiting)return;
@@ -255,33 +257,20 @@ var dialog=Dialog("二维码识别 · 离线",620,430,panel,420,320);
 bool closed=false;close.Click+=(_,__)=>dialog.Close();dialog.Closed+=(_,__)=>closed=true;
 copy.Click+=(_,__)=>CopyOutput(item,text.Text);
 // Queues the original image, not the decoded text.
-add.Click+=(_,__)=>{queue.Add(new Clip{Png=item.Png,Created=DateTime.UtcNow});UpdateQueue();};
+add.Click+=(_,__)=>{queue.Add(item);UpdateQueue();};
 dialog.Loaded+=async(_,__)=>{
 // The gate allows one recognition at a time across dialogs. It is released in finally on every
 // path, including the early returns.
 await recognitionGate.WaitAsync();
 try{
-// When no valid language is stored, or it is set to Auto, the languages are tried in the order
-// listed.
-bool provided=Enum.TryParse(preferences.PreferredOcrLanguage,out OcrLanguage selected);
-var attempts=(provided&&selected!=OcrLanguage.Auto)
-  ?new[]{selected}
-  :new[]{OcrLanguage.SimplifiedChinese,OcrLanguage.TraditionalChinese,OcrLanguage.Japanese,OcrLanguage.Korean,OcrLanguage.English};
-Task<OcrResult> recognition=null;
-for(int i=0;i<attempts.Length;i++){
- if(closed)return;
- recognition=OcrRecognizer.RecognizeAsync(item.Png,attempts[i]);
- // Each language gets 12 seconds. A language that times out is not cancelled; the loop simply
- // moves on to the next.
- if(await Task.WhenAny(recognition,Task.Delay(12000))==recognition)break;
- // Once the last attempt times out, recognition is set to null, which produces the timeout message
- // below.
- if(i==attempts.Length-1)recognition=null;
- if(i+1<attempts.Length)status.Text=$"{OcrRecognizer.DisplayName(attempts[i])} 识别较慢，正在切换下一种语言…";
-}
-if(recognition==null){status.Text="识别超时，已取消；剪贴板历史未被修改。";return;}
 if(closed)return;
-string value=(await recognition).Text;
+// The QR code itself is decoded (text recognition would return the printed characters, not the
+// code's content), off the UI thread. Decoding gets 12 seconds; a decode that runs longer is not
+// cancelled, its result is simply ignored.
+var recognition=Task.Run(()=>QrTools.Decode(item.Png));
+if(await Task.WhenAny(recognition,Task.Delay(12000))!=recognition){status.Text="识别超时，已取消；剪贴板历史未被修改。";return;}
+if(closed)return;
+string value=await recognition;
 if(closed)return;
 if(string.IsNullOrWhiteSpace(value)){
  text.Text="未识别到二维码。";status.Text="没有识别到二维码，图片和记录未被修改。";return;

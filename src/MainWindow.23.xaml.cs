@@ -253,7 +253,7 @@ namespace BelvoFen
                             // preference, so a change from follow-system mode counts as a real
                             // switch.
                             bool changed = app.isDarkTheme != darkVariant;
-                            app.preferences.DarkTheme = darkVariant;
+                            app.preferences.Theme = darkVariant ? "深色" : "浅色";
                             // Same family: only the variant changes, so the theme is re-applied
                             // only if dark actually flipped.
                             if (string.Equals(app.preferences.ThemeFamily, current.Key))

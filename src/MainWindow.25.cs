@@ -295,6 +295,23 @@ namespace BelvoFen {
         /// ShowDialog blocks until it closes, so the code after it compares DirectNumberPaste
         /// against the value from before opening.
         /// </summary>
+        // The open settings window, or null; dialogs opened meanwhile are owned by it.
+        SettingsCenter settingsCenter;
+        // Raised by every settings save, so a change that awaited something can tell whether
+        // another one was saved in the meantime.
+        int settingsRevision;
+        // Entries the settings center hands to its action buttons.
+        Action openBackupRestore => BackupSettings;
+        Action openSidebarCustomizer => () => CustomizeSidebar_Click(null, null);
+        /// <summary>
+        /// Writes the live preferences. With the settings center open the write joins its save
+        /// queue, so a failure there restores the last saved appearance and shows in its status.
+        /// </summary>
+        internal Task<bool> SaveSettingsAsync() {
+            if(settingsCenter!=null)return settingsCenter.SaveThemeNow();
+            settingsRevision++;
+            return preview?Task.FromResult(true):vault.SavePreferences(preferences);
+        }
         void OpenSettingsCenter() {
             if(backupBusy||locked||exiting)return;
             if(settingsCenter!=null){settingsCenter.Window.Activate();return;}

@@ -56,6 +56,8 @@ namespace BelvoFen
             {
                 var p=new StackPanel();
                 var line=new WrapPanel();p.Children.Add(line);
+                // SetActions keeps each kind in its own list, so each kind reads its own list back.
+                List<string> Stored()=>kind=="图片"?app.preferences.ImageRowActions:kind=="文件"?app.preferences.FileRowActions:app.preferences.TextRowActions;
                 foreach(string id in OperationOptions.Allowed(kind))
                 {
                     int n=Array.IndexOf(OperationOptions.ActionIds,id);
@@ -64,13 +66,13 @@ namespace BelvoFen
                     // The delegate always reads the current preferences, and a null list means the
                     // scene defaults. It is stored in reset so the restore button and the
                     // self-check can resync every checkbox.
-                    Action refresh=delegate{box.IsChecked=(app.preferences.TextRowActions??OperationOptions.Defaults(kind)).Contains(id);};
+                    Action refresh=delegate{box.IsChecked=(Stored()??OperationOptions.Defaults(kind,app.scene)).Contains(id);};
                     refresh();reset[box]=refresh;box.Click+=Apply;line.Children.Add(box);
                     void Apply(object source,RoutedEventArgs e){
                         // Programmatic resyncs set updating, and this return keeps them from being
                         // committed as user edits.
                         if(updating)return;
-                        var old=app.preferences.TextRowActions==null?OperationOptions.Defaults(kind):new List<string>(app.preferences.TextRowActions);
+                        var old=Stored()==null?OperationOptions.Defaults(kind,app.scene):new List<string>(Stored());
                         var next=new List<string>();
                         // The new list follows the order of Allowed, not click order. Only the
                         // clicked id takes its new checkbox state; every other id keeps its old
@@ -109,23 +111,20 @@ namespace BelvoFen
                 var panel=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal,Children={box}};
                 var unit=Text(megabytes?"MB":"条",12,true);unit.Margin=new Thickness(8,0,12,0);unit.VerticalAlignment=System.Windows.VerticalAlignment.Center;panel.Children.Add(unit);
                 panel.Children.Add(ActionButton("保存",delegate{
-                    // The new limit is first tried on a clone, so a limit that would drop
-                    // important items can be refused without touching the live history.
-                    var scratch=Preferences.Clone(p,App.HistoryDirectory);
+                    // Prune never removes pinned items, favorites or snippets, so a limit they alone
+                    // exceed is refused before the live history is touched.
+                    var h=app.history;var important=h.Items.Where(OperationOptions.Important).ToArray();
                     int value;if(!Preferences.TryInteger(box.Text,out value)||(megabytes?!Preferences.ValidMegabytes(value):!Preferences.ValidItems(value))){status.Text=megabytes?"容量上限需为 16–2048 MB":"保留条数需为 100–1000 条";status.Foreground=Ink("SettingsRed");return;}
                     int before=megabytes?p.MaxMegabytes:p.MaxItems;
-                    if(megabytes)scratch.MaxMegabytes=value;else scratch.MaxItems=value;
-                    scratch.Enforce(m=>true);
-                    // If Enforce removed any pinned item, favorite or snippet on the clone, the
-                    // change is refused. Important content is never deleted automatically.
-                    if(scratch.PinnedItems.Count!=p.PinnedItems.Count||scratch.Favorites.Count!=p.Favorites.Count||scratch.Snippets.Count!=p.Snippets.Count){status.Text="不会自动删除重要记录，请先取消收藏或置顶";status.Foreground=Ink("SettingsRed");return;}
-                    // Pruning is detected when either the item count or the estimated byte total
-                    // changes on the clone.
-                    bool pruned=scratch.Items.Count!=p.Items.Count||scratch.TotalEstimatedBytes()!=p.TotalEstimatedBytes();
+                    // Important content is never deleted automatically.
+                    if(megabytes?important.Sum(x=>x.Bytes)>value*1024L*1024:important.Length>value){status.Text="不会自动删除重要记录，请先取消收藏或置顶";status.Foreground=Ink("SettingsRed");return;}
+                    // Pruning is detected when either the item count or the byte total changes.
+                    int count=h.Items.Count;long bytes=h.Items.Sum(x=>x.Bytes);
                     if(megabytes)p.MaxMegabytes=value;else p.MaxItems=value;
-                    // Memory caches are trimmed only when records were actually removed. The box
-                    // is rewritten from the stored value so it shows the normalized number.
-                    p.Enforce(m=>true);if(pruned)TrimMemoryCaches();box.Text=read().ToString();
+                    // Queue entries of removed records are dropped only when records were actually
+                    // removed. The box is rewritten from the stored value so it shows the
+                    // normalized number.
+                    h.Prune(null);bool pruned=h.Items.Count!=count||h.Items.Sum(x=>x.Bytes)!=bytes;if(pruned)app.RemoveStaleQueue();box.Text=read().ToString();
                     // The memory and startup warning appears only when the megabyte limit is
                     // raised. Lowering it, or changing the count, gives a plain or pruned message.
                     if(megabytes&&p.MaxMegabytes>before)status.Text="已保存；容量越大，内存占用及启动耗时可能增加。";else status.Text=pruned?"已保存；超出上限的普通记录已清理":"已保存";

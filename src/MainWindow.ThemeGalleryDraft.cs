@@ -25,6 +25,8 @@ public partial class MainWindow
             internal FrameworkElement Control;
             internal Border Row;
             internal bool FullWidth;
+            // The tab a setting sits on; the layout check walks pages by it.
+            internal string Group => Section;
         }
         private void RunThemeGalleryChecks()
         {

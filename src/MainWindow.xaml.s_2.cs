@@ -211,6 +211,101 @@ namespace BelvoFen
             dialog.Closed += delegate { surface.Clear(); undo.Clear(); redo.Clear(); original = null; label.Clear(); };
             RenderFeatureDialog(dialog); dialog.ShowDialog();
         }
+        /// <summary>
+        /// Exports one image as a plain PNG copy at a chosen pixel size; the record is not changed.
+        /// With the ratio linked, typing one side fills the other from the original proportions.
+        /// </summary>
+        void ResizeImage_Click(object sender, RoutedEventArgs e)
+        {
+            var item = selected;
+            if (item?.Png == null || HistoryList.SelectedItems.Count != 1 || locked || exiting) return;
+            int sourceWidth, sourceHeight;
+            try { var size = ImageExportTools.Dimensions(item.Png); sourceWidth = (int)size.Width; sourceHeight = (int)size.Height; }
+            catch { SetStatus("图片无法读取，原图保留。", false); return; }
+            var panel = new StackPanel { Margin = new Thickness(20) };
+            panel.Children.Add(ManagementLabel("原图 " + sourceWidth + " × " + sourceHeight + " 像素。导出为普通 PNG 副本，文件不加密；原图与记录保持不变。"));
+            var width = new TextBox { Text = sourceWidth.ToString(), MaxLength = 5 };
+            var height = new TextBox { Text = sourceHeight.ToString(), MaxLength = 5 };
+            NameControl(width, "导出宽度（像素）"); NameControl(height, "导出高度（像素）");
+            panel.Children.Add(ManagementLabel("宽度（像素）")); panel.Children.Add(width);
+            panel.Children.Add(ManagementLabel("高度（像素）")); panel.Children.Add(height);
+            var link = new CheckBox { Content = "锁定宽高比例", IsChecked = true, Margin = new Thickness(0, 10, 0, 0), Style = (Style)FindResource("ThemedCheckBox") };
+            panel.Children.Add(link);
+            var status = ManagementLabel("宽高需为 1–8192 像素，总像素不超过 1600 万。");
+            status.Margin = new Thickness(0, 12, 0, 0); panel.Children.Add(status);
+            var export = new Button { Content = "导出 PNG…", IsDefault = true }; var close = new Button { Content = "关闭", IsCancel = true };
+            var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+            buttons.Children.Add(export); buttons.Children.Add(close); panel.Children.Add(buttons);
+            var dialog = ManagementDialog("按尺寸导出图片", 460, 420, panel, 420, 360);
+            // The flag keeps the side filled in here from filling the first one back.
+            bool linking = false;
+            Action<TextBox, TextBox, int, int> follow = (changed, other, axis, otherAxis) => {
+                if (linking || link.IsChecked != true || !int.TryParse(changed.Text.Trim(), out int value) || value < 1) return;
+                linking = true; other.Text = ImageExportTools.LinkedSize(value, axis, otherAxis).ToString(); linking = false; };
+            width.TextChanged += delegate { follow(width, height, sourceWidth, sourceHeight); };
+            height.TextChanged += delegate { follow(height, width, sourceHeight, sourceWidth); };
+            link.Click += delegate { follow(width, height, sourceWidth, sourceHeight); };
+            close.Click += delegate { dialog.Close(); };
+            export.Click += delegate {
+                if (locked || exiting || !history.Items.Contains(item)) { status.Text = "原图已清理或会话已锁定，未导出。"; return; }
+                if (!int.TryParse(width.Text.Trim(), out int w) || !int.TryParse(height.Text.Trim(), out int h)) { status.Text = "请输入整数像素尺寸。"; return; }
+                byte[] png;
+                try { png = ImageExportTools.ResizePng(item.Png, w, h); }
+                catch (Exception exception) { status.Text = exception is ArgumentException ? exception.Message : "图片无法缩放，原图保留。"; return; }
+                if (preview) { status.Text = "演示模式不导出文件。"; return; }
+                var box = new SaveFileDialog { Title = "导出普通 PNG · 文件不加密", Filter = "PNG 图片 (*.png)|*.png", DefaultExt = ".png", AddExtension = true,
+                    OverwritePrompt = true, FileName = "剪贴板图片-" + w + "x" + h, CheckPathExists = true };
+                // The save dialog is modal, so the session state is checked again after it closes.
+                if (box.ShowDialog(dialog) != true || locked || exiting) return;
+                try { SceneTools.SavePng(box.FileName, png); status.Text = "已导出 " + w + " × " + h + " PNG，文件不加密；原图保留。"; }
+                catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException
+                    or System.Security.SecurityException or ArgumentException or NotSupportedException)
+                { status.Text = "图片未能保存，请检查目标目录权限与可用空间。"; }
+            };
+            if (preview && previewMode.Contains("resizeexport") && !string.IsNullOrWhiteSpace(previewPath))
+                dialog.Loaded += async delegate { await System.Threading.Tasks.Task.Delay(200); CapturePrivacyCatalog(dialog, previewPath); dialog.Close(); };
+            dialog.ShowDialog();
+        }
+        /// <summary>
+        /// Shows two selected images side by side, left and right in list order; read-only.
+        /// </summary>
+        void CompareImages_Click(object sender, RoutedEventArgs e)
+        {
+            if (locked || exiting) return;
+            var pair = HistoryList.Items.Cast<Clip>().Where(x => HistoryList.SelectedItems.Contains(x)).ToArray();
+            if (pair.Length != 2 || pair.Any(x => x.Png == null)) { SetStatus("请选择两张图片进行对照", false); return; }
+            BitmapSource[] images;
+            try { images = pair.Select(x => ImageEdits.Decode(x.Png)).ToArray(); }
+            catch { SetStatus("图片无法打开；对照支持最高 8192 边长、1600 万像素。", false); return; }
+            var sides = new Grid();
+            sides.ColumnDefinitions.Add(new ColumnDefinition());
+            sides.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
+            sides.ColumnDefinitions.Add(new ColumnDefinition());
+            for (int i = 0; i < 2; i++)
+            {
+                var side = new DockPanel();
+                var caption = ManagementLabel((i == 0 ? "左：" : "右：") + pair[i].Source + " · " + pair[i].Created.ToLocalTime().ToString("MM-dd HH:mm")
+                    + " · " + images[i].PixelWidth + " × " + images[i].PixelHeight);
+                DockPanel.SetDock(caption, Dock.Top); side.Children.Add(caption);
+                var image = new Image { Source = images[i], Stretch = Stretch.Uniform };
+                RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
+                AutomationProperties.SetName(image, i == 0 ? "左侧图片" : "右侧图片");
+                var frame = new Border { Child = image, BorderThickness = new Thickness(1), Padding = new Thickness(4) };
+                frame.SetResourceReference(Border.BorderBrushProperty, "ListDivider");
+                side.Children.Add(frame);
+                Grid.SetColumn(side, i * 2); sides.Children.Add(side);
+            }
+            var panel = new DockPanel { Margin = new Thickness(16) };
+            var close = new Button { Content = "关闭", IsCancel = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+            DockPanel.SetDock(close, Dock.Bottom); panel.Children.Add(close);
+            panel.Children.Add(sides);
+            var dialog = Dialog("两图对照 · 本地预览", 980, 640, panel, 600, 420);
+            close.Click += delegate { dialog.Close(); };
+            dialog.Closed += delegate { sides.Children.Clear(); images = null; };
+            if (preview && previewMode.Contains("compare") && !string.IsNullOrWhiteSpace(previewPath))
+                dialog.Loaded += async delegate { await System.Threading.Tasks.Task.Delay(200); CapturePrivacyCatalog(dialog, previewPath); dialog.Close(); };
+            dialog.ShowDialog();
+        }
         // The open preset menu, and the typed zoom editor with the text it opened with.
         System.Windows.Controls.ContextMenu imageZoomPresetMenu;
         bool editingImageZoom;

@@ -63,6 +63,11 @@ namespace BelvoFen {
   /// caller's range message covers them.
   /// </summary>
   internal static bool TryInteger(string text,out int value){return int.TryParse((text??"").Trim(),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out value);}
+  /// <summary>
+  /// The ranges LoadPreferences clamps stored limits to; settings input outside them is refused.
+  /// </summary>
+  internal static bool ValidMegabytes(int value){return value>=16&&value<=2048;}
+  internal static bool ValidItems(int value){return value>=100&&value<=1000;}
  }
  /// <summary>
  /// A named chain of text steps; the preset picker shows it by name.

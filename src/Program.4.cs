@@ -216,6 +216,38 @@ public partial class MainWindow : Window {
     /// </summary>
     async Task<bool> MoveSidebarTool(string key, int offset) { var actions = CurrentSidebarActions().ToList(); var index = actions.IndexOf(key); var target = index + offset; if (index < 0 || target < 0 || target >= actions.Count) return false; actions.RemoveAt(index); actions.Insert(target, key); return await SaveSidebarActions(actions); }
 
+    // The order and expanded state the toolbar was last built with; RebuildSidebar skips a rebuild
+    // that would change neither. sidebarSaving is set while a layout write is pending.
+    string[] sidebarOrder;
+    bool sidebarExpanded, sidebarSaving;
+
+    /// <summary>
+    /// Shows the new toolbar order at once and writes it. A failed write puts the previous order
+    /// back on the toolbar and in the catalog, so they always show what is stored. Only one write
+    /// runs at a time; a request during it is refused.
+    /// </summary>
+    async Task<bool> SaveSidebarActions(IEnumerable<string> actions) {
+        if (locked || exiting || sidebarSaving) return false;
+        var previous = preferences.SidebarActions; bool saved = false;
+        sidebarSaving = true; preferences.SidebarActions = SidebarLayout.Normalize(actions).ToList(); RebuildSidebar();
+        try {
+            saved = preview || await vault.SavePreferences(preferences);
+            if (!saved) { preferences.SidebarActions = previous; RebuildSidebar(); SetStatus("工具栏保存失败，已恢复原布局。", false); }
+            if (sidebarCatalogStatus != null) { sidebarCatalogStatus.Text = saved ? "已保存 · 工具栏共 " + CurrentSidebarActions().Length + " 项" : "保存失败，已恢复原布局，请重试。"; sidebarCatalogStatus.SetResourceReference(TextBlock.ForegroundProperty, saved ? "ListSecondary" : "DangerText"); }
+            return saved;
+        } finally { sidebarSaving = false; refreshSidebarCatalog?.Invoke(); }
+    }
+
+    /// <summary>
+    /// A rebuild can move a toolbar button under the still pointer, and the menu hands focus back
+    /// to the list: the hover position is re-based so that no row or category is switched by hover
+    /// without a real pointer move.
+    /// </summary>
+    void CancelPreview() { ResetCategoryHover(); ResetHistoryHoverPosition(); }
+
+    /// <summary>A queue row drag interrupted by the menu is dropped, so a late drop cannot reorder the queue.</summary>
+    void CancelQueuePreview() { draggingQueueKey = null; }
+
     #endregion
 }
 }
