@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
+using System.Windows.Input;
 using WinMedia = System.Windows.Media;
 
 namespace BelvoFen
@@ -27,6 +30,15 @@ namespace BelvoFen
             internal string Description;
             internal bool Checking;
             internal bool AllowClose;
+
+            /// <summary>
+            /// A window may close without asking once the close was approved, or when nothing is
+            /// being checked, saved or left unsaved.
+            /// </summary>
+            internal bool CanLeave()
+            {
+                return AllowClose || !Checking && !Busy() && !Dirty();
+            }
         }
 
         internal sealed class TextEditorSurface : Grid
@@ -138,6 +150,136 @@ namespace BelvoFen
                         || (IsSnippet && SnippetLanguage.SelectedItem as string != BaselineLanguage)
                         || (IsNewSnippet && SnippetSourceId != null);
                 }
+            }
+
+            internal Popup Find;
+            internal ContextMenu Menu;
+            private TextBox findQuery;
+            private TextBlock findCount;
+
+            /// <summary>
+            /// The records the draft stands for: its sources, the source of a new snippet, or the
+            /// record it edits.
+            /// </summary>
+            internal string[] SourceIds
+            {
+                get { return Sources != null ? Sources.Select(x => x.Id).ToArray() : new[] { IsNewSnippet ? SnippetSourceId : Id }; }
+            }
+
+            /// <summary>
+            /// The text the draft would save or output now.
+            /// </summary>
+            internal string BuildText()
+            {
+                return Editor.Text;
+            }
+
+            /// <summary>
+            /// The find bar and the editor menus keep Escape for themselves while open.
+            /// </summary>
+            internal bool EditorMenusOpen()
+            {
+                return Find?.IsOpen == true || Menu?.IsOpen == true;
+            }
+
+            /// <summary>
+            /// PageUp and PageDown move through the body that is showing, even while focus sits in
+            /// the title or a field; a focused multi-line box pages itself.
+            /// </summary>
+            internal void HandlePagerKey(KeyEventArgs args)
+            {
+                if (Keyboard.FocusedElement is RichTextBox || (Keyboard.FocusedElement as TextBox)?.AcceptsReturn == true) return;
+                TextBoxBase body = Markdown.Mode == "预览" ? (TextBoxBase)Markdown.Preview : Editor;
+                if (args.Key == Key.PageDown) body.PageDown(); else body.PageUp();
+                args.Handled = true;
+            }
+
+            /// <summary>
+            /// A popup does not follow its target when the window resizes, so an open find bar is
+            /// placed again.
+            /// </summary>
+            internal void NotifyLayoutChanged()
+            {
+                if (Find?.IsOpen != true) return;
+                Find.HorizontalOffset += 1;
+                Find.HorizontalOffset -= 1;
+            }
+
+            /// <summary>
+            /// Opens the find bar over the top right of the body, seeded with a one-line selection.
+            /// Enter finds the next match, Shift+Enter the previous one, Escape returns to the text.
+            /// </summary>
+            internal void OpenEditorFind()
+            {
+                if (Find == null)
+                {
+                    findQuery = new TextBox { Width = 180, Height = 30, MinHeight = 30, MaxLength = 200, Margin = new Thickness(0, 0, 6, 0) };
+                    findQuery.SetResourceReference(StyleProperty, "SettingsInput");
+                    NameControl(findQuery, "查找正文");
+                    findCount = new TextBlock { MinWidth = 52, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
+                    findCount.SetResourceReference(TextBlock.ForegroundProperty, "ListSecondary");
+                    var bar = new StackPanel { Orientation = Orientation.Horizontal };
+                    bar.Children.Add(findQuery);
+                    bar.Children.Add(findCount);
+                    foreach (var (label, name, step) in new[] { ("↑", "上一个匹配", -1), ("↓", "下一个匹配", 1), ("×", "关闭查找", 0) })
+                    {
+                        var button = new Button { Content = label, Width = 30, Height = 30, ToolTip = name };
+                        button.SetResourceReference(StyleProperty, "EditorActionButton");
+                        NameControl(button, name);
+                        button.Click += delegate { if (step == 0) CloseFind(); else FindMatch(step); };
+                        bar.Children.Add(button);
+                    }
+                    var frame = new Border { Child = bar, Padding = new Thickness(8), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1) };
+                    frame.SetResourceReference(Border.BackgroundProperty, "Tone35");
+                    frame.SetResourceReference(Border.BorderBrushProperty, "ListDivider");
+                    Find = new Popup
+                    {
+                        Child = frame, StaysOpen = true, AllowsTransparency = true, PlacementTarget = Markdown.BodyFrame, Placement = PlacementMode.Custom,
+                        CustomPopupPlacementCallback = (popup, target, offset) => new[] { new CustomPopupPlacement(new Point(Math.Max(0, target.Width - popup.Width - 12), 8), PopupPrimaryAxis.None) }
+                    };
+                    // As a child of the surface the bar takes the window's styles and no space.
+                    Children.Add(Find);
+                    findQuery.TextChanged += delegate { FindMatch(0); };
+                    findQuery.PreviewKeyDown += (sender, e) =>
+                    {
+                        if (e.Key == Key.Escape) { CloseFind(); e.Handled = true; }
+                        else if (e.Key == Key.Return) { FindMatch(Keyboard.Modifiers == ModifierKeys.Shift ? -1 : 1); e.Handled = true; }
+                    };
+                    // A surface that is hidden, closed or moved must not leave the bar floating.
+                    IsVisibleChanged += delegate { if (!IsVisible) Find.IsOpen = false; };
+                    Editor.IsInactiveSelectionHighlightEnabled = true;
+                }
+                if (Markdown.Mode == "预览") Markdown.SelectMode("源码");
+                if (Editor.SelectionLength > 0 && Editor.SelectedText.IndexOfAny(new[] { '\r', '\n' }) < 0) findQuery.Text = Editor.SelectedText;
+                Find.IsOpen = true;
+                findQuery.Focus();
+                findQuery.SelectAll();
+            }
+
+            private void CloseFind()
+            {
+                Find.IsOpen = false;
+                Editor.Focus();
+            }
+
+            /// <summary>
+            /// Selects the match at or after the caret (0), after it (1) or before it (-1), wrapping
+            /// around the ends; matching ignores case.
+            /// </summary>
+            private void FindMatch(int step)
+            {
+                string query = findQuery.Text, text = Editor.Text;
+                var hits = new List<int>();
+                for (int i = query.Length == 0 ? -1 : text.IndexOf(query, StringComparison.OrdinalIgnoreCase); i >= 0; i = text.IndexOf(query, i + query.Length, StringComparison.OrdinalIgnoreCase))
+                    hits.Add(i);
+                if (hits.Count == 0) { findCount.Text = query.Length == 0 ? "" : "无结果"; return; }
+                int caret = Editor.SelectionStart;
+                int found = step < 0 ? hits.FindLastIndex(x => x < caret) : hits.FindIndex(x => step == 0 ? x >= caret : x > caret);
+                if (found < 0) found = step < 0 ? hits.Count - 1 : 0;
+                Editor.Select(hits[found], query.Length);
+                int line = Editor.GetLineIndexFromCharacterIndex(hits[found]);
+                if (line >= 0) Editor.ScrollToLine(line);
+                findCount.Text = (found + 1) + " / " + hits.Count;
             }
         }
 

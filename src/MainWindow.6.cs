@@ -269,7 +269,7 @@ namespace BelvoFen
             DockPanel.SetDock(itemMore, Dock.Right);
             headerActions.Children.Add(itemMore);
             itemMore.Click += (_, args) => {
-                ContextMenu menu = EditorSecondaryMenu(surface, surface.DetachedWindow ?? surface.Editor);
+                ContextMenu menu = EditorSecondaryMenu(surface, surface.DetachedWindow ?? (FrameworkElement)surface.Editor);
                 menu.PlacementTarget = itemMore; menu.IsOpen = true;
             };
             headerActions.Children.Add(done);
@@ -347,7 +347,7 @@ namespace BelvoFen
             // so a failed prompt never discards unsaved text.
             window.Closing += async (_, args) =>
             {
-                try { if (!await ConfirmEditorDraft(surface.Guard)) args.Cancel = true; else CloseEditorSearch(surface); }
+                try { if (surface.DetachedWindow == window && !await ConfirmEditorDraft(surface.Guard)) args.Cancel = true; else CloseEditorSearch(surface); }
                 catch { args.Cancel = true; }
             };
             // The surface is forgotten only if this window is still its detached window; a window
@@ -631,6 +631,227 @@ namespace BelvoFen
                 return;
             }
             await PinFavoriteContent();
+        }
+
+        /// <summary>
+        /// Only the record itself, a text favorite or code snippet still in history, is edited in
+        /// place; queue snapshots and ordinary history go through an output draft.
+        /// </summary>
+        internal bool CanEditFavoriteContent(Clip item)
+        {
+            return item != null && item.QueueKey == null && (item.Favorite || item.IsCodeSnippet) && DeveloperTools.IsText(item)
+                && history.Items.Any(x => x.Id == item.Id);
+        }
+
+        /// <summary>
+        /// The preview hosts the favorite editor for one editable favorite, or a snippet in any
+        /// filter, shown in a pinned or large preview.
+        /// </summary>
+        bool FavoriteContentEligible => ready && !locked && !exiting && previewOpen && (previewPinned || largePreview)
+            && HistoryList.SelectedItems.Count == 1 && CanEditFavoriteContent(selected) && (filter == "收藏" || selected.IsCodeSnippet);
+
+        /// <summary>
+        /// A saved name must be 1 to 80 characters without line breaks, so a name drawn from the
+        /// text is flattened and cut to fit.
+        /// </summary>
+        string FavoriteContentTitle(Clip item)
+        {
+            string title = new string(item.Title.Select(c => char.IsControl(c) ? ' ' : c).ToArray()).Trim();
+            return title.Length > 80 ? title.Substring(0, 80).TrimEnd() : title;
+        }
+
+        /// <summary>
+        /// One draft per record: an existing draft is returned as it is, an output draft of the
+        /// same single record becomes its favorite draft, otherwise a new surface is built.
+        /// </summary>
+        internal TextEditorSurface FavoriteContentFor(Clip item)
+        {
+            if (favoriteContentDrafts.TryGetValue(item.Id, out var surface)) return surface;
+            // Marking a record as a favorite while it is edited keeps the one draft, its undo
+            // history and its guard.
+            if (outputContentDrafts.TryGetValue("output:" + item.ViewKey, out surface) && !surface.Disposed)
+            {
+                outputContentDrafts.Remove(surface.Id);
+                if (inlineOutputContent == surface) inlineOutputContent = null;
+            }
+            else surface = CreateTextEditor(item.TextNoteRevision(FavoriteContentTitle(item), item.Text));
+            surface.Loading = true;
+            try
+            {
+                surface.Id = item.Id; surface.Sources = null; surface.Original = item.Text;
+                // Baselines are the stored record, so every difference still in a field counts as
+                // an edit and a save detects changes made elsewhere.
+                surface.BaselineText = item.Text; surface.BaselineAlias = item.Alias; surface.BaselineTitle = FavoriteContentTitle(item);
+                surface.BaselineGroup = item.FavoriteGroup ?? ""; surface.BaselineNote = item.Note ?? "";
+                surface.BaselineSlot = Math.Max(0, Math.Min(9, item.FavoriteSlot)); surface.BaselineTags = (item.Tags ?? new string[0]).ToArray();
+                if (item.IsCodeSnippet && !surface.IsSnippet) { ConfigureSnippetContent(surface, item, null); LoadSnippetMetadata(surface, item); }
+            }
+            finally { surface.Loading = false; }
+            favoriteContentDrafts.Add(item.Id, surface);
+            FavoriteContentChanged(surface);
+            return surface;
+        }
+
+        /// <summary>
+        /// The edit entry of the reading view; it takes the same route as the edit tool.
+        /// </summary>
+        private void BeginFavoriteContentEdit(object sender, RoutedEventArgs e) => Edit_Click(sender, e);
+
+        /// <summary>
+        /// Arranges the preview for the current selection: a docked new snippet or output draft,
+        /// the selected favorite's editing draft, or the reading view. No draft is created here.
+        /// </summary>
+        internal void UpdateFavoriteContent()
+        {
+            if (FavoriteContentHost == null) return;
+            if (!UpdateNewSnippetContent() && !UpdateOutputContent())
+            {
+                activeFavoriteContent = FavoriteContentEligible && favoriteContentDrafts.TryGetValue(selected.Id, out var draft) && !draft.Disposed ? draft : null;
+                // A kept or detached draft stays active for the item, but only an editing draft
+                // outside its own window takes over the preview body.
+                TextEditorSurface surface = InlineTextEditing ? activeFavoriteContent : null;
+                FavoriteButton.Visibility = PinButton.Visibility = PreviewMoreButton.Visibility = Visibility.Visible;
+                if (surface != null)
+                {
+                    FavoriteContentTools.Visibility = FavoriteContentHost.Visibility = Visibility.Visible;
+                    FavoriteReadingBody.Visibility = Visibility.Collapsed;
+                    if (!ReferenceEquals(FavoriteContentHost.Child, surface)) { FavoriteContentHost.Child = null; FavoriteContentHost.Child = surface; }
+                    surface.Editor.IsReadOnly = false; surface.Title.Visibility = Visibility.Visible;
+                    if (surface.IsSnippet) surface.SnippetFields.Visibility = Visibility.Visible;
+                    DetailKind.Text = TextEditorCaption(surface); DetailNote.Text = TextEditorDescription(surface);
+                    CodeTools.Visibility = ImageTools.Visibility = Visibility.Collapsed;
+                }
+                else
+                {
+                    FavoriteContentHost.Child = null;
+                    FavoriteContentHost.Visibility = Visibility.Collapsed;
+                    FavoriteReadingBody.Visibility = Visibility.Visible;
+                    FavoriteContentTools.Visibility = ReadingTextEligible ? Visibility.Visible : Visibility.Collapsed;
+                }
+            }
+            UpdateReadingPresentation();
+            UpdateFavoriteContentTools();
+        }
+
+        IEnumerable<TextEditorSurface> EditorSurfaces => favoriteContentDrafts.Values.Concat(outputContentDrafts.Values).Concat(newSnippetContentDrafts.Values);
+
+        /// <summary>
+        /// Refreshes every editor window and, while a draft is edited in the preview, the status
+        /// line and the footer actions, which then act on the draft instead of the record.
+        /// </summary>
+        void UpdateFavoriteContentTools()
+        {
+            foreach (TextEditorSurface draft in EditorSurfaces.ToArray()) draft.RefreshWindow?.Invoke();
+            if (FavoriteContentTools == null) return;
+            TextEditorSurface surface = InlineTextEditing ? CurrentTextEditor : null;
+            FavoriteContentCancel.Visibility = FavoriteContentDetach.Visibility = FavoriteContentSaveAs.Visibility = surface != null ? Visibility.Visible : Visibility.Collapsed;
+            if (surface == null) { FavoriteContentSave.Visibility = Visibility.Collapsed; return; }
+            FavoriteContentStatus.Text = EditorStatusSummary(surface);
+            FavoriteContentStatus.ToolTip = EditorStatusText(surface);
+            FavoriteContentStatus.SetResourceReference(TextBlock.ForegroundProperty, surface.Error ? "DangerText" : "ListSecondary");
+            FavoriteContentCount.Text = EditorCounter(surface);
+            FavoriteContentEdit.Visibility = Visibility.Collapsed;
+            FavoriteContentCopy.Visibility = FavoriteContentQueue.Visibility = FavoriteContentPin.Visibility = Visibility.Visible;
+            FavoriteContentCancel.Content = "返回预览";
+            FavoriteContentCancel.ToolTip = surface.Dirty ? "结束编辑 · 选择保存、保留草稿或放弃修改" : "返回预览";
+            // An output draft never overwrites its sources; it is saved as a new favorite instead.
+            FavoriteContentSave.Visibility = surface.IsOutput ? Visibility.Collapsed : Visibility.Visible;
+            FavoriteContentSave.Content = surface.IsNewSnippet ? "保存片段" : "保存修改";
+            FavoriteContentSave.ToolTip = (surface.IsSnippet ? "保存代码片段" : "保存修改") + " · Ctrl+S";
+            NameControl(FavoriteContentSave, surface.IsSnippet ? "保存代码片段" : "保存当前收藏修改");
+            FavoriteContentSave.IsEnabled = (surface.IsNewSnippet || surface.Dirty) && !surface.SaveAsDirty && !surface.Saving;
+            FavoriteContentSaveAs.Content = "更多输出 ▾";
+            FavoriteContentSaveAs.ToolTip = "另存为收藏或代码片段，原记录保留";
+            FavoriteContentDetach.ToolTip = "在独立窗口中编辑同一草稿";
+            FavoriteContentCopy.ToolTip = "复制当前草稿 · 不自动保存";
+            NameControl(FavoriteContentCopy, "复制当前草稿");
+            FavoriteContentQueue.ToolTip = "将当前草稿加入队列 · 原记录保留";
+            FavoriteContentPin.ToolTip = "固定为文字便签 · 未保存的修改先保存";
+            NameControl(FavoriteContentPin, "固定便签");
+            FavoriteContentPaste.ToolTip = "粘贴当前草稿，不自动保存 · Ctrl+Enter 纯文本粘贴";
+            NameControl(FavoriteContentPaste, "粘贴当前草稿");
+            FavoriteContentCancel.IsEnabled = FavoriteContentSaveAs.IsEnabled = FavoriteContentDetach.IsEnabled = !surface.Saving;
+            FavoriteContentCopy.IsEnabled = FavoriteContentQueue.IsEnabled = FavoriteContentPaste.IsEnabled = !surface.Saving && !sending;
+        }
+
+        /// <summary>
+        /// Runs after every user edit of a draft field and states whether the draft still differs
+        /// from what it was opened on; programmatic loads are not edits.
+        /// </summary>
+        internal void FavoriteContentChanged(TextEditorSurface surface)
+        {
+            if (surface == null || surface.Disposed || surface.Loading || surface.Saving) return;
+            string kept = surface.IsOutput || surface.IsNewSnippet ? "原记录保留" : "原内容未变";
+            surface.Error = false;
+            surface.Status = !surface.Dirty
+                ? surface.IsOutput ? "原记录未变 · 可编辑后粘贴或另存"
+                : surface.IsNewSnippet ? "新片段尚未保存 · 保存会新建记录，来源保留"
+                : "原内容未变 · 保存后更新这条" + (surface.IsSnippet ? "片段" : "收藏")
+                : surface.Editor.Text != surface.BaselineText || surface.Title.Text != surface.BaselineTitle ? "草稿未保存 · " + kept
+                : "有未保存修改 · " + kept;
+            UpdateFavoriteContentTools();
+        }
+
+        /// <summary>
+        /// Ends a draft for good: its guard, window and find bar go, and its text, fields and
+        /// undo history are wiped so a discarded or locked-away edit leaves nothing behind.
+        /// </summary>
+        internal void ForgetFavoriteContent(TextEditorSurface surface)
+        {
+            if (surface == null || surface.Disposed) return;
+            bool shown = FavoriteContentHost.Child == surface;
+            // Disposed first, so the guard reports no draft and closing the window asks nothing.
+            surface.Disposed = true; surface.Editing = false; surface.SaveAsDirty = false;
+            if (surface.Guard != null) editorDrafts.Remove(surface.Guard);
+            foreach (var drafts in new[] { favoriteContentDrafts, outputContentDrafts, newSnippetContentDrafts })
+                if (surface.Id != null && drafts.TryGetValue(surface.Id, out var found) && found == surface) drafts.Remove(surface.Id);
+            if (activeFavoriteContent == surface) activeFavoriteContent = null;
+            if (inlineOutputContent == surface) inlineOutputContent = null;
+            if (inlineNewSnippetContent == surface) inlineNewSnippetContent = null;
+            CloseEditorSearch(surface);
+            CloseFavoriteContentWindow(surface);
+            if (shown) FavoriteContentHost.Child = null;
+            surface.Loading = true;
+            surface.Editor.IsUndoEnabled = false;
+            foreach (TextBox box in new[] { surface.Editor, surface.Title, surface.Note, surface.Group, surface.SaveAsTitle, surface.SaveAsGroup, surface.TagInput }) box?.Clear();
+            surface.Tags = surface.BaselineTags = new string[0];
+            surface.BaselineText = surface.BaselineTitle = surface.BaselineNote = surface.BaselineGroup = "";
+            surface.Sources = null; surface.Original = surface.BaselineAlias = null; surface.SavedOutput = null;
+            surface.Markdown?.Dispose();
+            if (shown) UpdateFavoriteContent();
+        }
+
+        /// <summary>
+        /// Drops every draft without asking, as lock, reset and the checks require.
+        /// </summary>
+        internal void ClearFavoriteContentDrafts()
+        {
+            foreach (TextEditorSurface surface in EditorSurfaces.ToArray()) ForgetFavoriteContent(surface);
+            activeFavoriteContent = inlineOutputContent = inlineNewSnippetContent = null;
+            UpdateFavoriteContent();
+        }
+
+        /// <summary>
+        /// Fits the draft prompt to what the surface is now: its wording follows the kind, which
+        /// can change while open, and keeping the draft closes the editing view only.
+        /// </summary>
+        void ConfigureEditorGuard(TextEditorSurface surface)
+        {
+            EditorDraftGuard guard = surface.Guard;
+            if (guard == null) return;
+            guard.Describe = () => surface.IsOutput ? "本次输出有尚未另存的修改。保存会新建收藏，原始记录保留。"
+                : surface.IsNewSnippet ? "代码片段有尚未保存的修改。保存会新建片段，来源记录保留。"
+                : (surface.IsSnippet ? "代码片段“" : "收藏“") + surface.BaselineTitle + "”有未保存的修改。保存后继续，或放弃本次编辑。";
+            guard.Keep = () => KeepEditorDraft(surface);
+        }
+
+        /// <summary>
+        /// Ctrl+S and the draft prompt save the same way: an open save-as form saves the copy,
+        /// otherwise the draft goes to its own target.
+        /// </summary>
+        internal Task<bool> SaveEditorDraft(TextEditorSurface surface)
+        {
+            return surface?.SaveAsDirty == true ? SaveEditorCopy(surface) : SaveFavoriteContent(surface);
         }
 
         async Task<bool> HandleFavoriteContentKey(KeyEventArgs e)
