@@ -67,6 +67,15 @@ public partial class MainWindow: System.Windows.Window, System.Windows.Markup.IC
         else Paste_Click(sender, e);
     }
 
+    /// <summary>
+    /// Plain-text paste: the draft while one is edited in the preview, otherwise the selected record.
+    /// </summary>
+    private async void Plain_Click(object sender, RoutedEventArgs e)
+    {
+        if (InlineTextEditing) await PasteFavoriteContent(CurrentTextEditor, true);
+        else await PasteCurrentSelection(true);
+    }
+
     private void FavoriteContentCopy_Click(object sender, RoutedEventArgs e)
     {
         if (InlineTextEditing) CopyOutputContent(CurrentTextEditor);

@@ -112,6 +112,20 @@ public partial class MainWindow
             ? CaptureOutputEditorPreview(editor, requestedOperation)
             : Task.CompletedTask;
     }
+    /// <summary>
+    /// Photographs the opened editor once layout, its tools and deferred template work have
+    /// settled, with its state beside it; the template mode photographs its fill dialog instead.
+    /// </summary>
+    async Task CaptureOutputEditorPreview(TextEditorSurface editor, string requestedOperation)
+    {
+        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        await Task.Delay(200);
+        if (editor == null || editor.Disposed) return;
+        if (previewMode.Contains("templateprogress")) { editor.FillOutputTemplate?.Invoke(); return; }
+        CaptureUnifiedEditorWindow(editor.DetachedWindow ?? this, previewPath);
+        File.WriteAllLines(Path.ChangeExtension(previewPath, "txt"), new[] { "operation=" + (requestedOperation ?? "none"),
+            "sources=" + (editor.Sources?.Length ?? 1), "category=" + editor.ToolCategory, "status=" + editor.Status });
+    }
     void PrivacySettings_Click(object s, RoutedEventArgs e)
     {
         if (backupBusy || locked || exiting)

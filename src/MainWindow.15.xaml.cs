@@ -98,7 +98,7 @@ async Task<bool> RunOrdinaryRefreshChecks()
         check(draft.Guard.Dirty()&&draft.Editor.Text.EndsWith("未保存草稿")&&!source.Text.EndsWith("未保存草稿"),"搜索刷新保留原文和未保存草稿");
         // The paste value must be a new clip built from the editor text, not the original record.
         check(!ReferenceEquals(FavoriteContentOutput(source),source),"草稿输出仍从统一编辑器读取");
-        check((string?)ClipboardCodec.Output(FavoriteContentOutput(source)).GetData(System.Windows.DataFormats.UnicodeText)==draft.Editor.Text,"粘贴数据保留完整草稿正文");
+        check((string?)ClipboardCodec.Output(FavoriteContentOutput(source),true,null).GetData(System.Windows.DataFormats.UnicodeText)==draft.Editor.Text,"粘贴数据保留完整草稿正文");
         ForgetFavoriteContent(draft);
         // Long summaries render only a prefix, but highlights must still target hits after that prefix.
         history.Items.Clear();filter="全部";SearchBox.Clear();
@@ -142,6 +142,8 @@ async Task<bool> RunOrdinaryRefreshChecks()
         File.WriteAllLines(Path.ChangeExtension(previewPath,"checks.txt"),log);
     }
 }
+    // The output draft docked in the preview; dropped once the selection no longer matches it.
+    TextEditorSurface? inlineOutputContent;
     private TextEditorSurface? InlineOutputContent=>
         inlineOutputContent is{Disposed:false,DetachedWindow:null}&&previewOpen&&(previewPinned||largePreview)?inlineOutputContent:null;
     /// <summary>

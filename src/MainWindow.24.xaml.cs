@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -156,23 +155,6 @@ namespace BelvoFen
             internal ContextMenu Menu;
             private TextBox findQuery;
             private TextBlock findCount;
-
-            /// <summary>
-            /// The records the draft stands for: its sources, the source of a new snippet, or the
-            /// record it edits.
-            /// </summary>
-            internal string[] SourceIds
-            {
-                get { return Sources != null ? Sources.Select(x => x.Id).ToArray() : new[] { IsNewSnippet ? SnippetSourceId : Id }; }
-            }
-
-            /// <summary>
-            /// The text the draft would save or output now.
-            /// </summary>
-            internal string BuildText()
-            {
-                return Editor.Text;
-            }
 
             /// <summary>
             /// The find bar and the editor menus keep Escape for themselves while open.

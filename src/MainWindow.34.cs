@@ -1,8 +1,11 @@
 #nullable disable
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 namespace BelvoFen
 {
     public partial class MainWindow
@@ -130,6 +133,242 @@ namespace BelvoFen
         bool IsSceneFilterButton(Button button)
         {
             return button.Tag as string == AutoCategories.SceneFilter(scene);
+        }
+
+        /// <summary>The short status under an inline editor: any unsaved change reads the same, the detail stays in the tooltip.</summary>
+        string EditorStatusSummary(TextEditorSurface surface)
+        {
+            if (surface.Saving) return "保存中…";
+            return surface.Dirty && !surface.Error ? "有未保存修改" : surface.Status?.Split(new[] { " · " }, StringSplitOptions.None)[0];
+        }
+
+        /// <summary>The full status of an editor, with a reminder when unsaved changes are not already named in it.</summary>
+        string EditorStatusText(TextEditorSurface surface)
+        {
+            string status = surface.Status ?? "";
+            if (!surface.Dirty || status.Contains("未保存")) return status;
+            return status + "\n" + (surface.IsOutput ? "修改尚未另存 · 原记录保留" : "修改尚未保存 · 原内容未变");
+        }
+
+        /// <summary>Character count of the draft body.</summary>
+        string EditorCounter(TextEditorSurface surface)
+        {
+            return surface.Editor.Text.Length.ToString("N0") + " 字符";
+        }
+
+        /// <summary>The editor's "更多" menu: find, text tools and organising the item. Dialogs it opens belong to the owner's window.</summary>
+        ContextMenu EditorSecondaryMenu(TextEditorSurface surface, FrameworkElement owner)
+        {
+            var menu = new ContextMenu { PlacementTarget = owner, Style = (Style)FindResource(typeof(ContextMenu)) };
+            surface.Menu = menu;
+            Window host = Window.GetWindow(owner) ?? this;
+            AddEditorMenuItem(menu, "查找 · Ctrl+F", () => { surface.Editor.Focus(); surface.OpenEditorFind(); });
+            AddEditorMenuItem(menu, "文字工具", () => ShowEditorTools(surface));
+            AddEditorMenuItem(menu, "填写模板…", () => { EnsureEditorTools(surface); surface.FillOutputTemplate(); });
+            AddEditorMenuItem(menu, "动作预设…", () => ShowActionPresets(host, surface.Editor));
+            AddEditorMenuItem(menu, "备注", () => ShowEditorNote(surface));
+            AddEditorMenuItem(menu, "标签", () => ShowEditorTags(surface, null));
+            AddEditorMenuItem(menu, "条目属性", () => ShowEditorProperties(surface, true));
+            AddEditorMenuItem(menu, surface.DetachedWindow == null ? "在独立窗口中编辑" : "返回双栏编辑", () => ToggleFavoriteContentWindow(surface));
+            return menu;
+        }
+
+        /// <summary>The "更多输出" menu: every way the draft leaves the editor besides saving over its record.</summary>
+        ContextMenu EditorSaveAsMenu(TextEditorSurface surface, Window window)
+        {
+            var menu = new ContextMenu { PlacementTarget = window, Style = (Style)FindResource(typeof(ContextMenu)) };
+            surface.Menu = menu;
+            AddEditorMenuItem(menu, "另存为收藏…", () => BeginEditorSaveAs(surface, false));
+            AddEditorMenuItem(menu, "另存为代码片段…", () => BeginEditorSaveAs(surface, true));
+            AddEditorMenuItem(menu, "加入队列", () => QueueOutputContent(surface));
+            AddEditorMenuItem(menu, "固定为文字便签", async () => await PinFavoriteDraft(surface));
+            AddEditorMenuItem(menu, "纯文本粘贴", async () => await EditorClipboardAction(surface, true));
+            return menu;
+        }
+
+        /// <summary>Copies the current draft, or pastes it as plain text; the record is left as it is.</summary>
+        async Task EditorClipboardAction(TextEditorSurface surface, bool paste)
+        {
+            if (paste) await PasteFavoriteContent(surface, true);
+            else CopyOutputContent(surface);
+        }
+
+        /// <summary>Inline footer entry of the "更多输出" menu.</summary>
+        private void FavoriteContentSaveAs_Click(object sender, RoutedEventArgs e)
+        {
+            TextEditorSurface surface = CurrentTextEditor;
+            if (surface == null || !InlineTextEditing || surface.Saving) return;
+            ContextMenu menu = EditorSaveAsMenu(surface, this);
+            menu.PlacementTarget = FavoriteContentSaveAs;
+            menu.IsOpen = true;
+        }
+
+        /// <summary>Shows or hides the text tools of the editor being typed in: a detached editor window first, then the preview editor.</summary>
+        private void Tool_Click(object sender, RoutedEventArgs e)
+        {
+            TextEditorSurface surface = EditorSurfaces.FirstOrDefault(x => x.IsKeyboardFocusWithin) ?? CurrentTextEditor;
+            if (surface == null || surface.Disposed || surface.Saving || !surface.Editing) return;
+            EnsureEditorTools(surface);
+            SetEditorToolsVisible(surface, surface.ProcessingTools.Visibility != Visibility.Visible);
+        }
+
+        /// <summary>
+        /// Runs an editor shortcut once its keys are released, so held modifiers do not mix into the
+        /// paste target or the edit; the wait is capped at about 1.4 seconds like the global number paste.
+        /// </summary>
+        async Task ReachForPaste(Func<Task> action)
+        {
+            for (int ticks = 0; ticks < 40 && Native.ModifiersDown(); ticks++) await Task.Delay(35);
+            if (locked || exiting) return;
+            await action();
+        }
+
+        /// <summary>Word deletion uses the text box's own editing commands, so it lands on the undo stack like typing.</summary>
+        Task EditorBackspaceWord(TextEditorSurface surface)
+        {
+            EditingCommands.DeletePreviousWord.Execute(null, surface.Editor);
+            return Task.CompletedTask;
+        }
+
+        Task EditorDeleteWord(TextEditorSurface surface)
+        {
+            EditingCommands.DeleteNextWord.Execute(null, surface.Editor);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Closes the find bar of a surface, as its window closes or the draft ends.</summary>
+        void CloseEditorSearch(TextEditorSurface surface)
+        {
+            if (surface?.Find != null) surface.Find.IsOpen = false;
+        }
+
+        /// <summary>
+        /// Opens the save-as form inside the editor. A form already open keeps what was typed and only
+        /// switches the kind; a new one starts from the draft's name and group and assigns no shortcut,
+        /// since a shortcut belongs to one favorite.
+        /// </summary>
+        internal void BeginEditorSaveAs(TextEditorSurface surface, bool snippet)
+        {
+            if (surface == null || surface.Disposed || surface.Saving || locked || exiting) return;
+            if (surface.SaveAsPanel == null) BuildEditorSaveAs(surface);
+            if (!surface.SaveAsDirty)
+            {
+                surface.SaveAsTitle.Text = surface.Title.Text;
+                surface.SaveAsGroup.Text = surface.Group?.Text ?? "";
+                surface.SaveAsSlot.SelectedIndex = 0;
+                surface.SaveAsLanguage.SelectedItem = SnippetCatalog.Language(surface.SnippetLanguage?.SelectedItem as string);
+                // Rows above the form give way to it in small windows and come back when it closes.
+                surface.SaveAsHidden = surface.Header.Children.OfType<FrameworkElement>().Where(x => x != surface.Title && x != surface.SaveAsPanel && x.Visibility == Visibility.Visible).ToList();
+                foreach (FrameworkElement hidden in surface.SaveAsHidden) hidden.Visibility = Visibility.Collapsed;
+            }
+            surface.SaveAsKind.SelectedIndex = snippet ? 1 : 0;
+            surface.SaveAsPanel.Visibility = Visibility.Visible;
+            surface.SaveAsDirty = true;
+            ShowEditorProperties(surface, false);
+            surface.Error = false;
+            surface.Status = "填写名称后保存为新" + (snippet ? "代码片段" : "收藏") + " · 原记录保留";
+            UpdateFavoriteContentTools();
+            surface.SaveAsTitle.Focus();
+            surface.SaveAsTitle.SelectAll();
+        }
+
+        /// <summary>Builds the save-as form as a row under the editor header.</summary>
+        void BuildEditorSaveAs(TextEditorSurface surface)
+        {
+            var panel = new StackPanel { Margin = new Thickness(12, 0, 12, 8), Visibility = Visibility.Collapsed };
+            panel.Children.Add(ManagementLabel("另存为副本 · 正文、备注和标签取当前草稿，原记录保留"));
+            var row = new WrapPanel();
+            panel.Children.Add(row);
+            Func<FrameworkElement, string, FrameworkElement> add = (control, name) =>
+            {
+                NameControl(control, name);
+                control.Margin = new Thickness(0, 0, 8, 4);
+                control.MinHeight = 32;
+                row.Children.Add(control);
+                return control;
+            };
+            surface.SaveAsTitle = (TextBox)add(new TextBox { Width = 190, MaxLength = 80, ToolTip = "副本名称", Style = (Style)FindResource("SettingsInput") }, "另存名称");
+            surface.SaveAsGroup = (TextBox)add(new TextBox { Width = 130, MaxLength = 32, ToolTip = "副本分组 · 留空归入未分组", Style = (Style)FindResource("SettingsInput") }, "另存分组");
+            surface.SaveAsKind = (ComboBox)add(new ComboBox { Width = 110, ItemsSource = new[] { "收藏", "代码片段" }, Style = (Style)FindResource("SettingsSelect") }, "另存类型");
+            surface.SaveAsLanguage = (ComboBox)add(new ComboBox { Width = 130, ItemsSource = SnippetCatalog.Languages, Style = (Style)FindResource("SettingsSelect"), ToolTip = "代码片段的语言标记" }, "另存代码语言");
+            surface.SaveAsSlot = (ComboBox)add(EditorShortcutPicker(surface, "另存收藏快捷键"), "另存收藏快捷键");
+            // The language only matters for a snippet copy.
+            surface.SaveAsKind.SelectionChanged += delegate { surface.SaveAsLanguage.Visibility = surface.SaveAsKind.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed; };
+            Button save = EditorAction("保存副本", true), cancel = EditorAction("取消另存");
+            save.Margin = cancel.Margin = new Thickness(0, 0, 8, 4);
+            save.Click += async delegate { await SaveEditorCopy(surface); };
+            cancel.Click += delegate { CloseEditorSaveAs(surface); FavoriteContentChanged(surface); };
+            row.Children.Add(save);
+            row.Children.Add(cancel);
+            surface.SaveAsPanel = panel;
+            surface.Header.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid.SetRow(panel, surface.Header.RowDefinitions.Count - 1);
+            surface.Header.Children.Add(panel);
+        }
+
+        void CloseEditorSaveAs(TextEditorSurface surface)
+        {
+            surface.SaveAsDirty = false;
+            surface.SaveAsPanel.Visibility = Visibility.Collapsed;
+            foreach (FrameworkElement hidden in surface.SaveAsHidden ?? new List<FrameworkElement>()) hidden.Visibility = Visibility.Visible;
+            surface.SaveAsHidden = null;
+            surface.SaveAsTitle.Clear();
+            surface.SaveAsGroup.Clear();
+        }
+
+        /// <summary>
+        /// Saves the current draft as a new favorite or snippet from the save-as form, with the draft's
+        /// note and tags. The record stays as it is and a favorite draft stays unsaved; an output draft
+        /// counts as saved, as with its own save.
+        /// </summary>
+        internal async Task<bool> SaveEditorCopy(TextEditorSurface surface)
+        {
+            if (surface == null || surface.Disposed || surface.Saving || !surface.SaveAsDirty || locked || exiting) return false;
+            surface.Saving = true; surface.IsEnabled = false; surface.Error = false; surface.Status = "正在另存副本…";
+            UpdateFavoriteContentTools();
+            string text = surface.Editor.Text, note = surface.Note.Text;
+            int slot = surface.FavoriteSlot.SelectedIndex;
+            try
+            {
+                Clip[] sources = surface.Sources ?? history.Items.Where(x => x.Id == (surface.IsNewSnippet ? surface.SnippetSourceId : surface.Id)).ToArray();
+                if (sources.Length == 0) throw new ArgumentException("请先保存新片段，再另存副本。草稿保留。");
+                string language = surface.SaveAsKind.SelectedIndex == 1 ? surface.SaveAsLanguage.SelectedItem as string ?? "自动识别" : null;
+                Clip saved = await SaveEditedText(sources, text, surface.SaveAsTitle.Text, surface.SaveAsGroup.Text, note, surface.SaveAsSlot.SelectedIndex, language, surface.Tags.ToArray());
+                if (saved == null || surface.Disposed || locked || exiting) return false;
+                surface.Loading = true;
+                try
+                {
+                    surface.SavedOutput = saved;
+                    CloseEditorSaveAs(surface);
+                    if (surface.IsOutput)
+                    {
+                        surface.Title.Text = surface.BaselineTitle = saved.Alias;
+                        if (surface.Group.Text != (saved.FavoriteGroup ?? "")) surface.Group.Text = saved.FavoriteGroup ?? "";
+                        surface.BaselineGroup = saved.FavoriteGroup ?? "";
+                        surface.BaselineText = saved.Text;
+                        AcceptEditorMetadata(surface, saved, note, slot);
+                    }
+                }
+                finally { surface.Loading = false; }
+                surface.Status = saved.Temporary ? "已另存为临时" + (saved.IsCodeSnippet ? "代码片段" : "收藏") + " · 锁屏或退出后清除"
+                    : "已另存为" + (saved.IsCodeSnippet ? "代码片段" : "收藏") + "“" + saved.Alias + "” · 原记录保留";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                if (!surface.Disposed)
+                {
+                    surface.Error = true;
+                    surface.Status = ex is ArgumentException || ex is InvalidOperationException ? ex.Message : "另存失败，原记录与草稿保留，请检查磁盘后重试。";
+                }
+                return false;
+            }
+            finally
+            {
+                surface.Saving = false;
+                if (!surface.Disposed) surface.IsEnabled = true;
+                UpdateFavoriteContent();
+            }
         }
     }
 }

@@ -114,6 +114,8 @@ namespace BelvoFen
         /// only if all were saved or discarded. A reentrant call while a pass is running returns
         /// false.
         /// </summary>
+        // Set while the exit pass walks the drafts, so Quit and a second pass stay out.
+        private bool draftExitChecking;
         private async Task<bool> PrepareEditorDraftsForExit()
         {
             if (draftExitChecking) return false;

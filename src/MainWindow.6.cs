@@ -674,14 +674,14 @@ namespace BelvoFen
                 outputContentDrafts.Remove(surface.Id);
                 if (inlineOutputContent == surface) inlineOutputContent = null;
             }
-            else surface = CreateTextEditor(item.TextNoteRevision(FavoriteContentTitle(item), item.Text));
+            else surface = CreateTextEditor(item.TextNoteRevision(item.Alias ?? FavoriteContentTitle(item), item.Text));
             surface.Loading = true;
             try
             {
                 surface.Id = item.Id; surface.Sources = null; surface.Original = item.Text;
                 // Baselines are the stored record, so every difference still in a field counts as
                 // an edit and a save detects changes made elsewhere.
-                surface.BaselineText = item.Text; surface.BaselineAlias = item.Alias; surface.BaselineTitle = FavoriteContentTitle(item);
+                surface.BaselineText = item.Text; surface.BaselineAlias = item.Alias; surface.BaselineTitle = item.Alias ?? FavoriteContentTitle(item);
                 surface.BaselineGroup = item.FavoriteGroup ?? ""; surface.BaselineNote = item.Note ?? "";
                 surface.BaselineSlot = Math.Max(0, Math.Min(9, item.FavoriteSlot)); surface.BaselineTags = (item.Tags ?? new string[0]).ToArray();
                 if (item.IsCodeSnippet && !surface.IsSnippet) { ConfigureSnippetContent(surface, item, null); LoadSnippetMetadata(surface, item); }
@@ -704,6 +704,20 @@ namespace BelvoFen
         internal void UpdateFavoriteContent()
         {
             if (FavoriteContentHost == null) return;
+            // Drafts follow changes saved elsewhere: a clean draft reloads its record, an edited
+            // one takes only the fields the user has not touched.
+            foreach (TextEditorSurface draft in favoriteContentDrafts.Values.Where(x => !x.Saving).ToArray())
+            {
+                Clip item = history.Items.FirstOrDefault(x => x.Id == draft.Id);
+                if (item == null) continue;
+                if (!draft.Dirty && (draft.BaselineText != item.Text || draft.BaselineAlias != item.Alias)) LoadFavoriteContent(draft, item);
+                else if (!TagCatalog.Same(draft.BaselineTags, item.Tags) || draft.BaselineNote != (item.Note ?? "") || draft.BaselineSlot != item.FavoriteSlot
+                    || draft.BaselineGroup != (item.FavoriteGroup ?? "") || draft.IsSnippet && draft.BaselineLanguage != SnippetCatalog.Language(item.SnippetLanguage))
+                {
+                    RefreshEditorMetadata(draft, item);
+                    RefreshSnippetMetadata(draft, item);
+                }
+            }
             if (!UpdateNewSnippetContent() && !UpdateOutputContent())
             {
                 activeFavoriteContent = FavoriteContentEligible && favoriteContentDrafts.TryGetValue(selected.Id, out var draft) && !draft.Disposed ? draft : null;

@@ -17,6 +17,8 @@ namespace BelvoFen
 {
     public partial class MainWindow : Window
     {
+        // True while a preset change is encrypted and saved; the manager stays closed meanwhile.
+        private bool presetWritePending;
         private void ShowActionPresets(Window owner, TextBox editor)
         {
             if (presetWritePending) { SetStatus("预设正在保存，请稍后再打开。", false); return; }
