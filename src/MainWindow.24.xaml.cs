@@ -52,11 +52,6 @@ namespace BelvoFen
             internal MarkdownEditorSurface Markdown;
             internal EditorDraftGuard Guard;
             internal Window DetachedWindow;
-            /// <summary>
-            /// The window now hosting the surface: its detached window, or the main window while
-            /// it is embedded in the preview.
-            /// </summary>
-            internal Window Window => Window.GetWindow(this);
             internal Border DetachedHost;
             internal Action RefreshWindow;
             internal Clip[] Sources;

@@ -20,7 +20,11 @@ namespace BelvoFen
 {
     public partial class MainWindow
     {
-        private void InitializeVisibleDocumentGuard(TextEditorSurface surface)
+#if FILE_ASSOCIATION_DOCUMENT_WINDOW
+        // A repeat of the detached editor window's own closing guard (MainWindow.6.cs), tied to a
+        // file-association document feature that no file of the program holds and nothing starts;
+        // it stays out of the build (see README).
+        private void InitializeVisibleDocumentGuard(DocumentSurface surface)
         {
             surface.Window.Closing += async (sender, args) =>
             {
@@ -93,6 +97,7 @@ namespace BelvoFen
                 }
             };
         }
+#endif
     }
 
     public partial class MainWindow

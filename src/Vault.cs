@@ -68,6 +68,14 @@ public sealed class Vault {
  }
  public Task<bool> DeleteResult(string id){var path=ItemPath(id);return Enqueue(() => {File.Delete(path);lock(unpersistedRecords)unpersistedRecords.Remove(id);});}
  public void Delete(string id){DeleteResult(id);}
+ /// <summary>
+ /// Runs the work in the record write chain, after every record write queued before it.
+ /// </summary>
+ public Task<bool> Transaction(Func<Task> work){return Enqueue(() => work().GetAwaiter().GetResult());}
+ /// <summary>
+ /// Deletes the record files directly, so it belongs inside Transaction; a missing file is no failure.
+ /// </summary>
+ internal void RemoveRecords(IEnumerable<string> ids){foreach(var id in ids){File.Delete(ItemPath(id));lock(unpersistedRecords)unpersistedRecords.Remove(id);}}
  public void PurgeAll(){Enqueue(() => {foreach(var file in Directory.GetFiles(root).Where(x => x.EndsWith(".clip",StringComparison.OrdinalIgnoreCase) || x.EndsWith(".clip.tmp",StringComparison.OrdinalIgnoreCase)))File.Delete(file);});}
 
  // DPAPI 已保护历史意味着完整主机权限仍可读取；这里仅为共享电脑场景提供
