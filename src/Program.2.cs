@@ -540,17 +540,7 @@ namespace BelvoFen {
                 // for multi-select, and never during a drag, a send or a modal.
                 if (e.Handled || !preferences.SingleClickPaste || e.ClickCount != 1
                     || Keyboard.Modifiers != ModifierKeys.None || locked || exiting || sending || dragInProgress || ActiveModal != null) return;
-                DependencyObject origin = e.OriginalSource as DependencyObject;
-                System.Windows.Controls.ListBoxItem item = null;
-                while (origin != null && origin != HistoryList) {
-                    // Scroll bars, thumbs, buttons and text inside a row keep their own clicks.
-                    if (origin is System.Windows.Controls.Primitives.ButtonBase || origin is System.Windows.Controls.Primitives.TextBoxBase
-                        || origin is System.Windows.Controls.Primitives.ScrollBar || origin is System.Windows.Controls.Primitives.Thumb) return;
-                    item = origin as System.Windows.Controls.ListBoxItem;
-                    if (item != null) break;
-                    origin = origin is Visual ? VisualTreeHelper.GetParent(origin) : LogicalTreeHelper.GetParent(origin);
-                }
-                Clip clip = item?.DataContext as Clip;
+                Clip clip = ClickedRow(e.OriginalSource as DependencyObject);
                 // The clicked row must be the current single selection, so a click that only
                 // changes selection does not paste, and an expanded row keeps clicks for its
                 // content.
@@ -560,21 +550,27 @@ namespace BelvoFen {
                 e.Handled = true; Paste_Click(s, null);
             };
         }
-        void Item_DoubleClick(object sender, MouseButtonEventArgs e) {
-            // With single-click paste the first click has already sent the row, so a double click
-            // would paste it twice.
-            if (e.Handled || e.ChangedButton != MouseButton.Left || preferences.SingleClickPaste || locked || exiting || sending || ActiveModal != null) return;
-            DependencyObject origin = e.OriginalSource as DependencyObject;
+        /// <summary>
+        /// The record of the history row under a click, or null when the click is outside a row or on
+        /// a control inside it.
+        /// </summary>
+        Clip ClickedRow(DependencyObject origin) {
             System.Windows.Controls.ListBoxItem item = null;
             while (origin != null && origin != HistoryList) {
-                // Buttons, text, scroll bars and thumbs inside a row keep their own double clicks.
+                // Scroll bars, thumbs, buttons and text inside a row keep their own clicks.
                 if (origin is System.Windows.Controls.Primitives.ButtonBase || origin is System.Windows.Controls.Primitives.TextBoxBase
-                    || origin is System.Windows.Controls.Primitives.ScrollBar || origin is System.Windows.Controls.Primitives.Thumb) return;
+                    || origin is System.Windows.Controls.Primitives.ScrollBar || origin is System.Windows.Controls.Primitives.Thumb) return null;
                 item = origin as System.Windows.Controls.ListBoxItem;
                 if (item != null) break;
                 origin = origin is Visual ? VisualTreeHelper.GetParent(origin) : LogicalTreeHelper.GetParent(origin);
             }
-            Clip clip = item?.DataContext as Clip;
+            return item?.DataContext as Clip;
+        }
+        void Item_DoubleClick(object sender, MouseButtonEventArgs e) {
+            // With single-click paste the first click has already sent the row, so a double click
+            // would paste it twice.
+            if (e.Handled || e.ChangedButton != MouseButton.Left || preferences.SingleClickPaste || locked || exiting || sending || ActiveModal != null) return;
+            Clip clip = ClickedRow(e.OriginalSource as DependencyObject);
             if (clip == null || clip != selected || HistoryList.SelectedItems.Count != 1 || expandedClip == clip) return;
             e.Handled = true; Paste_Click(sender, null);
         }
