@@ -49,7 +49,7 @@ namespace BelvoFen { internal static class ContentTools { internal static string
   // a trailing "%4" throws instead of reading past the end.
   while(i<text.Length && text[i]=='%'){byte b;if(i+2>=text.Length || !byte.TryParse(text.Substring(i+1,2),System.Globalization.NumberStyles.AllowHexSpecifier,System.Globalization.CultureInfo.InvariantCulture,out b))throw new ArgumentException("无效的百分号编码。");bytes.Add(b);i+=3;}
   // The strict decoder throws on invalid UTF-8 rather than inserting replacement characters.
-  result.Append(utf8.GetString(bytes.ToArray()));} return result.ToString();
+  try{result.Append(utf8.GetString(bytes.ToArray()));}catch(DecoderFallbackException){throw new ArgumentException("无效的百分号编码。");}} return result.ToString();
  }
  /// <summary>
  /// Validation runs first, so the scanner below can assume balanced brackets and closed strings.
