@@ -65,6 +65,7 @@ public partial class MainWindow : Window
             else if (previewMode.Contains("stress") && !previewMode.Contains("favoritegroups")) RunPerformanceProbe();
             // Selection is set after Refresh so the probes below start from the first row.
             HistoryList.SelectedIndex = 0;
+            if (previewMode.StartsWith("share")) PrepareSharePage();
             if (previewMode.Contains("favoritegroups") && !await RunFavoriteListProbe()) return;
             if (previewMode.Contains("favoritecontent") && !await RunFavoriteContentProbe()) return;
             if (previewMode.Contains("unifiedfavorite") && !await RunUnifiedFavoriteEditorProbe()) return;
@@ -120,6 +121,7 @@ public partial class MainWindow : Window
             if (previewMode.Contains("snippetunified") && !await RunSnippetContentProbe()) return;
             if (previewMode.Contains("favoritemanage") && !await RunFavoriteManagementProbe()) return;
             if (previewMode.Contains("grouporder") && !await RunFavoriteGroupOrderProbe()) return;
+            if (previewMode.Contains("group-order") && !await RunGroupOrderAcceptanceChecks()) return;
             if (previewMode.Contains("dualentry") && !await RunDualPreviewEntryProbe()) return;
             if (previewMode.Contains("dualposition") && !await RunDualPositionChecks()) return;
             if (previewMode.Contains("hoverfollow") && !await RunHoverSelectionChecks()) return;

@@ -329,6 +329,8 @@ public partial class MainWindow
         // The normal load handler is detached, so the acceptance window starts without the usual
         // startup work. The test's own Loaded handler is added later.
         window.Loaded -= window.OnLoaded;
+        // The request/response files of the paste acceptance are served from the same folder.
+        Environment.SetEnvironmentVariable("SYBERIO_ACCEPTANCE_DIR", folder); window.AttachAcceptance();
         window.Title = "粘贴稳定性验收 · 仅合成内容";
         window.ShowInTaskbar = true;
         DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(150) };

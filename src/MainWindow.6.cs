@@ -285,6 +285,7 @@ namespace BelvoFen
             Window window = ManagementDialog(title, 820, 640, root, 620, 460);
             window.Owner = this;
             window.SizeChanged += (_, __) => surface.NotifyLayoutChanged();
+            window.SizeChanged += (_, __) => CompactEditorLayout(window, subtitle, root, heading, headingText, done, footer);
             surface.DetachedWindow = window;
             surface.DetachedHost = body;
             // From here on the guard's prompts are owned by the detached window, and closing it
