@@ -254,7 +254,7 @@ namespace BelvoFen
 
         internal void PauseAfterError()
         {
-            paused = true; ignoreOnce.Clear(); IgnoreBanner.Visibility = Visibility.Collapsed; captureTimer.Stop(); queue.Clear(); PauseButton.Content = "恢复记录";
+            paused = true; ignoreOnce.Clear(); IgnoreBanner.Visibility = Visibility.Collapsed; captureTimer.Stop(); queue.Clear(); UpdateQueue(); PauseButton.Content = "恢复记录";
             SetStatus("遇到运行错误，已暂停记录与队列。请退出后重新启动，已有历史保留。");
         }
 

@@ -318,6 +318,7 @@ namespace BelvoFen
                 // Escape closes the window only when focus is outside it, no editor menu is open
                 // and no save is running, so Escape inside the editor or a menu is left to them.
                 if (args.Key == Key.Escape && !window.IsKeyboardFocusWithin && !surface.EditorMenusOpen() && !surface.Saving) { args.Handled = true; window.Close(); return; }
+                if (args.Key == Key.S && Keyboard.Modifiers == ModifierKeys.Control && !surface.Saving) { args.Handled = true; await SaveEditorDraft(surface); return; }
                 if (args.Key == Key.PageDown && !surface.Saving) { surface.HandlePagerKey(args); return; }
                 if (args.Key == Key.PageUp && !surface.Saving) { surface.HandlePagerKey(args); return; }
                 if (args.Key == Key.Return && Keyboard.Modifiers == ModifierKeys.Shift && !surface.IsOutput && !surface.IsSnippet && !surface.Saving)
