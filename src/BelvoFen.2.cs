@@ -310,9 +310,9 @@ namespace BelvoFen {
         internal const int Max=4;
         /// <summary>
         /// Scene defaults for rows nobody customised. Links keep their own fixed toolbar; files keep
-        /// the copy-first one in every scene. Without a scene the everyday defaults apply.
+        /// the copy-first one in every scene.
         /// </summary>
-        internal static List<string> Defaults(string kind,string scene=null) { scene=SceneTools.Normalize(scene); return new List<string>(kind=="链接" ? new[]{"open","copy","queue","favorite"} : kind=="文件" ? new[]{"copy","open","queue","delete"} : kind=="图片" ? (scene=="设计师" ? new[]{"copy","preview","reference","favorite"} : new[]{"copy","preview","ocr","favorite"}) : scene=="程序员" ? new[]{"copy","snippet","queue","favorite"} : new[]{"copy","plain","queue","favorite"}); }
+        internal static List<string> Defaults(string kind,string scene) { return new List<string>(kind=="链接" ? new[]{"open","copy","queue","favorite"} : kind=="文件" ? new[]{"copy","open","queue","delete"} : kind=="图片" ? (scene=="设计师" ? new[]{"copy","preview","reference","favorite"} : new[]{"copy","preview","ocr","favorite"}) : scene=="程序员" ? new[]{"copy","snippet","queue","favorite"} : new[]{"copy","plain","queue","favorite"}); }
         /// <summary>
         /// A stored list, even an empty one, wins over the scene defaults; links ignore the text list.
         /// Unknown, disallowed and repeated ids are dropped and at most Max remain, in stored order.

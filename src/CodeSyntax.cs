@@ -166,32 +166,4 @@ namespace BelvoFen
                 && (language == null || DisplayLanguage(x) == language) && SearchTools.MatchesTerms(x, terms));
         }
     }
-
-    /// <summary>One row of the snippet manager list; Title and SnippetMeta feed its item template.</summary>
-    internal sealed class CodeSnippetEntry
-    {
-        internal Clip Item;
-        internal string ProjectName, Language, LocalPath;
-        public string Title => Item.Title;
-        public string SnippetMeta => Item.SnippetMeta;
-    }
-
-    /// <summary>A project in the manager; equal by name so a rebuilt list keeps the selection.</summary>
-    internal sealed class CodeSnippetProject
-    {
-        public string Name { get; set; }
-        public override bool Equals(object obj) => obj is CodeSnippetProject other && other.Name == Name;
-        public override int GetHashCode() => (Name ?? "").GetHashCode();
-    }
-
-    /// <summary>Groups rows by project, then orders by title; the id keeps distinct snippets apart.</summary>
-    internal sealed class CodeSnippetEntryComparer : IComparer<CodeSnippetEntry>
-    {
-        public int Compare(CodeSnippetEntry x, CodeSnippetEntry y)
-        {
-            int result = StringComparer.CurrentCultureIgnoreCase.Compare(x.ProjectName, y.ProjectName);
-            if (result == 0) result = StringComparer.CurrentCultureIgnoreCase.Compare(x.Item.Alias, y.Item.Alias);
-            return result != 0 ? result : string.CompareOrdinal(x.Item.Id, y.Item.Id);
-        }
-    }
 }

@@ -153,15 +153,15 @@ namespace BelvoFen
             }
         }
 
+        private System.Windows.Controls.Primitives.ScrollBar historyScrollBar;
+        private ScrollViewer historyScrollViewer;
+        private bool historyScrollDragging;
         /// <summary>
         /// The history list's scroll bar is an overlay. It appears while the list scrolls, while it
         /// is dragged, or when the mouse is within 10 px of the right edge. It fades out when the
         /// idle timer fires, when the mouse leaves, when the window deactivates, or when the window
         /// is hidden.
         /// </summary>
-        private System.Windows.Controls.Primitives.ScrollBar historyScrollBar;
-        private ScrollViewer historyScrollViewer;
-        private bool historyScrollDragging;
         private void InitializeAutoScrollBar()
         {
             Loaded += (s, e) =>

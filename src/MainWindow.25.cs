@@ -290,15 +290,10 @@ namespace BelvoFen {
             SetThemeBrush("SettingsThumb",dark?"#D9D9D9":"#FFFFFF");
             SetThemeBrush("SettingsPopover",dark?"#1F1F1F":"#FFFFFF");
         }
-        /// <summary>
-        /// Only one settings window at a time; a second request activates the existing one.
-        /// ShowDialog blocks until it closes, so the code after it compares DirectNumberPaste
-        /// against the value from before opening.
-        /// </summary>
         // The open settings window, or null; dialogs opened meanwhile are owned by it.
         SettingsCenter settingsCenter;
-        // Raised by every settings save, so a change that awaited something can tell whether
-        // another one was saved in the meantime.
+        // Raised by every appearance save (here and in the settings center), so a change that
+        // awaited something can tell whether another one was saved in the meantime.
         int settingsRevision;
         // Entries the settings center hands to its action buttons.
         Action openBackupRestore => BackupSettings;
@@ -312,6 +307,11 @@ namespace BelvoFen {
             settingsRevision++;
             return preview?Task.FromResult(true):vault.SavePreferences(preferences);
         }
+        /// <summary>
+        /// Only one settings window at a time; a second request activates the existing one.
+        /// ShowDialog blocks until it closes, so the code after it compares DirectNumberPaste
+        /// against the value from before opening.
+        /// </summary>
         void OpenSettingsCenter() {
             if(backupBusy||locked||exiting)return;
             if(settingsCenter!=null){settingsCenter.Window.Activate();return;}

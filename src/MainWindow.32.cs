@@ -56,8 +56,6 @@ namespace BelvoFen
             {
                 var p=new StackPanel();
                 var line=new WrapPanel();p.Children.Add(line);
-                // SetActions keeps each kind in its own list, so each kind reads its own list back.
-                List<string> Stored()=>kind=="图片"?app.preferences.ImageRowActions:kind=="文件"?app.preferences.FileRowActions:app.preferences.TextRowActions;
                 foreach(string id in OperationOptions.Allowed(kind))
                 {
                     int n=Array.IndexOf(OperationOptions.ActionIds,id);
@@ -66,13 +64,13 @@ namespace BelvoFen
                     // The delegate always reads the current preferences, and a null list means the
                     // scene defaults. It is stored in reset so the restore button and the
                     // self-check can resync every checkbox.
-                    Action refresh=delegate{box.IsChecked=(Stored()??OperationOptions.Defaults(kind,app.scene)).Contains(id);};
+                    Action refresh=delegate{box.IsChecked=OperationOptions.RowActions(app.preferences,app.scene,kind).Contains(id);};
                     refresh();reset[box]=refresh;box.Click+=Apply;line.Children.Add(box);
                     void Apply(object source,RoutedEventArgs e){
                         // Programmatic resyncs set updating, and this return keeps them from being
                         // committed as user edits.
                         if(updating)return;
-                        var old=Stored()==null?OperationOptions.Defaults(kind,app.scene):new List<string>(Stored());
+                        var old=OperationOptions.RowActions(app.preferences,app.scene,kind);
                         var next=new List<string>();
                         // The new list follows the order of Allowed, not click order. Only the
                         // clicked id takes its new checkbox state; every other id keeps its old
@@ -106,25 +104,23 @@ namespace BelvoFen
                 // MaxLength 4 fits the largest valid value in either field, 2048 MB or 1000 items.
                 box=new TextBox{Text=(megabytes?p.MaxMegabytes:p.MaxItems).ToString(),Width=72,MinHeight=32,MaxLength=4,VerticalContentAlignment=System.Windows.VerticalAlignment.Center};
                 // The draft counts as unchanged while the text equals the stored limit.
-                TrackDraft(box,delegate{return megabytes?box.Text==p.MaxMegabytes.ToString():box.Text==p.MaxItems.ToString();});
+                TrackDraft(box,delegate{return megabytes?box.Text!=p.MaxMegabytes.ToString():box.Text!=p.MaxItems.ToString();});
                 AutomationProperties.SetName(box,megabytes?"内容容量上限 MB":"最多保留条数");
                 var panel=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal,Children={box}};
                 var unit=Text(megabytes?"MB":"条",12,true);unit.Margin=new Thickness(8,0,12,0);unit.VerticalAlignment=System.Windows.VerticalAlignment.Center;panel.Children.Add(unit);
                 panel.Children.Add(ActionButton("保存",delegate{
-                    // Prune never removes pinned items, favorites or snippets, so a limit they alone
-                    // exceed is refused before the live history is touched.
-                    var h=app.history;var important=h.Items.Where(OperationOptions.Important).ToArray();
                     int value;if(!Preferences.TryInteger(box.Text,out value)||(megabytes?!Preferences.ValidMegabytes(value):!Preferences.ValidItems(value))){status.Text=megabytes?"容量上限需为 16–2048 MB":"保留条数需为 100–1000 条";status.Foreground=Ink("SettingsRed");return;}
                     int before=megabytes?p.MaxMegabytes:p.MaxItems;
-                    // Important content is never deleted automatically.
+                    // Important content is never deleted automatically: Prune never removes pinned
+                    // items, favorites or snippets, so a limit they alone exceed is refused before
+                    // the live history is touched.
+                    var h=app.history;var important=h.Items.Where(OperationOptions.Important).ToArray();
                     if(megabytes?important.Sum(x=>x.Bytes)>value*1024L*1024:important.Length>value){status.Text="不会自动删除重要记录，请先取消收藏或置顶";status.Foreground=Ink("SettingsRed");return;}
-                    // Pruning is detected when either the item count or the byte total changes.
-                    int count=h.Items.Count;long bytes=h.Items.Sum(x=>x.Bytes);
+                    // Prune only removes records, so a lower count means records were pruned.
+                    int count=h.Items.Count;
                     if(megabytes)p.MaxMegabytes=value;else p.MaxItems=value;
-                    // Queue entries of removed records are dropped only when records were actually
-                    // removed. The box is rewritten from the stored value so it shows the
-                    // normalized number.
-                    h.Prune(null);bool pruned=h.Items.Count!=count||h.Items.Sum(x=>x.Bytes)!=bytes;if(pruned)app.RemoveStaleQueue();box.Text=read().ToString();
+                    // The box is rewritten from the stored value so it shows the normalized number.
+                    h.Prune(null);app.RemoveStaleQueue();bool pruned=h.Items.Count<count;box.Text=read().ToString();
                     // The memory and startup warning appears only when the megabyte limit is
                     // raised. Lowering it, or changing the count, gives a plain or pruned message.
                     if(megabytes&&p.MaxMegabytes>before)status.Text="已保存；容量越大，内存占用及启动耗时可能增加。";else status.Text=pruned?"已保存；超出上限的普通记录已清理":"已保存";

@@ -257,7 +257,7 @@ namespace BelvoFen
                 surface.SaveAsGroup.Text = surface.Group?.Text ?? "";
                 surface.SaveAsSlot.SelectedIndex = 0;
                 surface.SaveAsLanguage.SelectedItem = SnippetCatalog.Language(surface.SnippetLanguage?.SelectedItem as string);
-                // Rows above the form give way to it in small windows and come back when it closes.
+                // Rows above the form give way to it while it is open and come back when it closes.
                 surface.SaveAsHidden = surface.Header.Children.OfType<FrameworkElement>().Where(x => x != surface.Title && x != surface.SaveAsPanel && x.Visibility == Visibility.Visible).ToList();
                 foreach (FrameworkElement hidden in surface.SaveAsHidden) hidden.Visibility = Visibility.Collapsed;
             }

@@ -353,8 +353,9 @@ namespace BelvoFen
                 catch { args.Cancel = true; }
             };
             // The surface is forgotten only if this window is still its detached window; a window
-            // closed after re-embedding leaves the surface alone.
-            window.Closed += (_, __) => { if (surface.DetachedWindow == window) ForgetFavoriteContent(surface); UpdateSceneDetail(); };
+            // closed after re-embedding leaves the surface alone. The reference is cleared first,
+            // so forgetting the surface does not call Close on the window that just closed.
+            window.Closed += (_, __) => { if (surface.DetachedWindow == window) { surface.DetachedWindow = null; ForgetFavoriteContent(surface); } UpdateSceneDetail(); };
             window.Show();
             UpdateFavoriteContent();
             surface.Editor.Focus();

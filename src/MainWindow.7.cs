@@ -109,7 +109,7 @@ namespace BelvoFen {
       group=NormalizeFavoriteGroup(group);
       Clip[] items=ids.Distinct().Select(id=>history.Items.FirstOrDefault(x=>x.Id==id)).ToArray();
       if(items.Any(x=>x==null)) throw new ArgumentException("所选内容已变化，请重新选择。");
-      // The order is worked out once before any write, so a stale anchor is refused with nothing changed.
+      // The order is checked before any write, so a stale anchor is refused with nothing changed.
       Clip[] source=reorder ? AllOrderedFavorites() : null;
       if(reorder) FavoriteOrdering.Move(source,ids,group,anchor,after);
       FavoriteMoveResult result=new FavoriteMoveResult{Total=items.Length};
@@ -296,7 +296,7 @@ namespace BelvoFen {
       [DllImport("user32.dll")] static extern void mouse_event(uint flags,int dx,int dy,uint data,UIntPtr extra);
       const uint Moved=1, LeftDown=2, LeftUp=4;
       static int lastStamp;
-      // Injected events carry a fresh stamp as their extra information, which tells them from real input.
+      // Each injected event carries a fresh stamp as its extra information.
       internal static int NextStamp() { return System.Threading.Interlocked.Increment(ref lastStamp); }
       static void Send(Point screen,uint flags,int extra) { SetCursorPos((int)Math.Round(screen.X),(int)Math.Round(screen.Y)); mouse_event(flags,0,0,0,(UIntPtr)(uint)extra); }
       static async Task Until(Func<bool> done,string stage) {
@@ -365,17 +365,9 @@ namespace BelvoFen {
     /// single-item menu entries name; several selected rows go through ToggleSelectedFavorites.
     /// </summary>
     async Task ToggleSelectedOrganization(bool pin) {
-      if(HistoryList.SelectedItems.Count!=1 || locked || exiting || groupWritePending || !CanOrganizeSelection()) return;
+      if(HistoryList.SelectedItems.Count!=1 || !CanOrganizeSelection()) return;
       // Queue rows are copies; the record itself is the history item with the same id.
-      Clip item=history.Items.First(x=>x.Id==selected.Id);
-      bool saved=false;
-      groupWritePending=true;
-      try { saved=await history.ToggleOrganizationResult(item,pin); if(saved) queue.SyncMetadata(item); }
-      catch { saved=false; }
-      finally { groupWritePending=false; }
-      if(locked || exiting) return;
-      Refresh();
-      SetStatus(!saved ? "保存失败，原状态保留，请检查磁盘后重试。" : pin ? (item.Pinned ? "已置顶条目" : "已取消条目置顶") : item.Favorite ? "已收藏" : "已取消收藏",false);
+      await ToggleOrganization(pin,history.Items.First(x=>x.Id==selected.Id));
     }
     /// <summary>
     /// Groups the selection. One text record is grouped in its own draft's properties, beside its
@@ -386,9 +378,7 @@ namespace BelvoFen {
       if(locked || exiting || groupWritePending || snippetWriting || !CanOrganizeSelection()) return;
       if(HistoryList.SelectedItems.Count==1 && filter!="队列" && DeveloperTools.IsText(selected)) { OpenEditorProperties()?.Group?.Focus(); return; }
       FavoriteGroupDialog state=new FavoriteGroupDialog{owner=this,ids=OrderedSelection().Select(x=>x.Id).Distinct().ToArray()};
-      state.unknownId=state.IsMissing; state.selected=state.IsTarget;
-      if(state.ids.Any(state.unknownId)) return;
-      string[] current=history.Items.Where(state.selected).Select(x=>x.FavoriteGroup ?? "").Distinct().ToArray();
+      string[] current=history.Items.Where(state.IsTarget).Select(x=>x.FavoriteGroup ?? "").Distinct().ToArray();
       state.choices=new ComboBox{ItemsSource=SavedGroupNames(),Margin=new Thickness(0,0,0,10)}; NameControl(state.choices,"已有收藏分组");
       state.input=new TextBox{MaxLength=32,Text=current.Length==1 ? current[0] : ""}; NameControl(state.input,"收藏分组名称");
       state.status=ManagementLabel("选择已有分组或输入新名称，留空为未分组。保存后 "+state.ids.Length+" 项内容加入收藏，原文与快捷键保持不变。");

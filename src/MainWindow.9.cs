@@ -448,8 +448,7 @@ namespace BelvoFen
             bool moved = screenPoint != historyHoverScreenPosition;
             historyHoverScreenPosition = screenPoint;
             if (!moved || !CanHoverCategory(modifiers, buttonsDown)) return false;
-            while (origin != null && origin != HistoryList && !(origin is ListBoxItem)) origin = origin is Visual ? VisualTreeHelper.GetParent(origin) : LogicalTreeHelper.GetParent(origin);
-            var row = origin as ListBoxItem;
+            var row = origin == null ? null : ItemsControl.ContainerFromElement(HistoryList, origin) as ListBoxItem;
             // A recycled container is judged by its current DataContext, never by an older item.
             var clip = row?.DataContext as Clip;
             if (clip == null || !HistoryList.IsAncestorOf(row) || !HistoryList.Items.Contains(clip)) return false;

@@ -228,10 +228,10 @@ public partial class MainWindow : Window {
     /// </summary>
     async Task<bool> SaveSidebarActions(IEnumerable<string> actions) {
         if (locked || exiting || sidebarSaving) return false;
-        var previous = preferences.SidebarActions; bool saved = false;
+        var previous = preferences.SidebarActions;
         sidebarSaving = true; preferences.SidebarActions = SidebarLayout.Normalize(actions).ToList(); RebuildSidebar();
         try {
-            saved = preview || await vault.SavePreferences(preferences);
+            bool saved = preview || await vault.SavePreferences(preferences);
             if (!saved) { preferences.SidebarActions = previous; RebuildSidebar(); SetStatus("工具栏保存失败，已恢复原布局。", false); }
             if (sidebarCatalogStatus != null) { sidebarCatalogStatus.Text = saved ? "已保存 · 工具栏共 " + CurrentSidebarActions().Length + " 项" : "保存失败，已恢复原布局，请重试。"; sidebarCatalogStatus.SetResourceReference(TextBlock.ForegroundProperty, saved ? "ListSecondary" : "DangerText"); }
             return saved;
