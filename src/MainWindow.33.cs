@@ -151,9 +151,7 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
 				cancelNumbers();queuedSaves--;saving=queuedSaves>0;saveSerial.Release();
 				// 切换页面/搜索命中会推迟刷新控件；只有最后一个保存离开后，
 				// 才一次性把控件恢复为偏好快照，避免刷新保存期间搜索或切页覆盖用户输入。
-				if(!saving&&!closed){updating=true;try{foreach(var a in reset.Values)a();}finally{updating=false;}RefreshThemeChoices();
-					foreach(var action in saveActionButtons)action.IsEnabled=true;
-					if(retrySave!=null)retrySave.Visibility=failedChange==null?Visibility.Collapsed:Visibility.Visible;}
+				if(!saving&&!closed)Settle();
 			}
 		}
 	}
