@@ -4,6 +4,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
+// Test classes run one after another: libgdiplus and the Mono runtime under it are not safe to
+// drive from several test threads at once, and SearchMatchCache counts its hits in plain statics.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BelvoFen.Tests
 {
     public class OcrTests
