@@ -174,7 +174,7 @@ namespace BelvoFen
             var listSource = filter != "收藏" && !orderChanged && oldRows.SequenceEqual(source) ? HistoryList.ItemsSource : FavoriteListSource(source);
             if (!ReferenceEquals(HistoryList.ItemsSource, listSource)) HistoryList.ItemsSource = listSource;
             refreshTrace?.Invoke("source");
-            // Each shown clip carries the current query and flags, presumably so its row can
+            // Each shown clip carries the current query and flags, so its row title can
             // highlight matches.
             foreach (Clip clip in source) { clip.SearchFlags = ActiveDeveloperSearchFlags; clip.SearchQuery = query; }
             // Selection is restored by view key rather than by object, because the clip instances

@@ -21,14 +21,48 @@ internal static class Motion
         new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.Inherits, (d, e) => { if (!(bool)e.NewValue) Finish(d); }));
     static readonly DependencyProperty SurfaceStateProperty = DependencyProperty.RegisterAttached("SurfaceState", typeof(SurfaceState), typeof(Motion));
     static readonly DependencyProperty EntryProperty = DependencyProperty.RegisterAttached("Entry", typeof(AnimationTimeline), typeof(Motion));
+    static readonly DependencyProperty RevealProperty = DependencyProperty.RegisterAttached("Reveal", typeof(AnimationTimeline), typeof(Motion));
+    // Set by the row templates' triggers: the surface eases to the brush, the element eases in or out.
+    public static readonly DependencyProperty SurfaceProperty = DependencyProperty.RegisterAttached("Surface", typeof(Brush), typeof(Motion),
+        new PropertyMetadata(null, (d, e) => SetSurface((Border)d, (Brush)e.NewValue)));
+    public static readonly DependencyProperty ShownProperty = DependencyProperty.RegisterAttached("Shown", typeof(bool), typeof(Motion),
+        new PropertyMetadata(true, (d, e) => Reveal((FrameworkElement)d, (bool)e.NewValue)));
 
     internal static void SetEnabled(DependencyObject element, bool value) => element.SetValue(EnabledProperty, value);
+    internal static void SetShown(FrameworkElement element, bool value) => element.SetValue(ShownProperty, value);
     internal static bool Allowed(DependencyObject element) => SystemParameters.ClientAreaAnimation && (bool)element.GetValue(EnabledProperty);
 
     static void Finish(DependencyObject element)
     {
         if (element.GetValue(SurfaceStateProperty) is SurfaceState state) state.Snap();
-        if (element is UIElement entering && entering.GetValue(EntryProperty) != null) ResetEntry(entering);
+        if (element is not UIElement moving) return;
+        if (moving.GetValue(EntryProperty) != null) ResetEntry(moving);
+        if (moving.GetValue(RevealProperty) != null) Settle(moving);
+    }
+
+    /// <summary>
+    /// Fades the element to shown or hidden from where it stands; one with a TranslateTransform
+    /// also slides in from four DIPs to the right. It takes clicks only while shown, at once.
+    /// </summary>
+    static void Reveal(FrameworkElement element, bool shown)
+    {
+        element.IsHitTestVisible = shown;
+        if (!element.IsLoaded || !Allowed(element)) { Settle(element); return; }
+        var fade = new DoubleAnimation(shown ? 1 : 0, Span) { EasingFunction = Ease };
+        fade.Completed += (_, _) => { if (element.GetValue(RevealProperty) == fade) Settle(element); };
+        element.SetValue(RevealProperty, fade);
+        element.BeginAnimation(UIElement.OpacityProperty, fade);
+        if (shown && element.RenderTransform is TranslateTransform { IsFrozen: false } slide)
+            slide.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(4, 0, Span) { EasingFunction = Ease });
+    }
+
+    /// <summary>Ends a reveal at its target without an animation clock.</summary>
+    static void Settle(UIElement element)
+    {
+        element.ClearValue(RevealProperty);
+        element.BeginAnimation(UIElement.OpacityProperty, null);
+        element.Opacity = (bool)element.GetValue(ShownProperty) ? 1 : 0;
+        if (element.RenderTransform is TranslateTransform { IsFrozen: false } slide) { slide.BeginAnimation(TranslateTransform.XProperty, null); slide.X = 0; }
     }
 
     /// <summary>Fades the element in; a non-zero offset also slides it that many DIPs vertically into place.</summary>
