@@ -361,7 +361,12 @@ namespace BelvoFen
             return await Send(snapshot, plain, lastTarget, lastTargetPid, true, null, null);
         }
         async void RepeatPaste_Click(object sender, RoutedEventArgs e) { await RepeatSubmittedPaste(); }
-        async void Paste_Click(object sender, RoutedEventArgs e) { await PasteCurrentSelection(); }
+        async void Paste_Click(object sender, RoutedEventArgs e)
+        {
+            // Like Plain_Click: the draft while one is edited in the preview, otherwise the selected record.
+            if (InlineTextEditing) await PasteFavoriteContent(CurrentTextEditor);
+            else await PasteCurrentSelection();
+        }
         /// <summary>
         /// Pastes the single selected record into the remembered target. A text selection in the
         /// reading view goes out instead, always as exact plain text.

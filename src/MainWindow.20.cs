@@ -46,6 +46,8 @@ private async void Pause_Click(object sender, RoutedEventArgs e) {
     SetStatus("已暂停记录", false);
     return;
   }
+  // Without the clipboard listener nothing would be recorded; only a restart resumes.
+  if (!listener && !preview) { SetStatus("无法监听剪贴板，记录已暂停。请重新启动。"); return; }
   // Capture resumes only after records left unsaved by an earlier failure are written.
   if (vault.UnpersistedRecordIds.Length != 0) {
     retryingHistory = true; SetStatus("正在重试保存未写入的记录…", false);
@@ -217,9 +219,12 @@ private async Task PasteNumberTarget(Clip item) {
 /// </summary>
 private async void Window_KeyDown(object sender, KeyEventArgs e) {
   if (e.Handled || locked || exiting) return;
-  Key key = NumericPasteKey(e); ModifierKeys mods = Keyboard.Modifiers; IInputElement focus = Keyboard.FocusedElement;
-  // An open mode dropdown keeps its keys; Escape only closes it and never hides the panel.
-  if (ScenePicker.IsDropDownOpen) { if (key == Key.Escape) { ScenePicker.IsDropDownOpen = false; e.Handled = true; } return; }
+  // Keys the input method is processing stay with it: Enter commits and Escape cancels a composition.
+  // Number keys still reach QuickKey, which reads them through NumericPasteKey.
+  Key key = e.Key == Key.System ? e.SystemKey : e.Key; ModifierKeys mods = Keyboard.Modifiers; IInputElement focus = Keyboard.FocusedElement;
+  // An open mode or group dropdown keeps its keys; Escape only closes it and never hides the panel.
+  ComboBox dropdown = ScenePicker.IsDropDownOpen ? ScenePicker : FavoriteGroupFilter.IsDropDownOpen ? FavoriteGroupFilter : null;
+  if (dropdown != null) { if (key == Key.Escape) { dropdown.IsDropDownOpen = false; e.Handled = true; } return; }
   if (HandleImageZoomInputKey(e) || HandleFavoriteHeaderKey(e) || await HandleFavoriteContentKey(e)) return;
   HandleInlineFilterKey(e); if (e.Handled) return;
   TextEditorSurface editor = CurrentTextEditor;
@@ -253,7 +258,12 @@ private async void Window_KeyDown(object sender, KeyEventArgs e) {
   // The search box also hosts browsing, so arrows there move the list; collapsed groups are skipped.
   if (mods == ModifierKeys.None && searchFocus && vertical) { e.Handled = true; MoveHistorySelection(key == Key.Down ? 1 : -1); return; }
   if (!BrowsePasteFocus() || HistoryList.IsKeyboardFocusWithin && !listFocus) return;
-  if (key == Key.Return && (mods == ModifierKeys.None || mods == ModifierKeys.Control)) { e.Handled = true; await PasteCurrentSelection(mods == ModifierKeys.Control); return; }
+  if (key == Key.Return && (mods == ModifierKeys.None || mods == ModifierKeys.Control)) {
+    e.Handled = true;
+    // Like the plain-text button, Ctrl+Enter refuses an image.
+    if (mods == ModifierKeys.None || selected?.Png == null) await PasteCurrentSelection(mods == ModifierKeys.Control);
+    return;
+  }
   if (key == Key.C && mods == (ModifierKeys.Control | ModifierKeys.Shift)) { e.Handled = true; Copy_Click(null, null); return; }
   if (key == Key.Q && mods == ModifierKeys.Control && filter != "队列") { e.Handled = true; QueueAdd_Click(null, null); return; }
   if (mods != ModifierKeys.None) return;
