@@ -283,7 +283,7 @@ namespace BelvoFen
                 Focusable = false
             };
         internal readonly System.Windows.Controls.WrapPanel QuickTools = new System.Windows.Controls.WrapPanel();
-        internal readonly System.Windows.Controls.Border ToolsHost = new System.Windows.Controls.Border();
+        internal readonly System.Windows.Controls.Border ToolsHost = new System.Windows.Controls.Border { Visibility = System.Windows.Visibility.Collapsed };
         internal readonly System.Windows.Controls.Border PropertiesHost = new System.Windows.Controls.Border();
         private string mode = "源码";
         internal string Mode { get { return mode; } }

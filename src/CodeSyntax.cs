@@ -116,7 +116,7 @@ namespace BelvoFen
         /// <summary>The reason trimmed fields are refused, or null when they are acceptable.</summary>
         private static string Problem(string title, string project, string text)
         {
-            if (title.Length == 0 || title.Length > 80 || title.Any(char.IsControl)) return "名称需为 1–80 个字符，不能包含换行。";
+            if (title.Length == 0 || title.Length > 80 || title.Any(char.IsControl)) return "标题需为 1–80 个字符，不能包含换行。";
             // Same limit as MainWindow.NormalizeFavoriteGroup, repeated so no window type is needed.
             if (project.Length > 32 || project.Any(char.IsControl)) return "项目名称最多32个字符，不能包含换行或控制字符。";
             if (string.IsNullOrWhiteSpace(text) || text.Length > 1024 * 1024) return "代码不能为空，且不能超过 1 MiB。";

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Windows.Media.Ocr;
 
 namespace BelvoFen {
 public partial class MainWindow:Window{

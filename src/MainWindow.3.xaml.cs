@@ -407,6 +407,8 @@ public partial class MainWindow
             // The item is also taken out of the queue so a later paste cannot reach a deleted
             // snippet.
             queue.Remove(item.Id);
+            // Its open draft goes with it, as the removal prompt tells the user.
+            if (favoriteContentDrafts.TryGetValue(item.Id, out var draft)) ForgetFavoriteContent(draft);
             if (!locked && !exiting) { Refresh(); UpdateQueue(); RefreshSnippetManager(null); }
             return true;
         }

@@ -323,9 +323,9 @@ namespace BelvoFen
 
         /// <summary>
         /// Editor space in the dual view: tools and properties start folded so the text gets the
-        /// room, each gives it back when it closes, and split view falls back to source when the
-        /// body is too short. One PASS/FAIL line per check goes beside previewPath; the first
-        /// failure returns false.
+        /// room, the properties sheet lies over the text, the tools give their room back when they
+        /// close, and split view falls back to source when the body is too short. One PASS/FAIL
+        /// line per check goes beside previewPath; the first failure returns false.
         /// </summary>
         private async Task<bool> RunEditorSpaceChecks() {
             var checks = new List<string>();
@@ -341,7 +341,7 @@ namespace BelvoFen
                 double full = surface.Editor.ActualHeight;
                 Check(checks, !surface.Markdown.ToolsHost.IsVisible && !surface.Markdown.PropertiesHost.IsVisible && full >= FavoriteContentHost.ActualHeight / 2, "默认收起工具与属性，正文占据主要空间");
                 ShowEditorProperties(surface, true); await Settle();
-                Check(checks, surface.Markdown.PropertiesHost.IsVisible && surface.Editor.ActualHeight < full, "展开属性时让出正文空间");
+                Check(checks, surface.Markdown.PropertiesHost.IsVisible && Math.Abs(surface.Editor.ActualHeight - full) < 1, "属性浮于正文之上，不挤占正文");
                 ShowEditorProperties(surface, false); await Settle();
                 Check(checks, Math.Abs(surface.Editor.ActualHeight - full) < 1, "收起属性后正文恢复原有高度");
                 ShowEditorTools(surface); await Settle();

@@ -177,7 +177,7 @@ namespace BelvoFen {
                         app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                         // Preview and validation use a throwaway temp folder so the real vault is
                         // never touched.
-                        string root = App.HistoryDirectory = preview || validation
+                        string root = preview || validation
                             ? Path.Combine(Path.GetTempPath(), "SyberioPreview-" + Guid.NewGuid().ToString("N"))
                             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quicker", "BelvoFen", "vault");
                         double dpi = 96;

@@ -22,7 +22,7 @@ namespace BelvoFen.Tests
             Assert.Equal("  const x = 1;\r\n", snippet.Text);
             Assert.True(revised.Temporary);
             var refused = Assert.Throws<ArgumentException>(() => SnippetCatalog.Draft(null, null, "a\nb", "", "SQL", "x", false));
-            Assert.Equal("名称需为 1–80 个字符，不能包含换行。", refused.Message);
+            Assert.Equal("标题需为 1–80 个字符，不能包含换行。", refused.Message);
             Assert.Throws<ArgumentException>(() => SnippetCatalog.Draft(null, null, "ok", "a\tb", "SQL", "x", false));
         }
 
