@@ -7,9 +7,10 @@ using System.Windows.Media.Animation;
 namespace BelvoFen;
 
 /// <summary>
-/// Short ease-out transitions for surface colours and entering panels. They run only while the
-/// element's inherited Enabled flag and the Windows "show animations" setting both allow it;
-/// otherwise every change snaps to its end state, and turning motion off finishes running ones.
+/// Short ease-out transitions for surface colours, entering panels and row parts shown on hover.
+/// They run only while the element's inherited Enabled flag and the Windows "show animations"
+/// setting both allow it; otherwise every change snaps to its end state, and turning motion off
+/// finishes running ones.
 /// </summary>
 internal static class Motion
 {
