@@ -29,6 +29,7 @@ namespace BelvoFen
             if (Regex.IsMatch(value, @"(?im)^\s*(?:SELECT\s|INSERT\s+INTO\b|UPDATE\s+\w+\s+SET\b|DELETE\s+FROM\b|CREATE\s+TABLE\b|WITH\s+\w+\s+AS\s*\()")) return "SQL";
             // Strong Python grammar first, so differently indented def/class cannot resemble C#.
             if (Regex.IsMatch(value, @"(?m)^\s*(?:def\s+\w+\s*\(|from\s+\w+\s+import\b|class\s+\w+[^\r\n]*:\s*$|import\s+\w+\s*$)")) return "Python";
+            if (Regex.IsMatch(value, @"(?m)^\s*(?:package\s+[\w.]+;|import\s+java\.)")) return "Java";
             // C# comes after Python, so a Python class line ending in a colon is classed as Python
             // first.
             if (Regex.IsMatch(value, @"(?m)^\s*(?:using\s+[\w.]+\s*;|namespace\s+\w+|(?:public|private|internal)\s+(?:static\s+)?(?:class|void|Task|int|string)\b)")) return "C#";

@@ -77,6 +77,7 @@ namespace BelvoFen.Tests
             Assert.Equal("CSS", CodeSyntax.Language(".card { color: red; }"));
             Assert.Equal("C / C++", CodeSyntax.Language("#include <stdio.h>"));
             Assert.Equal("Java", CodeSyntax.Language("package demo.app;"));
+            Assert.Equal("Java", CodeSyntax.Language("package demo.app;\n\npublic class Main { }"));
             Assert.Equal("代码 / 文本", CodeSyntax.Language("今天天气不错"));
         }
 
