@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -175,7 +176,22 @@ namespace BelvoFen
             }
             return finalSize;
         }
-        protected override void OnItemsChanged(object sender, ItemsChangedEventArgs args) { base.OnItemsChanged(sender, args); layoutDirty = true; InvalidateMeasure(); }
+        protected override void OnItemsChanged(object sender, ItemsChangedEventArgs args)
+        {
+            base.OnItemsChanged(sender, args);
+            switch (args.Action)
+            {
+                // Remove and Replace report the containers at Position, Move at OldPosition.
+                case NotifyCollectionChangedAction.Remove:
+                case NotifyCollectionChangedAction.Replace:
+                    if (args.ItemUICount > 0) RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                    break;
+                case NotifyCollectionChangedAction.Move:
+                    if (args.ItemUICount > 0) RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
+                    break;
+            }
+            layoutDirty = true; InvalidateMeasure();
+        }
         /// <summary>
         /// Scrolls the minimum amount: it aligns the top when the item is above the viewport and
         /// the bottom when it is below.
