@@ -437,7 +437,7 @@ namespace BelvoFen
                 // Group, note and slot are re-read after CheckEditorMetadata, because that check
                 // may adjust the fields; the values captured before the try are used only if it
                 // throws.
-                group = surface.Group.Text;
+                group = surface.Group?.Text;
                 note = surface.Note.Text;
                 slot = surface.FavoriteSlot.SelectedIndex;
                 var updated = await SaveTextNoteChanges(item.Id, surface.BaselineText, surface.BaselineAlias,
