@@ -164,7 +164,7 @@ namespace BelvoFen
                     // A snippet passes the search when the text appears in its alias, project,
                     // language, or its content (or its preview when the content is not usable),
                     // all compared case-insensitively; an empty query matches everything.
-                    if(text.Length>0&&item.Alias.IndexOf(text,StringComparison.OrdinalIgnoreCase)<0&&project.IndexOf(text,StringComparison.OrdinalIgnoreCase)<0&&language.IndexOf(text,StringComparison.OrdinalIgnoreCase)<0&&(HasUsableFavoriteContent(item)?item.Content:item.Preview??"").IndexOf(text,StringComparison.OrdinalIgnoreCase)<0)continue;
+                    if(text.Length>0&&item.Alias.IndexOf(text,StringComparison.OrdinalIgnoreCase)<0&&project.IndexOf(text,StringComparison.OrdinalIgnoreCase)<0&&language.IndexOf(text,StringComparison.OrdinalIgnoreCase)<0&&(HasUsableFavoriteContent(item)?item.Content.Text:item.Preview??"").IndexOf(text,StringComparison.OrdinalIgnoreCase)<0)continue;
                     // SingleOrDefault throws if more than one snippet draft lists this item among
                     // its source ids; the lookup assumes at most one such draft exists.
                     var localDraft=favoriteContentDrafts.Values.SingleOrDefault(x=>x.IsSnippet&&x.SourceIds.Contains(item.Id));
@@ -205,10 +205,10 @@ namespace BelvoFen
                 if(item==null){previewHost.Child=new TextBlock{Text="选择左侧片段查看详情",Opacity=.55,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};title.Text="";metadata.Text="";foreach(var button in new Button[]{copy,enqueue,edit,remove}){button.IsEnabled=false;button.ToolTip="选择一个代码片段后更改";}return;}
                 title.Text=item.Alias; metadata.Text=$"{row.ProjectName} · {row.Language}"; foreach(var button in new Button[]{copy,enqueue,edit,remove}){button.IsEnabled=true;button.ToolTip=null;}
                 var localDraft=favoriteContentDrafts.TryGetValue(item.Id,out var currentDraft)&&currentDraft.IsSnippet?currentDraft:null;
-                // Content counts as usable only when no open snippet draft holds exactly the same
-                // lines; the item text is split on CRLF, LF and CR so line-ending differences
-                // alone do not count as a change.
-                var usableContent=HasUsableFavoriteContent(item)&&(localDraft==null||!localDraft.Document.Lines.Select(l=>l.ToText()).SequenceEqual(item.Content.Text.Split(new[]{"\r\n","\n","\r"},StringSplitOptions.None)));
+                // Content counts as usable when the item has usable content, or when an open
+                // snippet draft holds different lines; the item text is split on CRLF, LF and CR
+                // so line-ending differences alone do not count as a change.
+                var usableContent=HasUsableFavoriteContent(item)||(localDraft!=null&&!localDraft.Document.Lines.Select(l=>l.ToText()).SequenceEqual((item.Content?.Text??"").Split(new[]{"\r\n","\n","\r"},StringSplitOptions.None)));
                 // Copy and enqueue are turned off here, while edit and remove stay on so an empty
                 // snippet can still be filled in or deleted.
                 if(!usableContent){previewHost.Child=new TextBlock{Text="这是一个空代码片段",Opacity=.65,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};copy.IsEnabled=enqueue.IsEnabled=false;copy.ToolTip=enqueue.ToolTip="请先编辑此片段的标题和代码";return;}
