@@ -213,10 +213,10 @@ namespace BelvoFen {
                         if (preview || validation) {
                             string temporaryImages = Path.Combine(root, "drag-output");
                             if (Directory.Exists(temporaryImages) && !Directory.EnumerateFileSystemEntries(temporaryImages).Any()) Directory.Delete(temporaryImages);
-                            // Only top-level files are deleted; Directory.Delete throws if
-                            // subfolders or a non-empty drag-output remain.
+                            // Top-level files are deleted first; the recursive delete then removes
+                            // any subfolders, including a non-empty drag-output.
                             foreach (string file in Directory.GetFiles(root)) File.Delete(file);
-                            Directory.Delete(root);
+                            Directory.Delete(root, true);
                         }
                     } finally {
                         // Release runs on the owning thread; this block is reached only when owner
