@@ -56,7 +56,7 @@ namespace BelvoFen
         }
 #if SNIPPET_MANAGER_ENTRY_LIST
         // Out of the build: an earlier manager over separate favorites and CodeSnippetEntry rows.
-        // The library the entry points and RunSnippetProbe use is built in MainWindow.35.cs.
+        // The library the entry points and RunSnippetProbe use is built in MainWindow.SidebarCatalog.cs.
         private void OpenSnippetManager(object sender=null,RoutedEventArgs e=null)
         {
             // Only one manager exists at a time; a second open request brings the existing window

@@ -1,261 +1,221 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Drawing.Imaging;
-using System.IO;
+using System.Diagnostics;
 using System.Linq;
-using System.Threading.Tasks;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Text.RegularExpressions;
+using System.Windows.Media;
 using System.Windows.Interop;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using System.Threading.Tasks;
+using System.Windows.Documents;
+using Microsoft.Win32;
+namespace BelvoFen {
+ public partial class MainWindow : Window {
+  Clip selected=>HistoryList.SelectedItem as Clip;
+  readonly DispatcherTimer historyScrollIdle=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(900)};
+  readonly CaptureSkipLog captureSkips=new CaptureSkipLog();
+  readonly DispatcherTimer categoryHoverTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(200)};
+  string activeShowShortcut="Ctrl+Alt+V";
+  string activeQueueShortcut="Ctrl+Alt+N";
+  readonly Dictionary<DeveloperSearchFlags,Button> developerSearchButtons=new();
+  readonly List<EditorDraftGuard> editorDrafts=new();
+  readonly Dictionary<string,TextEditorSurface> favoriteContentDrafts=new();
+  Task favoriteDropCompletion=Task.CompletedTask;
+  Task groupProbeCompletion=Task.CompletedTask;
+  readonly Dictionary<string,FavoriteListGroup> favoriteListGroups=new();
+  Dictionary<int,int> globalNumberIds=new();
+  double imagePreviewZoom=double.NaN;
+  readonly Dictionary<Window,Clip> referenceWindows=new();
+  readonly PasteQueue queue=new();
+  readonly DispatcherTimer captureTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(100)};
+  readonly DispatcherTimer maintenance=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(250)};
+  Task loading=Task.FromResult(0);
+  Task exitAttempt=Task.CompletedTask;
+  readonly List<Tuple<Window,bool>> exitOwnedWindows=new();
+  string filter="全部";
+  Task outputPreviewTask=Task.CompletedTask;
+  Task ocrProbeCompletion=Task.CompletedTask;
+  readonly Dictionary<string,TextEditorSurface> outputContentDrafts=new();
+  double compactWidth=500,previewListShare=.42,normalPreviewWidth=920;
+  readonly SelectionOrder selectionOrder=new();
+  readonly IgnoreOnce ignoreOnce=new();
+  Clip[] viewportKeys=new Clip[0],observedViewport=new Clip[0];
+  readonly DispatcherTimer viewportTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(180)};
+  string scene="日常办公";
+  bool queueCollapsed=true;
+  string colorFormat="HEX";
+  readonly Dictionary<string,Button> sidebarButtons=new();
+  readonly Dictionary<string,TextEditorSurface> newSnippetContentDrafts=new();
+  readonly Dictionary<string,TextNoteSurface> textNotes=new();
+  readonly Dictionary<string,ThemeColor> themeColors=new();
+  // preview is set through reflection by the probes, so it stays a plain non-public field.
+  bool preview;
+  string previewPath,previewMode;
+  double previewDpi;
+  readonly Vault vault;
+  readonly Preferences preferences;
+  ExclusionRule exclusionRule;
+  bool ready,paused,temporary,locked,exiting,quitting,sending,isDarkTheme,wrapCode;
+  bool groupWritePending,snippetWriting,viewportPending;
+  bool previewOpen,previewPinned,largePreview;
+  string favoriteGroupFilter,sourceFilter,timeFilter;
+  TextEditorSurface activeFavoriteContent;
+  // Window handle, the clipboard listener and the tray; set in SourceInitialized and OnLoaded.
+  IntPtr handle,lastTarget,startupForeground;
+  uint lastTargetPid,expectedSequence,ignoredSequence;
+  bool listener,backgroundStartup,captureSaving;
+  int captureRetries,ticks;
+  DateTime? statusMessageExpiresAt;
+  DateTime suppressMenuClickUntil;
+  System.Windows.Forms.NotifyIcon tray;
+  System.Drawing.Icon trayBrandIcon;
+  string shortcutRegistrationWarning,globalNumberWarning;
+  public MainWindow(string root,bool isPreview,string path,string mode="",double renderDpi=96) {
+   // This mode only accepts a root under the temp path, checked by a case-insensitive prefix match
+   // on the full path.
+   if(mode=="input-session-validation"
+     && !Path.GetFullPath(root).StartsWith(Path.GetTempPath(),StringComparison.OrdinalIgnoreCase))
+    throw new InvalidOperationException("输入会话验证只允许使用临时目录。");
+   EmbeddedLibraries.Initialize();
+   // A DPI outside 96..384, including NaN, falls back to 96.
+   preview=isPreview;previewPath=path;previewMode=mode;previewDpi=renderDpi>=96&&renderDpi<=384?renderDpi:96;
+   vault=new Vault(root);preferences=vault.LoadPreferences();history=new History(vault,preferences);exclusionRule=ExclusionRule.Parse(preferences.ExcludedApps);
+   InitializeComponent();InitializeSearchRefresh();Icon=BrandAssets.WindowIcon;InitializeFilterPanel();InitializeDeveloperSearch();InitializeSidebar();
+   dragTempFiles=new DragTempFiles(Path.Combine(root,"drag-output"));
+   QueryContinueDrag+=(s,e)=>{ if(locked||exiting)e.Action=DragAction.Cancel; };
 
-namespace BelvoFen
-{
-    public partial class MainWindow : Window
-    {
-        // True while a preset change is encrypted and saved; the manager stays closed meanwhile.
-        private bool presetWritePending;
-        private void ShowActionPresets(Window owner, TextBox editor)
-        {
-            if (presetWritePending) { SetStatus("预设正在保存，请稍后再打开。", false); return; }
-            var saved = (preferences.ActionPresets ?? new List<TextActionPreset>()).Where(x => x != null).ToList();
-            DockPanel panel = new DockPanel { Margin = new Thickness(20) };
-            var footer = new StackPanel(); DockPanel.SetDock(footer, Dock.Bottom); panel.Children.Add(footer);
-            TextBlock status = new TextBlock { Text = "按顺序处理本次文字；应用后返回预览，可用 Ctrl+Z 撤销。", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 8) };
-            footer.Children.Add(status);
-            WrapPanel buttons = new WrapPanel(); footer.Children.Add(buttons);
-            var header = new StackPanel(); DockPanel.SetDock(header, Dock.Top); panel.Children.Add(header);
-            header.Children.Add(new TextBlock { Text = "已保存的预设", Margin = new Thickness(0, 0, 0, 6) });
-            ComboBox picker = new ComboBox { ItemsSource = saved, Margin = new Thickness(0, 0, 0, 10), ToolTip = "选择已有预设" }; header.Children.Add(picker);
-            header.Children.Add(new TextBlock { Text = "预设名称", Margin = new Thickness(0, 0, 0, 6) });
-            TextBox name = new TextBox { MaxLength = 32, Margin = new Thickness(0, 0, 0, 10), ToolTip = "预设名称" }; header.Children.Add(name);
-            System.Windows.Automation.AutomationProperties.SetName(name, "预设名称");
-            header.Children.Add(new TextBlock { Text = "处理步骤 · 按列表顺序执行", Margin = new Thickness(0, 0, 0, 6) });
-            WrapPanel controls = new WrapPanel(); header.Children.Add(controls);
-            ComboBox stepPicker = new ComboBox { ItemsSource = PresetTools.Steps, SelectedIndex = 0, Width = 160 }; controls.Children.Add(stepPicker);
-            ObservableCollection<string> steps = new ObservableCollection<string>();
-            ListBox list = new ListBox { ItemsSource = steps, Margin = new Thickness(0, 12, 0, 0), MinHeight = 70 }; list.SetResourceReference(Control.BackgroundProperty, "Tone36"); list.SetResourceReference(Control.ForegroundProperty, "Tone3"); list.SetResourceReference(Control.BorderBrushProperty, "Tone22"); panel.Children.Add(list);
-            Button add = new Button { Content = "添加步骤" }; controls.Children.Add(add);
-            add.Click += (a, b) => { if (steps.Count >= 12) { status.Text = "最多12个步骤。"; return; } steps.Add((string)stepPicker.SelectedItem); list.SelectedIndex = steps.Count - 1; };
-            Dictionary<string, Button> stepActions = new Dictionary<string, Button>();
-            foreach (string label in new[] { "上移", "下移", "移除" })
-            {
-                Button button = new Button { Content = label }; controls.Children.Add(button); stepActions[label] = button;
-                button.Click += (a, b) =>
-                {
-                    int index = list.SelectedIndex; if (index < 0) return;
-                    if (label == "移除") { steps.RemoveAt(index); list.SelectedIndex = Math.Min(index, steps.Count - 1); return; }
-                    int next = index + (label == "上移" ? -1 : 1);
-                    if (next >= 0 && next < steps.Count) { steps.Move(index, next); list.SelectedIndex = next; }
-                };
-            }
-            picker.SelectionChanged += (a, b) =>
-            {
-                TextActionPreset preset = picker.SelectedItem as TextActionPreset;
-                if (preset == null) return;
-                name.Text = preset.Name; steps.Clear();
-                foreach (string step in preset.Steps ?? new string[0]) steps.Add(step);
-            };
-            Window dialog = Dialog("本地动作预设", 620, 550, panel, 420, 320);
-            dialog.Owner = owner;
-            Func<Task<bool>> persist = async () =>
-            {
-                presetWritePending = true; header.IsEnabled = false; list.IsEnabled = false; buttons.IsEnabled = false; status.Text = "正在加密保存预设…";
-                try { return preview || await vault.SavePreferences(preferences); } finally { presetWritePending = false; header.IsEnabled = true; list.IsEnabled = true; buttons.IsEnabled = true; }
-            };
-            Func<TextActionPreset> draft = () => new TextActionPreset { Name = name.Text.Trim(), Steps = steps.ToArray() };
-            Button apply = new Button { Content = "应用到预览", Style = (Style)FindResource("Primary") };
-            buttons.Children.Add(apply);
-            apply.Click += (a, b) =>
-            {
-                try
-                {
-                    string result = PresetTools.Apply(editor.Text, draft());
-                    if (result == editor.Text) { status.Text = "内容无需改变，未新增撤销步骤。可调整步骤或关闭返回预览。"; return; }
-                    editor.BeginChange(); editor.SelectAll();
-                    editor.SelectedText = result; editor.Select(0, 0); editor.EndChange(); dialog.Close(); editor.Focus();
-                }
-                catch (PresetStepException failure) { status.Text = failure.Message; list.SelectedIndex = failure.StepIndex; list.ScrollIntoView(list.SelectedItem); }
-                catch (ArgumentException) { status.Text = "步骤不适用于当前内容或格式无效，原文未改变。"; }
-                catch (InvalidOperationException) { status.Text = "内容格式无效或嵌套过深，原文未改变。"; }
-            };
-            Button persistButton = new Button { Content = "保存预设" };
-            buttons.Children.Add(persistButton);
-            persistButton.Click += async (a, b) =>
-            {
-                if (presetWritePending) return;
-                TextActionPreset preset = draft();
-                if (preset.Name.Length == 0 || preset.Name.Any(char.IsControl) || preset.Steps.Length == 0 || preset.Steps.Length > 12 || preset.Steps.Any(x => !PresetTools.Steps.Contains(x))) { status.Text = "请输入名称并添加1–12个有效步骤。"; return; }
-                List<TextActionPreset> next = saved.Where(x => x.Name != preset.Name).ToList(); if (next.Count >= 24) { status.Text = "最多保存24个预设。"; return; } next.Add(preset);
-                List<TextActionPreset> old = preferences.ActionPresets; preferences.ActionPresets = next;
-                if (!await persist()) { preferences.ActionPresets = old; status.Text = "保存失败，原预设保留。"; return; }
-                saved = next; picker.ItemsSource = saved; picker.SelectedItem = preset; status.Text = preview ? "演示预设仅保存在内存。" : "预设已加密保存；同名预设已更新。";
-            };
-            Button create = new Button { Content = "新建" }; buttons.Children.Add(create);
-            create.Click += (a, b) => { picker.SelectedItem = null; name.Clear(); steps.Clear(); name.Focus(); status.Text = "输入名称并按顺序添加处理步骤。"; };
-            Button remove = new Button { Content = "删除预设" }; buttons.Children.Add(remove);
-            remove.Click += async (a, b) =>
-            {
-                if (presetWritePending) return;
-                TextActionPreset selected = picker.SelectedItem as TextActionPreset;
-                if (selected == null) { status.Text = "请先选择已保存的预设。"; return; }
-                if (!ConfirmPresetDelete(dialog, selected.Name)) return;
-                List<TextActionPreset> old = preferences.ActionPresets; List<TextActionPreset> next = saved.Where(x => x != selected).ToList();
-                preferences.ActionPresets = next;
-                if (!await persist()) { preferences.ActionPresets = old; status.Text = "删除未保存，请重试。"; return; }
-                saved = next; picker.ItemsSource = saved; name.Clear(); steps.Clear(); status.Text = "预设已删除。";
-            };
-            Button close = new Button { Content = "关闭", IsCancel = true }; buttons.Children.Add(close);
-            close.Click += (a, b) => dialog.Close();
-            Action refreshActions = () =>
-            {
-                int index = list.SelectedIndex; bool hasSelected = index >= 0 && index < steps.Count;
-                stepActions["上移"].IsEnabled = hasSelected && index > 0; stepActions["下移"].IsEnabled = hasSelected && index < steps.Count - 1; stepActions["移除"].IsEnabled = hasSelected;
-                add.IsEnabled = steps.Count < 12; apply.IsEnabled = steps.Count > 0; persistButton.IsEnabled = steps.Count > 0 && !string.IsNullOrWhiteSpace(name.Text) && !name.Text.Any(char.IsControl); remove.IsEnabled = picker.SelectedItem is TextActionPreset;
-            };
-            steps.CollectionChanged += (a, b) => refreshActions();
-            list.SelectionChanged += (a, b) => refreshActions();
-            name.TextChanged += (a, b) => refreshActions();
-            picker.SelectionChanged += (a, b) => refreshActions();
-            refreshActions();
-            status.Text = saved.Count == 0 ? "还没有预设。填写名称，选择处理方式并点击“添加步骤”，再保存或应用。" : status.Text;
-            dialog.Loaded += (a, b) => { if (saved.Count > 0) picker.SelectedIndex = 0; else name.Focus(); };
-            if (preview && previewMode.Contains("presetstates") && !string.IsNullOrWhiteSpace(previewPath)) dialog.Loaded += async (a, b) =>
-            {
-                await Task.Delay(150); List<string> checks = new List<string>();
-                Action<bool, string> expect = (ok, label) => { if (!ok) throw new InvalidOperationException(label); checks.Add("PASS " + label); };
-                Action<Button> invoke = button => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                invoke(create); expect(!apply.IsEnabled && !persistButton.IsEnabled && !remove.IsEnabled && !stepActions["上移"].IsEnabled && !stepActions["下移"].IsEnabled && !stepActions["移除"].IsEnabled, "Empty draft disables unavailable actions");
-                stepPicker.SelectedIndex = 0; invoke(add); expect(apply.IsEnabled && !persistButton.IsEnabled && stepActions["移除"].IsEnabled && !stepActions["上移"].IsEnabled && !stepActions["下移"].IsEnabled, "Single step has no move direction");
-                name.Text = "合成验收预设"; expect(persistButton.IsEnabled, "Named draft can save"); name.Text = "  "; expect(!persistButton.IsEnabled, "Whitespace name cannot save"); name.Text = "合成验收预设";
-                stepPicker.SelectedIndex = 3; invoke(add); expect(stepActions["上移"].IsEnabled && !stepActions["下移"].IsEnabled, "Last step moves upward only");
-                invoke(stepActions["上移"]); expect(steps[0] == "JSON 格式化" && list.SelectedIndex == 0 && !stepActions["上移"].IsEnabled && stepActions["下移"].IsEnabled, "Move retains selection and updates boundaries");
-                invoke(stepActions["移除"]); expect(steps.Count == 1 && list.SelectedIndex == 0, "Remove selects neighboring step");
-                while (steps.Count < 12) invoke(add); expect(!add.IsEnabled, "Twelve-step limit disables add");
-                invoke(create); stepPicker.SelectedIndex = 0; invoke(add); stepPicker.SelectedIndex = 3; invoke(add); editor.Text = "synthetic invalid JSON";
-                string originalFailurePreview = editor.Text; invoke(apply); expect(editor.Text == originalFailurePreview && dialog.IsVisible && list.SelectedIndex == 1 && status.Text.Contains("第2步"), "Failure preserves preview and selects failing step");
-                invoke(create); stepPicker.SelectedIndex = 0; invoke(add);
-                editor.IsUndoEnabled = false;
-                editor.Text = "previous draft";
-                editor.IsUndoEnabled = true;
-                editor.BeginChange();
-                editor.SelectAll();
-                editor.SelectedText = "unchanged preview";
-                editor.EndChange();
-                editor.Select(2, 3);
-                if (!editor.CanUndo) throw new InvalidOperationException("Could not prepare prior undo fixture");
-                invoke(apply);
-                expect(dialog.IsVisible && editor.Text == "unchanged preview" && editor.SelectionStart == 2 && editor.SelectionLength == 3 && status.Text.Contains("内容无需改变"), "No-op preset keeps dialog feedback preview and selection unchanged");
-                editor.Undo();
-                expect(editor.Text == "previous draft" && !editor.CanUndo, "No-op preset does not insert an invisible undo step");
-                editor.Redo();
-                expect(editor.Text == "unchanged preview", "Redo still restores the preceding actual edit");
-                dialog.UpdateLayout(); RenderTargetBitmap bitmap = new RenderTargetBitmap((int)Math.Ceiling(dialog.ActualWidth), (int)Math.Ceiling(dialog.ActualHeight), 96, 96, System.Windows.Media.PixelFormats.Pbgra32); bitmap.Render(dialog);
-                PngBitmapEncoder encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); using (FileStream stream = File.Create(previewPath)) encoder.Save(stream); File.WriteAllLines(Path.ChangeExtension(previewPath, "txt"), checks.Concat(new[] { "Scope: synthetic WPF event/layout probe; not native mouse or persistence acceptance." })); dialog.Close();
-            };
-            dialog.ShowDialog();
-        }
+   InitializeViewportKeys();InitializeAutoScrollBar();Title=Program.WindowTitle;
+   System.Windows.DataObject.AddCopyingHandler(this,ProtectTextCopy);
+   VersionLabel.Text="v"+typeof(MainWindow).Assembly.GetName().Version.ToString(3);
+   scene=SceneTools.Normalize(preferences.Scene);
+   wrapCode=preferences.CodeWrap;
+   if(preview) { if(mode.StartsWith("designer")||mode.StartsWith("developer")) scene=mode.StartsWith("designer")?"设计师":"程序员"; }
+   ScenePicker.ItemsSource=new[]{"设计师","程序员","日常办公"};
+   ScenePicker.SelectedItem=scene;
+   ApplyScene();
+   if(previewMode.Contains("comfortable")) preferences.Density="舒适";
+   if(previewMode.Contains("dark")) preferences.Theme="深色";
+   ApplyTheme();
+   if(previewMode == "image-export-validation") Title+=" · 图片导出验收（合成数据）";
+   else if(previewMode == "validation") Title+=" · 验证";
+   else if(preview) Title+=" · 演示";
+   BuildItemMenu();
+   SizeChanged += (s,e)=>{if(ready){AdjustDensity();ApplyPreviewLayout();}};
+   HistoryList.SizeChanged += (s,e) => Resources["GalleryHeight"] = GalleryPreviewHeight();
+   InitializeImagePreviewInteraction();
+   Width=500;Height=Math.Max(580,Math.Min(780,preferences.Height));ApplyPreviewLayout();
+   // A vault error pauses capture and clears the ignore-once state at Send priority, so no further
+   // clip is recorded before the pause takes effect.
+   vault.Error+=message=>Dispatcher.BeginInvoke(DispatcherPriority.Send,new Action(()=>{paused=true;ignoreOnce.Clear();IgnoreBanner.Visibility=Visibility.Collapsed;PauseButton.Content="恢复记录";SetStatus(message,false);}));captureTimer.Tick+=CaptureTick;
+   maintenance.Tick+=MaintenanceTick;IsVisibleChanged+=(s,e)=>{if((bool)e.NewValue==false&&ready)RememberPanelPosition(preferences);};InitializePickerInput();InitializeHistoryHoverSelection();InitializeCategoryHover();InitializePasteInteraction();InitializePreviewSelection();InitializePinnedPaste();InitializeGlobalNumberPaste();ApplyQuickPanel();Loaded+=OnLoaded;Deactivated+=Panel_Deactivated;
+  }
 
-        internal static bool SameActionSelection(string[] before, string[] after) => before.SequenceEqual(after, StringComparer.Ordinal);
-
-
-        internal static string ActionSearchText(string header)
-        {
-            header = header ?? "";
-            if (header.Contains("按尺寸导出")) return header + " 图片缩放 调整大小 分辨率 resize scale export image PNG";
-            if (header.Contains("图片另存为") || header.Contains("另存图片")) return header + " 保存图片 导出 save export image PNG";
-            if (header.Contains("编辑文字")) return header + " 处理文字 edit text";
-            if (header.Contains("识别图片文字")) return header + " OCR";
-            return header;
-        }
-
-        internal static string ActionNoMatchHint(bool singleImage, string query)
-        {
-            if (!singleImage && new[] { "缩放", "resize", "调整大小", "分辨率", "导出", "export", "保存图片" }.Any(word => (query ?? "").IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0))
-                return "图片导出需要先选择一张图片。按 Esc 返回，选择图片后再搜索。";
-            return "当前选中内容没有匹配操作。清空关键词查看可用操作。";
-        }
-
-        private string[] ActionSelection() => HistoryList.Items.Cast<Clip>().Where(x => HistoryList.SelectedItems.Contains(x)).Select(x => x.ViewKey).ToArray();
-
-        private void ActionSearch_Click(object sender, RoutedEventArgs e)
-        {
-            if (locked || exiting) return;
-            string[] openingSelection = ActionSelection();
-            var menu = new ContextMenu();
-            PopulateItemMenu(menu);
-            var entries = MenuLeaves(menu.Items).Where(x => x.IsEnabled)
-                .Select(x => new SearchAction
-                {
-                    Header = x.Header.ToString(),
-                    Run = () => x.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent))
-                }).ToList();
-            if (HistoryList.SelectedItems.Count > 0 && HistoryList.SelectedItems.Cast<Clip>().All(x => x.Png == null))
-            {
-                foreach (var operation in new[] { new[] { "JSON 格式化并预览", "json" }, new[] { "URL 参数编码并预览", "urlencode" }, new[] { "URL 解码并预览", "urldecode" }, new[] { "表格行列转置并预览", "transpose" }, new[] { "去空行并预览", "empty" }, new[] { "逐行去重并预览", "unique" }, new[] { "清理首尾空白并预览", "trim" } })
-                    if (operation[1] != "transpose" || preferences.AdvancedTools) entries.Add(new SearchAction { Header = operation[0], Run = () => EditSelection(false, operation[1]) });
-            }
-            var panel = new DockPanel { Margin = new Thickness(16) };
-            TextBox search = new TextBox { Margin = new Thickness(0, 0, 0, 12), ToolTip = "输入操作名，如队列、比较、识别、收藏" };
-            System.Windows.Automation.AutomationProperties.SetName(search, "搜索当前可用操作");
-            DockPanel.SetDock(search, Dock.Top); panel.Children.Add(search);
-            TextBlock hint = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = "↑↓ 选择 · Enter 执行 · Esc 返回", Margin = new Thickness(0, 10, 0, 0) };
-            DockPanel.SetDock(hint, Dock.Bottom); panel.Children.Add(hint);
-            ListBox actionList = new ListBox { DisplayMemberPath = "Header", ItemsSource = entries, SelectedIndex = entries.Count > 0 ? 0 : -1, BorderThickness = new Thickness(0), Padding = new Thickness(0) };
-            actionList.SetResourceReference(Control.BackgroundProperty, "Tone34"); actionList.SetResourceReference(Control.ForegroundProperty, "Tone3");
-            panel.Children.Add(actionList);
-            actionList.ItemContainerStyle = (Style)FindResource("ToolListItem");
-            Window dialog = Dialog("动作搜索 · 当前选中内容", 480, 460, panel, 420, 320);
-            Action chosen = null, execute = () => { chosen = (actionList.SelectedItem as SearchAction)?.Run; if (chosen != null) dialog.Close(); };
-            search.TextChanged += (a, b) =>
-            {
-                string[] terms = SearchTools.Terms(search.Text, false);
-                actionList.ItemsSource = entries.Where(x => terms.All(term => ActionSearchText(x.Header).IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0)).ToArray();
-                actionList.SelectedIndex = actionList.Items.Count > 0 ? 0 : -1;
-                hint.Text = actionList.Items.Count == 0 ? ActionNoMatchHint(HistoryList.SelectedItems.Count == 1 && selected != null && selected.Png != null, search.Text) : "↑↓ 选择 · Enter 执行 · Esc 返回";
-            };
-            dialog.PreviewKeyDown += (a, b) =>
-            {
-                if (b.Key == Key.Escape) { dialog.Close(); b.Handled = true; }
-                else if (b.Key == Key.Return) { execute(); b.Handled = true; }
-                else if (b.Key == Key.Down || b.Key == Key.Up)
-                {
-                    if (actionList.Items.Count > 0)
-                    {
-                        actionList.SelectedIndex = Math.Max(0, Math.Min(actionList.Items.Count - 1, actionList.SelectedIndex + (b.Key == Key.Down ? 1 : -1)));
-                        actionList.ScrollIntoView(actionList.SelectedItem);
-                    }
-                    b.Handled = true;
-                }
-            };
-            actionList.MouseDoubleClick += (a, b) => { if (b.OriginalSource is DependencyObject d && ItemsControl.ContainerFromElement(actionList, d) is ListBoxItem) execute(); };
-            dialog.Loaded += (a, b) => search.Focus();
-            if (preview && previewMode.Contains("actionsearch") && !string.IsNullOrWhiteSpace(previewPath))
-                dialog.Loaded += async (a, b) =>
-                {
-                    search.Text = previewMode.Contains("resizequery") ? "缩放" : previewMode.Contains("nomatch") ? "不存在的动作" : previewMode.Contains("filtered") || previewMode.Contains("route") ? "URL" : "";
-                    await Task.Delay(350);
-                    dialog.UpdateLayout();
-                    if (previewMode.Contains("route")) { execute(); return; }
-                    RenderTargetBitmap bitmap = new RenderTargetBitmap((int)Math.Ceiling(dialog.ActualWidth), (int)Math.Ceiling(dialog.ActualHeight), 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-                    bitmap.Render(dialog); PngBitmapEncoder encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
-                    using (FileStream stream = File.Create(previewPath)) encoder.Save(stream);
-                    File.WriteAllLines(Path.ChangeExtension(previewPath, "txt"), actionList.Items.Cast<SearchAction>().Select(x => x.Header));
-                    dialog.Close();
-                    if (previewMode.Contains("resizequery")) File.WriteAllText(Path.ChangeExtension(previewPath, "query.json"), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { query = search.Text, hint = hint.Text, count = actionList.Items.Count }));
-                };
-            dialog.ShowDialog();
-            if (chosen != null && !locked && !exiting)
-            {
-                if (!SameActionSelection(openingSelection, ActionSelection())) { SetStatus("选中内容已变化，本次操作已取消。请重新选择后打开动作搜索。", false); return; }
-                chosen();
-            }
-        }
-
-        private bool MoreCategoryActive() => FilterConditionCount() > 0;
+  #region Long-run validation
+  async Task<bool> RunLongRunningStabilityChecks() {
+   bool profile=previewMode.Contains("profile"),smoke=previewMode.Contains("smoke")||profile;
+   // Duration in seconds: 120 for profile, 60 for smoke, otherwise 1800.
+   double duration=profile?120:smoke?60:1800;
+   string path=Path.ChangeExtension(previewPath,"checks.txt");
+   List<string> log=new();List<WeakReference> windows=new();
+   List<long[]> samples=new();Dictionary<string,List<double>> phases=new();
+   Action<string,Stopwatch> phase=(name,clock)=>{if(!phases.TryGetValue(name,out List<double> a))phases[name]=a=new();a.Add(clock.Elapsed.TotalMilliseconds);clock.Restart();};
+   List<double> heartbeat=new(),actions=new(),saves=new();
+   Stopwatch watch=Stopwatch.StartNew();int pendingBeat=0,monitoring=1,cycles=0,settingsWrites=0,previews=0;double nextSample=30;
+   Action<bool,string> check=(ok,name)=>{log.Add((ok?"PASS ":"FAIL ")+name);if(!ok)throw new InvalidOperationException(name);};
+   // Nearest-rank percentile on a sorted copy. With 20 values the index is min(19, 19) = 19, the
+   // maximum; with 100 values it is 95. An empty list gives 0 so early samples do not throw.
+   Func<List<double>,double> p95=values=>{if(values.Count==0)return 0;double[] a=values.OrderBy(x=>x).ToArray();return a[Math.Min(a.Length-1,(int)(a.Length*.95))];};
+   // Yields until the dispatcher reaches ApplicationIdle, then forces layout. Each phase time then
+   // includes the rendering work the step caused, not only the property change.
+   Func<Task> settle=async()=>{await Dispatcher.InvokeAsync(()=>{},DispatcherPriority.ApplicationIdle);UpdateLayout();};
+   System.Threading.Timer timer=new System.Threading.Timer(_=>{
+    // Only one heartbeat is queued at a time: pendingBeat stays 1 until the Input-priority
+    // callback runs. Each sample is therefore the dispatcher delay for a single item, and a
+    // stalled UI thread does not pile up callbacks.
+    if(Volatile.Read(ref monitoring)==0||Interlocked.Exchange(ref pendingBeat,1)!=0)return;double start=watch.Elapsed.TotalMilliseconds;
+    // Samples are dropped once monitoring is 0. A callback still queued after the run ends
+    // therefore cannot add to the heartbeat list.
+    Dispatcher.BeginInvoke(DispatcherPriority.Input,new Action(()=>{if(Volatile.Read(ref monitoring)!=0)heartbeat.Add(watch.Elapsed.TotalMilliseconds-start);Interlocked.Exchange(ref pendingBeat,0);}));
+   },null,100,100);
+   try {
+    // Starts from an empty history and queue, with fixed limits, so cycle counts and memory
+    // figures can be compared between runs.
+    ClearFavoriteContentDrafts();history.Items.Clear();queue.Clear();filter="全部";SearchBox.Clear();preferences.MaxItems=200;preferences.MaxMegabytes=64;await vault.SavePreferences(preferences);
+    Clip original=new Clip{Text="长期验收原始正文",Favorite=true,Alias="受保护合成草稿",Source="Synthetic"};
+    check(await history.AddResult(original),"合成原记录真实加密保存");
+    for(int i=0;i<120;i++) await history.AddResult(new Clip{Text="长时间验收记录 "+i+new string('字',1200),Source="Synthetic"});
+    byte[][] pngs=Enumerable.Range(0,12).Select(i=>MasonryFixture(i%2==0?1200:600,i%2==0?800:1800,Color.FromRgb((byte)(30+i*13),(byte)(100+i*7),(byte)(180-i*9)))).ToArray();
+    for(int i=0;i<pngs.Length;i++) await history.AddResult(new Clip{Kind="图片",Png=pngs[i],Text=i%2==0?"1200 × 800":"600 × 1800",Source="Synthetic"});
+    Refresh();previewPinned=previewOpen=true;HistoryList.SelectedItem=original;OpenFavoriteContentEditor(original);
+    var draft=favoriteContentDrafts[original.Id];draft.Editor.AppendText("未保存草稿必须保留");
+    // The header is written before the loop, so a run that hangs still leaves a log on disk.
+    queue.Add(original);log.Add("durationSeconds="+duration+"; forcedGC=false during workload; isolatedDataObject=true; globalClipboardUntouched=true");File.WriteAllLines(path,log);
+    while(watch.Elapsed.TotalSeconds<duration) {
+     Stopwatch action=Stopwatch.StartNew(),phaseClock=Stopwatch.StartNew();var o=new System.Windows.DataObject();
+     // Payloads rotate by cycles % 3: 0 is PNG only, 1 is text plus HTML, 2 is text only. Every
+     // 20th cycle that carries text (for example 20 or 40) uses 24000 characters instead of 600.
+     if(cycles%3==0)o.SetData("PNG",pngs[cycles/3%pngs.Length]);
+     else {string text="连续复制验收 "+cycles+" "+new string('文',cycles%20==0?24000:600);o.SetText(text);if(cycles%3==1)o.SetData(System.Windows.DataFormats.Html,"<p><b>"+text+"</b></p>");}
+     Clip clip=ClipboardCodec.Read(o,"Synthetic",out string reason);
+     if(clip==null)throw new InvalidOperationException("Decode: "+reason);
+     Stopwatch save=Stopwatch.StartNew();
+     if(!await history.AddResult(clip))throw new IOException("Capture save failed");saves.Add(save.Elapsed.TotalMilliseconds);ScheduleCapturedRefresh();await settle();phase("capture",phaseClock);
+     SearchBox.Text="连续复制验收";await settle();SearchBox.Text="长期验收不存在的内容";await settle();SearchBox.Clear();await settle();phase("search",phaseClock);
+     filter=cycles%10==0?"图片":"全部";if(filter=="图片")ImageView.SetCards(preferences,scene,cycles%20==0);Refresh();await settle();phase("layout",phaseClock);
+     // First throws when nothing matches. The catch below then records this as a FAIL, the same as
+     // a failed check.
+     var target=cycles%3==0?history.Items.First(x=>x.Png!=null):history.Items.First(x=>x.Png==null&&!x.Favorite);
+     if(HistoryList.Items.Contains(target)) {
+      HistoryList.SelectedItem=target;previewPinned=previewOpen=true;largePreview=cycles%4==0;ApplyPreviewLayout();UpdateDetail(true);await settle();previews++;
+      previewOpen=previewPinned=largePreview=false;ApplyPreviewLayout();UpdateDetail(true);await settle();
+     }phase("preview",phaseClock);
+     if(HistoryList.Items.Count>30)HistoryList.ScrollIntoView(HistoryList.Items[30]);await settle();phase("scroll",phaseClock);
+     // A settings window is opened every 10th cycle. A WeakReference to it is kept so the final
+     // check can find windows that are still referenced. Each step counts as two settings writes.
+     if(cycles%10==0){var center=new SettingsCenter(this);settingsCenter=center;center.Window.Show();phase("settingsOpen",phaseClock);await center.LongRunSettingsStep(cycles/10);phase("settingsCommit",phaseClock);settingsWrites+=2;center.Window.Close();windows.Add(new WeakReference(center));settingsCenter=null;center=null;phase("settingsClose",phaseClock);}
+     actions.Add(action.Elapsed.TotalMilliseconds);cycles++;
+     // Any failure or unpersisted record ends the run right away instead of waiting for the final
+     // checks.
+     if(vault.Failures!=0||vault.UnpersistedRecordIds.Length!=0)throw new IOException("Persistence failure counter changed");
+     // Checked after every cycle. The unsaved draft and the original record must survive every
+     // capture, refresh and preview.
+     if(!draft.Guard.Dirty()||!draft.Editor.Text.Contains("未保存草稿必须保留")||original.Text!="长期验收原始正文")throw new InvalidOperationException("Draft or source changed");
+     if(watch.Elapsed.TotalSeconds>=nextSample) {
+      using(Process p=Process.GetCurrentProcess()){p.Refresh();long[] s={GC.GetTotalMemory(false),p.PrivateMemorySize64,p.HandleCount,p.Threads.Count};
+      samples.Add(s);log.Add("sample seconds="+watch.Elapsed.TotalSeconds.ToString("F1")+" cycles="+cycles+" managed="+s[0]+" private="+s[1]+" handles="+s[2]+" threads="+s[3]+" cache="+BelvoFen.PreviewCache.Bytes+" settingsAlive="+windows.Count(x=>x.IsAlive)+" heartbeatP95Ms="+p95(heartbeat).ToString("F2")+" heartbeatMaxMs="+(heartbeat.Count==0?0:heartbeat.Max()).ToString("F2")+" actionP95Ms="+p95(actions).ToString("F2")+" saveP95Ms="+p95(saves).ToString("F2")+" failures="+vault.Failures);}
+      // Phase timings, heartbeats, actions and saves are cleared after each sample. Each logged
+      // P95 therefore covers only the last 30 s window.
+      log.Add("phases seconds="+watch.Elapsed.TotalSeconds.ToString("F1")+" "+string.Join(" ",phases.Select(x=>x.Key+"P95Ms="+p95(x.Value).ToString("F2"))));phases.Clear();heartbeat.Clear();actions.Clear();saves.Clear();nextSample+=30;File.WriteAllLines(path,log);
+     }await Task.Delay(profile?50:1000);
     }
+    await vault.Flush();var reload=vault.Load(preferences,out int skipped);
+    // The vault is reloaded from disk after Flush, so the check covers what was actually
+    // persisted.
+    check(skipped==0&&reload.Any(x=>x.Id==original.Id&&x.Text=="长期验收原始正文"),"结束重载原记录完整且无损坏跳过");
+    check(draft.Guard.Dirty()&&original.Text=="长期验收原始正文"&&queue.Items.Count==1,"长时间操作保留原记录、草稿与队列");
+    var savedPreferences=vault.LoadPreferences();check(savedPreferences.Theme==preferences.Theme&&savedPreferences.Density==preferences.Density,"最后设置界面、内存与加密文件一致");
+    check(vault.Failures==0&&vault.UnpersistedRecordIds.Length==0,"全部记录与设置保存成功，无悬空失败状态");
+    // Minimum counts: smoke runs need 20 cycles, 10 previews and 2 settings writes. Full runs need
+    // 600, 300 and 100.
+    check(cycles>=(smoke?20:600)&&previews>=(smoke?10:300)&&settingsWrites>=(smoke?2:100),"达到持续混合负载次数");
+    // Without smoke, the first 4 samples are skipped as warm-up; at 30 s apart that is about the
+    // first two minutes. Growth is measured only between the first and last remaining samples, and
+    // needs at least two. 128 MiB is 134217728 bytes of private memory.
+    var stable=samples.Skip(smoke?0:4).ToArray();if(stable.Length>=2){check(stable.Last()[1]-stable.First()[1]<128L*1024*1024,"预热后私有内存净增长小于128MiB（无强制GC）");check(stable.Last()[2]-stable.First()[2]<100,"预热后句柄净增长小于100");check(stable.Last()[3]-stable.First()[3]<15,"预热后线程净增长小于15");}
+    // Collect, run finalizers, then collect again, so objects freed by finalizers are reclaimed
+    // too. At most one settings window may still be alive afterwards.
+    GC.Collect();GC.WaitForPendingFinalizers();GC.Collect();check(windows.Count(x=>x.IsAlive)<=1,"结束后显式回收验证设置窗口没有被长期引用");
+    log.Add("completed seconds="+watch.Elapsed.TotalSeconds.ToString("F1")+" cycles="+cycles+" previews="+previews+" settingsWrites="+settingsWrites+" liveSettings="+windows.Count(x=>x.IsAlive));
+    log.Add("Scope: in-process IDataObject -> production decoder/history/encrypted vault, actual WPF preview/settings. No OS clipboard ownership/native wheel/input test. No forced GC until final reachability check.");
+    ClearFavoriteContentDrafts();return true;
+   } catch(Exception e){log.Add("FAIL "+e);return false;} finally {Interlocked.Exchange(ref monitoring,0);timer.Dispose();File.WriteAllLines(path,log);}
+  }
+  #endregion
+ }
 }

@@ -21,7 +21,7 @@ namespace BelvoFen
     public partial class MainWindow
     {
 #if FILE_ASSOCIATION_DOCUMENT_WINDOW
-        // A repeat of the detached editor window's own closing guard (MainWindow.6.cs), tied to a
+        // A repeat of the detached editor window's own closing guard (MainWindow.FavoriteContentEditor.cs), tied to a
         // file-association document feature that no file of the program holds and nothing starts;
         // it stays out of the build (see README).
         private void InitializeVisibleDocumentGuard(DocumentSurface surface)
