@@ -76,12 +76,12 @@ namespace BelvoFen
             if (pngBytes == null) return Codec.Decode<Clip>(json);
             // The array from start to end is replaced by the four bytes of null, so the serializer
             // sees "Png":null and the other fields stay intact.
-            var legacy = new byte[json.Length - (end - start + 1) + 4];
-            Buffer.BlockCopy(json, 0, legacy, 0, start);
-            legacy[start] = 110; legacy[start + 1] = 117;
-            legacy[start + 2] = 108; legacy[start + 3] = 108;
-            Buffer.BlockCopy(json, end + 1, legacy, start + 4, json.Length - end - 1);
-            var clip = Codec.Decode<Clip>(legacy);
+            var withoutPng = new byte[json.Length - (end - start + 1) + 4];
+            Buffer.BlockCopy(json, 0, withoutPng, 0, start);
+            withoutPng[start] = 110; withoutPng[start + 1] = 117;
+            withoutPng[start + 2] = 108; withoutPng[start + 3] = 108;
+            Buffer.BlockCopy(json, end + 1, withoutPng, start + 4, json.Length - end - 1);
+            var clip = Codec.Decode<Clip>(withoutPng);
             clip.Png = pngBytes;
             return clip;
         }

@@ -59,14 +59,14 @@ namespace BelvoFen {
                 var flags = BindingFlags.Instance | BindingFlags.NonPublic;
                 var begin = typeof(History).GetMethod("BeginAdd", flags);
                 var complete = typeof(History).GetMethod("CompleteAdd", flags);
-                Func<string, Clip> case_ = source => (Clip)begin.Invoke(history, new object[] {
+                Func<string, Clip> beginCapture = source => (Clip)begin.Invoke(history, new object[] {
                     new Clip { Text = original.Text, Source = source, Created = DateTime.UtcNow } });
                 Func<Clip, bool, bool> finish = (capture, saved) => (bool)complete.Invoke(history, new object[] { capture, saved });
                 // Runs twice: once where the newer capture fails to save and once where the older
                 // one fails.
                 foreach (var newerFails in new[] { true, false }) {
-                    var previous = case_("mixed-older");
-                    var latest = case_("mixed-newer");
+                    var previous = beginCapture("mixed-older");
+                    var latest = beginCapture("mixed-newer");
                     var finishFirst = newerFails ? previous : latest;
                     var finishSecond = newerFails ? latest : previous;
                     bool firstSaved;

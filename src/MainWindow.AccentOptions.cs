@@ -66,7 +66,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 var checks = new List<string>();
                 // Each result is written to checks.txt at once, so a failing run still leaves
                 // every earlier line on disk before the exception stops the sequence.
-                Action<bool, string> pass = (ok, name) =>
+                Action<bool, string> check = (ok, name) =>
                 {
                     checks.Add((ok ? "PASS " : "FAIL ") + name);
                     File.WriteAllLines(Path.ChangeExtension(app.previewPath, "checks.txt"), checks);
@@ -87,7 +87,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                     finally { timer.Stop(); }
                     Window.UpdateLayout();
                 };
-                var restore = app.preview;
+                var wasPreview = app.preview;
                 // The preview flag is private on MainWindow, so the checks flip it through
                 // reflection; the finally block puts back the value captured just above even when
                 // a check throws.
@@ -98,31 +98,31 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                     app.preferences.AccentColor = null; app.ApplyTheme(); flush();
                     // Nine choices means the follow-theme button under the empty key plus the
                     // eight presets.
-                    pass(accentChoices.Count == 9 && accentChoices[""].IsChecked == true, "强调色提供随主题和八个预设色");
-                    var ink = ((SolidColorBrush)app.Resources["ContentSurface"]).Color;
+                    check(accentChoices.Count == 9 && accentChoices[""].IsChecked == true, "强调色提供随主题和八个预设色");
+                    var surfaceColor = ((SolidColorBrush)app.Resources["ContentSurface"]).Color;
                     var family = app.preferences.ThemeFamily;
                     accentChoices["#F59E0B"].IsChecked = true; flush();
                     // Picking a preset must change only the accent: the theme family and the
                     // ContentSurface colour read before the click must stay the same.
-                    pass(app.preferences.AccentColor == "#F59E0B" && app.preferences.ThemeFamily == family && ((SolidColorBrush)app.Resources["ContentSurface"]).Color == ink, "预设强调色保存并保持原主题底色");
+                    check(app.preferences.AccentColor == "#F59E0B" && app.preferences.ThemeFamily == family && ((SolidColorBrush)app.Resources["ContentSurface"]).Color == surfaceColor, "预设强调色保存并保持原主题底色");
                     themeChoices["浅色"].IsChecked = true; flush();
                     themeChoices["深色"].IsChecked = true; flush();
-                    pass(app.preferences.AccentColor == "#F59E0B" && accentChoices["#F59E0B"].IsChecked == true, "浅深切换保留自定义强调色");
+                    check(app.preferences.AccentColor == "#F59E0B" && accentChoices["#F59E0B"].IsChecked == true, "浅深切换保留自定义强调色");
                     themeVariants["aurora:深色"].IsChecked = true; flush();
-                    pass(app.preferences.AccentColor == "#F59E0B", "切换五套风格时保留独立强调色");
+                    check(app.preferences.AccentColor == "#F59E0B", "切换五套风格时保留独立强调色");
                     accentCustom.BringIntoView();
                     OpenAccentPicker(); flush();
-                    pass(accentPopup.IsOpen && accentPicker.Square.ActualHeight >= 150, "加号打开带饱和度明度和色相的取色器");
-                    accentPicker.Hex.Text = "#GGGGGG"; pass(!accentPicker.Apply.IsEnabled && app.preferences.AccentColor == "#F59E0B", "非法HEX禁用应用并保留当前强调色");
-                    accentPicker.Hex.Text = "#12abcd"; pass(accentPicker.Apply.IsEnabled && AccentColors.Hex(accentPicker.Value) == "#12ABCD", "有效HEX更新取色预览");
-                    accentPicker.Cancel.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); flush(); pass(!accentPopup.IsOpen && app.preferences.AccentColor == "#F59E0B", "取消取色不修改当前强调色");
+                    check(accentPopup.IsOpen && accentPicker.Square.ActualHeight >= 150, "加号打开带饱和度明度和色相的取色器");
+                    accentPicker.Hex.Text = "#GGGGGG"; check(!accentPicker.Apply.IsEnabled && app.preferences.AccentColor == "#F59E0B", "非法HEX禁用应用并保留当前强调色");
+                    accentPicker.Hex.Text = "#12abcd"; check(accentPicker.Apply.IsEnabled && AccentColors.Hex(accentPicker.Value) == "#12ABCD", "有效HEX更新取色预览");
+                    accentPicker.Cancel.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); flush(); check(!accentPopup.IsOpen && app.preferences.AccentColor == "#F59E0B", "取消取色不修改当前强调色");
                     // Hue 120 with full saturation and value is pure green, so the HEX box must
                     // read #00FF00.
                     OpenAccentPicker(); flush(); accentPicker.Hue.Value = 120; accentPicker.SetSelection(1, 1);
-                    pass(accentPicker.Hex.Text == "#00FF00", "色相与饱和度明度可生成一致HEX");
+                    check(accentPicker.Hex.Text == "#00FF00", "色相与饱和度明度可生成一致HEX");
                     accentPicker.Hex.Text = "#12ABCD"; accentPicker.Apply.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); flush();
-                    pass(!accentPopup.IsOpen && app.preferences.AccentColor == "#12ABCD" && accentValue.Text.Contains("#12ABCD"), "应用自定义HEX后保存并关闭取色器");
-                    pass(app.vault.SavePreferences(app.preferences).GetAwaiter().GetResult(), "强调色偏好写入隔离加密存储");
+                    check(!accentPopup.IsOpen && app.preferences.AccentColor == "#12ABCD" && accentValue.Text.Contains("#12ABCD"), "应用自定义HEX后保存并关闭取色器");
+                    check(app.vault.SavePreferences(app.preferences).GetAwaiter().GetResult(), "强调色偏好写入隔离加密存储");
                     var root = (string)typeof(Vault).GetField("root", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(app.vault)!;
                     OpenAccentPicker(); flush(); accentPicker.Hex.Text = "#FF8800";
                     // Holding settings.dat open with read-only sharing makes the next save fail to
@@ -135,16 +135,16 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                         // to the vault rather than the preview path.
                         previewField.SetValue(app, false);
                         accentPicker.Apply.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); flush();
-                        pass(!saving && app.preferences.AccentColor == "#12ABCD" && accentPopup.IsOpen && accentPicker.Hex.Text == "#FF8800", "保存失败保留原强调色及取色输入，允许重试");
-                        pass(app.vault.LoadPreferences().AccentColor == "#12ABCD", "保存失败不污染磁盘设置");
+                        check(!saving && app.preferences.AccentColor == "#12ABCD" && accentPopup.IsOpen && accentPicker.Hex.Text == "#FF8800", "保存失败保留原强调色及取色输入，允许重试");
+                        check(app.vault.LoadPreferences().AccentColor == "#12ABCD", "保存失败不污染磁盘设置");
                     }
                     // The file handle is released once the using block ends, so this second Apply
                     // with the same input is the retry and must persist #FF8800.
                     accentPicker.Apply.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); flush();
-                    pass(app.preferences.AccentColor == "#FF8800" && app.vault.LoadPreferences().AccentColor == "#FF8800", "解除写锁后重试保存成功");
-                    previewField.SetValue(app, restore);
+                    check(app.preferences.AccentColor == "#FF8800" && app.vault.LoadPreferences().AccentColor == "#FF8800", "解除写锁后重试保存成功");
+                    previewField.SetValue(app, wasPreview);
                     accentChoices[""].IsChecked = true; flush();
-                    pass(app.preferences.AccentColor == null && accentChoices[""].IsChecked == true, "随主题按钮清除覆盖并恢复主题默认色");
+                    check(app.preferences.AccentColor == null && accentChoices[""].IsChecked == true, "随主题按钮清除覆盖并恢复主题默认色");
                     accentChoices["#F59E0B"].IsChecked = true; flush();
                     themeChoices[app.previewMode.Contains("light") ? "浅色" : "深色"].IsChecked = true; flush();
                     Window.Width = app.previewMode.Contains("small") ? 820 : 1000;
@@ -171,7 +171,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 }
                 finally
                 {
-                    previewField.SetValue(app, restore);
+                    previewField.SetValue(app, wasPreview);
                     if (accentPopup != null) accentPopup.IsOpen = false;
                 }
             }
@@ -233,7 +233,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 if (accentValue == null) return;
                 // The current updating flag is saved and put back, not just cleared, so a refresh
                 // nested inside another update does not end that outer update early.
-                var loading = updating; updating = true;
+                var wasUpdating = updating; updating = true;
                 try
                 {
                     foreach (var radio in accentChoices.Values) reset[radio]();
@@ -246,7 +246,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                     accentCustom!.Background = custom ? new SolidColorBrush(AccentColors.Parse(value!)) : Ink("SettingsButtonFill");
                     accentCustom.Foreground = custom ? new SolidColorBrush(AccentColors.Ink(AccentColors.Parse(value!))) : Ink("SettingsText");
                 }
-                finally { updating = loading; }
+                finally { updating = wasUpdating; }
             }
 
             private void OpenAccentPicker()

@@ -101,10 +101,10 @@ namespace BelvoFen
             remove.Click += async (a, b) =>
             {
                 if (presetWritePending) return;
-                TextActionPreset selected = picker.SelectedItem as TextActionPreset;
-                if (selected == null) { status.Text = "请先选择已保存的预设。"; return; }
-                if (!ConfirmPresetDelete(dialog, selected.Name)) return;
-                List<TextActionPreset> old = preferences.ActionPresets; List<TextActionPreset> next = saved.Where(x => x != selected).ToList();
+                TextActionPreset preset = picker.SelectedItem as TextActionPreset;
+                if (preset == null) { status.Text = "请先选择已保存的预设。"; return; }
+                if (!ConfirmPresetDelete(dialog, preset.Name)) return;
+                List<TextActionPreset> old = preferences.ActionPresets; List<TextActionPreset> next = saved.Where(x => x != preset).ToList();
                 preferences.ActionPresets = next;
                 if (!await persist()) { preferences.ActionPresets = old; status.Text = "删除未保存，请重试。"; return; }
                 saved = next; picker.ItemsSource = saved; name.Clear(); steps.Clear(); status.Text = "预设已删除。";

@@ -146,10 +146,10 @@ namespace BelvoFen
             var foreground = Native.GetForegroundWindow();
             TrackExternalTarget(foreground);
             UpdatePinnedPasteChrome();
-            // ticks is checked before the increment here and after it on the next line, so the
+            // maintenanceTicks is checked before the increment here and after it on the next line, so the
             // temp-file clean and the prune land on different ticks.
-            if (ticks % 120 == 0) dragTempFiles.Clean(false);
-            if (++ticks % 240 == 0) { history.Prune(null); RemoveStaleQueue(); Refresh(); }
+            if (maintenanceTicks % 120 == 0) dragTempFiles.Clean(false);
+            if (++maintenanceTicks % 240 == 0) { history.Prune(null); RemoveStaleQueue(); Refresh(); }
         }
 
         private bool ValidExternal(IntPtr h)
@@ -267,10 +267,10 @@ namespace BelvoFen
             if (locked) return;
             if (ActiveModal != null) { ActiveModal.Activate(); return; }
             if (previewOpen && largePreview) ClosePreview_Click(null, null);
-            var surface = Native.GetForegroundWindow();
-            if (ValidExternal(surface)) { lastTarget = surface; lastTargetPid = Native.Pid(surface); }
+            var foreground = Native.GetForegroundWindow();
+            if (ValidExternal(foreground)) { lastTarget = foreground; lastTargetPid = Native.Pid(foreground); }
             var opening = !IsVisible;
-            var anchor = CapturePopupAnchor(surface);
+            var anchor = CapturePopupAnchor(foreground);
             if (opening)
             {
                 PreparePanelOpen();

@@ -25,19 +25,19 @@ namespace BelvoFen {
 
         void RefreshCapturedHistory(bool userInitiated = true) {
             CancelCapturedRefresh();
-            bool list = filter != "收藏" && filter != "队列";
+            bool historyView = filter != "收藏" && filter != "队列";
             // Keep the reading position only for automatic refreshes. It also needs the window to
             // be visible and scrolled more than one pixel down the list. A user-initiated refresh
             // always jumps back to the newest items.
             bool anchored = !userInitiated && IsVisible && FindScroll(HistoryList)?.VerticalOffset > 1;
-            if (list && !anchored) preferLatestOrder = true;
+            if (historyView && !anchored) preferLatestOrder = true;
             Clip anchor = anchored ? VisibleQuickItems().FirstOrDefault() ?? VisibleImageAnchor() : null;
             // Record the anchor row's Y offset before the rebuild. After the rebuild the list is
             // scrolled by the row's new offset minus this value. For example, with the anchor at
             // 40 before and 160 after, the list scrolls down by 120.
             double anchorY = anchor == null ? 0 : HistoryRow(anchor).TranslatePoint(new Point(), HistoryList).Y;
             Refresh();
-            if (!list) return;
+            if (!historyView) return;
             if (anchored) {
                 SetStatus("已记录新内容 · 保留当前浏览位置", true);
                 var generation = HistoryList.ItemsSource;

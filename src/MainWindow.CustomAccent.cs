@@ -115,20 +115,20 @@ namespace BelvoFen {
 		private void ApplyCustomAccent(bool dark) {
 			if (!AccentColors.TryParse(preferences.AccentColor, out var accent)) return;
 			Func<string, Color> color = key => ((SolidColorBrush)Resources[key]).Color;
-			var history = AccentColors.Soft(color("HistoryRowSurface"), accent, color("HistoryTextPrimary"), color("HistoryTextSecondary"), dark);
-			var settings = AccentColors.Soft(color("SettingsCard"), accent, color("SettingsText"), color("SettingsSecondary"), dark);
+			var historySelection = AccentColors.Soft(color("HistoryRowSurface"), accent, color("HistoryTextPrimary"), color("HistoryTextSecondary"), dark);
+			var settingsSelection = AccentColors.Soft(color("SettingsCard"), accent, color("SettingsText"), color("SettingsSecondary"), dark);
 			// The selected-row border is pushed to at least 3:1 contrast against the tinted
 			// selection fill, not the plain row surface, because the border is drawn on top of
 			// that fill.
-			var border = AccentColors.Hex(AccentColors.Outline(accent, history, 3));
+			var border = AccentColors.Hex(AccentColors.Outline(accent, historySelection, 3));
 			var settingsBorder = AccentColors.Hex(AccentColors.Outline(accent, color("SettingsCard"), 3));
 			ThemeBrushes(border, "HistoryRowSelectedBorder", "ListSelectedBorder", "ListFocus", "ButtonFocus", "ControlActive");
-			ThemeBrushes(AccentColors.Hex(history), "HistoryRowSelected", "HistorySelected", "ListSelected", "TabSelected", "RailAccent");
+			ThemeBrushes(AccentColors.Hex(historySelection), "HistoryRowSelected", "HistorySelected", "ListSelected", "TabSelected", "RailAccent");
 			// Tone brushes are text-like, so they must reach 4.5:1 against the row surface rather
 			// than the 3:1 used for borders.
 			ThemeBrushes(AccentColors.Hex(AccentColors.Outline(accent, color("HistoryRowSurface"), 4.5)), "Tone1", "Tone2");
 			ThemeBrushes(settingsBorder, "SettingsAccent");
-			ThemeBrushes(AccentColors.Hex(settings), "SettingsAccentSoft", "SettingsNavSelected");
+			ThemeBrushes(AccentColors.Hex(settingsSelection), "SettingsAccentSoft", "SettingsNavSelected");
 			ThemeBrushes(AccentColors.Hex(accent), "ActionSurface", "SettingsPrimaryFill");
 			ThemeBrushes(AccentColors.Hex(AccentColors.Ink(accent)), "ActionInk", "SettingsPrimaryInk");
 			// The ink is computed from the adjusted settings border, not the raw accent, because

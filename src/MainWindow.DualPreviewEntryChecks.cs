@@ -68,7 +68,7 @@ namespace BelvoFen
                 // With no items the header entry must stay visible but disabled, so the filter row
                 // layout does not shift once content arrives.
                 check(HeaderDualPreviewButton.IsVisible && !HeaderDualPreviewButton.IsEnabled, "Empty list keeps a visible but disabled dual-view entry");
-                var First = new Clip
+                var first = new Clip
                 {
                     Text = "# 项目灵感\n\n收集想法，继续创作。",
                     Alias = "项目灵感",
@@ -83,9 +83,9 @@ namespace BelvoFen
                     FavoriteGroup = "常用收藏",
                     Source = "合成快捷入口验收"
                 };
-                history.Items.AddRange(new[] { First, second });
+                history.Items.AddRange(new[] { first, second });
                 Refresh();
-                HistoryList.SelectedItem = First;
+                HistoryList.SelectedItem = first;
                 await settle();
 
                 check(
@@ -129,7 +129,7 @@ namespace BelvoFen
                 check(
                     !DualPreviewActive && Math.Abs(Width - compact) < 1,
                     "Header click closes dual view and restores compact width");
-                check(favoriteContentDrafts.ContainsKey(First.Id) && draft.Dirty,
+                check(favoriteContentDrafts.ContainsKey(first.Id) && draft.Dirty,
                     "Closing via the new shortcut retains the current draft");
                 HeaderDualPreviewButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 await settle();
@@ -151,7 +151,7 @@ namespace BelvoFen
                 // text after the preview panel closes.
                 check(
                     !previewOpen && !largePreview && ClosePreviewButton.Visibility == Visibility.Collapsed &&
-                    favoriteContentDrafts.ContainsKey(First.Id) && draft.Dirty && editorDrafts.Contains(draft.Guard),
+                    favoriteContentDrafts.ContainsKey(first.Id) && draft.Dirty && editorDrafts.Contains(draft.Guard),
                     "Closing large preview retains the draft and its exit protection");
                 HeaderDualPreviewButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 await settle();
@@ -201,7 +201,7 @@ namespace BelvoFen
                 PopulateItemMenu(menu);
                 check(!AllMenuItems(menu.Items).Any(x => Convert.ToString(x.Header).Contains("双栏")),
                     "Batch menu retains its existing single-item action rules");
-                HistoryList.SelectedItem = First;
+                HistoryList.SelectedItem = first;
                 HeaderDualPreviewButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 // The window shrinks to 420 while dual view is toggled, to test the narrowest
                 // header and filter row. The search box must keep at least 80 px.
@@ -242,7 +242,7 @@ namespace BelvoFen
                 // Confirms layout actions never altered the clip text, the two history items or
                 // the empty queue.
                 check(
-                    First.Text == "# 项目灵感\n\n收集想法，继续创作。" &&
+                    first.Text == "# 项目灵感\n\n收集想法，继续创作。" &&
                     history.Items.Count == 2 && queue.Items.Count == 0,
                     "Layout shortcuts preserve source data and the queue");
                 // Dual view is closed again unless the preview mode asks for a narrow capture,

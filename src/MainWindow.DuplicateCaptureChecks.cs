@@ -31,7 +31,7 @@ namespace BelvoFen {
         // Truncates the timestamp to whole milliseconds (10000 ticks each), e.g. ticks
         // 638000000012345678 become 638000000012340000, so the equality check after reloading from
         // storage does not fail on sub-millisecond precision.
-        var rounded = DateTime.UtcNow; var beforeDuplicate = new DateTime(rounded.Ticks - rounded.Ticks % 10000, DateTimeKind.Utc);
+        var now = DateTime.UtcNow; var beforeDuplicate = new DateTime(now.Ticks - now.Ticks % 10000, DateTimeKind.Utc);
         var duplicate = new Clip { Text = item.Text, Html = item.Html, Rtf = item.Rtf, Created = beforeDuplicate, Source = "SyntheticB" };
         // Records whether Created raised PropertyChanged, which is what lets the list re-sort and
         // redraw the reused entry.

@@ -216,7 +216,7 @@ namespace BelvoFen
         /// Runs an editor shortcut once its keys are released, so held modifiers do not mix into the
         /// paste target or the edit; the wait is capped at about 1.4 seconds like the global number paste.
         /// </summary>
-        async Task ReachForPaste(Func<Task> action)
+        async Task RunAfterModifiersReleased(Func<Task> action)
         {
             for (int ticks = 0; ticks < 40 && Native.ModifiersDown(); ticks++) await Task.Delay(35);
             if (locked || exiting) return;

@@ -322,8 +322,8 @@ namespace BelvoFen
                 if (args.Key == Key.PageDown && !surface.Saving) { surface.HandlePagerKey(args); return; }
                 if (args.Key == Key.PageUp && !surface.Saving) { surface.HandlePagerKey(args); return; }
                 if (args.Key == Key.Return && Keyboard.Modifiers == ModifierKeys.Shift && !surface.IsOutput && !surface.IsSnippet && !surface.Saving)
-                { args.Handled = true; ReachForPaste(() => PasteFavoriteContent(surface, false)); return; }
-                if (args.Key == Key.Return && Keyboard.Modifiers == ModifierKeys.Control && !surface.Saving) { args.Handled = true; ReachForPaste(() => PasteFavoriteContent(surface, !surface.IsOutput && !surface.IsSnippet)); return; }
+                { args.Handled = true; RunAfterModifiersReleased(() => PasteFavoriteContent(surface, false)); return; }
+                if (args.Key == Key.Return && Keyboard.Modifiers == ModifierKeys.Control && !surface.Saving) { args.Handled = true; RunAfterModifiersReleased(() => PasteFavoriteContent(surface, !surface.IsOutput && !surface.IsSnippet)); return; }
                 if (args.Key == Key.Return && (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt && !surface.IsOutput && !surface.IsSnippet) { args.Handled = true; Tool_Click(null, null); return; }
                 // A plain apostrophe key press with no Alt or Windows modifier is passed through
                 // untouched before any editing shortcut is considered.
@@ -338,7 +338,7 @@ namespace BelvoFen
                       (args.Key == Key.D && Keyboard.Modifiers == ModifierKeys.Control) ||
                       (args.Key == Key.Back && Keyboard.Modifiers == ModifierKeys.Alt && !surface.Editor.IsReadOnly))) return;
                 args.Handled = true;
-                await ReachForPaste(async () =>
+                await RunAfterModifiersReleased(async () =>
                 {
                     // Saving is checked again inside the delayed action, because a save may have
                     // started before it runs.

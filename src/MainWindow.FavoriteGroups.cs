@@ -274,15 +274,15 @@ namespace BelvoFen {
       // the next one produces the swapped order.
       favoriteGroupOrder=new[]{"先","后","续"};
       Point point=await PreviewHeaderCoordinate("drag"); Point target=await PreviewHeaderCoordinate("drop-first");
-      await PreviewEvent.MoveAndWait(favoriteHeaderCandidate,point,"favorite-group-drag-move-ready",callback=>PreviewEvent.NextStamp());
-      await PreviewEvent.DraggedClick(point,target,"favorite-group-drag-click-ready",callback=>PreviewEvent.NextStamp());
+      await PreviewEvent.MoveAndWait(favoriteHeaderCandidate,point,"favorite-group-drag-move-ready",stage=>PreviewEvent.NextStamp());
+      await PreviewEvent.DraggedClick(point,target,"favorite-group-drag-click-ready",stage=>PreviewEvent.NextStamp());
       await Settle();
       var before=await PreviewHeaderPosition("before");
       var after=await PreviewHeaderPosition("after");
       var drop=await PreviewHeaderPosition("drop-first");
       // A filter tab still switches after the drag, so its release swallowed no later click.
-      bool Menu(string value) { Button tab=FilterPanel.Children.OfType<Button>().FirstOrDefault(x=>x.IsVisible && Equals(x.Tag,value)); tab?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); return tab!=null && filter==value; }
-      return favoriteGroupOrder.SequenceEqual(new[]{"后","先","续"}) && Menu("历史") && Menu("收藏")
+      bool SwitchFilter(string value) { Button tab=FilterPanel.Children.OfType<Button>().FirstOrDefault(x=>x.IsVisible && Equals(x.Tag,value)); tab?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); return tab!=null && filter==value; }
+      return favoriteGroupOrder.SequenceEqual(new[]{"后","先","续"}) && SwitchFilter("历史") && SwitchFilter("收藏")
         && suppressMenuClickUntil==default(DateTime) && before!=null && after!=null && drop!=null && before.Collapsed==after.Collapsed && after.Collapsed!=drop.Collapsed;
     }
     /// <summary>
@@ -349,7 +349,7 @@ namespace BelvoFen {
       if(role=="before") return previewHeaderBefore;
       PreviewHeaderState header=PreviewHeaderAt(role);
       if(header==null || role=="after") return header;
-      await PreviewEvent.DraggedClick(header.Point,header.Point,"favorite-group-click-ready",callback=>PreviewEvent.NextStamp());
+      await PreviewEvent.DraggedClick(header.Point,header.Point,"favorite-group-click-ready",stage=>PreviewEvent.NextStamp());
       await Settle();
       return PreviewHeaderAt(role);
     }

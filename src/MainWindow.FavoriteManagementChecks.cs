@@ -176,7 +176,7 @@ public partial class MainWindow : Window{
           VisualElements(dialog).OfType<System.Windows.Controls.Button>().Single(delegate(System.Windows.Controls.Button x){return Equals(x.Content,"保存分组");}).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Button.ClickEvent));
           for(int wait=0;wait<300&&(groupWritePending||dialog.IsVisible);wait++)await Task.Delay(10);
           batchDone.TrySetResult(!groupWritePending&&!dialog.IsVisible&&a.FavoriteGroup=="批量验收"&&b.FavoriteGroup=="批量验收");
-        }catch(Exception all){batchDone.TrySetException(all);}finally{if(dialog?.IsVisible==true)dialog.Close();}
+        }catch(Exception error){batchDone.TrySetException(error);}finally{if(dialog?.IsVisible==true)dialog.Close();}
       });
       try{setPreview(false);FavoriteBatchGroupButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Button.ClickEvent));
        check(await batchDone.Task,"Batch button and dialog save move multiple selected favorites");}finally{setPreview(wasPreview);}

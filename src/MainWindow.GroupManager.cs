@@ -374,9 +374,9 @@ namespace BelvoFen
             var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             hover.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("ListHover")));
             itemStyle.Triggers.Add(hover);
-            var selected = new Trigger { Property = ListBoxItem.IsSelectedProperty, Value = true };
-            selected.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("HistorySelected")));
-            itemStyle.Triggers.Add(selected);
+            var selectedTrigger = new Trigger { Property = ListBoxItem.IsSelectedProperty, Value = true };
+            selectedTrigger.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("HistorySelected")));
+            itemStyle.Triggers.Add(selectedTrigger);
             list.ItemContainerStyle = itemStyle;
             var form = new StackPanel(); Grid.SetColumn(form, 2); body.Children.Add(form);
             form.Children.Add(ManagementLabel("分组名称"));

@@ -138,8 +138,8 @@ namespace BelvoFen
             }
             var render = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
             render.Render(draw);
-            var encoded = new PngBitmapEncoder(); encoded.Frames.Add(BitmapFrame.Create(render));
-            using (var stream = new MemoryStream()) { encoded.Save(stream); return stream.ToArray(); }
+            var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(render));
+            using (var stream = new MemoryStream()) { encoder.Save(stream); return stream.ToArray(); }
         }
 
         async Task<bool> RunImagePerformanceChecks()

@@ -374,14 +374,14 @@ namespace BelvoFen
         }
         internal static bool TryImageZoomPercent(string text, out double value)
         {
-            var value2 = (text ?? "").Trim();
+            var number = (text ?? "").Trim();
             // Accepts a trailing ASCII or full-width percent sign.
-            if (value2.EndsWith("%", StringComparison.Ordinal) || value2.EndsWith("％", StringComparison.Ordinal)) value2 = value2.Substring(0, value2.Length - 1).Trim();
+            if (number.EndsWith("%", StringComparison.Ordinal) || number.EndsWith("％", StringComparison.Ordinal)) number = number.Substring(0, number.Length - 1).Trim();
             // The current culture is tried first, then invariant, so both "1,5" and "1.5" work
             // where a comma is the decimal separator. Only finite values greater than zero are
             // accepted; thousands separators and exponents are rejected.
-            return (double.TryParse(value2, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint,
-                System.Globalization.CultureInfo.CurrentCulture, out value) || double.TryParse(value2,
+            return (double.TryParse(number, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint,
+                System.Globalization.CultureInfo.CurrentCulture, out value) || double.TryParse(number,
                 System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint,
                 System.Globalization.CultureInfo.InvariantCulture, out value)) && !double.IsNaN(value) &&
                 !double.IsInfinity(value) && value > 0;

@@ -21,7 +21,7 @@ namespace BelvoFen
 // Where a drag started and the scroll offset at that moment; the flags track a live pan, a running
 // view update and the 100% state.
 Point imagePanStart, imagePanOffset;
-bool imagePreviewPanning, updatingImagePreview, originalImage;
+bool imagePreviewPanning, updatingImagePreview, atOriginalSize;
 bool ImagePreviewReady
 { get { return !locked && !exiting && DetailPanel.IsVisible && DetailImage.Source is BitmapSource; } }
 
@@ -50,7 +50,7 @@ void InitializeImagePreviewInteraction()
 /// Zoom is reset to NaN (fit) and scrolled home, so a newly shown image never inherits the previous
 /// offset. An open zoom editor is closed first without applying.
 /// </summary>
-void ResetImagePreview() { CloseImageZoomPresets(); if (editingImageZoom) CloseImageZoomEditor(false); EndImagePreviewPan(); imagePreviewZoom = double.NaN; originalImage = false; ImageViewport.ScrollToHome(); }
+void ResetImagePreview() { CloseImageZoomPresets(); if (editingImageZoom) CloseImageZoomEditor(false); EndImagePreviewPan(); imagePreviewZoom = double.NaN; atOriginalSize = false; ImageViewport.ScrollToHome(); }
 void UpdateImagePreviewView()
 {
     // The reentrancy guard matters because changing scrollbar visibility or size can raise
@@ -62,9 +62,9 @@ void UpdateImagePreviewView()
         // A NaN imagePreviewZoom means fit mode. Any number is an explicit scale relative to pixel
         // size.
         bool fit = double.IsNaN(imagePreviewZoom);
-        // originalImage is derived here with a tolerance, so the 100% state follows the zoom after
+        // atOriginalSize is derived here with a tolerance, so the 100% state follows the zoom after
         // rounding. The double-click toggle reads it.
-        originalImage = !fit && Math.Abs(imagePreviewZoom - 1) < 0.0001;
+        atOriginalSize = !fit && Math.Abs(imagePreviewZoom - 1) < 0.0001;
         // Scrollbars are disabled in fit mode so they cannot take space and shrink the fit area.
         ImageViewport.HorizontalScrollBarVisibility = ImageViewport.VerticalScrollBarVisibility = fit ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
         // Two pixels are subtracted so the fitted image does not touch the viewport border.
@@ -80,7 +80,7 @@ void UpdateImagePreviewView()
         ImageZoomOutButton.IsEnabled = actualScale > minimum + 0.0000001;
         ImageZoomInButton.IsEnabled = actualScale < maximum - 0.0000001;
         System.Windows.Automation.AutomationProperties.SetItemStatus(FitImageButton, fit ? "active" : "");
-        System.Windows.Automation.AutomationProperties.SetItemStatus(ImageSizeButton, originalImage ? "active" : "");
+        System.Windows.Automation.AutomationProperties.SetItemStatus(ImageSizeButton, atOriginalSize ? "active" : "");
         UpdateImagePreviewCursor();
     }
     finally { updatingImagePreview = false; }
@@ -146,7 +146,7 @@ void WheelImagePreview(int delta, Point anchor)
 void ToggleImagePreviewSize(Point anchor)
 {
     if (!ImagePreviewReady) return;
-    if (originalImage) FitImagePreview();
+    if (atOriginalSize) FitImagePreview();
     else ZoomImagePreview(1, anchor);
 }
 /// <summary>
@@ -231,7 +231,7 @@ void ImagePreview_Up(object sender, MouseButtonEventArgs e) { if (!imagePreviewP
                 check(ImagePreviewSave.TranslatePoint(new Point(), ImagePreviewActions).X + ImagePreviewSave.ActualWidth <= ImagePreviewPaste.TranslatePoint(new Point(), ImagePreviewActions).X, "左侧操作与右侧粘贴不重叠");
                 capture("wide");
                 ImageSizeButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); await settle();
-                check(originalImage && Math.Abs(imagePreviewZoom - 1) < 0.001, "100%按钮仍切换到原始尺寸");
+                check(atOriginalSize && Math.Abs(imagePreviewZoom - 1) < 0.001, "100%按钮仍切换到原始尺寸");
                 ImageZoomOutButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); await settle();
                 check(imagePreviewZoom > 0 && imagePreviewZoom < 1, "缩小按钮仍按原逻辑调整比例");
                 ImageZoomInButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); await settle();
@@ -243,7 +243,7 @@ void ImagePreview_Up(object sender, MouseButtonEventArgs e) { if (!imagePreviewP
                 check(ImagePreviewActions.IsVisible && Math.Abs(imagePreviewZoom - 1.25) < 0.001, "侧栏切换不隐藏操作栏或重置手动缩放");
                 SidebarToggleButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); await settle();
                 FitImageButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); await settle();
-                check(double.IsNaN(imagePreviewZoom) && !originalImage && System.Windows.Automation.AutomationProperties.GetItemStatus(FitImageButton) == "active", "适应窗口保留完整原图并更新缩放状态");
+                check(double.IsNaN(imagePreviewZoom) && !atOriginalSize && System.Windows.Automation.AutomationProperties.GetItemStatus(FitImageButton) == "active", "适应窗口保留完整原图并更新缩放状态");
                 // The fixture is four times taller than wide. An unchanged ratio shows the preview
                 // did not crop the bitmap.
                 check(item.Png.SequenceEqual(original) && DetailImage.Source is BitmapSource && ((BitmapSource)DetailImage.Source).PixelHeight / (double)((BitmapSource)DetailImage.Source).PixelWidth == 4, "缩放和布局不改写或裁切原始 PNG");

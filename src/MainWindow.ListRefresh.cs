@@ -39,7 +39,7 @@ namespace BelvoFen
             // not ready or is locked.
             if (!ready || locked) return;
             InvalidateViewportKeys();
-            var selectedIds = HistoryList.SelectedItems.Cast<Clip>().Select(x => x.ViewKey).ToArray();
+            var selectedKeys = HistoryList.SelectedItems.Cast<Clip>().Select(x => x.ViewKey).ToArray();
             var scroll = FindScroll(HistoryList);
             double offset = scroll == null ? 0 : scroll.VerticalOffset;
             var oldRows = HistoryList.Items.Cast<Clip>().ToArray();
@@ -67,7 +67,7 @@ namespace BelvoFen
             // place.
             if (!searchActive && entersSearch)
             {
-                searchReturnSelection = selectedIds;
+                searchReturnSelection = selectedKeys;
                 searchReturnScope = searchScope;
                 searchReturnAnchor = anchor;
                 searchReturnTop = anchorTop;
@@ -93,7 +93,7 @@ namespace BelvoFen
             // state for the saved ones. The saved copy is cleared so it is used only once.
             if (searchActive && !entersSearch && searchReturnSelection != null)
             {
-                selectedIds = searchReturnSelection;
+                selectedKeys = searchReturnSelection;
                 anchor = searchReturnAnchor;
                 anchorTop = searchReturnTop;
                 offset = searchReturnOffset;
@@ -180,7 +180,7 @@ namespace BelvoFen
             // Selection is restored by view key rather than by object, because the clip instances
             // may differ after a refresh. Rows inside collapsed favourite groups are not
             // reselected.
-            foreach (var clip in source.Where(x => selectedIds.Contains(x.ViewKey) && FavoriteRowExpanded(x))) if (!HistoryList.SelectedItems.Contains(clip)) HistoryList.SelectedItems.Add(clip);
+            foreach (var clip in source.Where(x => selectedKeys.Contains(x.ViewKey) && FavoriteRowExpanded(x))) if (!HistoryList.SelectedItems.Contains(clip)) HistoryList.SelectedItems.Add(clip);
             if (HistoryList.SelectedItem == null) HistoryList.SelectedItem = HistoryList.Items.Cast<Clip>().FirstOrDefault(FavoriteRowExpanded);
             loadingView = false;
             UpdateQuickHints();
@@ -232,7 +232,7 @@ namespace BelvoFen
             // Restores the scroll position so the row that was topmost before the refresh sits at
             // the same pixel offset afterwards. It is queued at Loaded priority so the new rows
             // are laid out first, and it is skipped when the order mode changed.
-            if (!orderChanged && scroll != null && selectedIds.Length > 0 && anchorIndex >= 0) Dispatcher.BeginInvoke(new Action(() =>
+            if (!orderChanged && scroll != null && selectedKeys.Length > 0 && anchorIndex >= 0) Dispatcher.BeginInvoke(new Action(() =>
             {
                 // A later refresh may have replaced the items source before this callback runs; in
                 // that case the captured rows and offsets no longer apply.

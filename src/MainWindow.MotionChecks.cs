@@ -321,11 +321,11 @@ public partial class MainWindow
         Directory.CreateDirectory(folder);
         // A fresh temp folder for preferences keeps this run from reading or changing a user's
         // saved settings.
-        string preferences = Path.Combine(Path.GetTempPath(), "SyberioNativeAcceptance-" + Guid.NewGuid().ToString("N"));
+        string preferencesRoot = Path.Combine(Path.GetTempPath(), "SyberioNativeAcceptance-" + Guid.NewGuid().ToString("N"));
         // Explicit shutdown keeps the app alive whatever the window does, so only the stop-file
         // poll below ends the run.
         Application app = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        MainWindow window = new(preferences, false, null, "lifecycle-test", 96);
+        MainWindow window = new(preferencesRoot, false, null, "lifecycle-test", 96);
         // The normal load handler is detached, so the acceptance window starts without the usual
         // startup work. The test's own Loaded handler is added later.
         window.Loaded -= window.OnLoaded;
@@ -376,12 +376,12 @@ public partial class MainWindow
         {
             try
             {
-                string[] frames = Directory.GetFiles(folder, "ready-*.flag");
-                if (frames.Length > 0)
+                string[] readyFlags = Directory.GetFiles(folder, "ready-*.flag");
+                if (readyFlags.Length > 0)
                 {
                     // The sequence comes from the file name after "ready-". For "ready-42.flag" it
                     // is 42. A non-numeric name throws and is logged to error.txt.
-                    int sequence = int.Parse(Path.GetFileNameWithoutExtension(frames[0]).Substring(6));
+                    int sequence = int.Parse(Path.GetFileNameWithoutExtension(readyFlags[0]).Substring(6));
                     // Status is written once for each new flag sequence, not on every 150 ms tick.
                     if (sequence != last)
                     {

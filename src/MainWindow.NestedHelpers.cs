@@ -13,13 +13,13 @@ using System.Windows.Media;
 using System.Windows.Threading;
 public partial class MainWindow : Window,System.Windows.Markup.IComponentConnector,System.Windows.Markup.IStyleConnector {
 private sealed partial class HistoryScrollScope{
-public MainWindow ddo;
-internal async Task SettleLayoutAsync(){ddo.UpdateLayout();await Task.Delay(450);ddo.UpdateLayout();}
+public MainWindow window;
+internal async Task SettleLayoutAsync(){window.UpdateLayout();await Task.Delay(450);window.UpdateLayout();}
 /// <summary>
 /// Single throws unless exactly one viewport target exists.
 /// </summary>
-internal bool IsOnlyTarget(Clip x,int i){return (object)ddo.ViewportTargets(i+1,false).Single()==(object)x;}
-internal bool HasRow((Rect r,int i) x){return ddo.HistoryRow(ddo.HistoryList.Items[x.i] as Clip)!=null;}
+internal bool IsOnlyTarget(Clip x,int i){return window.ViewportTargets(i+1,false).Single()==x;}
+internal bool HasRow((Rect r,int i) x){return window.HistoryRow(window.HistoryList.Items[x.i] as Clip)!=null;}
 }
 private sealed class BufferedRange{
 public double bufferedStart;public double bufferedEnd;

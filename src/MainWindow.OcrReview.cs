@@ -117,8 +117,8 @@ void Ocr_Click(object sender,RoutedEventArgs e){
  enqueue.Click+=(_,__)=>{if(!locked&&!exiting&&!sending&&!string.IsNullOrWhiteSpace(outputText())){
   // The output clip must still have its source image in history; if the image was cleaned, nothing
   // is queued.
-  var control=BelvoFen.Clip.TextOutput(item,outputText());if(!control.HasSources(history.Items)){
-   status.Text="原图已清理，校对结果未加入队列。";return;}if(!queue.Add(control)){status.Text="队列已满，请先处理现有条目。";return;}queueCollapsed=false;
+  var outputClip=BelvoFen.Clip.TextOutput(item,outputText());if(!outputClip.HasSources(history.Items)){
+   status.Text="原图已清理，校对结果未加入队列。";return;}if(!queue.Add(outputClip)){status.Text="队列已满，请先处理现有条目。";return;}queueCollapsed=false;
    UpdateQueue();status.Text="已加入校对后的文字 · 仅在内存中排队，尚未发送。";}};
  copy.Click+=(_,__)=>{if(!string.IsNullOrWhiteSpace(outputText())){
   CopyOutput(item,outputText());status.Text=preview?"演示模式不访问系统剪贴板":StatusText.Text;}};

@@ -28,7 +28,7 @@ public partial class MainWindow {
   filter="全部";favoriteGroupFilter=null;sourceFilter=null;timeFilter=null;searchActive=false;developerSearchFlags=DeveloperSearchFlags.None;
   // ready is cleared around SearchBox.Clear so the text change does not set off a search, then
   // restored to its prior value.
-  bool loading=ready;ready=false;SearchBox.Clear();ready=loading;HistoryList.SelectedItems.Clear();
+  bool wasReady=ready;ready=false;SearchBox.Clear();ready=wasReady;HistoryList.SelectedItems.Clear();
   selectionOrder.Clear();Refresh();FocusPanelInput();var source=HistoryList.ItemsSource;
   // Selection is applied at ContextIdle after the list is regenerated; it is skipped if the
   // ItemsSource was swapped or the user typed meanwhile.

@@ -171,12 +171,12 @@ async Task<bool> RunOrdinaryRefreshChecks()
         var key="output:"+string.Join("|",items.Select(x=>x.ViewKey));
         if(!outputContentDrafts.TryGetValue(key,out var content))
         {foreach(var old in outputContentDrafts.Values.Where(x=>!x.Dirty&&!x.Saving&&x.DetachedWindow==null&&!ReferenceEquals(x,inlineOutputContent)).ToArray())ForgetFavoriteContent(old);
-            var texts=items.Select(x=>x.BackupSnapshot()).ToArray();var text=string.Join(Environment.NewLine,texts.Select(x=>x.Files!=null?string.Join(Environment.NewLine,x.Files):x.Text));
+            var snapshots=items.Select(x=>x.BackupSnapshot()).ToArray();var text=string.Join(Environment.NewLine,snapshots.Select(x=>x.Files!=null?string.Join(Environment.NewLine,x.Files):x.Text));
             var title=items.Length==1?FavoriteContentTitle(items[0]):"合并 "+items.Length+" 项";
             content=CreateTextEditor(new(){Text=text,Alias=title,Tags=items.Length==1?items[0].Tags:null,Note=items.Length==1?items[0].Note:null,FavoriteGroup=items.Length==1?items[0].FavoriteGroup:null});
             content.Id=key;content.Original=text;content.SourceKeys=items.Select(x=>x.ViewKey).ToArray();content.SelectionKeys=OutputSelectionKeys();content.Editing=true;
             content.Title.ToolTip="另存为副本的名称，原记录保留";NameControl(content.Title,"另存收藏名称");
-            content.Sources=texts;var keepLines=SceneTools.KeepTextColumns(scene,text,wrapCode);content.Editor.Name="EditorText";content.Editor.FontFamily=scene=="程序员"||text.Contains('\t')?new System.Windows.Media.FontFamily("Consolas, Microsoft YaHei UI"):FontFamily;content.Editor.TextWrapping=keepLines?TextWrapping.NoWrap:TextWrapping.Wrap;content.Editor.HorizontalScrollBarVisibility=keepLines?ScrollBarVisibility.Auto:ScrollBarVisibility.Disabled;NameControl(content.Editor,"本次输出正文，原记录保留");
+            content.Sources=snapshots;var keepLines=SceneTools.KeepTextColumns(scene,text,wrapCode);content.Editor.Name="EditorText";content.Editor.FontFamily=scene=="程序员"||text.Contains('\t')?new System.Windows.Media.FontFamily("Consolas, Microsoft YaHei UI"):FontFamily;content.Editor.TextWrapping=keepLines?TextWrapping.NoWrap:TextWrapping.Wrap;content.Editor.HorizontalScrollBarVisibility=keepLines?ScrollBarVisibility.Auto:ScrollBarVisibility.Disabled;NameControl(content.Editor,"本次输出正文，原记录保留");
             var tools=BuildOutputContentTools(content);content.ProcessingTools=tools;content.Markdown.ToolsHost.Child=tools;SetEditorToolsVisible(content,items.Length>1);
             content.Status="原记录未变 · 可编辑后粘贴或另存";
             content.Guard=new(){Window=this,Dirty=()=>!content.Disposed&&content.Dirty,Busy=()=>content.Saving,Save=()=>SaveEditorDraft(content),Reveal=()=>RevealFavoriteContent(content),Description="本次输出有尚未另存的修改。保存会新建收藏，原始记录保留。"};

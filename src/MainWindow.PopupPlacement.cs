@@ -26,7 +26,7 @@ using WinMenuItem = System.Windows.Controls.MenuItem;
 using WinCheckBox = System.Windows.Controls.CheckBox;
 using WinSlider = System.Windows.Controls.Slider;
 using WinToolTip = System.Windows.Controls.ToolTip;
-using WinningKey = System.Windows.Input.Key;
+using WinKey = System.Windows.Input.Key;
 using WinMessageBox = System.Windows.MessageBox;
 using WinWindow = System.Windows.Window;
 using WinPoint = System.Windows.Point;
@@ -190,7 +190,7 @@ public partial class MainWindow : WinWindow {
         CapturePopupSurface((FrameworkElement)sourcePopup.Child!, IoPath.ChangeExtension(previewPath, "filter-sources.png"));
         // Escape is built as a PreviewKeyDown event and handed straight to the handler. The first
         // Escape must only close the open dropdown.
-        var escape = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), 0, WinningKey.Escape) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
+        var escape = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), 0, WinKey.Escape) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
         HandleInlineFilterKey(escape);
         check(!source.IsDropDownOpen && InlineFilterOpen && escape.Handled, "Escape closes a source dropdown before closing the filter panel");
 
@@ -229,7 +229,7 @@ public partial class MainWindow : WinWindow {
         // The four filter values are joined into one string to verify that closing the panel with
         // Escape keeps every condition.
         var previousFilters = filter + "|" + sourceFilter + "|" + timeFilter + "|" + favoriteGroupFilter;
-        escape = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), 0, WinningKey.Escape) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
+        escape = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), 0, WinKey.Escape) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
         HandleInlineFilterKey(escape);
         check(!InlineFilterOpen && previousFilters == filter + "|" + sourceFilter + "|" + timeFilter + "|" + favoriteGroupFilter,
             "Closing the filter panel retains its active conditions");

@@ -389,7 +389,7 @@ public partial class MainWindow
             while (sending) await Task.Delay(35);
             await vault.Flush();
             while (presetWritePending || groupWritePending || backupBusy || sidebarSaving) await Task.Delay(20);
-            bool refreshed = false;
+            bool retryHistory = false;
             preferences.Width = Width;
             preferences.Height = Height;
             if (ready && IsVisible) RememberPanelPosition(preferences);
@@ -398,7 +398,7 @@ public partial class MainWindow
             {
                 // A retry after a history failure first writes each clip that is still unpersisted
                 // again, one by one, before checking once more.
-                if (refreshed)
+                if (retryHistory)
                 {
                     SetStatus("正在补存历史并重试退出，请稍候…", false);
                     var retryIds = new HashSet<string>(vault.UnpersistedRecordIds);
@@ -422,7 +422,7 @@ public partial class MainWindow
                 // The failure count resets to its current value, so each retry judges only the
                 // failures it causes itself.
                 failures = vault.Failures;
-                refreshed = !historySaved;
+                retryHistory = !historySaved;
             }
             CloseOutputReminder();
             history.ClearTemporary();

@@ -379,9 +379,9 @@ namespace BelvoFen {
             bool textOnly=items.All(x=>x.Png==null&&x.Files==null);
             bool canEdit=CanOrganizeSelection()&&!groupWritePending;
             bool defaultPlain=one&&DefaultPlain(selected);
-            Action<ItemCollection,string,RoutedEventHandler,bool,string> add = (items0, label, run, enabled, key) => {
+            Action<ItemCollection,string,RoutedEventHandler,bool,string> add = (menuItems, label, run, enabled, key) => {
                 var item = new MenuItem { Header = label, IsEnabled = enabled, InputGestureText = key ?? "" };
-                item.Click += run; items0.Add(item);
+                item.Click += run; menuItems.Add(item);
             };
             // Adds a separator only after a non-separator item, so skipped sections never produce
             // a leading or doubled divider.

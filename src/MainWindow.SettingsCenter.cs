@@ -135,10 +135,10 @@ public partial class MainWindow
             Navigate("采集","应用过滤");
             var applications=(StackPanel)entries.Single(e=>e.Title=="忽略的应用").Control;
             var appText=applications.Children.OfType<TextBox>().Single();
-            var original2=appText.Text; appText.Text="SyntheticDraft.exe";
+            var savedExclusions=appText.Text; appText.Text="SyntheticDraft.exe";
             // Navigating away and back checks that the unsaved draft text is kept.
             Navigate("界面","外观"); Navigate("采集","应用过滤");
-            check(appText.Text=="SyntheticDraft.exe"&&app.preferences.ExcludedApps==original2,"Unsaved text survives category navigation without changing preferences"); appText.Text=original2;
+            check(appText.Text=="SyntheticDraft.exe"&&app.preferences.ExcludedApps==savedExclusions,"Unsaved text survives category navigation without changing preferences"); appText.Text=savedExclusions;
             Navigate("界面","外观");
             var darkTheme=themeChoices["深色"];
             themeChoices["深色"].IsChecked=true;

@@ -124,9 +124,9 @@ namespace BelvoFen
                         ((System.Windows.Controls.ComboBox)entries.Single(x => x.Title == pair[0]).Control).SelectedItem = pair[1];
                         while (saving) await Task.Delay(10);
                     }
-                    var wide = new Vault(path).LoadPreferences();
-                    check(wide.ReminderSummary && wide.ReminderPosition == "右上角"
-                        && wide.ReminderScreen == "主屏幕" && wide.ReminderSeconds == 3,
+                    var reminderPreferences = new Vault(path).LoadPreferences();
+                    check(reminderPreferences.ReminderSummary && reminderPreferences.ReminderPosition == "右上角"
+                        && reminderPreferences.ReminderScreen == "主屏幕" && reminderPreferences.ReminderSeconds == 3,
                         "摘要、位置、屏幕与时长通过真实控件持久化");
                     ((Button)entries.Single(x => x.Title == "预览提示").Control).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                     check(app.outputReminder != null && app.outputReminder.IsVisible
@@ -190,14 +190,14 @@ namespace BelvoFen
                     check(!blocker.IsCompleted, "设置保存不等待历史记录写入积压");
                     await blocker;
 
-                    var priority = typeof(Vault).GetMethod("EnqueueWrite",
+                    var enqueueWrite = typeof(Vault).GetMethod("EnqueueWrite",
                         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                     using (var release = new System.Threading.ManualResetEventSlim(false))
                     {
                         // The true argument puts this write on the priority settings queue; it
                         // blocks until released or 3 s pass, so Flush must still be pending before
                         // release.
-                        var pending = (Task<bool>)priority.Invoke(app.vault, new object[] {
+                        var pending = (Task<bool>)enqueueWrite.Invoke(app.vault, new object[] {
                             (Action)(() => release.Wait(3000)), true });
                         var readBarrier = app.vault.Flush();
                         check(!readBarrier.IsCompleted, "Flush等待设置写入队列完成");
@@ -283,13 +283,13 @@ namespace BelvoFen
                     check(app.preferences.Density == next && new Vault(path).LoadPreferences().Density == next && status.Text.Contains("之前失败"),
                         "后续成功不掩盖此前失败，也不重放陈旧修改");
 
-                    var reload = Path.Combine(path, "restart-check.json");
+                    var restartCheckFile = Path.Combine(path, "restart-check.json");
                     // A separate process of this executable reads the vault and writes what it
                     // decoded to restart-check.json, so nothing cached in this process can pass
                     // the check.
                     var start = new System.Diagnostics.ProcessStartInfo {
                         FileName = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName,
-                        Arguments = "--settings-reload-check \"" + path + "\" \"" + reload + "\"",
+                        Arguments = "--settings-reload-check \"" + path + "\" \"" + restartCheckFile + "\"",
                         UseShellExecute = false, CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                     };
                     using (var process = System.Diagnostics.Process.Start(start))
@@ -299,7 +299,7 @@ namespace BelvoFen
                         check(await System.Threading.Tasks.Task.Run(() => process.WaitForExit(15000))
                             && process.ExitCode == 0, "独立新进程成功读取加密设置");
                     }
-                    var finalPrefs = Codec.Decode<Preferences>(File.ReadAllBytes(reload));
+                    var finalPrefs = Codec.Decode<Preferences>(File.ReadAllBytes(restartCheckFile));
                     check(finalPrefs.Theme == app.preferences.Theme && finalPrefs.Density == app.preferences.Density && finalPrefs.Days == 75,
                         "新进程恢复最后成功设置，不恢复失败或陈旧值");
                     report.Add("Scope: isolated temporary vault, real DPAPI and atomic filesystem writes; WPF handlers, not native mouse/IME acceptance.");

@@ -246,9 +246,9 @@ public partial class MainWindow
     {
         // The code editor is used only for a pinned or large open preview in the programmer scene
         // on plain text that is not a table or color item.
-        var editor = previewOpen && (previewPinned || largePreview) && scene == "程序员" &&
+        var useCodeEditor = previewOpen && (previewPinned || largePreview) && scene == "程序员" &&
                      DeveloperTools.IsText(selected) && tableDetail is null && !selected.HasColor;
-        if (!editor)
+        if (!useCodeEditor)
         {
             CodeDetailHost.Visibility = Visibility.Collapsed;
             // Dropping the child releases the editor, and clearing the cached text forces a fresh

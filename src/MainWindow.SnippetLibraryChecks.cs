@@ -142,9 +142,9 @@ public partial class MainWindow
         var longCode=input(editor,"片段代码");var original=longCode.Text;
         // 100 lines of about 200 characters each, long enough to force both scroll directions in
         // the code box.
-        var long60Text=string.Join("\n",Enumerable.Range(1,100).Select(n=>"const row"+n+" = '"+new string('x',180)+"';"));
-        longCode.Text=long60Text;longCode.ScrollToEnd();editor.UpdateLayout();
-        check(editor.Width==620&&editor.Height==460&&editorFits(editor)&&longCode.ActualHeight>=140&&longCode.Text==long60Text,
+        var longCodeText=string.Join("\n",Enumerable.Range(1,100).Select(n=>"const row"+n+" = '"+new string('x',180)+"';"));
+        longCode.Text=longCodeText;longCode.ScrollToEnd();editor.UpdateLayout();
+        check(editor.Width==620&&editor.Height==460&&editorFits(editor)&&longCode.ActualHeight>=140&&longCode.Text==longCodeText,
             "Minimum 620 by 460 DIP editor keeps long metadata complete and long code scrollable with save actions visible");
         CaptureSnippet(editor,Path.ChangeExtension(previewPath,"editor-minimum.png"));
         // Restores the original code and language so the save below stores only the title, project

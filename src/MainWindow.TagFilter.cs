@@ -182,8 +182,8 @@ public partial class MainWindow:Window {
   var cellStyle=new Style(typeof(DataGridCell));cellStyle.Setters.Add(new Setter(Control.PaddingProperty,new Thickness(8,6,8,6)));
   cellStyle.Setters.Add(new Setter(Control.BorderThicknessProperty,new Thickness(0)));cellStyle.Setters.Add(new Setter(Control.ForegroundProperty,FindResource("Tone3")));
   cellStyle.Setters.Add(new Setter(Control.BackgroundProperty,Brushes.Transparent));
-  var selected=new Trigger{Property=DataGridCell.IsSelectedProperty,Value=true};selected.Setters.Add(new Setter(Control.BackgroundProperty,FindResource("MenuHover")));
-  cellStyle.Triggers.Add(selected);grid.CellStyle=cellStyle;
+  var selectedCellTrigger=new Trigger{Property=DataGridCell.IsSelectedProperty,Value=true};selectedCellTrigger.Setters.Add(new Setter(Control.BackgroundProperty,FindResource("MenuHover")));
+  cellStyle.Triggers.Add(selectedCellTrigger);grid.CellStyle=cellStyle;
   var textStyle=new Style(typeof(TextBlock));textStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty,new Thickness(8,6,8,6)));
   textStyle.Setters.Add(new Setter(TextBlock.TextWrappingProperty,TextWrapping.NoWrap));
   textStyle.Setters.Add(new Setter(FrameworkElement.ToolTipProperty,new Binding("Text"){RelativeSource=new RelativeSource(RelativeSourceMode.Self)}));

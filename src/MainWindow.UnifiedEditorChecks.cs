@@ -144,8 +144,8 @@ namespace BelvoFen
                 check(textNotes.ContainsKey(surface.SavedOutput.Id) && surface.SavedOutput.Id != item.Id
                       && Codec.Encode(item).SequenceEqual(original), "另存表单内固定便签使用副本，不覆盖源");
                 CloseTextNotes();
-                int reloadShort;
-                check(vault.Load(preferences, out reloadShort)
+                int reloadSkipped;
+                check(vault.Load(preferences, out reloadSkipped)
                       .Any(x => x.Id == copy.Id && x.Text == processed), "另存结果经加密重载一致");
 
                 setPreview(false);

@@ -200,12 +200,12 @@ public partial class MainWindow : Window {
         // An entry is enabled only when the tool is on the toolbar, the target index stays inside
         // the list, and no save is in progress. If the save fails, the menu is reopened so the
         // user can retry.
-        void Move(string header, string action, int offset) { var item = new MenuItem { Header = header, Tag = action, IsEnabled = index >= 0 && index + offset >= 0 && index + offset < actions.Length && !sidebarSaving }; item.Click += async (_, _) => { if (await MoveSidebarTool(key, offset)) { RebuildSidebar(); CancelPreview(); CancelQueuePreview(); foreach (ContextMenu parent in sidebarButtons.Values.Select(x => x.ContextMenu).Where(x => x != null)) parent.IsOpen = false; HistoryList.Focus(); Focus(); } else if (menu != null) menu.IsOpen = true; }; menu.Items.Add(item); }
+        void Move(string header, string action, int offset) { var item = new MenuItem { Header = header, Tag = action, IsEnabled = index >= 0 && index + offset >= 0 && index + offset < actions.Length && !sidebarSaving }; item.Click += async (_, _) => { if (await MoveSidebarTool(key, offset)) { RebuildSidebar(); ResetHoverTracking(); CancelQueueDrag(); foreach (ContextMenu parent in sidebarButtons.Values.Select(x => x.ContextMenu).Where(x => x != null)) parent.IsOpen = false; HistoryList.Focus(); Focus(); } else if (menu != null) menu.IsOpen = true; }; menu.Items.Add(item); }
         Move("上移", "up", -1); Move("下移", "down", 1);
         // On success, every tool context menu is closed and focus goes back to the history list
         // and the window, because the button that owned the open menu may have been re-parented by
         // the rebuild.
-        var remove = new MenuItem { Header = "从工具栏移除", Tag = "remove", IsEnabled = !sidebarSaving }; remove.Click += async (_, _) => { var updated = CurrentSidebarActions().Where(x => x != key).ToList(); if (await SaveSidebarActions(updated)) { RebuildSidebar(); CancelPreview(); CancelQueuePreview(); foreach (ContextMenu parent in sidebarButtons.Values.Select(x => x.ContextMenu).Where(x => x != null)) parent.IsOpen = false; HistoryList.Focus(); Focus(); } else if (menu != null) menu.IsOpen = true; }; menu.Items.Add(remove);
+        var remove = new MenuItem { Header = "从工具栏移除", Tag = "remove", IsEnabled = !sidebarSaving }; remove.Click += async (_, _) => { var updated = CurrentSidebarActions().Where(x => x != key).ToList(); if (await SaveSidebarActions(updated)) { RebuildSidebar(); ResetHoverTracking(); CancelQueueDrag(); foreach (ContextMenu parent in sidebarButtons.Values.Select(x => x.ContextMenu).Where(x => x != null)) parent.IsOpen = false; HistoryList.Focus(); Focus(); } else if (menu != null) menu.IsOpen = true; }; menu.Items.Add(remove);
         menu.Items.Add(new Separator()); var customize = new MenuItem { Header = "定制工具栏…", Tag = "customize" }; customize.Click += CustomizeSidebar_Click; menu.Items.Add(customize);
     }
 
@@ -243,10 +243,10 @@ public partial class MainWindow : Window {
     /// to the list: the hover position is re-based so that no row or category is switched by hover
     /// without a real pointer move.
     /// </summary>
-    void CancelPreview() { ResetCategoryHover(); ResetHistoryHoverPosition(); }
+    void ResetHoverTracking() { ResetCategoryHover(); ResetHistoryHoverPosition(); }
 
     /// <summary>A queue row drag interrupted by the menu is dropped, so a late drop cannot reorder the queue.</summary>
-    void CancelQueuePreview() { draggingQueueKey = null; }
+    void CancelQueueDrag() { draggingQueueKey = null; }
 
     #endregion
 }

@@ -70,7 +70,7 @@ namespace BelvoFen {
   IntPtr handle,lastTarget,startupForeground;
   uint lastTargetPid,expectedSequence,ignoredSequence;
   bool listener,backgroundStartup,captureSaving;
-  int captureRetries,ticks;
+  int captureRetries,maintenanceTicks;
   DateTime? statusMessageExpiresAt;
   DateTime suppressMenuClickUntil;
   System.Windows.Forms.NotifyIcon tray;

@@ -54,17 +54,17 @@ namespace BelvoFen {
             }
         }
         internal static BitmapSource Get(string key, System.Func<BitmapSource> create) {
-            long first;
+            long startGeneration;
             // Find re-enters the same lock, which is allowed because C# monitors are reentrant on
             // one thread.
-            lock (entries) { var found = Find(key); if (found != null) return found; first = generation; }
+            lock (entries) { var found = Find(key); if (found != null) return found; startGeneration = generation; }
             // Cost assumes 4 bytes per pixel whatever the real format, so a 1920x1080 image counts
             // as 8,294,400 bytes.
             var image = create(); long cost = (long)image.PixelWidth * image.PixelHeight * 4;
             lock (entries) {
                 // A generation change means Clear or Remove ran while create() was outside the
                 // lock, so the image may belong to a removed clip; it is returned but not cached.
-                if (first != generation || cost > Limit) return image;
+                if (startGeneration != generation || cost > Limit) return image;
                 // Another thread may have cached the same key while create() ran unlocked; the
                 // earlier entry wins so one key never holds two nodes.
                 var found = Find(key); if (found != null) return found;
@@ -225,10 +225,10 @@ namespace BelvoFen {
                     }
                 }
             } catch (Exception e) {
-                int check = Array.IndexOf(args, "--startup-permission-check");
+                int checkIndex = Array.IndexOf(args, "--startup-permission-check");
                 // For the permission check the error goes to the result file and no dialog is
                 // shown.
-                if (check >= 0 && check + 1 < args.Length) { File.WriteAllText(args[check + 1], "ERROR=" + e); return 1; }
+                if (checkIndex >= 0 && checkIndex + 1 < args.Length) { File.WriteAllText(args[checkIndex + 1], "ERROR=" + e); return 1; }
                 // These exception types carry a message meant for the user; anything else gets the
                 // generic text.
                 if (e is InvalidOperationException || e is InvalidDataException) {
@@ -415,8 +415,8 @@ namespace BelvoFen {
             check(roundTrip.Alias == searchClip.Alias && roundTrip.FavoriteSlot == 2 && roundTrip.OcrSearchText == searchClip.OcrSearchText && roundTrip.UseCount == 4,
                 "Workflow metadata serializes with records");
             check(new BelvoFen.Clip { Text = searchClip.Text }.Fingerprint() == searchClip.Fingerprint(), "Metadata does not change content deduplication");
-            var dependency = new BelvoFen.Vault(Path.Combine(root, "workflow"));
-            check(dependency.SaveResult(searchClip).GetAwaiter().GetResult(), "Workflow record encrypted save succeeds");
+            var workflowVault = new BelvoFen.Vault(Path.Combine(root, "workflow"));
+            check(workflowVault.SaveResult(searchClip).GetAwaiter().GetResult(), "Workflow record encrypted save succeeds");
             int damaged; var restored = new BelvoFen.Vault(Path.Combine(root, "workflow")).Load(new BelvoFen.Preferences(), out damaged).Single();
             check(restored.Alias == searchClip.Alias && restored.FavoriteSlot == 2 && restored.OcrSearchText == searchClip.OcrSearchText,
                 "Fresh vault restores encrypted metadata");

@@ -58,11 +58,11 @@ namespace BelvoFen
                 throw new InvalidOperationException("未找到资源管理器桌面，请先打开资源管理器再重试。");
             }
 
-            uint process;
-            GetWindowThreadProcessId(shell, out process);
+            uint shellPid;
+            GetWindowThreadProcessId(shell, out shellPid);
             // 0x1000 is PROCESS_QUERY_LIMITED_INFORMATION, enough to open the token without
             // broader rights on the shell process.
-            IntPtr handle = OpenProcess(0x1000, false, process);
+            IntPtr handle = OpenProcess(0x1000, false, shellPid);
             IntPtr token = IntPtr.Zero;
             int elevation;
             int length;

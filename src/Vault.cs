@@ -98,7 +98,7 @@ public sealed class Vault {
    return p;}catch{throw new InvalidDataException("隐私设置无法解密，已停止启动，原文件保留。");}
  }
  public List<Clip> Load(Preferences p,out int skipped){
-  var result=new List<Clip>();skipped=0;long storage=0;var favoritesOverWaived=false;
+  var result=new List<Clip>();skipped=0;long storage=0;var importantOverflow=false;
   // Files are read newest-first, so when the limits are reached the older ordinary records are the
   // ones left out.
   foreach(var path in Directory.GetFiles(root,"*.clip").OrderByDescending(File.GetLastWriteTimeUtc)){
@@ -120,12 +120,12 @@ public sealed class Vault {
      }
      // If an important record still does not fit, the load keeps going, but at the end it throws
      // instead of returning history with important entries missing.
-     if(result.Count>=p.MaxItems||storage+item.Bytes>p.MaxMegabytes*1024L*1024){favoritesOverWaived=true;continue;}
+     if(result.Count>=p.MaxItems||storage+item.Bytes>p.MaxMegabytes*1024L*1024){importantOverflow=true;continue;}
     }else if(result.Count>=p.MaxItems||storage+item.Bytes>p.MaxMegabytes*1024L*1024){skipped++;continue;}
     item.Fingerprint();result.Add(item);storage+=item.Bytes;
    }catch{skipped++;}
   }
-  if(favoritesOverWaived)throw new InvalidDataException("收藏、置顶或代码片段已超过历史容量，已停止启动，原文件保留。请恢复原容量设置或从备份整理后重试。");
+  if(importantOverflow)throw new InvalidDataException("收藏、置顶或代码片段已超过历史容量，已停止启动，原文件保留。请恢复原容量设置或从备份整理后重试。");
   return result;
  }
  const int MaxFavoriteOrder=1000;
@@ -231,13 +231,13 @@ public sealed class History {
   var dup=Items.FirstOrDefault(x=>x.Temporary==item.Temporary&&x.Fingerprint()==key);
   if(dup!=null){
    // 保存可能失败并丢弃这个草稿，因此不能直接修改实际记录。
-   var first=dup.BackupSnapshot();first.Created=item.Created;
-   first.SourceIconPng=item.SourceIconPng??(string.Equals(dup.Source,item.Source,StringComparison.OrdinalIgnoreCase)?dup.SourceIconPng:null);
-   first.Source=item.Source;
+   var draft=dup.BackupSnapshot();draft.Created=item.Created;
+   draft.SourceIconPng=item.SourceIconPng??(string.Equals(dup.Source,item.Source,StringComparison.OrdinalIgnoreCase)?dup.SourceIconPng:null);
+   draft.Source=item.Source;
    // Each pending duplicate save gets an increasing version, so when saves finish out of order, a
    // stale result never overwrites a newer one.
-   pendingDuplicateSaves[first]=new DuplicateSave(dup,++duplicateSaveVersion);
-   return first;
+   pendingDuplicateSaves[draft]=new DuplicateSave(dup,++duplicateSaveVersion);
+   return draft;
   }
   var limited=Items.Where(OperationOptions.Important).ToArray();
   // The new item is refused only when important records alone fill the count or size limit,
