@@ -53,7 +53,7 @@ namespace BelvoFen {
             return false;
         }
 
-        internal static Clip Read(System.Windows.IDataObject data, string source) { string ignored; return Read(data, source, out ignored, null); }
+        internal static Clip Read(System.Windows.IDataObject data, string source) { return Read(data, source, out _, null); }
         /// <summary>
         /// The reason starts out generic and is replaced for the specific refusals. It is set to
         /// null only on success, so callers can show it whenever the result is null.
@@ -91,7 +91,7 @@ namespace BelvoFen {
                 clip.Kind = "图片"; clip.Text = bmp.PixelWidth + " × " + bmp.PixelHeight;
             } else if (data.GetDataPresent(System.Windows.DataFormats.UnicodeText)) {
                 clip.Text = data.GetData(System.Windows.DataFormats.UnicodeText) as string;
-                if (string.IsNullOrWhiteSpace(clip.Text) || clip.Text.Length > 1000000) return null;
+                if (string.IsNullOrWhiteSpace(clip.Text) || clip.Text.Length > Clip.MaximumTextCharacters) return null;
                 clip.Html = data.GetDataPresent(System.Windows.DataFormats.Html, false) ? data.GetData(System.Windows.DataFormats.Html, false) as string : null;
                 clip.Rtf = data.GetDataPresent(System.Windows.DataFormats.Rtf, false) ? data.GetData(System.Windows.DataFormats.Rtf, false) as string : null;
                 // Only absolute http and https addresses become links. Other schemes keep the
@@ -100,7 +100,7 @@ namespace BelvoFen {
             } else return null;
             // The total size is checked after any format, because HTML and RTF copies can push
             // text past the limit.
-            if (clip.Bytes > 8388608) { reason="内容超过单条 8 MiB 限制"; return null; }
+            if (clip.Bytes > History.MaxItemBytes) { reason="内容超过单条 8 MiB 限制"; return null; }
             if (!Privacy.Safe(clip, settings)) {
                 // A bare run of 4 to 8 digits gets its own message, which suggests adding a label
                 // so the copy is not mistaken for a one-time code.

@@ -60,7 +60,7 @@ namespace BelvoFen
 						Blob(writer, Codec.Encode(item)); Blob(writer, source.Png);
 						// This checks compressed bytes as they are produced, so an oversized
 						// backup fails part way instead of after the whole archive is built.
-						if (memory.Length > 256L * 1024 * 1024) throw new InvalidDataException("备份文件超过容量限制。");
+						if (memory.Length > MaxBackupBytes) throw new InvalidDataException("备份文件超过容量限制。");
 					}
 				}
 				plain = memory.ToArray();
@@ -102,7 +102,7 @@ namespace BelvoFen
 						var item = Codec.Decode<Clip>(metadata); item.Png = Blob(reader, 8 * 1024 * 1024, true);
 						if (!SnippetCatalog.Valid(item)) throw new InvalidDataException("代码片段字段无效。");
 						if (!TagCatalog.Valid(item.Tags) || item.Text == null || item.Source == null || item.Source.Length > 1024 || (item.Note ?? "").Length > 512 || (item.Alias ?? "").Length > 80 || (item.FavoriteGroup ?? "").Length > 80 || item.FavoriteSlot < 0 || item.FavoriteSlot > 9 || (item.Files != null && (item.Files.Length == 0 || item.Files.Length > 500 || item.Files.Any(x => x == null || x.Length > 32768)))) throw new InvalidDataException("备份字段无效。");
-						if (!new[] { "文字", "链接", "图片", "文件" }.Contains(item.Kind) || item.Bytes > 8388608) throw new InvalidDataException("备份内容类型或大小无效。");
+						if (!new[] { "文字", "链接", "图片", "文件" }.Contains(item.Kind) || item.Bytes > History.MaxItemBytes) throw new InvalidDataException("备份内容类型或大小无效。");
 						// An image needs Png, a file list needs Kind "文件", and no clip may carry
 						// both Png and Files.
 						if (item.Kind == "图片" && item.Png == null || item.Png != null && item.Files != null || item.Files != null && item.Kind != "文件") throw new InvalidDataException("备份内容字段不一致。");

@@ -284,8 +284,7 @@ namespace BelvoFen
                 check(backgroundStartup && ready && handle != IntPtr.Zero, "后台启动完成初始化及窗口消息句柄创建");
                 check(!IsVisible && !IsActive, "后台启动没有显示或激活主窗口");
                 check(tray != null && tray.Visible, "托盘图标已显示");
-                // Both sides are cast to IntPtr so the handles are compared by value.
-                check((IntPtr)Native.GetForegroundWindow() == startupForeground, "后台启动未抢走前台焦点");
+                check(Native.GetForegroundWindow() == startupForeground, "后台启动未抢走前台焦点");
                 check(!StartupPrivileges.Elevated, "后台程序使用普通用户权限");
                 ShowPanel();
                 await Task.Delay(100);
@@ -463,10 +462,9 @@ namespace BelvoFen
                     loaded = await Task.Run(() =>
                     {
                         var fileInfo = new FileInfo(path);
-                        // Files larger than 268435456 bytes (256 × 1024 × 1024, which is 256 MiB)
-                        // are rejected before being read into memory. The resulting
-                        // InvalidDataException reaches the general catch handler.
-                        if (fileInfo.Length > 268435456L)
+                        // Files over the 256 MiB backup limit are rejected before being read into
+                        // memory. The resulting InvalidDataException reaches the general catch handler.
+                        if (fileInfo.Length > HistoryBackup.MaxBackupBytes)
                             throw new InvalidDataException("备份超过 256 MiB 限制。");
                         var encrypted = File.ReadAllBytes(path);
                         try { return HistoryBackup.Open(encrypted, secret); }

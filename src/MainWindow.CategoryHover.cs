@@ -264,11 +264,11 @@ namespace BelvoFen {
             activeQueueShortcut = ShortcutSpec.Effective(preferences.QueueShortcut, "Ctrl+Alt+N");
             uint mod, key;
             ShortcutSpec.TryParse(activeShowShortcut, out mod, out key);
-            // 0x4000 is added to the parsed modifiers before the hotkey is registered. Ids 1 and 2
+            // MOD_NOREPEAT is added to the parsed modifiers before the hotkey is registered. Ids 1 and 2
             // tell the show hotkey and the queue hotkey apart.
-            bool showRegistered = showShortcutRegistered = Native.RegisterHotKey(handle, 1, mod | 0x4000u, key);
+            bool showRegistered = showShortcutRegistered = Native.RegisterHotKey(handle, 1, mod | Native.MOD_NOREPEAT, key);
             ShortcutSpec.TryParse(activeQueueShortcut, out mod, out key);
-            bool queueRegistered = queueShortcutRegistered = Native.RegisterHotKey(handle, 2, mod | 0x4000u, key);
+            bool queueRegistered = queueShortcutRegistered = Native.RegisterHotKey(handle, 2, mod | Native.MOD_NOREPEAT, key);
             SearchShortcut.Text = activeShowShortcut; UpdateSearchShortcutVisibility();
             QueueHotkeyHint.Text = activeQueueShortcut + " 发送下一条 · 不自动换栏或提交";
             QueueStartButton.ToolTip = "先在目标输入框按 " + activeShowShortcut + " 唤出面板，再绑定；绑定不会立即发送";

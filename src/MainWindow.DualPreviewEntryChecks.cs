@@ -451,8 +451,7 @@ namespace BelvoFen
             // excluded content through a new clip.
             if (!Privacy.Safe(result, preferences) || sources.Any(x => Privacy.Excluded(x.Source, preferences.ExcludedApps)))
                 throw new ArgumentException("内容符合隐私排除规则，未保存。编辑内容保留。");
-            // 8 MiB per item: 8 × 1048576 = 8388608 bytes.
-            if (result.Bytes > 8L * 1048576)
+            if (result.Bytes > History.MaxItemBytes)
                 throw new ArgumentException("编辑结果超过单条容量限制，请缩短后保存。");
 
             // Sources are never reclaimed. Their origin ids are excluded, and so are important

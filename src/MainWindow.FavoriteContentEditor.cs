@@ -366,8 +366,7 @@ namespace BelvoFen
             if (surface == null || surface.Disposed || surface.Saving) return;
             // Closing a dirty draft needs the guard's confirmation; if it declines, the editor and
             // its draft stay as they are.
-            bool cancel = surface.Dirty && !await ConfirmEditorDraft(surface.Guard);
-            if (cancel) return;
+            if (surface.Dirty && !await ConfirmEditorDraft(surface.Guard)) return;
             // The record to return to may be the edited item itself, the source of a new snippet,
             // or any of the surface's sources, so all three ids are matched.
             Clip item = history.Items.FirstOrDefault(x => x.Id == surface.Id ||

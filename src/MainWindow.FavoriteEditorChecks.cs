@@ -69,11 +69,10 @@ namespace BelvoFen {
                 check(editMenu != null && !menu.Items.OfType<MenuItem>().Any(x => Equals(x.Header, "仅编辑本次输出…")), "右键菜单提供唯一编辑内容入口");
                 editMenu.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 await settle();
-                var drafts = favoriteContentDrafts;
                 var first = FavoriteContentFor(item);
                 // Drafts are keyed by item id, so opening a favorite a second time has to land on
                 // this same surface instead of creating another one.
-                check(first != null && drafts.ContainsKey(item.Id), "A single draft surface is registered by item id");
+                check(first != null && favoriteContentDrafts.ContainsKey(item.Id), "A single draft surface is registered by item id");
                 BeginFavoriteContentEdit(null, null);
                 await settle();
                 var surface = activeFavoriteContent;

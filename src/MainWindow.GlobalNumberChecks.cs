@@ -71,11 +71,10 @@ namespace BelvoFen {
                 uint ninthMod, ninthVk; ShortcutSpec.TryParse("Ctrl+Shift+9", out ninthMod, out ninthVk);
                 // A hidden zero-size window holds a real system hotkey on the ninth key of the
                 // candidate group, forcing registration of the whole group to fail.
-                var hookParameters = new HwndSourceParameters("Syberio synthetic hotkey conflict") { Width = 0, Height = 0 };
-                hook = new HwndSource(hookParameters);
-                // 0x4000 is OR-ed into the parsed modifiers. Id 450 is only this window's own
+                hook = new HwndSource(new HwndSourceParameters("Syberio synthetic hotkey conflict") { Width = 0, Height = 0 });
+                // MOD_NOREPEAT is OR-ed into the parsed modifiers. Id 450 is only this window's own
                 // hotkey id, passed again to UnregisterHotKey.
-                record(Native.RegisterHotKey(hook.Handle, 450, ninthMod | 0x4000, ninthVk), "合成窗口成功占用候选组第九个热键");
+                record(Native.RegisterHotKey(hook.Handle, 450, ninthMod | Native.MOD_NOREPEAT, ninthVk), "合成窗口成功占用候选组第九个热键");
                 Action commitConflict, rollbackConflict; string conflict;
                 // Staging must fail on the ninth key, name "+9" in the conflict text, and leave
                 // the old ids and group exactly as they were.

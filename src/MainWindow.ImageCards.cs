@@ -24,7 +24,7 @@ namespace BelvoFen
         Clip VisibleImageAnchor()
         {
             var scroll = FindScroll(HistoryList);
-            var viewport = scroll == null ? (ScrollContentPresenter)null : FindViewport(scroll);
+            var viewport = scroll == null ? null : FindViewport(scroll);
             if (viewport == null) return null;
             Func<Clip, bool> visible = item =>
             {
@@ -200,8 +200,7 @@ namespace BelvoFen
                 // reuse the existing masonry arrangement.
                 check(panel.LayoutBuildCount == builds, "连续滚动没有重建全部图片布局");
                 check(peakRows < 60, "连续滚动保持容器虚拟化");
-                // 25165824 bytes is 24 × 1024 × 1024, the 24 MiB cap the message names.
-                check(peakCache <= 25165824L && PreviewCache.Count <= 256, "图片缓存保持24MiB及256项上限");
+                check(peakCache <= PreviewCache.Limit && PreviewCache.Count <= 256, "图片缓存保持24MiB及256项上限");
                 samplesMs.Sort();
                 report.Add("scrollLayoutMedianMs=" + samplesMs[samplesMs.Count / 2].ToString("F2", CultureInfo.InvariantCulture));
                 // With 160 samples this reads index 152 of the sorted list as the 95th percentile.

@@ -263,8 +263,7 @@ namespace BelvoFen
             // shortcut keys must match exactly the visible rows.
             check(!viewportPending && viewportKeys.SequenceEqual(VisibleQuickItems()),
                 "Numeric targets match the complete visible rows after reflow");
-            // 25165824 bytes is 24 MiB.
-            check(PreviewCache.Bytes <= 25165824L,
+            check(PreviewCache.Bytes <= PreviewCache.Limit,
                 "Decoded image previews stay inside the existing cache limit");
             // In "portraitselected" mode the second clip is left selected, so the preview captured
             // afterwards shows that row selected.

@@ -332,8 +332,8 @@ private void FavoriteIdentity_Click(object sender, RoutedEventArgs e) {
     Clip candidate = Codec.Decode<Clip>(Codec.Encode(original)); candidate.Temporary = original.Temporary;
     candidate.Alias = name.Text.Trim(); candidate.FavoriteSlot = n; candidate.Favorite = true; candidate.Pinned = pin.IsChecked.GetValueOrDefault();
     try { candidate.FavoriteGroup = NormalizeFavoriteGroup(group.Text); } catch (ArgumentException ex) { status.Text = ex.Message; return; }
-    // The limit is 8388608 bytes, which is 8 MiB; larger records keep their old name.
-    if (candidate.Bytes > 8388608) { status.Text = "记录容量已达上限，未保存名称。"; return; }
+    // Records over the 8 MiB item limit keep their old name.
+    if (candidate.Bytes > History.MaxItemBytes) { status.Text = "记录容量已达上限，未保存名称。"; return; }
     workflowSaving = true; save.IsEnabled = false;
     try {
       if (!preview && !await vault.SaveResult(candidate)) { status.Text = "保存失败，原名称和快捷键保持不变。"; return; }

@@ -158,8 +158,7 @@ public partial class MainWindow
         if(FilterPanel==null||CountActions==null||FilterBar.ActualWidth<=0)return;
         // The filter panel gets the bar width left after the count actions and the output hint. It
         // is clamped at zero, so a narrow bar gives width 0 rather than a negative one.
-        var hint=FilterBar.ActualWidth-CountActions.ActualWidth-OutputHint.DesiredSize.Width;
-        var panelWidth=Math.Max(0,hint);
+        var panelWidth=Math.Max(0,FilterBar.ActualWidth-CountActions.ActualWidth-OutputHint.DesiredSize.Width);
         // Width is only assigned when unset or when it moves by more than half a pixel. This
         // avoids resize feedback from sub-pixel differences.
         if(double.IsNaN(FilterPanel.Width)||Math.Abs(FilterPanel.Width-panelWidth)>.5)FilterPanel.Width=panelWidth;
@@ -199,7 +198,7 @@ public partial class MainWindow
         // capacity, nothing is written and neither memory object is changed.
         var candidate=Codec.Decode<Clip>(Codec.Encode(item))!;candidate.Temporary=item.Temporary;
         candidate.Note=value.Length==0?null:value;if(favorite)candidate.Favorite=true;
-        if(candidate.Bytes>8388608L){status.Text="添加备注后超过单条容量限制，未保存。";return false;}
+        if(candidate.Bytes>History.MaxItemBytes){status.Text="添加备注后超过单条容量限制，未保存。";return false;}
         var otherImportant=history.Items.Where(x=>x.Id!=item.Id&&OperationOptions.Important(x)).ToArray();
         // The capacity check counts the other important records plus the candidate and leaves this
         // record's own current size out. With MaxItems at 50 and 50 other important records, the

@@ -87,7 +87,7 @@ namespace BelvoFen
                 if (i % 10 == 0)
                 {
                     // Every tenth record is an image, so there are 100 images cycling through 6
-                    // patterns. The label text must match the sizes chosen at 56 and 57.
+                    // patterns. The label text must match the sizes chosen above.
                     var imageIndex = (i / 10) % images.Count;
                     item.Kind = "图片"; item.Text = imageIndex == 5 ? "600 × 2400" :
                         imageIndex == 4 ? "2400 × 1600" : "960 × 540";
@@ -131,7 +131,7 @@ namespace BelvoFen
             // Fewer than 50 realized rows at any point shows the list is virtualized. The cache
             // limit is 24 MiB, which is 25,165,824 bytes.
             bool pass = HistoryList.Items.Count == 1000 && maximumRealized < 50 &&
-                maximumCacheBytes <= 24L * 1024 * 1024;
+                maximumCacheBytes <= PreviewCache.Limit;
             File.WriteAllLines(Path.ChangeExtension(previewPath, ".txt"), new[]
             {
                 (pass ? "PASS" : "FAIL") + " mixed-image layout/cache checks",
@@ -267,8 +267,8 @@ namespace BelvoFen
         void ObservePinnedDeliveryTarget(IntPtr window, uint pid)
         {
             // The flag is only ever set here and never cleared, so a target that switches away and
-            // back still counts as changed until the caller resets it. The probe at 346 checks
-            // exactly this. A matching handle with a different process id also counts as a change.
+            // back still counts as changed until the caller resets it. A probe checks exactly
+            // this. A matching handle with a different process id also counts as a change.
             if (pinnedDelivery && (window != deliveryTarget || pid != deliveryTargetPid))
                 pinnedTargetChanged = true;
         }
@@ -325,7 +325,7 @@ namespace BelvoFen
         }
         void RememberSubmittedPaste(Clip item, bool plain, string edited)
         {
-            // The probe at 325 and 334 requires this snapshot to be a separate object, so later
+            // The probe requires this snapshot to be a separate object, so later
             // edits to the history record do not change what gets repasted.
             lastSubmittedPaste = item.BackupSnapshot();
             // Edited output is repasted as plain text only. The formatted and file payloads are
@@ -357,7 +357,7 @@ namespace BelvoFen
             var snapshot = lastSubmittedPaste;
             var plain = lastSubmittedPlain;
             // A repaste goes to the last recorded target and process and does not advance the
-            // queue, which the probe at 341 checks.
+            // queue, which the probe checks.
             return await Send(snapshot, plain, lastTarget, lastTargetPid, true, null, null);
         }
         async void RepeatPaste_Click(object sender, RoutedEventArgs e) { await RepeatSubmittedPaste(); }

@@ -289,9 +289,9 @@ namespace BelvoFen {
       workflowSaving=true;
       try {
         // The size limit is checked on the updated copy, because the search text adds to the
-        // stored bytes; 8388608 is 8 MiB.
+        // stored bytes.
         var updated=Codec.Decode<Clip>(Codec.Encode(item)); updated.Temporary=item.Temporary; updated.OcrSearchText=text;
-        if(updated.Bytes>8388608L) { status.Text="保存搜索文字后超过单条容量限制，未保存。"; return; }
+        if(updated.Bytes>History.MaxItemBytes) { status.Text="保存搜索文字后超过单条容量限制，未保存。"; return; }
         if(!preview&&!await vault.SaveResult(updated)) { status.Text="搜索文字保存失败，原记录保持不变。"; return; }
         if(!history.Items.Contains(item))return;
         // The live item changes only after the vault accepts the copy; queue metadata is synced so

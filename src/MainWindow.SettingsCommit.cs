@@ -13,7 +13,6 @@ using System.Windows.Markup;
 using System.Windows.Documents;
 using System.Web.Script.Serialization;
 using System.Threading.Tasks;
-using PointF = System.Windows.Point;
 namespace BelvoFen;
 
 public partial class MainWindow : System.Windows.Window, IComponentConnector, IStyleConnector {

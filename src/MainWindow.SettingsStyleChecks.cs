@@ -143,7 +143,7 @@ public partial class MainWindow
                     {
                         // The file is held open with FileShare.Read, which denies the write access
                         // a save needs, so the save is expected to fail. "浅色" is the saved choice
-                        // that the save failure check at 126 expects to be restored.
+                        // that the save failure check below expects to be restored.
                         previewField.SetValue(app, false); themeChoices["深色"].IsChecked = true; choose("深色");
                         if (saving)
                         {

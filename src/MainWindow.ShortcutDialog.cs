@@ -113,9 +113,9 @@ public partial class MainWindow
                     text == activeQueueShortcut && queueShortcutRegistered) continue;
                 ShortcutSpec.TryParse(text, out var modifiers, out var virtualKey);
                 // Each new combination is probed by registering it under temporary id 91 with flag
-                // 0x4000 added, then released at once, so a taken combination is reported before
+                // MOD_NOREPEAT added, then released at once, so a taken combination is reported before
                 // anything is written.
-                if (!Native.RegisterHotKey(handle, 91, modifiers | 0x4000u, virtualKey))
+                if (!Native.RegisterHotKey(handle, 91, modifiers | Native.MOD_NOREPEAT, virtualKey))
                 { status.Text = text + " 已被占用，请选择其他组合键。"; return; }
                 Native.UnregisterHotKey(handle, 91);
             }
@@ -357,9 +357,9 @@ public partial class MainWindow
             throw new ArgumentException("来源记录已变化，请重新选择。");
         var replacement = SnippetCatalog.Draft(original, source, title, project, language, text, temporary);
         ApplyEditorMetadata(replacement, note, slot, tags);
-        // A single snippet is capped at 8388608 bytes (8 MiB), in addition to the catalog's
+        // A single snippet is capped at 8 MiB, in addition to the catalog's
         // overall capacity check.
-        if (replacement.Bytes > 8388608L || !SnippetCatalog.Fits(replacement, history.Items, preferences, source))
+        if (replacement.Bytes > History.MaxItemBytes || !SnippetCatalog.Fits(replacement, history.Items, preferences, source))
             throw new ArgumentException("已保存内容达到容量限制，请先清理不再使用的收藏或片段。");
         if (!Privacy.Safe(replacement, preferences) || Privacy.Excluded(replacement.Source, preferences.ExcludedApps))
             throw new ArgumentException("内容符合当前隐私排除规则，未保存。原内容保留。");

@@ -99,7 +99,7 @@ public partial class MainWindow
         Func<Window,bool> editorFits=w=>
             VisualElements((FrameworkElement)w.Content).OfType<System.Windows.Controls.Control>()
             .Where(x=>x.IsVisible&&(x is System.Windows.Controls.TextBox||x is System.Windows.Controls.ComboBox||x is System.Windows.Controls.Button)).All(x=>
-            {var rect=x.TransformToAncestor((Visual)(FrameworkElement)w.Content).TransformBounds(new Rect(x.RenderSize));return rect.Width>0&&rect.Height>0&&rect.Left>=-.5&&rect.Right<=((FrameworkElement)w.Content).ActualWidth+.5&&rect.Top>=-.5&&rect.Bottom<=((FrameworkElement)w.Content).ActualHeight+.5;});
+            {var rect=x.TransformToAncestor((FrameworkElement)w.Content).TransformBounds(new Rect(x.RenderSize));return rect.Width>0&&rect.Height>0&&rect.Left>=-.5&&rect.Right<=((FrameworkElement)w.Content).ActualWidth+.5&&rect.Top>=-.5&&rect.Bottom<=((FrameworkElement)w.Content).ActualHeight+.5;});
         check(editor.Width==820&&editor.Height==640&&editorFits(editor),
             "New editor opens in the unified 820 by 640 DIP layout with all fields and actions visible");
         check(new[]{input(editor,"片段标题"),input(editor,"片段项目")}.All(x=>x.FontSize==13&&x.ActualHeight==32)&&

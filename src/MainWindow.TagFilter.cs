@@ -53,7 +53,7 @@ public partial class MainWindow:Window {
    // bytes with a 100,000 old icon and a 500,000 new icon gives 8,400,000, which is over
    // 8,388,608, so that clip is skipped.
    long nextBytes=current.Bytes-(current.SourceIconPng==null?0:current.SourceIconPng.Length)+data.Length;
-   if(nextBytes>8388608)continue;
+   if(nextBytes>History.MaxItemBytes)continue;
    PreviewCache.Remove(current.Id);current.SourceIconPng=data;current.NotifyPresentation();queue.SyncMetadata(current);
    // Preview mode never persists. Outside preview, a failed history update stops the remaining
    // targets instead of continuing.

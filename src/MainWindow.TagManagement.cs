@@ -49,7 +49,7 @@ namespace BelvoFen
                 // single "通用".
                 c.Tags = TagCatalog.Normalize(operation == "add" ? tags.Concat(new[] { value }) :
                     operation == "remove" ? tags.Where(x => !string.Equals(x, value, StringComparison.OrdinalIgnoreCase)) : tags.Select(x => string.Equals(x, oldTag, StringComparison.OrdinalIgnoreCase) ? value : x));
-                if (c.Bytes > 8388608L) throw new ArgumentException("标签会超出单条容量，未保存。");
+                if (c.Bytes > History.MaxItemBytes) throw new ArgumentException("标签会超出单条容量，未保存。");
                 return c;
             }).ToArray();
             // The size check is for the whole history after the change: current total, plus the

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
                 var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder(); encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
                 using (var file = File.Create(previewPath)) encoder.Save(file);
                 File.WriteAllLines(Path.ChangeExtension(previewPath, "txt"), new[] { $"deduplicatedFieldsAndLiveBlankCount={synchronized}" });
-                (previewMode.Contains("cancel") ? (Button)cancel : apply).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                (previewMode.Contains("cancel") ? cancel : apply).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             };
         dialog.ShowDialog();
     }

@@ -7,7 +7,10 @@ using System.Windows;
 
 namespace BelvoFen
 {
-    /// <summary>Synthetic checks for the update's second function group.</summary>
+    /// <summary>
+    /// Synthetic checks for the operation options: row actions, copy and paste formats, deletion
+    /// protection and their persistence.
+    /// </summary>
     internal static class OperationChecks
     {
         /// <summary>

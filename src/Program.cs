@@ -329,7 +329,7 @@ namespace BelvoFen {
                     if (!vault.SavePreferences(new BelvoFen.Preferences { QueueClickOrder = true, QuickPanel = true, ShowTools = true, AdvancedTools = true, FuzzyFallback = true, PopupPlacement = "记住位置", ResultModifiers = "Alt+Shift", FavoriteModifiers = "Ctrl+Alt", Density = "舒适" }).GetAwaiter().GetResult()) throw new Exception("settings failed");
                 } else if (mode == "fail") {
                     // Fail mode expects exactly one record, the one written by a prior write run.
-                    int damaged; var clip = vault.Load(new BelvoFen.Preferences(), out damaged).Single();
+                    var clip = vault.Load(new BelvoFen.Preferences(), out _).Single();
                     var mutation = BelvoFen.Codec.Decode<BelvoFen.Clip>(BelvoFen.Codec.Encode(clip)); mutation.Alias = "must not persist";
                     string file = Path.Combine(root, id + ".clip"); byte[] before = File.ReadAllBytes(file);
                     // A read-only handle with read sharing blocks the write so the save must fail
@@ -341,7 +341,7 @@ namespace BelvoFen {
                     // unchanged.
                     if (!before.SequenceEqual(File.ReadAllBytes(file)) || clip.Alias == mutation.Alias) throw new Exception("original changed");
                 } else {
-                    int damaged; var clip = System.Linq.Enumerable.Single(vault.Load(new BelvoFen.Preferences(), out damaged));
+                    var clip = System.Linq.Enumerable.Single(vault.Load(new BelvoFen.Preferences(), out _));
                     var preferences = vault.LoadPreferences();
                     if (clip.Note != "persistent note" || !BelvoFen.SourceIcons.Valid(clip.SourceIconPng) || preferences.Density != "舒适" || clip.FavoriteGroup != "Work" || !clip.Pinned
                         || !preferences.ShowTools || !preferences.AdvancedTools ||
@@ -417,7 +417,7 @@ namespace BelvoFen {
             check(new BelvoFen.Clip { Text = searchClip.Text }.Fingerprint() == searchClip.Fingerprint(), "Metadata does not change content deduplication");
             var workflowVault = new BelvoFen.Vault(Path.Combine(root, "workflow"));
             check(workflowVault.SaveResult(searchClip).GetAwaiter().GetResult(), "Workflow record encrypted save succeeds");
-            int damaged; var restored = new BelvoFen.Vault(Path.Combine(root, "workflow")).Load(new BelvoFen.Preferences(), out damaged).Single();
+            var restored = new BelvoFen.Vault(Path.Combine(root, "workflow")).Load(new BelvoFen.Preferences(), out _).Single();
             check(restored.Alias == searchClip.Alias && restored.FavoriteSlot == 2 && restored.OcrSearchText == searchClip.OcrSearchText,
                 "Fresh vault restores encrypted metadata");
             // The alias must not appear as UTF-8 text in the stored file.

@@ -184,7 +184,7 @@ public sealed class Vault {
   return Enqueue(delegate{
    // Every record is checked before anything touches disk. Any id that already exists on disk
    // fails the whole import.
-   if(items.Length>MaxFavoriteOrder||items.Select(x=>x.Id).Distinct().Count()!=items.Length||items.Any(x=>x.Temporary||!Privacy.Safe(x,settings)||x.Bytes>8*1024*1024||File.Exists(ItemPath(x.Id))))throw new InvalidDataException("导入记录与已有数据冲突。");
+   if(items.Length>MaxFavoriteOrder||items.Select(x=>x.Id).Distinct().Count()!=items.Length||items.Any(x=>x.Temporary||!Privacy.Safe(x,settings)||x.Bytes>MaxRecordBytes||File.Exists(ItemPath(x.Id))))throw new InvalidDataException("导入记录与已有数据冲突。");
    var stage=Path.Combine(root,".import-"+Guid.NewGuid().ToString("N"));
    Directory.CreateDirectory(stage);
    try{
