@@ -41,7 +41,6 @@ namespace BelvoFen
             if (value.StartsWith("#!") || Regex.IsMatch(value, @"(?m)^\s*(?:git|npm|pnpm|yarn|dotnet|pip|docker|curl)\s")) return "Shell";
             if (Regex.IsMatch(value, @"[.#]?[\w-]+\s*\{\s*[\w-]+\s*:")) return "CSS";
             if (Regex.IsMatch(value, @"(?m)^\s*(?:#include\b|int\s+main\s*\(|std::)")) return "C / C++";
-            if (Regex.IsMatch(value, @"(?m)^\s*(?:package\s+[\w.]+;|import\s+java\.|public\s+class\s)")) return "Java";
             return "代码 / 文本";
         }
 
